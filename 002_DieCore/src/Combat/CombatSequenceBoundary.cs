@@ -3,7 +3,7 @@ namespace Die.Core.Combat;
 /// <summary>
 /// The concrete action limit represented by a completed prefix.
 /// </summary>
-public enum CombatSequenceBoundaryKind
+public enum CombatSequenceLimitKind
 {
     /// <summary>
     /// Stop before the action at ActionIndex runs; its events are not yet in the prefix.
@@ -23,7 +23,7 @@ public enum CombatSequenceBoundaryKind
 /// Describes the repeatable boundary selected by sequence control.
 /// </summary>
 public sealed record CombatSequenceBoundary(
-    CombatSequenceBoundaryKind Kind,
+    CombatSequenceLimitKind Kind,
     int ActionIndex,
     int? ChoiceCount,
     IReadOnlyList<string> RequiredHeroIds,

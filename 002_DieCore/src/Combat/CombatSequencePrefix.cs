@@ -1,5 +1,3 @@
-using Die.Core.Engine;
-
 namespace Die.Core.Combat;
 
 /// <summary>

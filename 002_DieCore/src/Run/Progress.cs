@@ -1,10 +1,4 @@
 using System.Security.Cryptography;
-using Die.Core.Actors;
-using Die.Core.Abilities;
-using Die.Core.Classes;
-using Die.Core.Equipment;
-using Die.Core.Mechanics;
-using Die.Core.Talents;
 
 namespace Die.Core.Run;
 
