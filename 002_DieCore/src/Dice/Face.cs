@@ -1,3 +1,6 @@
+using System.Text.Json.Serialization;
+using Die.Core.Combat;
+
 namespace Die.Core.Dice;
 
 /// <summary>
@@ -28,6 +31,32 @@ public enum FaceKind
 }
 
 /// <summary>
-/// One side of a die: its kind, its value and the keywords that modify it.
+/// One side of a die: its kind, its value, the keywords that modify it, the shape of what it
+/// targets, its ordered extra effects and, for summoning faces, the monster it summons.
 /// </summary>
-public sealed record Face(string Id, FaceKind Kind, int Value, string[] Keywords = null);
+public sealed record Face
+{
+    [JsonConstructor]
+    public Face(string id, FaceKind kind, int value, string[]? keywords = null,
+        TargetShape targeting = TargetShape.Single, ActionEffect[]? effects = null,
+        string? summonId = null, int summonCount = 0)
+    {
+        Id = id;
+        Kind = kind;
+        Value = value;
+        Keywords = keywords ?? [];
+        Targeting = targeting;
+        Effects = effects ?? [];
+        SummonId = summonId;
+        SummonCount = summonCount;
+    }
+
+    public string Id { get; init; }
+    public FaceKind Kind { get; init; }
+    public int Value { get; init; }
+    public string[] Keywords { get; init; }
+    public TargetShape Targeting { get; init; }
+    public ActionEffect[] Effects { get; init; }
+    public string? SummonId { get; init; }
+    public int SummonCount { get; init; }
+}
