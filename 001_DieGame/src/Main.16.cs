@@ -40,13 +40,8 @@ public partial class Main : Node2D
     bool _compendiumOpen;
     DieCore.Data.ContentCatalog _compendiumCatalog;
 
-    DieCore.Run.RunState _run;
     DieCore.Data.ContentCatalog _catalog;
-    DieCore.Combat.CombatEngine _battle;
     DieCore.Combat.CombatForecast _forecast;
-    readonly List<DieCore.Combat.Hero> _heroes;
-    readonly List<DieCore.Combat.Enemy> _enemies;
-    string _message;
 
     private bool OpenArchetypePrototypeFromArguments(IReadOnlyList<string> arguments)
     {

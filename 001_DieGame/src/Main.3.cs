@@ -15,9 +15,6 @@ namespace Die.Game;
 
 public partial class Main : Node2D
 {
-    RunState _run;
-    int _selectedHero;
-
     /// <summary>
     /// Swipes the enclosing scroll chain, outermost first, until the control with this id can be
     /// touched at targetFraction of its rect (centre by default). At most one swipe is made per
