@@ -21,7 +21,7 @@ public partial class Main
     const string TeamServerSettingsPath = "user://team_server.cfg";
     const string TeamServerProjectSetting = "die_game/team_server_url";
 
-    AchievementProfile _achievementProfile = new("local");
+    internal AchievementProfile _achievementProfile = new("local");
     SteamAchievementTransport _steamAchievements;
     double _achievementSaveRetryAt;
     string _achievementOwner = "local";
@@ -31,11 +31,11 @@ public partial class Main
     /// <summary>What the victory screen says about publishing (null until a victory publishes).</summary>
     string _teamUploadStatus;
     /// <summary>The published team's page, when the server answered with one.</summary>
-    string _teamWebsite;
+    internal string _teamWebsite;
     /// <summary>Told of each team upload request as it starts (the network self-check watches it).</summary>
     Action<HttpRequest> _teamUploadCreated;
 
-    string TeamUploadStatus => _teamUploadStatus;
+    internal string TeamUploadStatus => _teamUploadStatus;
 
     static string AchievementProfilePath(string owner) =>
         ProjectSettings.GlobalizePath("user://achievements-" + string.Concat(owner.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_')) + ".json");
@@ -69,7 +69,7 @@ public partial class Main
     List<string> UnlockedAchievementIds() =>
         AchievementCatalog.All.Select(entry => entry.Id).Where(_achievementProfile.IsUnlocked).ToList();
 
-    void LoadAchievementProfile(string owner)
+    internal void LoadAchievementProfile(string owner)
     {
         _achievementOwner = owner;
         _achievementProfile = new AchievementProfile(owner);
@@ -121,7 +121,7 @@ public partial class Main
     }
 
     /// <summary>The end of a run (call from the victory and defeat transitions): achievements, then the team upload for a victory.</summary>
-    void OnRunFinished(RunState run, bool won)
+    internal void OnRunFinished(RunState run, bool won)
     {
         UnlockRunAchievements(run);
         if (won) PublishTeam(run);
@@ -140,7 +140,7 @@ public partial class Main
     }
 
     /// <summary>Sends the winning team to the team server; the victory screen shows the outcome.</summary>
-    void PublishTeam(RunState run)
+    internal void PublishTeam(RunState run)
     {
         string url = TeamServerUrl();
         if (url == null) return;
