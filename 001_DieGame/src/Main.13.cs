@@ -181,7 +181,7 @@ public partial class Main : Node2D
         WildPolyline(c, new[] { at + new Vector2(14, -23), at + new Vector2(19, -17), at + new Vector2(14, -11) }, ink, 2);
         FxLine(c, at + new Vector2(-4f, -19), at + new Vector2(4f, -19), ink, 2);
     }
-    private static Vector2 WildHuntClawOffset(BossFx fx, float age, int side)
+    private static Vector2 WildHuntClawOffset(BossFx fx, float age, int side = 1)
     {
         float windup = FxPhase(age, fx.WindupTime, fx.ImpactTime);
         // The reach shrinks from 52 to 8 as the windup finishes.

@@ -180,7 +180,7 @@ public partial class Main : Node2D
         var coalesced = _bossFx.Single(fx => fx.Detail == "Jelly shattered");
         // Exactly two pending damage delays must use the counter feedback delay, one for each
         // jelly destroyed by the cleave.
-        SmokeCheck(coalesced.Targets.Order().SequenceEqual(jellies.SelectMany(fx => fx.Targets).Order()) && _bossDamageDelays.Count(item => item.Key.ImpactDelay == BossPartCounterFeedbackDelay) == 2,
+        SmokeCheck(coalesced.Targets.Order().SequenceEqual(jellies.SelectMany(fx => fx.Targets).Order()) && _bossDamageDelays.Count(item => item.Value == BossPartCounterFeedbackDelay) == 2,
             "One cleave keeps the aggregate shatter burst and delays both authoritative feedback hits to its impact.");
         foreach (var fx in jellies) VerifyBossAnimationCancelled(fx, "A cleave cancels every destroyed jelly's growth and particle emitters.");
 

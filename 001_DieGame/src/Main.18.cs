@@ -66,7 +66,7 @@ public partial class Main : Node2D
 	};
 	private readonly List<ArchetypeFeedback> _archetypeFeedback = new();
 	private readonly Dictionary<string, AudioStream> _archetypeCues = new(StringComparer.Ordinal);
-	private readonly List<(int Channel, ulong Version)> _archetypeVoices = new();
+	private readonly List<(int Player, ulong Version)> _archetypeVoices = new();
 	private string _archiveDefinitionKey = "";
 	private readonly Dictionary<(bool Normal, int Stroke), StyleBoxFlat> _archivePanelStyles = new();
 	private readonly List<AudioStreamPlayer> _sfxPlayers = new();
@@ -115,7 +115,7 @@ public partial class Main : Node2D
 		[BossMechanicKind.BoundedCore] = new("A", "核心重砸", 1.64f, .42f, .64f, .07f)
 	};
 	private readonly Dictionary<BossMechanicKind, AudioStream> _bossSkillCues = new();
-	private readonly List<(int Channel, ulong Version)> _bossAudioVoices = new();
+	private readonly List<(int Voice, ulong Version)> _bossAudioVoices = new();
 	private readonly List<BossFx> _bossFx = new();
 	/// <summary>
 	/// Keyed by reference identity, so two damage events with equal values still keep separate
@@ -153,7 +153,7 @@ public partial class Main : Node2D
 	/// Keyed by reference identity like the damage maps, so each event instance keeps its own
 	/// recipient and timestamp.
 	/// </summary>
-	private readonly Dictionary<GameEvent, (BossFx Recipient, float AtMilliseconds)> _bossVitalEventTimes = new(ReferenceEqualityComparer.Instance);
+	private readonly Dictionary<GameEvent, (BossFx Clock, float Time)> _bossVitalEventTimes = new(ReferenceEqualityComparer.Instance);
 	/// <summary>
 	/// Formatted with the invariant culture so the 24-hour HH:mm clock does not depend on the
 	/// device locale.

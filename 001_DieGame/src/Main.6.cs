@@ -92,7 +92,7 @@ public partial class Main
         SmokeFinishRolling();
     }
 
-    async Task<(int Player, ulong Version)> TrailerArchetypeCue(params string[] kinds)
+    async Task<(int player, ulong version)> TrailerArchetypeCue(params string[] kinds)
     {
         // Each requested kind binds to the latest matching feedback whose sound has not played
         // yet; Last throws if a kind has no such entry, so the caller must have captured the
@@ -123,7 +123,7 @@ public partial class Main
         return observed.Values.Last();
     }
 
-    async Task<(CombatEngine Battle, (int Player, ulong Version) StanceVoice, ArchetypeFeedback[] DelayedCue)> TrailerArchetypeQueueLifecycle()
+    async Task<(CombatEngine battle, (int player, ulong version) version, ArchetypeFeedback[] queued)> TrailerArchetypeQueueLifecycle()
     {
         _battle.UseFace(_heroes[0].Id, _heroes[0].Id);
         CaptureCombatEvents();
@@ -133,7 +133,7 @@ public partial class Main
         // These are the cues queued by the second face use that have not reached their impact time
         // yet; the lifecycle checks expect them to be dropped unplayed.
         var delayedCue = _archetypeFeedback.Where(feedback => !feedback.SoundPlayed).ToArray();
-        SmokeCheck(_sfxPlayers[stanceVoice.Player].Playing && delayedCue.Any(feedback => feedback.Kind == "relay-ready") && delayedCue.Any(feedback => feedback.Kind == "poison-applied"),
+        SmokeCheck(_sfxPlayers[stanceVoice.player].Playing && delayedCue.Any(feedback => feedback.Kind == "relay-ready") && delayedCue.Any(feedback => feedback.Kind == "poison-applied"),
             "Lifecycle transitions start with one live stance and actual delayed relay and poison cues.");
         return (_battle, stanceVoice, delayedCue);
     }
