@@ -496,8 +496,8 @@ public partial class Main
             if (!_menuReducedMotion) at.Y -= MathF.Sin(p2 * MathF.PI) * 29f;
             float shrink = withering ? FxPhase(age, 0f, fx.Duration * .45f) : 0f;
             float w = 44f * (1f - shrink * .48f);
-            FxStudySprite(c, "plague-crown", at + new(0, -17f), new(w, 31), _menuReducedMotion ? 0f : (1f - p2) * .24f, ink.A * fade);
-            FxStudySprite(c, "plague-crown", at + new(0, 9), new(w * .75f, 48), 0, ink.A * fade * .9f,
+            FxStudySprite(c, "plague-crown", at + new Vector2(0, -17f), new(w, 31), _menuReducedMotion ? 0f : (1f - p2) * .24f, ink.A * fade);
+            FxStudySprite(c, "plague-crown", at + new Vector2(0, 9), new(w * .75f, 48), 0, ink.A * fade * .9f,
                 false, new(.12f, .46f, .76f, .54f));
             if (!withering) continue;
             for (int i = 0; i < Math.Clamp(fx.Strength, 0, 4); i++)
@@ -507,7 +507,7 @@ public partial class Main
                 float lost = Math.Clamp(shrink * 2f - i * .15f, 0f, 1f);
                 var p = target + new Vector2(-16 + i * EnemyPageSize, 24);
                 c.DrawRect(new Rect2(p, new(7, 5)), FxDim(new("536348"), ink.A * lost), true);
-                FxLine(c, p, p + new(7, 5), FxDim(ink, lost));
+                FxLine(c, p, p + new Vector2(7, 5), FxDim(ink, lost));
             }
             if (!_menuReducedMotion) for (int i = 0; i < 8; i++)
                 {

@@ -103,7 +103,7 @@ public partial class Main : Node2D
     /// Opacity is clamped to 0..1 and scaled by the ink's alpha, so the ink can fade every colour
     /// at once.
     /// </summary>
-    private static Color WildInk(string hex, Color ink, float opacity = 1) => new(new(hex), ink.A * Math.Clamp(opacity, 0, 1));
+    private static Color WildInk(string hex, Color ink, float opacity = 1) => new(new Color(hex), ink.A * Math.Clamp(opacity, 0, 1));
     private static float WildAge(BossFx fx, float t) => t * fx.Duration;
     /// <summary>
     /// The time since impact never goes below zero, so any phase based on it stays at its start

@@ -51,8 +51,8 @@ public partial class Main
 
     private void ApplyAudioVolumes()
     {
-        foreach (var player in _sfxPlayers) player.VolumeDb = Mathf.LinearToDb(Math.Max(.0001f, _masterVolume * _sfxVolume));
-        if (_musicPlayer != null) _musicPlayer.VolumeDb = Mathf.LinearToDb(Math.Max(.0001f, _masterVolume * _musicVolume));
+        foreach (var player in _sfxPlayers) player.VolumeDb = 20f * MathF.Log10(Math.Max(.0001f, _masterVolume * _sfxVolume));
+        if (_musicPlayer != null) _musicPlayer.VolumeDb = 20f * MathF.Log10(Math.Max(.0001f, _masterVolume * _musicVolume));
     }
 
     /// <summary>Plays the menu theme, or the next battle theme, unless that theme already plays.</summary>

@@ -301,7 +301,7 @@ public partial class Main
     /// A boss fixture: "fx_boss_0" against five heroes (ten in a raid), every die landing on the
     /// given face index; faces[i] becomes hero i's only face.
     /// </summary>
-    private void PrepareBossFxSmoke(string bossId, bool includeMinion, bool includeShield, bool includeSoul, int damage, params Face[] faces)
+    internal void PrepareBossFxSmoke(string bossId, bool includeMinion, bool includeShield, bool includeSoul, int damage, params Face[] faces)
     {
         var catalog = ContentCatalog.LoadDefault();
         var definition = catalog.GetMonster(bossId);
@@ -324,7 +324,7 @@ public partial class Main
         ResetCombatFxPlayback(true);
     }
 
-    private static Face BossFace(int damage, params string[] keywords) => new($"fx_boss_face_{damage}", FaceKind.Attack, damage, keywords);
+    internal static Face BossFace(int damage, params string[] keywords) => new($"fx_boss_face_{damage}", FaceKind.Attack, damage, keywords);
 
     /// <summary>The boss's state for its details: what it does next and the hero it marks.</summary>
     private BossMechanicDisplay DisplayBossMechanic(Enemy boss)

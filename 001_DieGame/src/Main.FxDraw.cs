@@ -11,7 +11,7 @@ public partial class Main
 {
     private static float EaseOut(float x) { x = Math.Clamp(x, 0f, 1f); return 1f - (1f - x) * (1f - x) * (1f - x); }
     private static Color FxDim(Color color, float opacity) => new(color, color.A * Math.Clamp(opacity, 0f, 1f));
-    private static Color FxLight(Color color) => new(color.Lerp(Colors.White, .45f), color.A);
+    private static Color FxLight(Color color) => new(color.R + (1 - color.R) * .45f, color.G + (1 - color.G) * .45f, color.B + (1 - color.B) * .45f, color.A);
     private static void FxLine(CanvasItem c, Vector2 from, Vector2 to, Color color, float width = 1f)
     { if (color.A > 0f) c.DrawLine(from.Round(), to.Round(), color, width); }
     private static Vector2[] FxRing(Vector2 center, float radius, int segments = 12, float phase = 0f) =>
