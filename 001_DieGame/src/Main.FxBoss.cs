@@ -25,7 +25,7 @@ public partial class Main
     private bool _bossParticlesSeeking;
 
     /// <summary>The HTML-ported actions: every selected boss but the golem, whose slam has its own drawer.</summary>
-    private static readonly HashSet<BossMechanicKind> HtmlBossKinds = SelectedBossAnimations.Keys.Where(kind => kind != BossMechanicKind.BoundedCore).ToHashSet();
+    private static bool IsHtmlBossKind(BossMechanicKind kind) => kind != BossMechanicKind.BoundedCore && SelectedBossAnimations.ContainsKey(kind);
 
     private static BossFxBeat ReactionBeat(string message) => message switch
     {
@@ -211,7 +211,7 @@ public partial class Main
     private static bool BossFxTargetsDie(BossFx fx) => fx.Kind == BossMechanicKind.WagerDie && !fx.IsRelease && fx.Detail == "Wager raised";
 
     /// <summary>The boss's own action (and the jelly's growth) draws through the HTML port.</summary>
-    private static bool UsesHtmlBossAction(BossFx fx) => fx.SelectedAnimation && HtmlBossKinds.Contains(fx.Kind)
+    private static bool UsesHtmlBossAction(BossFx fx) => fx.SelectedAnimation && IsHtmlBossKind(fx.Kind)
         && (fx.Detail == "Part appeared" ? fx.Beat == BossFxBeat.Grow || fx.IsRelease
             : fx.IsRelease ? fx.ActionKind != FaceKind.Summon : fx.Beat == BossFxBeat.Windup);
 
