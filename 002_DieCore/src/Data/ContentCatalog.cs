@@ -1,11 +1,12 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Die.Core.Combat;
+using Die.Core.Run;
 
 namespace Die.Core.Data;
 
 /// <summary>
-/// The game's content: keywords, hero classes, monsters and items, read from the data file
+/// The game's content: keywords, hero classes, monsters, items, run modifiers and run events, read from the data file
 /// shipped with the library and checked as it is loaded.
 /// </summary>
 public sealed class ContentCatalog
@@ -15,6 +16,8 @@ public sealed class ContentCatalog
     public IReadOnlyList<MonsterDefinition> Monsters { get; init; } = [];
     public IReadOnlyList<ItemDefinition> Items { get; init; } = [];
     public IReadOnlyList<string> StartingParty { get; init; } = [];
+    public IReadOnlyList<RunModifierDefinition> Modifiers { get; init; } = [];
+    public IReadOnlyList<RunEventDefinition> Events { get; init; } = [];
 
     private static readonly JsonSerializerOptions JsonOptions = new() { Converters = { new JsonStringEnumConverter() } };
 
@@ -57,6 +60,9 @@ public sealed class ContentCatalog
 
     public ItemDefinition GetItem(string id) => Items.FirstOrDefault(item => item.Id == id)
         ?? throw new KeyNotFoundException("Unknown item: " + id);
+
+    public RunEventDefinition GetEvent(string id) => Events.FirstOrDefault(runEvent => runEvent.Id == id)
+        ?? throw new KeyNotFoundException("Unknown run event: " + id);
 
     public KeywordDefinition GetKeyword(string id) => Keywords.FirstOrDefault(keyword => keyword.Id == id)
         ?? throw new KeyNotFoundException("Unknown keyword: " + id);

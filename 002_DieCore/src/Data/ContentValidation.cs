@@ -1,4 +1,5 @@
 using Die.Core.Dice;
+using Die.Core.Run;
 
 namespace Die.Core.Data;
 
@@ -13,11 +14,14 @@ internal static class ContentValidation
     public static void Validate(ContentCatalog catalog)
     {
         Require(catalog.Keywords is not null && catalog.Heroes is not null && catalog.Monsters is not null
-                && catalog.Items is not null && catalog.StartingParty is not null, "Content", "Expected every section.");
+                && catalog.Items is not null && catalog.StartingParty is not null && catalog.Modifiers is not null
+                && catalog.Events is not null, "Content", "Expected every section.");
         var keywords = Ids(catalog.Keywords!, keyword => keyword.Id, "Keywords");
         var monsters = Ids(catalog.Monsters!, monster => monster.Id, "Monsters");
         var heroes = Ids(catalog.Heroes!, hero => hero.Id, "Heroes");
-        Ids(catalog.Items!, item => item.Id, "Items");
+        var items = Ids(catalog.Items!, item => item.Id, "Items");
+        Ids(catalog.Modifiers!, modifier => modifier.Id, "Modifiers");
+        Ids(catalog.Events!, runEvent => runEvent.Id, "Events");
 
         foreach (var keyword in catalog.Keywords!)
             Require(Named(keyword.Name) && Named(keyword.Description), $"Keywords[{keyword.Id}]", "Expected a name and a description.");
@@ -79,6 +83,17 @@ internal static class ContentValidation
             }
             ArchetypeComponent.Validate(item.Archetypes, path + ".Archetypes");
         }
+
+        foreach (var modifier in catalog.Modifiers!)
+            Require(Named(modifier.Name) && modifier.Description is not null && modifier.MonsterMaxHealthBonus >= 0
+                    && modifier.MonsterFaceBonus >= 0 && modifier.MonsterRoundStartShield >= 0, $"Modifiers[{modifier.Id}]",
+                "Expected a name, a description and no negative bonus.");
+
+        foreach (var runEvent in catalog.Events!)
+            Require(Named(runEvent.Name) && runEvent.Description is not null && Enum.IsDefined(runEvent.Kind)
+                    && runEvent.ItemIds is not null && runEvent.ItemIds.All(items.Contains) && runEvent.MonsterIds is not null
+                    && runEvent.MonsterIds.All(monsters.Contains) && (runEvent.Kind != RunEventKind.Challenge || runEvent.MonsterIds.Length > 0),
+                $"Events[{runEvent.Id}]", "Expected a name, a known kind, known items and monsters, and monsters for a challenge.");
 
         foreach (var id in catalog.StartingParty!)
             Require(heroes.Contains(id), "StartingParty", $"Unknown hero class '{id}'.");

@@ -38,9 +38,9 @@ public sealed record FrozenRoster(HeroDefinition[] Heroes);
 public sealed record RunEventOffer(string Id, int NodeIndex);
 
 /// <summary>
-/// How an event of the run ended.
+/// How the event planned for a node of the run ended.
 /// </summary>
-public sealed record RunEventResolution(string EventId, bool Accepted);
+public sealed record RunEventResolution(string EventId, int NodeIndex, bool Accepted);
 
 /// <summary>
 /// A run modifier and the bonuses it gives the monsters.
