@@ -22,8 +22,9 @@ public sealed record PartyDraft(IReadOnlyList<PartyOption> Options, IReadOnlyLis
 
     /// <summary>
     /// The demo's one fixed party; otherwise three parties with a class for each role of the
-    /// catalog's starting party (repeated for ten heroes): the first is the starting party itself,
-    /// the others draw distinct tier-1 classes, or generate them in the generating modes.
+    /// catalog's starting party (repeated for ten heroes), the second and third with one slot
+    /// turned green: the first is the starting party itself, the others draw distinct tier-1
+    /// classes; the generating modes generate every class.
     /// </summary>
     public static PartyDraft Create(int seed, RunMode mode, ContentCatalog catalog, bool demo = false)
     {
@@ -38,24 +39,26 @@ public sealed record PartyDraft(IReadOnlyList<PartyOption> Options, IReadOnlyLis
         {
             var random = new System.Random(unchecked(seed * 31 + index * 7_919 + (int)mode));
             var ids = new List<string>();
+            var optionRoles = roles.ToArray();
+            if (index > 0) optionRoles[random.Next(size)] = HeroRole.Artificer;
             for (var slot = 0; slot < size; slot++)
             {
                 if (generates)
                 {
-                    var definition = GeneratedHeroes.Create(catalog, roles[slot], 1, random.Next(), $"gen_party_{index}_{slot}");
+                    var definition = GeneratedHeroes.Create(catalog, optionRoles[slot], 1, random.Next(), $"gen_party_{index}_{slot}");
                     generated.Add(definition);
                     ids.Add(definition.Id);
                 }
                 else if (index == 0 && slot < catalog.StartingParty.Count) ids.Add(catalog.StartingParty[slot]);
                 else
                 {
-                    var ofRole = catalog.Heroes.Where(hero => hero.Tier == 1 && hero.Role == roles[slot] && !hero.CannotLevelUp).ToArray();
+                    var ofRole = catalog.Heroes.Where(hero => hero.Tier == 1 && hero.Role == optionRoles[slot] && !hero.CannotLevelUp).ToArray();
                     var fresh = ofRole.Where(hero => !ids.Contains(hero.Id)).ToArray();
                     var pool = fresh.Length > 0 ? fresh : ofRole;
                     ids.Add(pool[random.Next(pool.Length)].Id);
                 }
             }
-            options.Add(new PartyOption(ids, roles));
+            options.Add(new PartyOption(ids, optionRoles));
         }
         return new PartyDraft(options, generated);
     }
