@@ -103,7 +103,7 @@ public partial class Main : Node2D
     /// Opacity is clamped to 0..1 and scaled by the ink's alpha, so the ink can fade every colour
     /// at once.
     /// </summary>
-    private static Color WildInk(string hex, Color ink, float opacity = 1) => new(new(hex), ink.A * Math.Clamp(opacity, 0, 1));
+    private static Color WildInk(string hex, Color ink, float opacity = 1) => new(new Color(hex), ink.A * Math.Clamp(opacity, 0, 1));
     private static float WildAge(BossFx fx, float t) => t * fx.Duration;
     /// <summary>
     /// The time since impact never goes below zero, so any phase based on it stays at its start
@@ -181,7 +181,7 @@ public partial class Main : Node2D
         WildPolyline(c, new[] { at + new Vector2(14, -23), at + new Vector2(19, -17), at + new Vector2(14, -11) }, ink, 2);
         FxLine(c, at + new Vector2(-4f, -19), at + new Vector2(4f, -19), ink, 2);
     }
-    private static Vector2 WildHuntClawOffset(BossFx fx, float age, int side)
+    private static Vector2 WildHuntClawOffset(BossFx fx, float age, int side = 1)
     {
         float windup = FxPhase(age, fx.WindupTime, fx.ImpactTime);
         // The reach shrinks from 52 to 8 as the windup finishes.
