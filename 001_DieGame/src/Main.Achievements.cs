@@ -25,7 +25,6 @@ public partial class Main
     SteamAchievementTransport _steamAchievements;
     double _achievementSaveRetryAt;
     string _achievementOwner = "local";
-    int _steamSyncedRevision = -1;
     HttpRequest _teamUploadRequest;
     AndroidNetworkResponder _teamUploadLoopback;
     /// <summary>What the victory screen says about publishing (null until a victory publishes).</summary>
@@ -47,27 +46,21 @@ public partial class Main
         if (_steamAchievements != null) _steamAchievements.StatsStored += OnSteamStatsStored;
     }
 
-    /// <summary>Once a frame: drives Steam, mirrors local unlocks to it, retries a failed save.</summary>
+    /// <summary>Once a frame: drives Steam and exchanges unlocks with it, and retries a failed save.</summary>
     void TickAchievements(double now)
     {
-        if (_achievementSaveRetryAt > 0 && now >= _achievementSaveRetryAt) PersistAchievementProfile(now);
-        if (_steamAchievements == null) return;
-        _steamAchievements.Tick(now);
-        int unlocked = UnlockedAchievementIds().Count;
-        if (!_steamAchievements.Ready || unlocked == _steamSyncedRevision) return;
-        foreach (string id in UnlockedAchievementIds())
-            if (_steamAchievements.GetAchievement(id, out bool onSteam) && !onSteam) _steamAchievements.SetAchievement(id);
-        if (_steamAchievements.StoreStats()) _steamSyncedRevision = unlocked;
+        if (_steamAchievements != null)
+        {
+            _steamAchievements.Tick(now);
+            _achievementProfile.Sync(_steamAchievements);
+        }
+        PersistAchievementProfile(now);
     }
 
     void OnSteamStatsStored(string owner, bool stored)
     {
-        // A failed store is sent again on the next tick.
-        if (!stored) _steamSyncedRevision = -1;
+        if (!stored) GD.PushWarning("Steam did not store the achievements; they stay in the local profile.");
     }
-
-    List<string> UnlockedAchievementIds() =>
-        AchievementCatalog.All.Select(entry => entry.Id).Where(_achievementProfile.IsUnlocked).ToList();
 
     internal void LoadAchievementProfile(string owner)
     {
@@ -76,16 +69,13 @@ public partial class Main
         string path = AchievementProfilePath(owner);
         try
         {
-            if (File.Exists(path))
-                foreach (string id in JsonSerializer.Deserialize<string[]>(File.ReadAllText(path)) ?? Array.Empty<string>())
-                    _achievementProfile.Unlock(id);
+            if (File.Exists(path)) _achievementProfile = AchievementProfile.FromJson(File.ReadAllText(path));
         }
-        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             GD.PushWarning("Achievements could not be read: " + exception.Message);
         }
-        _achievementSavedRevision = UnlockedAchievementIds().Count;
-        _steamSyncedRevision = -1;
+        _achievementSavedRevision = _achievementProfile.Revision;
     }
 
     /// <summary>Writes the profile when it changed since the last write; a failed write is retried a few seconds later.</summary>
@@ -93,15 +83,14 @@ public partial class Main
 
     void PersistAchievementProfile(double now)
     {
-        var unlocked = UnlockedAchievementIds();
-        if (unlocked.Count == _achievementSavedRevision || now < _achievementSaveRetryAt) return;
+        if (_achievementProfile.Revision == _achievementSavedRevision || now < _achievementSaveRetryAt) return;
         string path = AchievementProfilePath(_achievementOwner);
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(unlocked));
+            File.WriteAllText(path + ".tmp", _achievementProfile.ToJson());
             File.Move(path + ".tmp", path, true);
-            _achievementSavedRevision = unlocked.Count;
+            _achievementSavedRevision = _achievementProfile.Revision;
             _achievementSaveRetryAt = 0;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -111,12 +100,10 @@ public partial class Main
         }
     }
 
-    /// <summary>Unlocks what the run's own tracker says it earned, and keeps it.</summary>
+    /// <summary>Takes in a won or lost run: the profile unlocks what the run's tracker earned, and is kept.</summary>
     void UnlockRunAchievements(RunState run)
     {
-        var tracker = JsonSerializer.Deserialize<RunCheckpoint>(run.SaveCheckpointJson())?.Achievements;
-        if (tracker == null || tracker.Disabled) return;
-        foreach (string id in tracker.Earned ?? Array.Empty<string>()) _achievementProfile.Unlock(id);
+        _achievementProfile.Record(run);
         PersistAchievementProfile();
     }
 

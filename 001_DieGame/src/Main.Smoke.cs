@@ -13,13 +13,6 @@ namespace Die.Game;
 /// <summary>A failed self-check: it ends the routine that made it.</summary>
 public sealed class SmokeCheckException(string message) : Exception(message);
 
-/// <summary>A one-element list argument, e.g. <c>new Optional&lt;Enemy&gt;(source)</c> for <c>[source]</c>.</summary>
-public readonly struct Optional<T>(T value)
-{
-    public T Value { get; } = value;
-    public static implicit operator T[](Optional<T> single) => [single.Value];
-}
-
 // The self-check harness: checks, simulated input through the viewport, settling and evidence, and
 // the --smoke-test runner.
 public partial class Main

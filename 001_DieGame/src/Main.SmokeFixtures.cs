@@ -25,21 +25,22 @@ public partial class Main
     /// A practice battle against the given enemies: hero i rolls heroFaces[i] (the others keep their
     /// class dice); heroHealth, when given, is each hero's starting health.
     /// </summary>
-    void SmokeKeywordBattle(Enemy[] enemies, Face[][] heroFaces, string[] classIds = null, int? heroHealth = null)
+    void SmokeKeywordBattle(IEnumerable<Enemy> enemies, IEnumerable<Face[]> heroFaces, string[] classIds = null, int? heroHealth = null)
     {
         _catalog = ContentCatalog.LoadDefault();
         _heroes.Clear();
         var ids = classIds ?? SmokeHeroClasses;
+        var faces = heroFaces.ToArray();
         for (int index = 0; index < ids.Length; index++)
         {
             var hero = _catalog.GetHero(ids[index]).CreateHero($"keyword_{index}");
-            if (index < heroFaces.Length)
-                hero.Die.ReplaceDefinition(new DieDefinition($"keyword_die_{index}", heroFaces[index]));
+            if (index < faces.Length)
+                hero.Die.ReplaceDefinition(new DieDefinition($"keyword_die_{index}", faces[index]));
             if (heroHealth is int health && hero.Health > health) hero.TakeDamage(hero.Health - health);
             _heroes.Add(hero);
         }
         _run = new RunState(762047, _heroes, _catalog, 20, null, RunMode.Practice);
-        _battle = new CombatEngine(_heroes, enemies, new SeededRandomSource(762047), 2);
+        _battle = new CombatEngine(_heroes, enemies.ToArray(), new SeededRandomSource(762047), 2);
         _enemies.Clear();
         _enemies.AddRange(_battle.Enemies);
         _mode = UiMode.Battle;
@@ -81,7 +82,8 @@ public partial class Main
             setup.ChooseMode(RunMode.Classic);
             setup.ChooseDifficulty(effects?.Difficulty ?? RunDifficulty.Normal);
             setup.ChooseParty(0);
-            var run = setup.CreateRun(catalog, effects);
+            foreach (var modifier in effects?.Entries ?? []) setup.ToggleModifier(modifier.Id);
+            var run = setup.CreateRun(catalog);
             // Wins battles until the adventure offers the wanted event.
             for (int node = 0; node < 19 && !run.IsComplete; node++)
             {

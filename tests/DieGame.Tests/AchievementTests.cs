@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Die.Core.Data;
 using Die.Core.Run;
 using Godot.StandIn;
@@ -42,7 +41,7 @@ public class AchievementTests
     {
         using var user = new TemporaryUserDir();
         var run = TemporaryUserDir.WonRun();
-        var earned = JsonSerializer.Deserialize<RunCheckpoint>(run.SaveCheckpointJson())!.Achievements!.Earned;
+        var earned = run.Achievements.Earned;
         Assert.NotEmpty(earned);
 
         var main = new Main();
