@@ -13,5 +13,6 @@ public enum ActionOrigin
     Counterattack,
     OngoingDamage,
     FollowUp,
-    Reaction
+    Reaction,
+    StatusTick
 }

@@ -2,7 +2,8 @@ namespace Die.Core.Combat;
 
 /// <summary>
 /// A boss's mechanic: its kind, how it reads, the damage it deals and the numbers it uses
-/// (delay, part health, health thresholds in percent of the boss's maximum health).
+/// (the round ends a part lasts, part health, the damage a broken part deals back to the boss,
+/// health thresholds in percent of the boss's maximum health).
 /// </summary>
 public sealed record BossRule
 {
@@ -12,6 +13,7 @@ public sealed record BossRule
     public int Damage { get; init; }
     public int DelayRounds { get; init; }
     public int PartHealth { get; init; }
+    public int FeedbackDamage { get; init; }
     public int[] ThresholdPercents { get; init; } = [];
 }
 

@@ -12,7 +12,8 @@ public sealed record CombatantForecast(
     int Shield,
     bool IsAlive,
     IReadOnlyDictionary<string, int> Statuses,
-    IReadOnlyList<PetrifiedFaceState> PetrifiedFaces);
+    IReadOnlyList<PetrifiedFaceState> PetrifiedFaces,
+    CounterattackState? Counterattack = null);
 
 /// <summary>
 /// The outcome of the player's pending actions and of the enemy turn that follows them.

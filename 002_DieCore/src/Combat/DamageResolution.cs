@@ -1,7 +1,7 @@
 namespace Die.Core.Combat;
 
 /// <summary>
-/// Where a hit of damage comes from.
+/// Where a hit of damage comes from. Poison at round end is one source under several names.
 /// </summary>
 public enum DamageSource
 {
@@ -10,10 +10,10 @@ public enum DamageSource
     AreaAttack,
     Ability,
     Enemy,
-    Status,
-    EnemyStatus,
     Poison,
-    DualTurnPoison
+    Status = Poison,
+    EnemyStatus = Poison,
+    DualTurnPoison = Poison
 }
 
 /// <summary>

@@ -17,5 +17,5 @@ public sealed record RoundStartedEvent(int RoundNumber) : GameEvent;
 /// </summary>
 /// <param name="OwnerId">Unit ID of the die owner.</param>
 /// <param name="FaceId">The resolved <c>DieFace.Id</c> that was rolled.</param>
-/// <param name="IsReroll">True when this roll was caused by an on-roll reroll modifier, not a regular roll step.</param>
+/// <param name="IsReroll">True for a reroll, false for the first roll of the round.</param>
 public sealed record DieRolledEvent(string OwnerId, string FaceId, bool IsReroll) : GameEvent;

@@ -20,7 +20,7 @@ public static class GeneratedHeroes
         var baseTier = ofRole.Where(hero => hero.Tier <= tier).Select(hero => hero.Tier)
             .DefaultIfEmpty(ofRole.Min(hero => hero.Tier)).Max();
         var candidates = ofRole.Where(hero => hero.Tier == baseTier).OrderBy(hero => hero.Id, StringComparer.Ordinal).ToList();
-        var source = candidates[new Random(seed).Next(candidates.Count)];
+        var source = candidates[new System.Random(seed).Next(candidates.Count)];
         var growth = Math.Max(0, tier - source.Tier);
         return source with
         {

@@ -10,6 +10,7 @@ public enum EffectKind
 }
 
 /// <summary>
-/// One effect of a face, applied in order after the face's own action.
+/// One effect of a face; a face with effects applies them in order to each target instead of
+/// the action its kind gives.
 /// </summary>
 public sealed record ActionEffect(EffectKind Kind, int Value);

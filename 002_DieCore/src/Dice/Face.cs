@@ -32,7 +32,7 @@ public enum FaceKind
 
 /// <summary>
 /// One side of a die: its kind, its value, the keywords that modify it, the shape of what it
-/// targets, its ordered extra effects and, for summoning faces, the monster it summons.
+/// targets, its ordered effects (which replace the action its kind gives) and, for summoning faces, the monster it summons.
 /// </summary>
 public sealed record Face
 {
@@ -59,4 +59,9 @@ public sealed record Face
     public ActionEffect[] Effects { get; init; }
     public string? SummonId { get; init; }
     public int SummonCount { get; init; }
+    /// <summary>Pips added on top of the value, such as a run modifier's monster face bonus.</summary>
+    public int Bonus { get; init; }
+    /// <summary>What the face is worth once its bonus is added.</summary>
+    [JsonIgnore]
+    public int Strength => Value + Bonus;
 }
