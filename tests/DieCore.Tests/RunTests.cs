@@ -137,6 +137,12 @@ public class RunTests
         var challenged = Reloaded(run).GetEncounterMonsters().Select(monster => monster.Id).ToArray();
         Assert.Equal(skipped.GetEncounterMonsters().Select(monster => monster.Id).Concat(offer.AdditionalEnemies.Select(monster => monster.Id)), challenged);
         Assert.Equal(challenged, run.GetEncounterMonsters().Select(monster => monster.Id));
+        var battle = run.CreateEncounter();
+        Assert.Equal(challenged, battle.Enemies.Select(enemy => enemy.DefinitionId));
+        Assert.Equal(run.GetEquippedDefinition(run.Heroes[0].Id).MaxHealth, run.Heroes[0].MaxHealth);
+        Assert.Equal(run.GetCombatRules(run.Heroes[0].Id).Count, run.Heroes[0].CombatRules.Count);
+        battle.StartRound();
+        Assert.All(battle.Enemies, enemy => Assert.Equal(2, enemy.Shield));
 
         foreach (var fork in new[] { run, skipped })
         {

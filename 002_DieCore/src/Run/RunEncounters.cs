@@ -1,4 +1,6 @@
+using Die.Core.Combat;
 using Die.Core.Data;
+using Die.Core.Random;
 
 namespace Die.Core.Run;
 
@@ -20,6 +22,15 @@ public sealed partial class RunState
             ? new EncounterLegality(false, "A battle holds at most one boss.")
             : new EncounterLegality(true);
     }
+
+    /// <summary>
+    /// The battle of the current node: the party as it starts the battle against the node's
+    /// monsters, with the run's modifiers, and dice seeded by the run and the node.
+    /// </summary>
+    public CombatEngine CreateEncounter() => new(PrepareBattleHeroes(),
+        GetEncounterMonsters().Select((monster, index) => Enemy.FromDefinition(monster, $"{monster.Id}_{index}",
+            roundStartShield: Modifiers.MonsterRoundStartShield)),
+        new SeededRandomSource(Mix(Seed, CurrentNodeIndex, 53)), 2, Catalog);
 
     // Tiers 1 to 3 over the length of the run (the demo stays at tier 1).
     private int NodeTier(int index) =>

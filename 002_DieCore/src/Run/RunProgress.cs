@@ -1,6 +1,7 @@
 using Die.Core.Achievements;
 using Die.Core.Combat;
 using Die.Core.Data;
+using Die.Core.Dice;
 
 namespace Die.Core.Run;
 
@@ -30,7 +31,7 @@ public sealed partial class RunState
     /// <summary>Sets every hero's health back to what it was when the current battle began, for a (re)started battle.</summary>
     public IReadOnlyList<Hero> PrepareBattleHeroes()
     {
-        for (var slot = 0; slot < _heroes.Count; slot++) _heroes[slot].Health = _health[slot];
+        for (var slot = 0; slot < _heroes.Count; slot++) Fit(_heroes[slot]).Health = _health[slot];
         return _heroes;
     }
 
@@ -326,9 +327,19 @@ public sealed partial class RunState
     // only shrinks to the new maximum.
     private void Refit(int slot, int previousMaximum)
     {
-        var maximum = EquippedDefinition(_heroes[slot]).MaxHealth;
+        var maximum = Fit(_heroes[slot]).MaxHealth;
         _health[slot] = _health[slot] >= previousMaximum ? maximum : Math.Min(_health[slot], maximum);
         _heroes[slot].Health = _health[slot];
+    }
+
+    // The hero as it fights: its items' maximum health, die faces and combat rules.
+    private Hero Fit(Hero hero)
+    {
+        var equipped = EquippedDefinition(hero);
+        hero.MaxHealth = equipped.MaxHealth;
+        hero.Die.ReplaceDefinition(new DieDefinition(hero.ClassId, equipped.Faces));
+        hero.SetCombatRules([.. GetCombatRules(hero.Id)]);
+        return hero;
     }
 
     private void Earn(string achievementId)

@@ -111,6 +111,7 @@ public sealed partial class RunState
             || _currentEventId is not null && Catalog.Events.All(runEvent => runEvent.Id != _currentEventId))
             throw new InvalidDataException("Invalid checkpoint.");
         foreach (var entry in _equipment) ResolveItem(entry.ItemId);
+        foreach (var hero in _heroes) Fit(hero).Health = Math.Min(hero.Health, hero.MaxHealth);
 
         // A camp saved before offers were frozen (progression version 0) is a legacy camp: its
         // offers and any missing reward offer are made again, deterministically, from the seed.
