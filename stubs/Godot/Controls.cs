@@ -129,7 +129,6 @@ public partial class TextureRect : Control { public TextureRect() => MouseFilter
 
 public partial class Range : Control
 {
-    public double Value { get; set; }
 }
 public partial class Slider : Range { }
 public partial class HSlider : Slider { }
@@ -268,7 +267,7 @@ public partial class ScrollContainer : Container
 
 public enum Key : long
 {
-    None = 0, Space = 32, Key1 = 49, R = 82, Z = 90,
+    None = 0, Space = 32, Key1 = 49, Key2 = 50, Key3 = 51, Key4 = 52, Key5 = 53, E = 69, Q = 81, R = 82, Z = 90,
     Escape = 4194305, Enter = 4194309, F1 = 4194332, F5 = 4194336, F9 = 4194340,
 }
 

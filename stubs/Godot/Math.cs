@@ -238,7 +238,7 @@ public struct Transform2D
     public static Transform2D Identity => new(new(1, 0), new(0, 1), Vector2.Zero);
     internal readonly Vector2 BasisXform(Vector2 v) => X * v.X + Y * v.Y;
     internal readonly Vector2 Scale => new(X.Length(), Y.Length());
-    internal readonly Transform2D AffineInverse()
+    public readonly Transform2D AffineInverse()
     {
         float det = X.X * Y.Y - X.Y * Y.X, inv = det == 0 ? 0 : 1 / det;
         Transform2D t = new(new(Y.Y * inv, -X.Y * inv), new(-Y.X * inv, X.X * inv), Vector2.Zero);

@@ -20,7 +20,7 @@ public static class OS
     public static void DelayMsec(int msec) => Thread.Sleep(msec);
 }
 
-public static class DisplayServer
+public static partial class DisplayServer
 {
     public static string GetName() => Host.DisplayName;
     public static Vector2I ScreenGetSize(int screen = -1) => new(1920, 1080);

@@ -134,7 +134,11 @@ public partial class Image : Resource
     }
 }
 
-public partial class Font : Resource { }
+public partial class Font : Resource
+{
+    /// <summary>No glyph tables without a renderer: every character counts as covered.</summary>
+    public bool HasChar(long character) => true;
+}
 public partial class FontFile : Font { }
 public partial class StyleBoxFlat : Resource { }
 public partial class Environment : Resource { }

@@ -1,0 +1,585 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Die.Core.Combat;
+using Die.Core.Data;
+using Die.Core.Run;
+using Godot;
+
+namespace Die.Game;
+
+// The native UI: one root panel rebuilt per screen, with the menu, setup, party and adventure pages.
+public partial class Main
+{
+	private PanelContainer _nativeRoot;
+	private Control _menuRoot, _adventureRoot;
+	private ScrollContainer _nativeScroll, _menuScroll;
+	private bool _nativeRefreshQueued;
+	private string _nativeDetailText;
+	private Texture2D _nativeDetailArtwork;
+	private BossDetailsSnapshot _nativeBossDetails;
+	/// <summary>What each native button does, so a canvas tap on its rect can press it.</summary>
+	private readonly Dictionary<BaseButton, Action> _nativeActions = new();
+	private string _menuPageReturnFocus;
+	private static readonly Theme MenuTheme = new();
+	private const float ArchiveScale = 1f;
+	private const int EffectLinesPerPage = 13;
+
+	private Rect2 CanvasBackgroundRect => new(Vector2.Zero, GetViewportRect().Size);
+
+	private void BuildNativeUi()
+	{
+		_nativeRoot = new PanelContainer { Name = "native_root", MouseFilter = Control.MouseFilterEnum.Ignore };
+		AddChild(_nativeRoot);
+	}
+
+	private void RequestNativeRefresh() => _nativeRefreshQueued = true;
+
+	/// <summary>Rebuilds the current screen (or the open overlay) from the model; nothing here changes the run.</summary>
+	private void RebuildNativeUi()
+	{
+		if (_nativeRoot == null) return;
+		_nativeRefreshQueued = false;
+		foreach (var child in _nativeRoot.GetChildren()) { _nativeRoot.RemoveChild(child); child.QueueFree(); }
+		_nativeActions.Clear();
+		_nativeScroll = null;
+		_menuRoot = _adventureRoot = null;
+		_nativeRoot.Theme = MenuTheme;
+		_nativeRoot.Scale = Vector2.One * ArchiveScale;
+		_nativeRoot.Position = CanvasBackgroundRect.Position;
+		_nativeRoot.Size = CanvasBackgroundRect.Size / ArchiveScale;
+		_nativeRoot.MouseFilter = _mode == UiMode.Battle ? Control.MouseFilterEnum.Ignore : Control.MouseFilterEnum.Stop;
+		_nativeRoot.Visible = true;
+		if (_nativeBossDetails != null) { BuildBossDetails(0, ""); return; }
+		if (_nativeDetailTitle != null) { BuildNativeDetails(); return; }
+		if (_inspected != null) { BuildInspector(); return; }
+		if (_help) { BuildHelp(); return; }
+		if (_settingsOpen) { BuildSettings(); return; }
+		if (_compendiumOpen) { BuildCompendium(); return; }
+		if (_modEditorOpen) { BuildModEditor(); return; }
+		switch (_mode)
+		{
+			case UiMode.Menu: case UiMode.Pause: BuildMenu(); break;
+			case UiMode.Battle: BuildBattleControls(); break;
+			case UiMode.History: BuildHistory(); break;
+			default: BuildAdventurePage(); break;
+		}
+	}
+
+	// ---- building blocks ----
+	private VBoxContainer MenuColumn(Node parent, int separation)
+	{
+		var column = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
+		column.AddThemeConstantOverride("separation", separation);
+		parent.AddChild(column);
+		return column;
+	}
+
+	private HBoxContainer MenuRow(Node parent, int separation)
+	{
+		var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
+		row.AddThemeConstantOverride("separation", separation);
+		parent.AddChild(row);
+		return row;
+	}
+
+	private Label MenuLiteralLabel(Node parent, string text, int size, string tone)
+	{
+		var label = new Label { Text = text ?? "", AutowrapMode = TextServer.AutowrapMode.WordSmart, ThemeTypeVariation = "Menu_" + tone };
+		label.AddThemeFontSizeOverride("font_size", size);
+		label.AddThemeFontOverride("font", _font);
+		parent.AddChild(label);
+		return label;
+	}
+
+	private Label MenuLabel(Node parent, string text, int size, string tone) => MenuLiteralLabel(parent, UiText(text), size, tone);
+
+	private void MenuRule(Node parent) => parent.AddChild(new HSeparator());
+
+	private TextureRect NativeArtwork(Node parent, Texture2D texture, int size)
+	{
+		var art = new TextureRect { Texture = texture, CustomMinimumSize = new Vector2(size, size), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered };
+		parent.AddChild(art);
+		return art;
+	}
+
+	private VBoxContainer AdventurePanel(Node parent, string name, bool highlighted = false)
+	{
+		var panel = new PanelContainer { Name = name, ThemeTypeVariation = highlighted ? "AdventurePanelHighlight" : "AdventurePanel" };
+		parent.AddChild(panel);
+		return MenuColumn(panel, 8);
+	}
+
+	private Button NativeButton(Node parent, string name, string text, Action action, bool disabled = false)
+	{
+		var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, CustomMinimumSize = new Vector2(0, HandheldUi ? 48 : 36) };
+		button.AddThemeFontOverride("font", _font);
+		Action press = () => { action(); RequestNativeRefresh(); };
+		button.Pressed += press;
+		_nativeActions[button] = press;
+		parent.AddChild(button);
+		return button;
+	}
+
+	private Button BattleStatusCloseButton(Node parent, string name, bool compact = false) =>
+		NativeButton(parent, name, compact ? "×" : "Close", CloseNativeOverlay);
+
+	/// <summary>A full-screen scrolling page with a title; returns the content column.</summary>
+	private VBoxContainer NativePage(string title, string name)
+	{
+		var scroll = new ScrollContainer { Name = name + "_scroll", HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, FollowFocus = true };
+		_nativeRoot.AddChild(scroll);
+		_nativeScroll = scroll;
+		var column = MenuColumn(scroll, 12);
+		column.Name = name;
+		column.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+		MenuLabel(column, title, 26, "ink").ThemeTypeVariation = "MenuTitle";
+		return column;
+	}
+
+	private static IEnumerable<Node> MenuDescendants(Node root)
+	{
+		if (root == null) yield break;
+		foreach (var child in root.GetChildren())
+		{
+			yield return child;
+			foreach (var nested in MenuDescendants(child)) yield return nested;
+		}
+	}
+
+	private void RevealNativeControl(Control control)
+	{
+		foreach (var scroll in EnclosingScrollContainers(control))
+		{
+			var rect = control.GetGlobalRect();
+			var visible = scroll.GetGlobalRect();
+			scroll.ScrollVertical += (int)ScrollDeltaToReveal(rect, rect.GetCenter(), visible);
+		}
+	}
+
+	// ---- overlays ----
+	private void ShowNativeDetails(string title, string text, Texture2D artwork = null)
+	{
+		_nativeDetailTitle = title;
+		_nativeDetailText = text;
+		_nativeDetailArtwork = artwork;
+		RebuildNativeUi();
+	}
+
+	private void BuildNativeDetails()
+	{
+		var page = NativePage(_nativeDetailTitle, "p_details");
+		if (_nativeDetailArtwork != null) NativeArtwork(page, _nativeDetailArtwork, 64);
+		MenuLiteralLabel(page, _nativeDetailText, 16, "ink");
+		BattleStatusCloseButton(page, "p_overlay_close");
+	}
+
+	private void CloseNativeOverlay()
+	{
+		_nativeDetailTitle = null;
+		_nativeDetailText = null;
+		_nativeDetailArtwork = null;
+		_nativeBossDetails = null;
+		_inspected = null;
+		_inspectRecovery = null;
+		_inspectFace = -1;
+		_help = false;
+		RebuildNativeUi();
+	}
+
+	// ---- the menu ----
+	private bool MenuCanContinue => _run != null || CheckpointExists();
+
+	/// <summary>The saved adventure the menu card describes.</summary>
+	private MenuJourney CurrentMenuJourney => _run == null ? null : new MenuJourney(_run.Heroes, _resumeMode == null, _resumeMode is UiMode.Battle || _resumeMode == null && _run.CurrentNode != null && !_run.IsComplete);
+
+	private sealed record MenuJourney(IReadOnlyList<Hero> Party, bool Checkpoint, bool RestartsBattle);
+
+	private void InvalidateMenuCheckpoint() { _checkpointKnown = null; RequestNativeRefresh(); }
+
+	private void BuildMenu()
+	{
+		var page = NativePage(_resumeMode != null ? "Paused" : "Die", "menu_page");
+		_menuRoot = page;
+		_menuScroll = _nativeScroll;
+		if (_resumeMode != null) NativeButton(page, "menu_primary", "Resume", ResumeFromMenu);
+		else if (MenuCanContinue) NativeButton(page, "menu_primary", "Continue", ContinueFromMenu);
+		else NativeButton(page, "menu_primary", "Start run", () => OpenRunSetup());
+		if (MenuCanContinue || _resumeMode != null) NativeButton(page, "menu_new", "New adventure", () => OpenRunSetup());
+		if (CurrentMenuJourney is { } journey)
+		{
+			var card = AdventurePanel(page, "menu_journey");
+			MenuLabel(card, "Adventure", 12, "gold");
+			if (_run.CurrentNode != null) MenuLiteralLabel(card, UiFormat("Battle {0}/{1}", _run.CurrentNode.Number, _run.Nodes.Count), 14, "ink");
+			var party = new GridContainer { Name = "menu_party", Columns = 5 };
+			card.AddChild(party);
+			foreach (var hero in journey.Party) MenuLiteralLabel(party, UiText(hero.Name) + " " + hero.Health + "/" + hero.MaxHealth, 12, "ink");
+		}
+		NativeButton(page, "menu_compendium", "Compendium", OpenCompendium);
+		NativeButton(page, "menu_history", "History", OpenHistory);
+		NativeButton(page, "menu_achievements", "Achievements", () => ShowNativeDetails(UiText("Achievements"), AchievementSummary()));
+		NativeButton(page, "menu_mods", "Text mods", OpenModEditor);
+		NativeButton(page, "menu_settings", "Settings", OpenSettings);
+		NativeButton(page, "menu_help", "Help", () => { _help = true; });
+		NativeButton(page, "menu_language", Languages.Locales.FirstOrDefault(locale => locale.Code != _language)?.NativeName ?? "Language", ToggleLanguage);
+	}
+
+	private string AchievementSummary() => string.Join("\n", AchievementCatalog.All.Select(entry => entry.ToString()));
+
+	private void ResumeFromMenu()
+	{
+		if (_resumeMode is not { } mode) return;
+		_resumeMode = null;
+		_mode = mode;
+		_battlePaused = false;
+		RequestNativeRefresh();
+	}
+
+	private void ContinueFromMenu()
+	{
+		if (_run == null) LoadGame();
+		if (_run != null) ResumeOrCreateRun();
+	}
+
+	/// <summary>Leaves whatever is open for the main menu; a live adventure is saved and can be resumed.</summary>
+	private void ReturnToMenu()
+	{
+		_settingsOpen = _help = _compendiumOpen = _modEditorOpen = false;
+		_nativeDetailTitle = null; _nativeBossDetails = null; _inspected = null;
+		_historyRetryConfirmOpen = false;
+		if (_run != null && _mode is not (UiMode.Menu or UiMode.Complete or UiMode.Defeat or UiMode.History or UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party))
+		{
+			_resumeMode = _mode;
+			_battlePaused = _mode == UiMode.Battle;
+			SaveGame(false);
+		}
+		else if (_mode is UiMode.Complete or UiMode.Defeat) { _run = null; _battle = null; _resumeMode = null; }
+		CancelTableSelection();
+		_mode = UiMode.Menu;
+		_diceTray?.SetActive(false);
+		RebuildNativeUi();
+	}
+
+	// ---- setup ----
+	private RunSetup _setup;
+	private RunDifficulty _setupDifficulty = RunDifficulty.Normal;
+	private dynamic _partyDraft;
+	private int _partyChoice, _customPartyPage, _customPartySlot;
+	private (RunState Run, CombatEngine Battle, UiMode? Mode) _newAdventureReturnState;
+	private bool PreparingReplacementAdventure => _newAdventureReturnState.Run != null;
+	private bool PartyDraftHasChoice => _partyDraft != null && _partyDraft.Options.Count > 1;
+
+	private void OpenRunSetup(int? seed = null)
+	{
+		if (DemoBuildEnabled) seed = 20261008;
+		if (_run != null) _newAdventureReturnState = (_run, _battle, _resumeMode ?? _mode);
+		_setup = RunSetup.Create(seed ?? System.Random.Shared.Next(1, int.MaxValue), _catalog);
+		_setupDifficulty = _setup.Difficulty;
+		_partyDraft = _setup.Draft;
+		_partyChoice = 0;
+		_mode = UiMode.Setup;
+		_resumeMode = null;
+		RebuildNativeUi();
+	}
+
+	private string RunModeDescription(RunMode mode) => mode switch
+	{
+		RunMode.Classic => "Twenty battles with a party of five. Bosses guard the way.",
+		RunMode.Roguelite => "Each battle reshapes the road ahead.",
+		RunMode.Raid => "A party of ten against larger enemy formations.",
+		RunMode.Custom => "Choose every rule and the party yourself.",
+		RunMode.Generate => "Generated classes with their own dice and spells.",
+		RunMode.RandomGeneration => "A random generated party of ten.",
+		RunMode.Artificer => "Build a party from any classes, repeats allowed.",
+		RunMode.Apprentice => "A gentle adventure for learning the dice.",
+		RunMode.Battleship => "Long battles against fleets of enemies.",
+		RunMode.Practice => "Practice battles without a run.",
+		RunMode.Scenario => "Play a text-mod scenario.",
+		_ => "Trailer scenes."
+	};
+
+	private void BuildAdventurePage()
+	{
+		var page = NativePage(_mode.ToString(), "adventure_page");
+		_adventureRoot = page;
+		var header = MenuRow(page, 8);
+		NativeButton(header, "p_header_menu", "Main menu", ReturnToMenu);
+		NativeButton(header, "adventure_help", "Help", () => { _help = true; });
+		var status = MenuLiteralLabel(page, UiText(_message), 14, "gold");
+		status.Name = "adventure_status";
+		switch (_mode)
+		{
+			case UiMode.Setup: BuildSetupPage(page); break;
+			case UiMode.GameMode: BuildSetupPage(page); break;
+			case UiMode.PartyDraft: case UiMode.Party: BuildPartyDraftPage(page); break;
+			case UiMode.PartyBuilder: BuildPartyBuilderPage(page); break;
+			case UiMode.Adventure: NativeButton(page, "adventure_continue", "Continue", ResumeOrCreateRun); break;
+			case UiMode.Reward: BuildRewardPage(page); break;
+			case UiMode.Upgrade: BuildUpgradePage(page); break;
+			case UiMode.Equipment: BuildEquipmentPage(page); break;
+			case UiMode.RunEvent: BuildEventPage(page); break;
+			case UiMode.Complete: case UiMode.Defeat: BuildEndPage(page); break;
+		}
+	}
+
+	private void BuildSetupPage(VBoxContainer page)
+	{
+		MenuLabel(page, "Mode", 14, "gold");
+		var modes = MenuRow(page, 6);
+		foreach (RunMode mode in Enum.GetValues<RunMode>().Where(mode => mode is not (RunMode.Trailer or RunMode.Practice)))
+			NativeButton(modes, "adventure_mode_" + (int)mode, mode.ToString(), () => { _setup.ChooseMode(mode); _partyDraft = _setup.Draft; }).TooltipText = UiText(RunModeDescription(mode));
+		MenuLabel(page, RunModeDescription(_setup.Mode), 12, "muted");
+		MenuLabel(page, "Difficulty", 14, "gold");
+		var difficulties = MenuRow(page, 6);
+		var all = RunDifficulties.All.ToList();
+		for (int index = 0; index < all.Count; index++)
+		{
+			var entry = all[index];
+			NativeButton(difficulties, "adventure_difficulty_" + index, entry.Name, () => { _setupDifficulty = entry.Difficulty; _setup.ChooseDifficulty(entry.Difficulty); });
+		}
+		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
+	}
+
+	private void ContinueSetup()
+	{
+		_partyDraft = _setup.Draft;
+		_mode = _setup.Mode switch
+		{
+			RunMode.Artificer or RunMode.Custom => UiMode.PartyBuilder,
+			RunMode.Scenario => _mode == UiMode.Setup ? UiMode.GameMode : UiMode.PartyDraft,
+			_ => UiMode.PartyDraft
+		};
+		_customPartySlot = 0;
+	}
+
+	private void BuildPartyDraftPage(VBoxContainer page)
+	{
+		MenuLabel(page, "Choose party", 14, "gold");
+		_partyPreviews.Clear();
+		for (int option = 0; option < _partyDraft.Options.Count; option++)
+		{
+			int index = option;
+			var card = AdventurePanel(page, "adventure_party_option_" + option, option == _partyChoice);
+			var classes = (IReadOnlyList<string>)_partyDraft.Options[option].HeroClassIds;
+			var heroes = classes.Select((id, slot) => _catalog.GetHero(id).CreateHero("preview_" + option + "_" + slot)).ToList();
+			_partyPreviews.Add(heroes);
+			for (int slot = 0; slot < heroes.Count; slot++)
+			{
+				int heroSlot = slot;
+				NativeButton(card, "adventure_party_hero_" + option + "_" + slot, UiText(heroes[slot].Name), () => _inspected = _partyPreviews[index][heroSlot]);
+			}
+			if (PartyDraftHasChoice) NativeButton(card, "adventure_party_select_" + option, "Choose party", () => _partyChoice = index);
+		}
+		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
+	}
+
+	private void ConfirmParty()
+	{
+		if (_mode == UiMode.PartyBuilder) _setup.ConfirmCustomParty();
+		else _setup.ChooseParty(_partyChoice);
+		_run = _setup.CreateRun(_catalog);
+		_newAdventureReturnState = default;
+		_setup = null;
+		_partyDraft = null;
+		RecordRunHistory();
+		ResumeOrCreateRun();
+	}
+
+	// ---- custom party builder ----
+	private List<HeroDefinition> CustomPartyCandidates =>
+		_catalog.Heroes.Where(hero => hero.Tier == 1 && hero.Role == _customPartyRole).ToList();
+	private int CustomPartyPageCount => Math.Max(1, (CustomPartyCandidates.Count + 3 - 1) / 3);
+
+	private void BuildPartyBuilderPage(VBoxContainer page)
+	{
+		var roles = MenuRow(page, 6);
+		foreach (var role in PartyRoles) NativeButton(roles, "adventure_party_role_" + role, role.ToString(), () => { _customPartyRole = role; _customPartyPage = 0; });
+		var candidates = MenuRow(page, 6);
+		foreach (var (hero, index) in CustomPartyCandidates.Select((hero, index) => (hero, index)).Skip(_customPartyPage * 3).Take(3))
+			NativeButton(candidates, "adventure_party_class_" + index, hero.Name, () => { _setup.SetPartyHero(_customPartySlot, hero.Id); _customPartySlot = Math.Min(4, _customPartySlot + 1); });
+		var slots = MenuRow(page, 6);
+		var configured = _setup.ConfiguredPartyClassIds;
+		for (int slot = 0; slot < 5; slot++)
+		{
+			int index = slot;
+			NativeButton(slots, "adventure_party_slot_" + slot, slot < configured.Count ? _catalog.GetHero(configured[slot]).Name : "—", () => _customPartySlot = index);
+		}
+		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
+	}
+
+	private Rect2 SetupContinueRect() => NativeRect("adventure_setup_continue");
+	private Rect2 RunModeRect(RunMode mode) => NativeRect("adventure_mode_" + (int)mode);
+	private Rect2 DifficultyRect(int index) => NativeRect("adventure_difficulty_" + index);
+	private Rect2 PartyConfirmRect() => NativeRect("adventure_party_confirm");
+	private Rect2 PartyHeroRect(int option, int slot) => NativeRect("adventure_party_hero_" + option + "_" + slot);
+	private Rect2 CustomPartyRoleRect(int index) => NativeRect("adventure_party_role_" + PartyRoles[index]);
+	private Rect2 CustomPartyClassRect(int index) => NativeRect("adventure_party_class_" + index);
+	private Rect2 CustomPartySlotRect(int slot) => NativeRect("adventure_party_slot_" + slot);
+	private Rect2 CustomPartyNextRect() => NativeRect("adventure_party_next");
+	private Rect2 CustomPartyPrevRect() => NativeRect("adventure_party_prev");
+	private Rect2 UpgradeRect(int index) => NativeRect("adventure_upgrade_select_" + index);
+	private Rect2 EquipmentContinueRect() => NativeRect("adventure_equipment_continue");
+	private Rect2 MenuCompendiumRect() => NativeRect("menu_compendium");
+
+	/// <summary>A native control's rect in canvas coordinates (after a layout pass), empty when it is not shown.</summary>
+	private Rect2 NativeRect(string name)
+	{
+		if (_nativeRefreshQueued) RebuildNativeUi();
+		var control = MenuDescendants(_nativeRoot).OfType<Control>().FirstOrDefault(node => node.Name == name && node.IsVisibleInTree());
+		return control == null ? new Rect2() : new Rect2(ToCanvas(control.GetGlobalRect().Position), control.GetGlobalRect().Size);
+	}
+
+	/// <summary>A canvas tap outside the battle table presses the native control under it (the canvas rects above are the controls').</summary>
+	private void HandleCanvasClick(Vector2 point)
+	{
+		var button = MenuDescendants(_nativeRoot).OfType<BaseButton>().LastOrDefault(node => node.IsVisibleInTree() && !node.Disabled
+			&& new Rect2(ToCanvas(node.GetGlobalRect().Position), node.GetGlobalRect().Size).HasPoint(point));
+		if (button != null && _nativeActions.TryGetValue(button, out var press)) press();
+	}
+
+	// ---- between battles ----
+	private int _rewardHero = -1;
+
+	private void BuildRewardPage(VBoxContainer page)
+	{
+		MenuLabel(page, "Choose a reward", 14, "gold");
+		for (int index = 0; index < _run.CurrentRewards.Count; index++)
+		{
+			int choice = index;
+			var item = _run.CurrentRewards[index];
+			var card = AdventurePanel(page, "adventure_reward_" + index, index == _rewardChoice);
+			MenuLabel(card, item.Name, 16, "ink");
+			MenuLabel(card, item.Description, 12, "muted");
+			NativeButton(card, "adventure_reward_select_" + index, "Take", () => _rewardChoice = choice);
+		}
+		if (_run.CanChooseRandomReward) NativeButton(page, "adventure_reward_random", "One random item.", () => _rewardChoice = -2);
+		if (_rewardChoice >= 0)
+		{
+			var heroes = MenuRow(page, 6);
+			for (int index = 0; index < _run.Heroes.Count; index++)
+			{
+				int hero = index;
+				NativeButton(heroes, "adventure_reward_hero_" + index, _run.Heroes[index].Name, () => { _rewardHero = hero; TakeReward(); });
+			}
+			NativeButton(page, "adventure_reward_stash", "Stash", () => { _rewardHero = -1; TakeReward(); });
+		}
+		NativeButton(page, "adventure_reward_confirm", "Confirm", TakeReward, _rewardChoice == -1);
+	}
+
+	private void TakeReward()
+	{
+		if (_rewardChoice == -1) return;
+		string itemId = _rewardChoice >= 0 ? _run.CurrentRewards[_rewardChoice].Id : null;
+		_run.ChooseReward(itemId, _rewardHero >= 0 ? _run.Heroes[_rewardHero].Id : null);
+		_rewardChoice = -1; _rewardHero = -1;
+		AfterRunStep();
+	}
+
+	private sealed record UpgradeChoice(string Category, UpgradeOption Option)
+	{
+		public string Item1 => Category;
+		public UpgradeOption Item2 => Option;
+		public string team => Category;
+		public UpgradeOption option => Option;
+	}
+
+	private List<UpgradeChoice> VisibleUpgradeOptions() => _run?.PendingUpgradeHeroIds.Count > 0
+		? _run.GetUpgradeOptions(_run.PendingUpgradeHeroIds[0]).Select(option => new UpgradeChoice(_run.PendingUpgradeHeroIds[0], option)).ToList()
+		: new List<UpgradeChoice>();
+
+	private void BuildUpgradePage(VBoxContainer page)
+	{
+		MenuLabel(page, "Choose a promotion", 14, "gold");
+		var options = VisibleUpgradeOptions();
+		for (int index = 0; index < options.Count; index++)
+		{
+			string selection = options[index].Option.Id;
+			var card = AdventurePanel(page, "adventure_upgrade_" + index, _adventureUpgradeSelection == selection);
+			MenuLabel(card, options[index].Option.NewClass?.Name ?? options[index].Option.ClassId, 16, "ink");
+			MenuLiteralLabel(card, UiFormat("Tier {0}", options[index].Option.Tier), 12, "muted");
+			NativeButton(card, "adventure_upgrade_select_" + index, "Upgrade", () => _adventureUpgradeSelection = selection);
+		}
+		NativeButton(page, "adventure_upgrade_confirm", "Confirm", () =>
+		{
+			if (_adventureUpgradeSelection.Length == 0) return;
+			_run.ChooseUpgrade(_run.PendingUpgradeHeroIds[0], _adventureUpgradeSelection);
+			_adventureUpgradeSelection = "";
+			AfterRunStep();
+		}, _adventureUpgradeSelection.Length == 0);
+		if (!_run.IsIntroDemo) NativeButton(page, "adventure_upgrade_skip", "Skip", () => { _run.SkipUpgrade(_run.PendingUpgradeHeroIds[0]); _adventureUpgradeSelection = ""; AfterRunStep(); });
+	}
+
+	private void BuildEquipmentPage(VBoxContainer page)
+	{
+		MenuLabel(page, "Preparation", 14, "gold");
+		var inventory = _run.EquipmentInventory;
+		for (int index = 0; index < inventory.Count; index++)
+		{
+			int item = index;
+			var entry = inventory[index];
+			var row = MenuRow(page, 6);
+			MenuLabel(row, _catalog.Items.FirstOrDefault(definition => definition.Id == entry.ItemId)?.Name ?? entry.ItemId, 14, "ink");
+			if (entry.HeroId == null)
+				for (int hero = 0; hero < _run.Heroes.Count; hero++)
+				{
+					int target = hero;
+					NativeButton(row, "adventure_equipment_slot_" + hero + "_" + index, _run.Heroes[hero].Name, () => { _run.EquipItem(item, _run.Heroes[target].Id); _message = "Relic placed in the equipment slot."; });
+				}
+			else NativeButton(row, "adventure_equipment_stash_item_" + index, "Stash", () => _run.EquipItem(item, null));
+		}
+		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _run.FinishPreparation(); AfterRunStep(); });
+	}
+
+	private void OpenEquipment()
+	{
+		_mode = UiMode.Equipment;
+		RebuildNativeUi();
+	}
+
+	private void BuildEventPage(VBoxContainer page)
+	{
+		var offer = _run.CurrentEvent;
+		MenuLabel(page, "Event", 14, "gold");
+		for (int index = 0; index < offer.AdditionalEnemies.Length; index++)
+		{
+			var monster = offer.AdditionalEnemies[index];
+			NativeButton(page, "p_event_enemy_" + index, monster.Name, () => ShowNativeInspector(PreviewEventEnemy(monster)));
+		}
+		for (int index = 0; index < offer.Items.Length; index++)
+		{
+			var item = offer.Items[index];
+			NativeButton(page, "p_event_item_" + index, item.Name, () => ShowNativeDetails(UiText(item.Name), UiText(item.Description)));
+		}
+		var actions = MenuRow(page, 8);
+		NativeButton(actions, "p_event_accept", "Accept", () => { _run.AcceptEvent(); AfterRunStep(); });
+		NativeButton(actions, "p_event_skip", "Skip", () => { _run.SkipEvent(); AfterRunStep(); });
+	}
+
+	/// <summary>An event enemy as it will fight, with the run's modifiers applied, for the inspector only.</summary>
+	private Enemy PreviewEventEnemy(MonsterDefinition monster) => _run.PreviewEnemy(monster);
+
+	private void BuildEndPage(VBoxContainer page)
+	{
+		MenuLabel(page, _mode == UiMode.Complete ? "Victory" : "Defeat", 22, "gold");
+		MenuLabel(page, _mode == UiMode.Complete ? "Run complete! All encounters cleared." : "The party has fallen.", 14, "ink");
+		NativeButton(page, "adventure_history", "History", OpenHistory);
+		if (_run?.TextModJson != null) NativeButton(page, "adventure_replay", "Replay", ReplayTextMod);
+		NativeButton(page, "adventure_new", "New adventure", ReplayOrOpenRunSetup);
+		NativeButton(page, "adventure_menu", "Main menu", ReturnToMenu);
+	}
+
+	/// <summary>After a run command: save, then open whatever the run now waits for.</summary>
+	private void AfterRunStep()
+	{
+		SaveGame(false);
+		ResumeOrCreateRun();
+	}
+
+	private void OpenRunProgression() => ResumeOrCreateRun();
+
+	private void OpenRunEffects() => ShowNativeDetails(UiText("Run effects"), _run == null ? "" : string.Join("\n",
+		_run.Modifiers.Entries.Select(entry => UiText(entry.Name) + ": " + UiText(entry.Description))));
+
+	private void CloseAdventureDialog() { _adventureModalKey = ""; _historyRetryConfirmOpen = false; CloseNativeOverlay(); }
+	private void CloseMenuDialog() { _menuModalKey = ""; _settingsOpen = false; CloseNativeOverlay(); }
+}

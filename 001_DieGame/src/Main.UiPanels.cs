@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using Die.Core.Combat;
+using Die.Core.Data;
+using Die.Core.Dice;
+using Die.Core.Run;
+using Godot;
+
+namespace Die.Game;
+
+// Panels: settings, help, compendium, inspector, text-mod editor; art lookups and small descriptions.
+public partial class Main
+{
+	private const int W = 1280, H = 720;
+	private const string EquipmentPassive = "Equipment passive";
+	private const string FollowUpShortCost = "1/R";
+	private const string ChooseFollowUpHero = "Follow-up: choose a hero with a usable attack face. Esc cancels.";
+	private CompendiumCategory _compendiumCategory = CompendiumCategory.Heroes;
+	private string _compendiumSelectedId;
+	private bool _modEditorOpen;
+	private string _modText = "", _modStatus = "";
+	private bool _modStatusError;
+	private string _inspectRecovery;
+	private bool _archiveFlatDie;
+	private static readonly Theme ArchiveTheme = MenuTheme;
+	private static readonly string[] HelpIconKeysAll = VisualIconKeys;
+
+	private IReadOnlyList<string> HelpIconKeys => DemoBuildEnabled || _run?.IsDemo == true ? DemoHelpIconKeys : VisualIconKeys;
+
+	// ---- settings ----
+	private void OpenSettings() { _settingsOpen = true; RebuildNativeUi(); }
+
+	private void BuildSettings()
+	{
+		var page = NativePage("Settings", "settings_page");
+		HSlider Volume(string name, string label, float value, Action<float> set)
+		{
+			MenuLabel(page, label, 14, "ink");
+			var slider = new HSlider { Name = name, MinValue = 0, MaxValue = 1, Step = .05, Value = value, CustomMinimumSize = new Vector2(240, 32) };
+			slider.ValueChanged += changed => { set((float)changed); SaveSettings(); };
+			page.AddChild(slider);
+			return slider;
+		}
+		Volume("menu_volume_master", "Master volume", _masterVolume, value => _masterVolume = value);
+		Volume("menu_volume_music", "Music volume", _musicVolume, value => _musicVolume = value);
+		Volume("menu_volume_sfx", "Effects volume", _sfxVolume, value => _sfxVolume = value);
+		NativeButton(page, "menu_reduced_motion", UiText("Reduced motion") + (_menuReducedMotion ? " ✓" : ""), () => { _menuReducedMotion = !_menuReducedMotion; SaveSettings(); });
+		var sizes = MenuRow(page, 6);
+		MenuLabel(sizes, "Card text size", 14, "ink");
+		for (int index = 0; index < HeroCardTextLabels.Length; index++)
+		{
+			int size = index;
+			NativeButton(sizes, "menu_card_text_" + index, HeroCardTextLabels[index], () => { _cardTextSize = size; SaveSettings(); });
+		}
+		NativeButton(page, "menu_language", Languages.Locales.FirstOrDefault(locale => locale.Code != _language)?.NativeName ?? "Language", ToggleLanguage);
+		NativeButton(page, "p_overlay_close", "Close", () => _settingsOpen = false);
+	}
+
+	// ---- help ----
+	private void BuildHelp()
+	{
+		var page = NativePage("Help", "help_page");
+		foreach (string paragraph in HandheldUi ? MobileBattleHelpParagraphs : MobileBattleHelpParagraphs.Skip(1)) MenuLabel(page, paragraph, 14, "ink");
+		var icons = new GridContainer { Columns = 4 };
+		page.AddChild(icons);
+		foreach (string key in HelpIconKeys) MenuLabel(icons, VisualIconName(key), 12, "muted");
+		NativeButton(page, "p_overlay_close", "Close", () => _help = false);
+	}
+
+	// ---- compendium ----
+	private ContentCatalog CompendiumCatalog => _compendiumCatalog ?? _catalog;
+	private IEnumerable<HeroDefinition> CompendiumHeroes => CompendiumCatalog.Heroes.Where(hero => Matches(hero.Name));
+	private IEnumerable<SpellDefinition> CompendiumSpells => CompendiumCatalog.Heroes.Select(hero => hero.Spell).Where(spell => spell != null)
+		.Prepend(CombatEngine.Burst).DistinctBy(spell => spell.Id).Where(spell => Matches(spell.Name));
+	private bool Matches(string text) => _compendiumSearch.Length == 0 || UiText(text).Contains(_compendiumSearch, StringComparison.OrdinalIgnoreCase) || text.Contains(_compendiumSearch, StringComparison.OrdinalIgnoreCase);
+
+	private void OpenCompendium()
+	{
+		_compendiumOpen = true;
+		_compendiumCatalog ??= _catalog;
+		_compendiumHistory.Clear();
+		RebuildNativeUi();
+	}
+
+	private void CloseCompendium() { _compendiumOpen = false; _compendiumSelectedId = null; _compendiumSearch = ""; RebuildNativeUi(); }
+
+	private void BuildCompendium()
+	{
+		var page = NativePage("Compendium", "compendium_page");
+		var tabs = MenuRow(page, 6);
+		foreach (var category in Enum.GetValues<CompendiumCategory>())
+			NativeButton(tabs, "p_compendium_tab_" + category.ToString().ToLowerInvariant(), category.ToString(), () => { _compendiumHistory.Push(new(_compendiumCategory, _compendiumSelectedId, _compendiumSearch)); _compendiumCategory = category; _compendiumSelectedId = null; });
+		var search = new LineEdit { Name = "p_compendium_search", Text = _compendiumSearch, PlaceholderText = UiText("Search") };
+		search.TextChanged += text => { _compendiumSearch = text; RequestNativeRefresh(); };
+		page.AddChild(search);
+		if (_compendiumHistory.Count > 0) NativeButton(page, "p_compendium_back", "Back", () => { var back = _compendiumHistory.Pop(); _compendiumCategory = back.Category; _compendiumSelectedId = back.SelectedId; _compendiumSearch = back.Search; });
+		IEnumerable<(string Id, string Name, string Text)> entries = _compendiumCategory switch
+		{
+			CompendiumCategory.Heroes => CompendiumHeroes.Select(hero => (hero.Id, hero.Name, HeroSummary(hero))),
+			CompendiumCategory.Monsters => CompendiumCatalog.Monsters.Where(monster => Matches(monster.Name)).Select(monster => (monster.Id, monster.Name, monster.Description)),
+			CompendiumCategory.Spells => CompendiumSpells.Select(spell => (spell.Id, spell.Name, SpellDescription(spell))),
+			CompendiumCategory.Items => CompendiumCatalog.Items.Where(item => Matches(item.Name)).Select(item => (item.Id, item.Name, item.Description)),
+			_ => CompendiumCatalog.Keywords.Where(keyword => Matches(keyword.Name)).Select(keyword => (keyword.Id, keyword.Name, keyword.Description))
+		};
+		foreach (var (id, name, text) in entries)
+		{
+			var row = MenuRow(page, 8);
+			NativeButton(row, "p_compendium_open_" + id, name, () => { _compendiumHistory.Push(new(_compendiumCategory, _compendiumSelectedId, _compendiumSearch)); _compendiumSelectedId = id; });
+			if (id == _compendiumSelectedId)
+			{
+				var detail = AdventurePanel(page, "p_compendium_detail", true);
+				MenuLabel(detail, name, 18, "ink");
+				if (_compendiumCategory == CompendiumCategory.Items && CompendiumCatalog.Items.FirstOrDefault(item => item.Id == id) is { } item) BuildCompendiumItem(detail, item);
+				else MenuLabel(detail, text, 14, "muted");
+				NativeButton(detail, "p_compendium_copy", "Copy", () => DisplayServer.ClipboardSet(UiText(name) + "\n" + UiText(text)));
+			}
+		}
+		NativeButton(page, "p_overlay_close", "Close", CloseCompendium);
+	}
+
+	private string HeroSummary(HeroDefinition hero) => UiFormat("Tier {0}", hero.Tier) + " · " + UiText(hero.Role.ToString()) + " · " + hero.MaxHealth + " HP\n"
+		+ string.Join("\n", hero.Faces.Select((face, index) => UiFormat("Side {0}: ATK {1}", index + 1, face.Value) + " " + FullFace(face)));
+
+	private void BuildCompendiumItem(Node parent, ItemDefinition item)
+	{
+		MenuLabel(parent, item.Description, 14, "muted");
+		if (item.BattleRules is { Length: > 0 } rules)
+			MenuLiteralLabel(parent, UiFormat(EquipmentAbilitiesFormat, string.Join(", ", rules.Select(rule => UiText(CombatRuleName(rule))))), 12, "gold");
+	}
+
+	private string ItemName(ContentCatalog catalog, EquippedCombatRule rule) => UiText(catalog.Items.FirstOrDefault(item => item.Id == rule.ItemId)?.Name ?? CombatRuleName(rule.Rule));
+
+	// ---- inspector ----
+	private void ShowNativeInspector(Combatant unit)
+	{
+		_inspected = unit;
+		_inspectFace = -1;
+		var lines = new List<string>();
+		if (unit is Enemy enemy) AddEnemyExplanations(enemy, lines, enemy.Die.Definition.Faces);
+		_inspectRecovery = string.Join("\n", lines);
+		RebuildNativeUi();
+	}
+
+	private void BuildInspector()
+	{
+		var unit = _inspected;
+		var page = NativePage(UiText(unit.Name), "p_inspect");
+		var vitals = PresentedVitals(unit);
+		MenuLiteralLabel(page, UiText("Health") + " " + vitals.Health + "/" + vitals.MaxHealth + " · " + UiText("Shield") + " " + vitals.Shield, 14, "ink");
+		var faces = unit.Die.Definition.Faces;
+		for (int side = 0; side < faces.Length; side++)
+		{
+			int index = side;
+			NativeButton(page, "p_inspect_face_" + side, UiFormat("Side {0}: ATK {1}", side + 1, faces[side].Value) + " " + FullFace(faces[side]), () => _inspectFace = index);
+		}
+		if (_inspectFace >= 0) MenuLiteralLabel(page, FaceStateDescription(unit, _inspectFace), 12, "muted");
+		foreach (var status in BattleStatusValues(unit)) MenuLiteralLabel(page, status.Name + " " + status.Value + ": " + status.Description, 12, "muted");
+		if (_inspectRecovery is { Length: > 0 } recovery)
+		{
+			NativeButton(page, "p_inspect_additional_toggle", "Monster rules", () => { });
+			var more = AdventurePanel(page, "p_inspect_additional_content");
+			foreach (var lines in InspectorTextPages(new[] { ("Monster rules", recovery) })) foreach (string line in lines) MenuLiteralLabel(more, line, 12, "ink");
+		}
+		NativeButton(page, "p_overlay_close", "Close", CloseNativeOverlay);
+	}
+
+	/// <summary>Monster rules in words: defenses, health cells, execution and round-start shield.</summary>
+	private void AddEnemyExplanations(Enemy enemy, List<string> lines, IReadOnlyList<Face> faces)
+	{
+		var rules = enemy.Traits?.Rules;
+		if (rules != null)
+		{
+			if (rules.Armor > 0) lines.Add("Armor " + rules.Armor + ": blocks that much of every hit.");
+			if (rules.AllHealthTough) lines.Add("Tough: each hit removes at most 1 health.");
+			if (rules.ExecutionHitThreshold > 0) lines.Add("Execution: defeated after " + rules.ExecutionHitThreshold + " hits.");
+			foreach (var cell in rules.HealthCells ?? Array.Empty<HealthCellRule>()) lines.Add(HealthCellDescription(cell));
+			foreach (var aura in rules.Auras ?? Array.Empty<AuraRule>()) lines.Add(AuraDescription(aura.Kind, aura.Amount));
+		}
+		if (_run?.Modifiers is { } modifiers && modifiers.MonsterRoundStartShield > 0) lines.Add("Gains " + modifiers.MonsterRoundStartShield + " shield at each round start.");
+		foreach (var face in faces.Where(face => face.Targeting != TargetShape.Single).Select(face => face.Targeting).Distinct()) lines.Add(ShapeDescription(face));
+	}
+
+	private string HealthCellDescription(HealthCellRule cell) => cell.Kind switch
+	{
+		HealthCellKind.Invulnerable => "Invulnerable body: at " + cell.Health + " health it ignores damage.",
+		HealthCellKind.Shatter => "Health cell: at " + cell.Health + " health the rest shatters.",
+		HealthCellKind.SpawnCells => "Spawn cells: at " + cell.Health + " health " + UiText("Stun") + ", then Summon 1 " + SummonRuleName(cell.SummonRule) + ".",
+		_ => "Health cell: at " + cell.Health + " health it triggers" + (cell.Threshold > 0 ? " (Delayed threshold " + cell.Threshold + ")" : "") + "."
+	};
+
+	private string SummonRuleName(string monsterId) => UiText(_catalog.Monsters.FirstOrDefault(monster => monster.Id == monsterId)?.Name ?? monsterId ?? "");
+	private static string ShapeDescription(TargetShape shape) => shape switch
+	{
+		TargetShape.All => "Hits every target.",
+		TargetShape.Adjacent => "Also hits the targets beside it.",
+		_ => "Hits " + shape + "."
+	};
+
+	private Face InspectedFace(Combatant unit, int side) => unit.Die.Definition.Faces[side];
+
+	private string FaceStateDescription(Combatant unit, int side)
+	{
+		var face = unit.Die.Definition.Faces[side];
+		var parts = new List<string>();
+		if (_battle != null && unit is Hero hero)
+		{
+			if (_battle.GetSpentFaceIndices(hero.Id).Contains(side)) parts.Add("Spent Single-use");
+			if (_battle.IsFacePetrified(hero.Id, side)) parts.Add("Petrified");
+			if (_battle.GetActiveAuras(hero.Id).Count > 0) parts.Add("Source: " + string.Join(", ", _battle.GetActiveAuras(hero.Id)));
+		}
+		parts.Add(FaceRuleDescription(face, face.Value));
+		return string.Join("\n", parts);
+	}
+
+	// ---- art ----
+	private Texture2D UiIconTexture(string key) => LoadCachedTexture("res://art/ui/icons/" + key + ".png");
+	private Texture2D EnemyArtwork(Enemy enemy) => LoadCachedTexture("res://art/monsters/" + (enemy.DefinitionId ?? enemy.Id) + ".png");
+	private Texture2D LoadArtAtlas(string path) => LoadCachedTexture(path);
+	private Texture2D LoadCachedTexture(string path)
+	{
+		if (_visualTextures.TryGetValue(path, out var texture)) return texture;
+		texture = GD.Load<Texture2D>(path) ?? new ImageTexture();
+		return _visualTextures[path] = texture;
+	}
+
+	// ---- faces and previews ----
+	private static Face[] KeywordFaces(FaceKind kind, int value, params string[] keywords) =>
+		Enumerable.Range(0, 6).Select(side => new Face("keyword_" + kind.ToString().ToLowerInvariant() + "_" + side, kind, value, keywords)).ToArray();
+	private static Face[] CaptureFaces(string prefix, FaceKind kind, int value, string[] keywords, TargetShape shape) =>
+		Enumerable.Range(0, 6).Select(side => new Face(prefix + side, kind, value, keywords, shape)).ToArray();
+
+	private static string HeroPreviewSignature(Hero hero) => hero.ClassId + ":" + hero.MaxHealth + ":" + string.Join(",", hero.Die.Definition.Faces.Select(face => face.Kind + "/" + face.Value + "/" + string.Join("+", face.Keywords))) + ":" + hero.Spell?.Id + ":" + hero.Tactic?.Id;
+	private static HeroRole HeroRoleOf(Hero hero) => hero.Definition.Role;
+	private Combatant PreviewCombatant(string id, RewardPreview preview) => preview.CreateHero(id);
+
+	// ---- setup checkpoint ----
+	private string SaveRunSetupJson() => _setup == null ? "" : JsonSerializer.Serialize(new { Setup = _setup.SaveCheckpointJson(), UiPartyChoice = _partyChoice, UiCustomSlot = _customPartySlot, UiCustomPage = _customPartyPage, UiRole = _customPartyRole.ToString() });
+
+	private void RestoreRunSetup(string json, RunState returnRun = null, CombatEngine returnBattle = null, UiMode? returnMode = null, int? customSlot = null)
+	{
+		using var document = JsonDocument.Parse(json);
+		var root = document.RootElement;
+		_setup = RunSetup.LoadCheckpointJson(root.GetProperty("Setup").GetString(), _catalog);
+		_partyDraft = _setup.Draft;
+		int choice = root.TryGetProperty("UiPartyChoice", out var value) ? value.GetInt32() : 0;
+		_partyChoice = choice >= 0 && choice < _partyDraft.Options.Count ? choice : 0;
+		_customPartySlot = customSlot ?? (root.TryGetProperty("UiCustomSlot", out var slot) ? slot.GetInt32() : 0);
+		_customPartyPage = root.TryGetProperty("UiCustomPage", out var page) ? page.GetInt32() : 0;
+		_setupDifficulty = _setup.Difficulty;
+		if (returnRun != null) _newAdventureReturnState = (returnRun, returnBattle, returnMode);
+		_mode = _setup.Mode is RunMode.Artificer or RunMode.Custom ? UiMode.PartyBuilder : UiMode.Setup;
+		RebuildNativeUi();
+	}
+
+	/// <summary>A Classic Normal run with a fixed seed, straight to its first battle.</summary>
+	private void CreateRun(int seed)
+	{
+		var setup = RunSetup.Create(seed, _catalog);
+		setup.ChooseMode(RunMode.Classic);
+		setup.ChooseDifficulty(RunDifficulty.Normal);
+		setup.ChooseParty(0);
+		_run = setup.CreateRun(_catalog);
+		_battle = null;
+		RecordRunHistory();
+		ResumeOrCreateRun();
+	}
+
+	// ---- text mods ----
+	private void OpenModEditor() { _modEditorOpen = true; _modText = _modText.Length > 0 ? _modText : TextMod.ExampleJson(); RebuildNativeUi(); }
+
+	private void BuildModEditor()
+	{
+		var page = NativePage("Text mods", "mod_page");
+		var editor = new TextEdit { Name = "mod_text", Text = _modText, CustomMinimumSize = new Vector2(0, 280) };
+		editor.TextChanged += () => { _modText = editor.Text; ModTextChanged(); };
+		page.AddChild(editor);
+		var status = MenuLiteralLabel(page, _modStatus, 12, _modStatusError ? "danger" : "muted");
+		status.Name = "mod_status";
+		var actions = MenuRow(page, 8);
+		NativeButton(actions, "mod_validate", "Validate", ValidateMod);
+		NativeButton(actions, "mod_play", "Play", PlayTextMod, _modStatusError);
+		foreach (var entry in _modEntries) MenuLiteralLabel(page, UiText(entry.Section) + " · " + entry.Name + " · " + entry.Detail, 12, "ink");
+		NativeButton(page, "p_overlay_close", "Close", () => _modEditorOpen = false);
+	}
+
+	private void SetModText(string text, string status) { _modText = text; ModTextChanged(); SetModStatus(UiText(status), false); }
+	private void SetModStatus(string status, bool error) { _modStatus = status; _modStatusError = error; RequestNativeRefresh(); }
+	private void ModTextChanged() { _modEntries.Clear(); _modStatus = ""; _modStatusError = false; RequestNativeRefresh(); }
+
+	private void ValidateMod()
+	{
+		_modEntries.Clear();
+		try
+		{
+			var document = JsonSerializer.Deserialize<TextModDocument>(_modText, ModPreviewJson);
+			TextMod.Parse(_modText);
+			foreach (var hero in document?.Heroes ?? Array.Empty<HeroDefinition>()) _modEntries.Add(new ModPreviewEntry("Heroes", hero.Name, hero.MaxHealth + " HP"));
+			foreach (var monster in document?.Monsters ?? Array.Empty<MonsterDefinition>()) _modEntries.Add(new ModPreviewEntry("Monsters", monster.Name, monster.MaxHealth + " HP"));
+			foreach (var item in document?.Items ?? Array.Empty<ItemDefinition>()) _modEntries.Add(new ModPreviewEntry("Items", item.Name, item.Description ?? ""));
+			SetModStatus(UiText("The mod is valid."), false);
+		}
+		catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException or FormatException)
+		{
+			SetModStatus(exception.Message, true);
+		}
+	}
+
+	private void PlayTextMod()
+	{
+		try { StartTextModRun(_modText); }
+		catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException or FormatException) { SetModStatus(exception.Message, true); }
+	}
+
+	private void StartTextModRun(string json)
+	{
+		_run = TextMod.Parse(json).CreateRun();
+		_battle = null;
+		_modEditorOpen = false;
+		RecordRunHistory();
+		ResumeOrCreateRun();
+	}
+
+	/// <summary>Plays the finished run's text mod again from its start.</summary>
+	private void ReplayTextMod()
+	{
+		if (_run?.TextModJson is not { } json) { OpenRunSetup(); return; }
+		StartTextModRun(json);
+	}
+}
