@@ -1,14 +1,7 @@
 using System.Linq;
 using Die.Core;
 using Die.Core.Combat;
-using Die.Core.Content;
 using Die.Core.Dice;
-using Die.Core.Net;
-using Die.Core.Progression;
-using Die.Core.Rules;
-using Die.Core.Sim;
-using Die.Game.Audio;
-using Die.Game.Integration;
 using Godot;
 
 namespace Die.Game;

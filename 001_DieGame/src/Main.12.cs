@@ -6,10 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Die.Core.Combat;
 using Die.Core.Dice;
-using Die.Core.Progression;
-using Die.Game.Art;
-using Die.Game.Platform;
-using Die.Game.UI;
 using Godot;
 
 namespace Die.Game;

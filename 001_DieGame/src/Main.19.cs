@@ -5,7 +5,6 @@ using System.Linq;
 using Godot;
 using Die.Core.Random;
 using Die.Core.Run;
-using Die.Core.Save;
 using Steamworks;
 namespace Die.Game;
 

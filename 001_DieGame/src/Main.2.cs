@@ -1,12 +1,8 @@
 using System.Collections.Generic;
-using Die.Core.Abilities;
 using Die.Core.Achievements;
 using Die.Core.Combat;
-using Die.Core.Content;
 using Die.Core.Dice;
 using Die.Core.Run;
-using Die.Core.Saves;
-using Die.Core.Testing;
 using System.Diagnostics;
 using System;
 using System.Collections.Concurrent;

@@ -297,7 +297,7 @@ public partial class Main : Node2D
 
         internal async Task CheckPlatform() {
             this.owner.EnsureAudioReady();
-            SmokeCheck(Environment.Version.Major == 10, "Android uses the packaged .NET 10 runtime.");
+            SmokeCheck(System.Environment.Version.Major == 10, "Android uses the packaged .NET 10 runtime.");
             // Steam must be absent in three ways: no transport can be created, none is held, and
             // the Steamworks.NET assembly is not loaded at all.
             SmokeCheck(

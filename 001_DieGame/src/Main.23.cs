@@ -1,9 +1,7 @@
-using Die.Core.Abilities;
 using Die.Core.Combat;
 using Die.Core.Data;
 using Die.Core.Dice;
 using Die.Core.Run;
-using Die.Game.Running;
 using Godot;
 using System;
 using System.Text.Json;

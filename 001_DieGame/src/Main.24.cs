@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using Die.Core;
 using Die.Core.Combat;
 using Die.Core.Data;
-using Die.Core.Modifiers;
-using Die.Core.Rules;
 using Die.Core.Run;
 using Die.Game;
 using Godot;

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
-using Die.Engine;
 using Die.Core;
 using Die.Core.Combat;
 using Die.Core.Dice;
-using Die.Core.Meta;
 
 namespace Die.Game
 {

@@ -1,12 +1,8 @@
 using Godot;
-using Die.Content;
-using Die.Core.Bonsai;
 using Die.Core.Combat;
 using Die.Core.Data;
 using Die.Core.Dice;
-using Die.Core.Equipment;
 using Die.Core.Run;
-using Die.Core.Rules;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -111,7 +107,7 @@ public partial class Main
             .Select(enemy => enemy.DefinitionId).ToArray();
         // The skipped run is overwritten with the pre-offer checkpoint. The F9 reload then brings
         // back the identical frozen offer for the accept path.
-        using (var writer = FileAccess.Open(CheckpointPath, FileAccess.ModeFlags.Write))
+        using (var writer = Godot.FileAccess.Open(CheckpointPath, Godot.FileAccess.ModeFlags.Write))
             writer.StoreString(expectedCheckpoint);
         await NativeSmokeTap("p_header_menu");
         await SmokeNativeKey(Key.F9);

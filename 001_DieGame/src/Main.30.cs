@@ -50,8 +50,8 @@ namespace Die.Game
             await NativeSmokeSettle();
             // Both arrows must appear in one hint. Dropping either band would hide either the
             // temporary capacity or the capacity after cleanup.
-            SmokeCheck(_visualHints.Any(hint => hint.text.Contains($"{maxHealthBefore} → {maxHealthBefore + 4}", StringComparison.Ordinal) &&
-                hint.text.Contains($"{maxHealthBefore} → {maxHealthBefore + 3}", StringComparison.Ordinal)),
+            SmokeCheck(_visualHints.Any(hint => hint.Text.Contains($"{maxHealthBefore} → {maxHealthBefore + 4}", StringComparison.Ordinal) &&
+                hint.Text.Contains($"{maxHealthBefore} → {maxHealthBefore + 3}", StringComparison.Ordinal)),
                 "The health-bar hint separates immediate capacity from capacity after enemy cleanup.");
             // No SmokeMove is made here, so the hover text must refresh itself from the settled
             // forecast.

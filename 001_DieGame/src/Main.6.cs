@@ -1,8 +1,6 @@
-using Die.Core.Balance;
 using Die.Core.Combat;
 using Die.Core.Data;
 using Die.Core.Dice;
-using Die.Core.Effects;
 using Die.Core.Run;
 using Godot;
 using System;

@@ -4,6 +4,8 @@ using System.Linq;
 using Die.Core.Combat;
 using Die.Core.Data;
 using Die.Core.Dice;
+using Die.Core.Random;
+using Die.Core.Run;
 using Godot;
 
 namespace Die.Game;
@@ -19,7 +21,7 @@ public partial class Main
 	private int _enemyPage, _spellPage;
 	private SpellDefinition _spell;
 	private bool _tablePressed, _tableDragging, _previewingAction, _battleGuiPressed, _trayWasAnimating;
-	private bool _enemyTurnPresentationPending, _presentationPlaying, _feedbackRelayWasReady;
+	private bool _enemyTurnPresentationPending, _presentationPlaying;
 	private float _enemyTurnPresentationRemaining;
 	private bool? _battleResult;
 	private int? _touchIndex;
@@ -29,6 +31,10 @@ public partial class Main
 
 	private sealed record BattleAbility(string Name, string Cost, string Description, SpellDefinition Spell, TacticDefinition Tactic, bool EquipmentFollowUp, Hero Owner);
 	private sealed record PresentationHost(Main Owner, string Language);
+	private int _rollIndicatorToken, _rollIndicatorStatusToken;
+	/// <summary>Nothing on the table animates apart from the dice tray and the effects, which have their own flags.</summary>
+	private bool ArchitectureAnimating => false;
+	private float RollBudget => _battle?.State.RerollsRemaining ?? 0;
 
 	// ---- layout (canvas coordinates) ----
 	private Vector2 TableSize => GetViewportRect().Size;
@@ -88,7 +94,7 @@ public partial class Main
 	// ---- encounter ----
 	private void StartEncounter()
 	{
-		_battle = _run.CreateEncounter();
+		_battle = CreateEncounterEngine();
 		_battleResult = null;
 		_gameOver = false;
 		_enemyPage = _spellPage = 0;
@@ -104,6 +110,17 @@ public partial class Main
 		SaveGame(false);
 	}
 
+	/// <summary>The current node's battle: the run's heroes at their starting health against its monsters (modifiers applied), seeded by run and node.</summary>
+	private CombatEngine CreateEncounterEngine()
+	{
+		var monsters = _run.GetEncounterMonsters();
+		var enemies = monsters.Select((monster, index) => CreateEnemy(monster, "enemy_" + index)).ToList();
+		return new CombatEngine(_run.PrepareBattleHeroes(), enemies, new SeededRandomSource(unchecked(_run.Seed * 31 + _run.CurrentNodeIndex)), 2, _run.Catalog);
+	}
+
+	private static Enemy CreateEnemy(MonsterDefinition monster, string id) =>
+		new(id, monster.Name, monster.MaxHealth, new Die.Core.Dice.Die(new DieDefinition(monster.Id, monster.Faces)), new EnemyTraits(rules: monster.Rules), monster.Id);
+
 	/// <summary>The enemy list follows the engine's (summons included); fallen enemies stay on the battlefield while they are presented.</summary>
 	private void SyncEnemies(bool animate = true)
 	{
@@ -117,7 +134,7 @@ public partial class Main
 
 	private IReadOnlyList<TrayDie> TrayDice() => _heroes.Select((hero, index) => new TrayDie(hero.Id, HeroColor(hero),
 		hero.Die.Definition.Faces.Select(face => new TrayFace(UiIconTexture(VisualIconForFace(face)), face.Value.ToString(), Array.Empty<Texture2D>())).ToArray(),
-		hero.Die.CurrentFaceIndex, hero.IsAlive, hero.Die.IsLocked, _battle != null && _battle.IsDieUsed(hero.Id), _battle != null && _battle.GetFaceUnavailableReason(hero.Id) != null)).ToArray();
+		hero.Die.CurrentFaceIndex ?? 0, hero.IsAlive, hero.Die.IsLocked, _battle != null && _battle.IsDieUsed(hero.Id), _battle != null && _battle.GetFaceUnavailableReason(hero.Id) != null)).ToArray();
 
 	private static Color HeroColor(Hero hero) => hero.Definition.Role.ToString() switch
 	{
@@ -199,7 +216,6 @@ public partial class Main
 	private void EndTurn()
 	{
 		if (_battle == null || _enemyTurnPresentationPending || _battleResult != null) return;
-		if (_battle.HasPendingCantrips) { _battle.ResolveCantrips(); AfterBattleCommand(true); return; }
 		if (!_battle.CanEndTurn) return;
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
@@ -228,7 +244,6 @@ public partial class Main
 		AfterBattleCommand();
 	}
 
-	private static bool IsFeedbackLabel(CombatFx fx) => fx.IsDamage && !fx.IsDeath && !string.IsNullOrEmpty(fx.Label) && !string.IsNullOrEmpty(fx.SourceId);
 	/// <summary>A boss part keeps its place in the formation while it lives or while its destruction is still presented.</summary>
 	private bool HasBossAnchor(Enemy enemy) => _enemies.Contains(enemy) && (enemy.IsAlive || _battlefieldEnemies.Contains(enemy) || _bossFx.Any(fx => fx.Age < fx.Duration && fx.Targets.Contains(enemy.Id)));
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Die.Core.Achievements;
 using Die.Core.Combat;
 using Die.Core.Data;
 using Die.Core.Run;
@@ -263,7 +264,7 @@ public partial class Main
 	// ---- setup ----
 	private RunSetup _setup;
 	private RunDifficulty _setupDifficulty = RunDifficulty.Normal;
-	private dynamic _partyDraft;
+	private PartyDraft _partyDraft;
 	private int _partyChoice, _customPartyPage, _customPartySlot;
 	private (RunState Run, CombatEngine Battle, UiMode? Mode) _newAdventureReturnState;
 	private bool PreparingReplacementAdventure => _newAdventureReturnState.Run != null;
@@ -360,8 +361,7 @@ public partial class Main
 		{
 			int index = option;
 			var card = AdventurePanel(page, "adventure_party_option_" + option, option == _partyChoice);
-			var classes = (IReadOnlyList<string>)_partyDraft.Options[option].HeroClassIds;
-			var heroes = classes.Select((id, slot) => _catalog.GetHero(id).CreateHero("preview_" + option + "_" + slot)).ToList();
+			var heroes = _partyDraft.CreateParty(option, _catalog);
 			_partyPreviews.Add(heroes);
 			for (int slot = 0; slot < heroes.Count; slot++)
 			{
@@ -523,9 +523,9 @@ public partial class Main
 				for (int hero = 0; hero < _run.Heroes.Count; hero++)
 				{
 					int target = hero;
-					NativeButton(row, "adventure_equipment_slot_" + hero + "_" + index, _run.Heroes[hero].Name, () => { _run.EquipItem(item, _run.Heroes[target].Id); _message = "Relic placed in the equipment slot."; });
+					NativeButton(row, "adventure_equipment_slot_" + hero + "_" + index, _run.Heroes[hero].Name, () => { _run.Equip(item, _run.Heroes[target].Id); _message = "Relic placed in the equipment slot."; });
 				}
-			else NativeButton(row, "adventure_equipment_stash_item_" + index, "Stash", () => _run.EquipItem(item, null));
+			else NativeButton(row, "adventure_equipment_stash_item_" + index, "Stash", () => _run.Equip(item, null));
 		}
 		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _run.FinishPreparation(); AfterRunStep(); });
 	}
@@ -556,7 +556,7 @@ public partial class Main
 	}
 
 	/// <summary>An event enemy as it will fight, with the run's modifiers applied, for the inspector only.</summary>
-	private Enemy PreviewEventEnemy(MonsterDefinition monster) => _run.PreviewEnemy(monster);
+	private Enemy PreviewEventEnemy(MonsterDefinition monster) => CreateEnemy(_run.Modifiers.Apply(monster), "event_" + monster.Id);
 
 	private void BuildEndPage(VBoxContainer page)
 	{

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using Die.Core.Achievements;
 using Die.Core.Combat;
 using Die.Core.Data;
 using Die.Core.Dice;
@@ -24,7 +25,7 @@ public partial class Main
 	private bool _modStatusError;
 	private string _inspectRecovery;
 	private bool _archiveFlatDie;
-	private static readonly Theme ArchiveTheme = MenuTheme;
+	private Theme ArchiveTheme => MenuTheme;
 	private static readonly string[] HelpIconKeysAll = VisualIconKeys;
 
 	private IReadOnlyList<string> HelpIconKeys => DemoBuildEnabled || _run?.IsDemo == true ? DemoHelpIconKeys : VisualIconKeys;
@@ -137,9 +138,9 @@ public partial class Main
 	{
 		_inspected = unit;
 		_inspectFace = -1;
-		var lines = new List<string>();
+		var lines = new List<(string Label, string Text)>();
 		if (unit is Enemy enemy) AddEnemyExplanations(enemy, lines, enemy.Die.Definition.Faces);
-		_inspectRecovery = string.Join("\n", lines);
+		_inspectRecovery = string.Join("\n", lines.Select(line => UiText(line.Label) + ": " + UiText(line.Text)));
 		RebuildNativeUi();
 	}
 
@@ -166,21 +167,33 @@ public partial class Main
 		NativeButton(page, "p_overlay_close", "Close", CloseNativeOverlay);
 	}
 
-	/// <summary>Monster rules in words: defenses, health cells, execution and round-start shield.</summary>
-	private void AddEnemyExplanations(Enemy enemy, List<string> lines, IReadOnlyList<Face> faces)
+	/// <summary>Monster rules in words (label, text): defenses, health cells, execution, auras and round-start shield.</summary>
+	private void AddEnemyExplanations(Enemy enemy, List<(string Label, string Text)> lines, IReadOnlyList<Face> faces)
 	{
 		var rules = enemy.Traits?.Rules;
 		if (rules != null)
 		{
-			if (rules.Armor > 0) lines.Add("Armor " + rules.Armor + ": blocks that much of every hit.");
-			if (rules.AllHealthTough) lines.Add("Tough: each hit removes at most 1 health.");
-			if (rules.ExecutionHitThreshold > 0) lines.Add("Execution: defeated after " + rules.ExecutionHitThreshold + " hits.");
-			foreach (var cell in rules.HealthCells ?? Array.Empty<HealthCellRule>()) lines.Add(HealthCellDescription(cell));
-			foreach (var aura in rules.Auras ?? Array.Empty<AuraRule>()) lines.Add(AuraDescription(aura.Kind, aura.Amount));
+			if (rules.Armor > 0) lines.Add(("Armor", "Blocks " + rules.Armor + " of every hit."));
+			if (rules.AllHealthTough) lines.Add(("Tough", "Each hit removes at most 1 health."));
+			if (rules.ExecutionHitThreshold > 0) lines.Add(("Execution", "Five-hit execution: defeated after " + rules.ExecutionHitThreshold + " hits."));
+			foreach (var cell in rules.HealthCells ?? Array.Empty<HealthCellRule>())
+				lines.Add((cell.Kind switch { HealthCellKind.Invulnerable => "Invulnerable body", HealthCellKind.SpawnCells => "Spawn cells", _ => cell.Threshold > 0 ? "Delayed threshold" : "Health cell" }, HealthCellDescription(cell)));
+			foreach (var aura in rules.Auras ?? Array.Empty<AuraRule>()) lines.Add(("Aura", AuraDescription(aura.Kind, aura.Value)));
 		}
-		if (_run?.Modifiers is { } modifiers && modifiers.MonsterRoundStartShield > 0) lines.Add("Gains " + modifiers.MonsterRoundStartShield + " shield at each round start.");
-		foreach (var face in faces.Where(face => face.Targeting != TargetShape.Single).Select(face => face.Targeting).Distinct()) lines.Add(ShapeDescription(face));
+		if (_run?.Modifiers is { } modifiers && modifiers.MonsterRoundStartShield > 0) lines.Add(("Recovery", "Gains " + modifiers.MonsterRoundStartShield + " shield at each round start."));
+		foreach (var shape in faces.Where(face => face.Targeting != TargetShape.Single).Select(face => face.Targeting).Distinct()) lines.Add(("Shape", ShapeDescription(shape)));
 	}
+
+	private static string AuraDescription(AuraKind kind, int amount) => kind switch
+	{
+		AuraKind.SourceDamage => "Aura: while this source lives, its allies deal " + amount + " more damage.",
+		AuraKind.Technique => "Aura: while this source lives, affected faces gain " + amount + ".",
+		AuraKind.Specialization => "Aura: while this source lives, matching faces gain " + amount + ".",
+		AuraKind.ReverseFaction => "Aura: while this source lives, affected heroes must act against their own side.",
+		_ => "Aura " + kind + " " + amount + "."
+	};
+
+	private MonsterDefinition EnemyDefinition(Enemy enemy) => _catalog.Monsters.FirstOrDefault(monster => monster.Id == enemy.DefinitionId);
 
 	private string HealthCellDescription(HealthCellRule cell) => cell.Kind switch
 	{
@@ -233,24 +246,43 @@ public partial class Main
 
 	private static string HeroPreviewSignature(Hero hero) => hero.ClassId + ":" + hero.MaxHealth + ":" + string.Join(",", hero.Die.Definition.Faces.Select(face => face.Kind + "/" + face.Value + "/" + string.Join("+", face.Keywords))) + ":" + hero.Spell?.Id + ":" + hero.Tactic?.Id;
 	private static HeroRole HeroRoleOf(Hero hero) => hero.Definition.Role;
-	private Combatant PreviewCombatant(string id, RewardPreview preview) => preview.CreateHero(id);
+	/// <summary>The hero a reward preview describes (its definition after the change, with the equipment rules it would carry).</summary>
+	private Combatant PreviewCombatant(string id, RewardPreview preview)
+	{
+		var hero = preview.After.CreateHero(id);
+		hero.SetCombatRules((preview.AfterCombatRules ?? Array.Empty<EquippedCombatRule>()).ToArray());
+		return hero;
+	}
 
 	// ---- setup checkpoint ----
-	private string SaveRunSetupJson() => _setup == null ? "" : JsonSerializer.Serialize(new { Setup = _setup.SaveCheckpointJson(), UiPartyChoice = _partyChoice, UiCustomSlot = _customPartySlot, UiCustomPage = _customPartyPage, UiRole = _customPartyRole.ToString() });
+	private string SaveRunSetupJson() => _setup == null ? "" : JsonSerializer.Serialize(new SetupUiCheckpoint(_setup.SaveCheckpointJson(), _partyChoice, _customPartySlot, _customPartyPage, _customPartyRole.ToString(), _mode.ToString()));
+	private sealed record SetupUiCheckpoint(string Setup, int UiPartyChoice, int UiCustomSlot, int UiCustomPage, string UiRole, string UiMode);
 
-	private void RestoreRunSetup(string json, RunState returnRun = null, CombatEngine returnBattle = null, UiMode? returnMode = null, int? customSlot = null)
+	/// <summary>Reads a setup checkpoint written by SaveRunSetupJson; a stale party choice falls back to the first option.</summary>
+	private bool LoadRunSetupJson(string json)
 	{
-		using var document = JsonDocument.Parse(json);
-		var root = document.RootElement;
-		_setup = RunSetup.LoadCheckpointJson(root.GetProperty("Setup").GetString(), _catalog);
+		SetupUiCheckpoint saved;
+		try { saved = JsonSerializer.Deserialize<SetupUiCheckpoint>(json); }
+		catch (JsonException) { return false; }
+		if (saved?.Setup == null) return false;
+		RestoreRunSetup(RunSetup.LoadCheckpointJson(saved.Setup, _catalog), null, null, null, saved.UiCustomSlot, saved.UiPartyChoice);
+		_customPartyPage = saved.UiCustomPage;
+		if (Enum.TryParse<HeroRole>(saved.UiRole, out var role)) _customPartyRole = role;
+		if (Enum.TryParse<UiMode>(saved.UiMode, out var mode) && mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder) _mode = mode;
+		RebuildNativeUi();
+		return true;
+	}
+
+	/// <summary>Opens setup on an existing setup; with a run to return to, leaving setup goes back to that adventure.</summary>
+	private void RestoreRunSetup(RunSetup setup, RunState returnRun = null, CombatEngine returnBattle = null, UiMode? returnMode = null, int customSlot = 0, int partyChoice = 0)
+	{
+		_setup = setup;
 		_partyDraft = _setup.Draft;
-		int choice = root.TryGetProperty("UiPartyChoice", out var value) ? value.GetInt32() : 0;
-		_partyChoice = choice >= 0 && choice < _partyDraft.Options.Count ? choice : 0;
-		_customPartySlot = customSlot ?? (root.TryGetProperty("UiCustomSlot", out var slot) ? slot.GetInt32() : 0);
-		_customPartyPage = root.TryGetProperty("UiCustomPage", out var page) ? page.GetInt32() : 0;
+		_partyChoice = partyChoice >= 0 && partyChoice < _partyDraft.Options.Count ? partyChoice : 0;
+		_customPartySlot = customSlot;
 		_setupDifficulty = _setup.Difficulty;
 		if (returnRun != null) _newAdventureReturnState = (returnRun, returnBattle, returnMode);
-		_mode = _setup.Mode is RunMode.Artificer or RunMode.Custom ? UiMode.PartyBuilder : UiMode.Setup;
+		_mode = _setup.Mode is RunMode.Artificer or RunMode.Custom ? UiMode.PartyBuilder : _setup.Mode == RunMode.Classic && _setup.IsDemo ? UiMode.PartyDraft : UiMode.Setup;
 		RebuildNativeUi();
 	}
 

@@ -22,13 +22,18 @@ public partial class Main
 
 	private static bool ValidateCheckpointJson(string json, ContentCatalog catalog)
 	{
-		try { return RunState.LoadCheckpointJson(json, catalog) != null; }
-		catch (Exception exception) when (exception is System.Text.Json.JsonException or InvalidOperationException or ArgumentException or NullReferenceException or KeyNotFoundException) { return false; }
+		return RunState.ValidateCheckpointJson(json, catalog);
 	}
 
 	/// <summary>Writes the run's checkpoint through the validating storage (which keeps a backup) and updates its history entry.</summary>
 	private void SaveGame(bool announce = true)
 	{
+		if (_run == null && _setup != null)
+		{
+			// During setup the checkpoint holds the setup and the screen's choices.
+			File.WriteAllText(ProjectSettings.GlobalizePath(CheckpointPath), SaveRunSetupJson());
+			return;
+		}
 		if (_run == null) return;
 		string json = _run.SaveCheckpointJson();
 		var catalog = _run.Catalog ?? _catalog;
@@ -41,6 +46,8 @@ public partial class Main
 	/// <summary>Reads the checkpoint (the backup when the primary is damaged). A battle in it restarts from its opening.</summary>
 	private void LoadGame()
 	{
+		string path = ProjectSettings.GlobalizePath(CheckpointPath);
+		if (File.Exists(path) && File.ReadAllText(path).Contains("\"UiPartyChoice\"", StringComparison.Ordinal) && LoadRunSetupJson(File.ReadAllText(path))) { _run = null; _battle = null; return; }
 		var run = ReadCheckpoint();
 		if (run == null) return;
 		_run = run;
@@ -53,15 +60,8 @@ public partial class Main
 
 	private RunState ReadCheckpoint()
 	{
-		string path = ProjectSettings.GlobalizePath(CheckpointPath);
-		foreach (string candidate in new[] { path, path + ".bak" })
-		{
-			if (!File.Exists(candidate)) continue;
-			string json = File.ReadAllText(candidate);
-			if (!ValidateCheckpointJson(json, _catalog)) continue;
-			return RunState.LoadCheckpointJson(json, _catalog);
-		}
-		return null;
+		string json = CheckpointStorage.Read(ProjectSettings.GlobalizePath(CheckpointPath), value => ValidateCheckpointJson(value, _catalog));
+		return json == null ? null : RunState.LoadCheckpointJson(json, _catalog);
 	}
 
 	private bool CheckpointExists() => _checkpointKnown ??= ReadCheckpoint() != null;
@@ -187,7 +187,7 @@ public partial class Main
 		if (_historyRetryEntry == null) return;
 		_historyRetryConfirmOpen = false;
 		ClearArchetypeFeedback();
-		var run = _historyRetryEntry.RestoreRun().CreateRetry();
+		var run = _historyRetryEntry.RestoreRun().Retry();
 		_historyRetryEntry = null;
 		_battle = null;
 		_run = run;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Die.Core.Achievements;
 using Die.Core.Data;
 using Die.Core.Run;
 using Godot;
@@ -16,8 +15,7 @@ public partial class Main
 	private bool _platformSuspended, _settingsOpen, _help, _menuReducedMotion, _gameOver, _battlePaused;
 	private int _cardTextSize = 1;
 	private UiMode? _resumeMode;
-	private AchievementProfile _achievementProfile;
-	private double _achievementSaveRetryAt;
+	private enum RunPhase { Idle, Play }
 	private RunPhase _runPhase;
 	/// <summary>Seconds between automatic rolls for a roll budget (Android frame-pacing checks compare two budgets).</summary>
 	private static readonly RollIntervalCurve RollInterval = new();

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Die.Core.Combat;
 using Die.Core.Dice;
-using Die.Core.Enemies;
-using Die.Core.Items;
 using Die.Core.Run;
 using Godot;
 

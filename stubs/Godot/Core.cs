@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 
 namespace Godot
 {
-    public class GodotObject : IDisposable
+    public partial class GodotObject : IDisposable
     {
         Dictionary<string, List<SignalAwaiter>> _awaiters;
         internal bool Freed;

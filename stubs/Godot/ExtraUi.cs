@@ -1,5 +1,6 @@
 // Stand-in members that the game's native UI calls: themes and overrides are kept, nothing is drawn.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 namespace Godot;
 
@@ -91,4 +92,35 @@ public static partial class DisplayServer
     static string _clipboard = "";
     public static void ClipboardSet(string clipboard) => _clipboard = clipboard ?? "";
     public static string ClipboardGet() => _clipboard;
+}
+
+public partial class Control
+{
+    public NodePath FocusNeighborBottom { get; set; } = "";
+    public NodePath FocusNeighborTop { get; set; } = "";
+}
+
+public partial class ScrollContainer
+{
+    readonly ScrollBar _hBar = new(), _vBar = new();
+    /// <summary>The bars' ranges follow the content: MaxValue is the content's extent, as in the engine.</summary>
+    public ScrollBar GetHScrollBar() { _hBar.MaxValue = Managed().Select(child => child.Size.X).DefaultIfEmpty(Size.X).Max(); return _hBar; }
+    public ScrollBar GetVScrollBar() { _vBar.MaxValue = Managed().Select(child => child.Size.Y).DefaultIfEmpty(Size.Y).Max(); return _vBar; }
+}
+
+public partial class GodotObject
+{
+    static ulong _nextInstanceId;
+    ulong _instanceId;
+    public ulong GetInstanceId() => _instanceId == 0 ? _instanceId = System.Threading.Interlocked.Increment(ref _nextInstanceId) : _instanceId;
+}
+
+public partial class Font
+{
+    /// <summary>Text size with the stand-in's metrics (no glyphs): the same estimate the controls use.</summary>
+    public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16)
+    {
+        float measured = (text ?? "").Sum(c => c >= 0x2e80 ? fontSize : fontSize * .56f);
+        return new Vector2(width > 0 ? Math.Min(width, measured) : measured, fontSize * 1.4f);
+    }
 }

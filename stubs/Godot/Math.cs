@@ -13,6 +13,8 @@ public static class Mathf
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static int Max(int a, int b) => Math.Max(a, b);
     public static int Min(int a, int b) => Math.Min(a, b);
+    public static float Max(float a, float b) => MathF.Max(a, b);
+    public static float Min(float a, float b) => MathF.Min(a, b);
     internal static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
 }
 
@@ -105,6 +107,10 @@ public struct Rect2 : IEquatable<Rect2>
     public readonly bool HasPoint(Vector2 point) => point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
     public readonly bool Encloses(Rect2 b) => b.Position.X >= Position.X && b.Position.Y >= Position.Y && b.End.X <= End.X && b.End.Y <= End.Y;
     public readonly Rect2 Grow(float by) => new(Position.X - by, Position.Y - by, Size.X + 2 * by, Size.Y + 2 * by);
+    public readonly Rect2 GrowIndividual(float left, float top, float right, float bottom) => new(Position.X - left, Position.Y - top, Size.X + left + right, Size.Y + top + bottom);
+    public readonly bool Intersects(Rect2 b, bool includeBorders = false) => includeBorders
+        ? Position.X <= b.Position.X + b.Size.X && b.Position.X <= Position.X + Size.X && Position.Y <= b.Position.Y + b.Size.Y && b.Position.Y <= Position.Y + Size.Y
+        : Position.X < b.Position.X + b.Size.X && b.Position.X < Position.X + Size.X && Position.Y < b.Position.Y + b.Size.Y && b.Position.Y < Position.Y + Size.Y;
     public static bool operator ==(Rect2 left, Rect2 right) => left.Equals(right);
     public static bool operator !=(Rect2 left, Rect2 right) => !left.Equals(right);
     public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;

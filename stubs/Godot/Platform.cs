@@ -189,6 +189,8 @@ public partial class HttpRequest : Node
     public double Timeout { get; set; }
     public int MaxRedirects { get; set; } = 8;
     bool _busy;
+    /// <summary>Forgets the request in flight: its completion is not reported.</summary>
+    public void CancelRequest() => _busy = false;
 
     public Error Request(string url, string[] customHeaders = null, HttpClient.Method method = HttpClient.Method.Get, string requestData = "")
     {

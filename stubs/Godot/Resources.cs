@@ -218,6 +218,7 @@ public partial class AudioStream : Resource
 {
     /// <summary>Seconds of sound; zero when unknown (the player then plays until stopped).</summary>
     internal virtual double Length => 0;
+    public double GetLength() => Length;
 }
 
 public partial class AudioStreamWav : AudioStream
@@ -234,6 +235,7 @@ public partial class AudioStreamWav : AudioStream
 public partial class AudioStreamPlayer : Node
 {
     double _position;
+    public float GetPlaybackPosition() => (float)_position;
     public AudioStream Stream { get; set; }
     public bool Playing { get; set; }
     public bool StreamPaused { get; set; }

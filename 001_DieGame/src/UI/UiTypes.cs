@@ -56,3 +56,12 @@ public sealed class TranslationCatalog
 	public List<(Lazy<Regex> Pattern, string[] Literals, string Template)> TemplateFragments { get; } = new();
 	public Dictionary<string, int[]> TextPlaceholders { get; } = new(StringComparer.Ordinal);
 }
+
+public static class DiceTrayPresentation
+{
+	extension(DiceTray3D tray)
+	{
+		/// <summary>While dice are thrown the table's command buttons ignore presses.</summary>
+		public bool AreActionButtonsPassive => tray.IsRolling;
+	}
+}
