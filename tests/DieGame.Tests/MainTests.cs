@@ -1,0 +1,120 @@
+using System.Reflection;
+using Die.Game;
+using Godot;
+using Godot.StandIn;
+using Xunit;
+
+namespace Die.Game.Tests;
+
+// Main in the stand-in's tree, driven through its native buttons and canvas taps.
+public class MainTests : IDisposable
+{
+	readonly string _userDir = Path.Combine(Path.GetTempPath(), "die-main-tests-" + Guid.NewGuid().ToString("N"));
+	Main _main;
+
+	public MainTests() { Directory.CreateDirectory(_userDir); System.Environment.SetEnvironmentVariable("DIE_USER_DIR", _userDir); }
+	public void Dispose() { System.Environment.SetEnvironmentVariable("DIE_USER_DIR", null); try { Directory.Delete(_userDir, true); } catch (IOException) { } }
+
+	void Start() { _main = new Main(); Host.Start(_main); Frames(5); }
+	static void Frames(int count) { for (int i = 0; i < count; i++) Host.Step(); }
+	T Field<T>(string name) => (T)typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.GetValue(_main)!;
+	T Call<T>(string name, params object[] args) => (T)typeof(Main).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_main, args)!;
+	UiMode Mode => Field<UiMode>("_mode");
+	Button Button(string name) => Descendants(_main).OfType<Button>().FirstOrDefault(button => button.Name == name && button.IsVisibleInTree());
+	static IEnumerable<Node> Descendants(Node node) => node.GetChildren().SelectMany(child => Descendants(child).Prepend(child));
+
+	void TapAt(Vector2 point)
+	{
+		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = point });
+		Frames(1);
+		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = point });
+		Frames(3);
+	}
+	void Tap(string name)
+	{
+		Frames(2);
+		var button = Button(name);
+		Assert.NotNull(button);
+		TapAt(button.GetGlobalRect().GetCenter());
+	}
+	void StartAdventure()
+	{
+		Tap("menu_primary");
+		Tap("adventure_mode_" + (int)Die.Core.Run.RunMode.Classic);
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
+	}
+
+	[Fact]
+	public void TheStartShowsTheMenu()
+	{
+		Start();
+		Assert.Equal(UiMode.Menu, Mode);
+		Assert.Equal("Start run", Button("menu_primary")?.Text);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void ANewAdventureReachesItsFirstBattle()
+	{
+		Start();
+		StartAdventure();
+		Assert.Equal(UiMode.Battle, Mode);
+		Assert.NotNull(Button("p_battle_end"));
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void ABattleIsPlayedToVictoryThroughTheUi()
+	{
+		Start();
+		StartAdventure();
+		var run = Field<Die.Core.Run.RunState>("_run");
+		int node = run.CurrentNodeIndex;
+		for (int turn = 0; turn < 40 && Mode == UiMode.Battle; turn++)
+		{
+			var heroes = Field<List<Die.Core.Combat.Hero>>("_heroes");
+			var enemies = Field<List<Die.Core.Combat.Enemy>>("_enemies");
+			for (int hero = 0; hero < heroes.Count && Mode == UiMode.Battle; hero++)
+			{
+				int enemy = enemies.FindIndex(unit => unit.IsAlive);
+				if (enemy < 0) break;
+				TapAt(Call<Rect2>("DieRect", hero).GetCenter());
+				TapAt(Call<Rect2>("EnemyRect", enemy).GetCenter());
+				TapAt(Call<Rect2>("HeroTargetRect", hero).GetCenter());
+			}
+			if (Mode == UiMode.Battle && Button("p_battle_end") is { Disabled: false }) Tap("p_battle_end");
+			for (int frame = 0; frame < 300 && Field<bool>("_enemyTurnPresentationPending"); frame++) Frames(1);
+			Frames(5);
+		}
+		Assert.NotEqual(UiMode.Defeat, Mode);
+		Assert.True(run.CurrentNodeIndex > node || Mode is UiMode.Upgrade or UiMode.Reward or UiMode.RunEvent or UiMode.Equipment);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void ContinueRestoresTheSavedRun()
+	{
+		Start();
+		StartAdventure();
+		string identity = Field<Die.Core.Run.RunState>("_run").HistoryRunId;
+		Host.Tree.Quit();
+		Start();
+		Assert.Equal("Continue", Button("menu_primary")?.Text);
+		Tap("menu_primary");
+		Assert.Equal(UiMode.Battle, Mode);
+		Assert.Equal(identity, Field<Die.Core.Run.RunState>("_run").HistoryRunId);
+		Assert.Equal(1, Field<Die.Core.Combat.CombatEngine>("_battle").State.RoundNumber);
+	}
+
+	[Fact]
+	public void TheLanguageSwitches()
+	{
+		Start();
+		Tap("menu_language");
+		Assert.Equal("开始冒险", Button("menu_primary")?.Text);
+		Tap("menu_language");
+		Assert.Equal("Start run", Button("menu_primary")?.Text);
+	}
+}
