@@ -20,7 +20,7 @@ public static class OS
     public static void DelayMsec(int msec) => Thread.Sleep(msec);
 }
 
-public static class DisplayServer
+public static partial class DisplayServer
 {
     public static string GetName() => Host.DisplayName;
     public static Vector2I ScreenGetSize(int screen = -1) => new(1920, 1080);
@@ -189,6 +189,8 @@ public partial class HttpRequest : Node
     public double Timeout { get; set; }
     public int MaxRedirects { get; set; } = 8;
     bool _busy;
+    /// <summary>Forgets the request in flight: its completion is not reported.</summary>
+    public void CancelRequest() => _busy = false;
 
     public Error Request(string url, string[] customHeaders = null, HttpClient.Method method = HttpClient.Method.Get, string requestData = "")
     {

@@ -134,7 +134,11 @@ public partial class Image : Resource
     }
 }
 
-public partial class Font : Resource { }
+public partial class Font : Resource
+{
+    /// <summary>No glyph tables without a renderer: every character counts as covered.</summary>
+    public bool HasChar(long character) => true;
+}
 public partial class FontFile : Font { }
 public partial class StyleBoxFlat : Resource { }
 public partial class Environment : Resource { }
@@ -214,6 +218,7 @@ public partial class AudioStream : Resource
 {
     /// <summary>Seconds of sound; zero when unknown (the player then plays until stopped).</summary>
     internal virtual double Length => 0;
+    public double GetLength() => Length;
 }
 
 public partial class AudioStreamWav : AudioStream
@@ -230,6 +235,7 @@ public partial class AudioStreamWav : AudioStream
 public partial class AudioStreamPlayer : Node
 {
     double _position;
+    public float GetPlaybackPosition() => (float)_position;
     public AudioStream Stream { get; set; }
     public bool Playing { get; set; }
     public bool StreamPaused { get; set; }
