@@ -314,7 +314,7 @@ public partial class Main
         }).ToList();
         var enemies = new List<Enemy> { new("fx_boss_0", definition.Name, definition.MaxHealth, new Die.Core.Dice.Die(new DieDefinition(definition.Id, definition.Faces)), new EnemyTraits(rules: definition.Rules)) };
         if (includeSoul && definition.Faces.FirstOrDefault(face => face.SummonId != null)?.SummonId is { } soulId && catalog.GetMonster(soulId) is { } soul)
-            enemies.Add(new Enemy("fx_soul_0", soul.Name, soul.MaxHealth, new Die.Core.Dice.Die(new DieDefinition(soul.Id, soul.Faces)), new EnemyTraits(rules: soul.Rules)) { BossOwnerId = "fx_boss_0" });
+            enemies.Add(new Enemy("fx_soul_0", soul.Name, soul.MaxHealth, new Die.Core.Dice.Die(new DieDefinition(soul.Id, soul.Faces)), new EnemyTraits(rules: soul.Rules), soul.Id, "fx_boss_0"));
         _heroes.Clear();
         _heroes.AddRange(heroes);
         _battle = new CombatEngine(_heroes, enemies, new BossSmokeRandom(damage), 2, null);

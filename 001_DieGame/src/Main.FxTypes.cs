@@ -62,3 +62,13 @@ internal sealed partial class CombatFxLayer(Main owner) : Node2D
 {
     public override void _Draw() => owner.DrawCombatFxLayer(this);
 }
+
+/// <summary>What the presentation knows of an enemy beyond the battle's own state.</summary>
+internal static class EnemyPresentation
+{
+    extension(Enemy enemy)
+    {
+        /// <summary>Defeated in the battle, so the presentation shows its defeat (a flight is no defeat).</summary>
+        public bool IsPresentationDefeated => !enemy.IsAlive && !enemy.HasFled;
+    }
+}

@@ -246,9 +246,9 @@ public partial class Main
         for (int frame = 0; frame < 3; frame++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
     }
 
-    async Task NativeSmokeResize(Vector2I size)
+    async Task NativeSmokeResize(Vector2 size)
     {
-        GetWindow().Size = size;
+        GetWindow().Size = (Vector2I)size;
         await NativeSmokeSettle();
     }
 

@@ -59,6 +59,7 @@ public struct Vector2I : IEquatable<Vector2I>
     public int X, Y;
     public Vector2I(int x, int y) { X = x; Y = y; }
     public static implicit operator Vector2(Vector2I value) => new(value.X, value.Y);
+    public static explicit operator Vector2I(Vector2 value) => new((int)value.X, (int)value.Y);
     public static bool operator ==(Vector2I left, Vector2I right) => left.Equals(right);
     public static bool operator !=(Vector2I left, Vector2I right) => !left.Equals(right);
     public readonly bool Equals(Vector2I other) => X == other.X && Y == other.Y;

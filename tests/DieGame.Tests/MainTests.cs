@@ -83,6 +83,8 @@ public class MainTests : IDisposable
 				TapAt(Call<Rect2>("DieRect", hero).GetCenter());
 				TapAt(Call<Rect2>("EnemyRect", enemy).GetCenter());
 				TapAt(Call<Rect2>("HeroTargetRect", hero).GetCenter());
+				// A tap that selects nothing inspects the unit instead.
+				if (Button("p_overlay_close") != null) Tap("p_overlay_close");
 			}
 			if (Mode == UiMode.Battle && Button("p_battle_end") is { Disabled: false }) Tap("p_battle_end");
 			for (int frame = 0; frame < 300 && Field<bool>("_enemyTurnPresentationPending"); frame++) Frames(1);
