@@ -184,10 +184,15 @@ namespace Godot.StandIn
         public static int ExitCode => Tree?.ExitCode ?? 0;
 
         /// <summary>Makes a new tree whose root window holds <paramref name="mainScene"/> (its _EnterTree and _Ready run here).</summary>
-        public static SceneTree Start(Node mainScene, string[] engineArgs = null, string[] userArgs = null)
+        public static SceneTree Start(Node mainScene, string[] engineArgs = null, string[] userArgs = null) =>
+            Start(() => mainScene, engineArgs, userArgs);
+
+        /// <summary>As the engine does, the arguments are set before the main scene is made.</summary>
+        public static SceneTree Start(Func<Node> createMainScene, string[] engineArgs = null, string[] userArgs = null)
         {
             OS.CmdlineArgs = engineArgs ?? System.Array.Empty<string>();
             OS.CmdlineUserArgs = userArgs ?? System.Array.Empty<string>();
+            var mainScene = createMainScene();
             Tree = new SceneTree();
             if (mainScene != null) Tree.RunOnLoop(() => Tree.Root.AddChild(mainScene));
             return Tree;

@@ -11,7 +11,7 @@ for (var i = 0; i < engineArgs.Length; i++)
 	if (engineArgs[i] == "--quit-after" && i + 1 < engineArgs.Length) quitAfter = long.Parse(engineArgs[++i]);
 	else if (!engineArgs[i].StartsWith('-')) Host.Features.Add(engineArgs[i]);
 }
-Host.Start(new Die.Game.Main(), engineArgs, userArgs);
+Host.Start(() => new Die.Game.Main(), engineArgs, userArgs);
 for (long frame = 0; quitAfter < 0 || frame < quitAfter; frame++)
 	if (!Host.Step(1.0 / 60)) break;
 foreach (var error in Host.Errors) Console.Error.WriteLine(error);
