@@ -180,7 +180,7 @@ public partial class Main
 		_run.CompleteBattle(won);
 		_battle = null;
 		CancelTableSelection();
-		if (!won) { _gameOver = true; _mode = UiMode.Defeat; _message = "The party has fallen."; RecordRunHistory(); InvalidateMenuCheckpoint(); DeleteCheckpoint(); RebuildNativeUi(); return; }
+		if (!won) { _gameOver = true; _mode = UiMode.Defeat; _message = "The party has fallen."; RecordRunHistory(); OnRunFinished(_run, false); InvalidateMenuCheckpoint(); DeleteCheckpoint(); RebuildNativeUi(); return; }
 		RecordRunHistory();
 		AfterRunStep();
 	}
@@ -565,8 +565,6 @@ public partial class Main
 	private bool SeekPresentation(PresentationHost host, float seconds)
 	{
 		TickCombatFx(seconds);
-		TickBossFx(seconds);
-		TickArchetypeFeedback(seconds);
 		while (PresentationQueue.Count > 0) PresentationQueue.Dequeue()();
 		return _combatFx.Count == 0 && _bossFx.Count == 0;
 	}

@@ -84,6 +84,7 @@ public partial class Main
 			_mode = UiMode.Complete;
 			_message = "Run complete! All encounters cleared.";
 			RecordRunHistory();
+			OnRunFinished(_run, true);
 			DeleteCheckpoint();
 			RebuildNativeUi();
 			return;

@@ -40,6 +40,8 @@ public partial class Main
 		_diceTray.SetActive(false);
 		BuildNativeUi();
 		LoadAchievementProfile("local");
+		InitializeAchievements();
+		EnsureCombatFxLayer();
 		InitializeRunHistory();
 		LoadGame();
 		_mode = UiMode.Menu;
@@ -56,6 +58,8 @@ public partial class Main
 	{
 		if (_platformSuspended) return;
 		_localClock = DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+		TickAchievements(System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency);
+		TickCombatFx((float)delta);
 		TickBattleTable((float)delta);
 		if (_nativeRefreshQueued) { _nativeRefreshQueued = false; RebuildNativeUi(); }
 		QueueRedraw();
