@@ -215,7 +215,10 @@ public partial class Main
 
 	private void EndTurn()
 	{
-		if (_battle == null || _enemyTurnPresentationPending || _battleResult != null) return;
+		if (_battle == null || _enemyTurnPresentationPending) return;
+		// A battle already decided (its last enemy fallen) ends at once instead of playing an enemy turn.
+		CheckBattleEnd();
+		if (_battleResult != null) { FinishBattle(); return; }
 		if (!_battle.CanEndTurn) return;
 		CancelTableSelection();
 		_battle.EndPlayerTurn();

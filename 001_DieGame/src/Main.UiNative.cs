@@ -242,21 +242,22 @@ public partial class Main
 		if (_run != null) ResumeOrCreateRun();
 	}
 
-	/// <summary>Leaves whatever is open for the main menu; a live adventure is saved and can be resumed.</summary>
+	/// <summary>Leaves whatever is open for the main menu; a live adventure can be resumed (F5 saves it).</summary>
 	private void ReturnToMenu()
 	{
 		_settingsOpen = _help = _compendiumOpen = _modEditorOpen = false;
 		_nativeDetailTitle = null; _nativeBossDetails = null; _inspected = null;
 		_historyRetryConfirmOpen = false;
-		if (_run != null && _mode is not (UiMode.Menu or UiMode.Complete or UiMode.Defeat or UiMode.History or UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party))
+		var menuMode = UiMode.Menu;
+		if (_run != null && _mode is not (UiMode.Menu or UiMode.Pause or UiMode.Complete or UiMode.Defeat or UiMode.History or UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party))
 		{
 			_resumeMode = _mode;
 			_battlePaused = _mode == UiMode.Battle;
-			SaveGame(false);
+			if (_mode != UiMode.Battle) menuMode = UiMode.Pause;
 		}
 		else if (_mode is UiMode.Complete or UiMode.Defeat) { _run = null; _battle = null; _resumeMode = null; }
 		CancelTableSelection();
-		_mode = UiMode.Menu;
+		_mode = _mode == UiMode.Pause && _resumeMode != null ? UiMode.Pause : menuMode;
 		_diceTray?.SetActive(false);
 		RebuildNativeUi();
 	}
@@ -513,22 +514,41 @@ public partial class Main
 	{
 		MenuLabel(page, "Preparation", 14, "gold");
 		var inventory = _run.EquipmentInventory;
+		// A stash item is chosen first, then a hero's slot receives it; an occupied slot tapped with nothing chosen returns its item to the stash.
+		for (int hero = 0; hero < _run.Heroes.Count; hero++)
+		{
+			string heroId = _run.Heroes[hero].Id;
+			var row = MenuRow(page, 6);
+			MenuLabel(row, _run.Heroes[hero].Name, 14, "ink");
+			var held = Enumerable.Range(0, inventory.Count).Where(index => inventory[index].HeroId == heroId).ToArray();
+			for (int slot = 0; slot < _run.EquipmentSlotLimit; slot++)
+			{
+				int occupant = slot < held.Length ? held[slot] : -1;
+				string label = occupant >= 0 ? ItemName(inventory[occupant].ItemId) : "Empty slot";
+				NativeButton(row, "adventure_equipment_slot_" + hero + "_" + slot, label, () =>
+				{
+					if (_equipmentIndex >= 0 && _equipmentIndex < _run.EquipmentInventory.Count)
+					{
+						if (occupant >= 0 && _run.EquipmentInventory[_equipmentIndex].HeroId != heroId) _run.Equip(occupant, null);
+						_run.Equip(_equipmentIndex, heroId);
+						_message = "Relic placed in the equipment slot.";
+					}
+					else if (occupant >= 0) _run.Equip(occupant, null);
+					_equipmentIndex = -1;
+				});
+			}
+		}
 		for (int index = 0; index < inventory.Count; index++)
 		{
+			if (inventory[index].HeroId != null) continue;
 			int item = index;
-			var entry = inventory[index];
-			var row = MenuRow(page, 6);
-			MenuLabel(row, _catalog.Items.FirstOrDefault(definition => definition.Id == entry.ItemId)?.Name ?? entry.ItemId, 14, "ink");
-			if (entry.HeroId == null)
-				for (int hero = 0; hero < _run.Heroes.Count; hero++)
-				{
-					int target = hero;
-					NativeButton(row, "adventure_equipment_slot_" + hero + "_" + index, _run.Heroes[hero].Name, () => { _run.Equip(item, _run.Heroes[target].Id); _message = "Relic placed in the equipment slot."; });
-				}
-			else NativeButton(row, "adventure_equipment_stash_item_" + index, "Stash", () => _run.Equip(item, null));
+			NativeButton(page, "adventure_equipment_stash_item_" + index, ItemName(inventory[index].ItemId),
+				() => _equipmentIndex = _equipmentIndex == item ? -1 : item);
 		}
-		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _run.FinishPreparation(); AfterRunStep(); });
+		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _equipmentIndex = -1; _run.FinishPreparation(); AfterRunStep(); });
 	}
+
+	private string ItemName(string itemId) => _catalog.Items.FirstOrDefault(definition => definition.Id == itemId)?.Name ?? itemId;
 
 	private void OpenEquipment()
 	{

@@ -53,6 +53,7 @@ public partial class Main
 		_run = run;
 		_battle = null;
 		_heroes.Clear();
+		_heroes.AddRange(run.Heroes);
 		_enemies.Clear();
 		_resumeMode = null;
 		ResetTacticalUi(false);
@@ -134,7 +135,7 @@ public partial class Main
 	private void OpenHistory()
 	{
 		InitializeRunHistory();
-		if (_mode != UiMode.History && _mode != UiMode.Menu && _run != null) _resumeMode ??= _mode;
+		if (_mode != UiMode.History && _mode != UiMode.Menu && _mode != UiMode.Pause && _run != null) _resumeMode ??= _mode;
 		_mode = UiMode.History;
 		_historySelectedId = null;
 		_historyDetailRun = null;

@@ -112,7 +112,7 @@ public partial class Main
 		switch (_mode)
 		{
 			case UiMode.Battle when _selectedHero >= 0 || _spell != null || _tactic != null || _followUp: CancelTableSelection(); break;
-			case UiMode.Menu when _resumeMode != null: ResumeFromMenu(); break;
+			case UiMode.Menu or UiMode.Pause when _resumeMode != null: ResumeFromMenu(); break;
 			case UiMode.Menu: break;
 			case UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party or UiMode.History:
 				ReturnToMenu(); break;
