@@ -178,6 +178,7 @@ public partial class Main
         for (int step = 0; step < 10; step++)
         {
             bool required = _battle.GetMandatoryHeroIds().Count > 0;
+            if (step > 0 && !required) return;
             if (TrailerChooseAction(_battle) is not { } action) return;
             SmokeClick(DieRect(action.die).GetCenter());
             SmokeClick(SmokeTargetRect(action.target).GetCenter());
@@ -191,6 +192,7 @@ public partial class Main
         for (int step = 0; step < 10; step++)
         {
             bool required = _battle.GetMandatoryHeroIds().Count > 0;
+            if (step > 0 && !required) return;
             if (TrailerChooseAction(_battle) is not { } action) return;
             foreach (var point in new[] { DieRect(action.die).GetCenter(), SmokeTargetRect(action.target).GetCenter() })
             {
