@@ -23,11 +23,9 @@ public enum BossMechanicKind
 
     AllInFate,
     Axiom,
-    BellToll,
     BloodVeil,
     BogEmbrace,
     BrokenSeal,
-    BronzeCandidate,
     CaptureBeat,
     CitadelOath,
     Constrict,
@@ -49,7 +47,6 @@ public enum BossMechanicKind
     LashOut,
     MaddeningTick,
     Marivale,
-    MarshAngels,
     MovePenalty,
     Nyvrrc,
     PenanceTremor,
@@ -61,13 +58,18 @@ public enum BossMechanicKind
     Sharpen,
     SiegeBell,
     SilkBindings,
-    Skorn,
-    Soulbind,
     SpentPlague,
     SubstrateBarrage,
     SummonMinion,
     SurfaceFear,
-    SwellAndSplit,
     WebMother,
-    ZeroFill
+    ZeroFill,
+
+    // Other names the effects code gives a boss's own mechanic: the same kind.
+    BellToll = TripleBell,
+    BronzeCandidate = TripleBell,
+    MarshAngels = RoyalJelly,
+    SwellAndSplit = RoyalJelly,
+    Skorn = SoulCage,
+    Soulbind = SoulCage
 }
