@@ -19,7 +19,6 @@ public partial class Main
 {
     static readonly string[] SmokeHeroClasses = { "warrior", "rogue", "cleric", "mage", "ranger" };
     const int SmokeSeed = 20261008;
-    HashSet<string> _smokeDrawnMaterials;
 
     /// <summary>
     /// A practice battle against the given enemies: hero i rolls heroFaces[i] (the others keep their
@@ -358,17 +357,16 @@ public partial class Main
         public override void _Draw() => Paint?.Invoke(this);
     }
 
-    /// <summary>Runs a drawing call on a scratch canvas and returns the materials it drew (the drawing code adds them to _smokeDrawnMaterials).</summary>
+    /// <summary>Runs a drawing call on a scratch canvas and returns the materials it drew (the drawing code adds them to _bossStudyDrawnAssets).</summary>
     async Task<HashSet<string>> SmokeBossVisualDraw(Action<CanvasItem> draw)
     {
-        var materials = _smokeDrawnMaterials = new HashSet<string>();
+        _bossStudyDrawnAssets.Clear();
         var canvas = new SmokeCanvas { Name = "smoke_draw", Paint = draw };
         AddChild(canvas);
         canvas.QueueRedraw();
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         RenderingServer.ForceDraw(false);
         canvas.QueueFree();
-        _smokeDrawnMaterials = null;
-        return materials;
+        return new HashSet<string>(_bossStudyDrawnAssets);
     }
 }
