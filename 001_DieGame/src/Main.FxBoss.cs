@@ -115,7 +115,7 @@ public partial class Main
             if (summoned.Length > 0)
                 AddBossFx(new BossFx
                 {
-                    BossId = boss.Id, Kind = kind, Beat = BossFxBeat.Impact, IsRelease = true, Detail = "Summon",
+                    BossId = boss.Id, Kind = kind, Beat = BossFxBeat.Impact, IsRelease = true, Detail = "boss_summon",
                     ActionKind = FaceKind.Summon, Targets = summoned, Strength = summoned.Length, Cue = _spellCue
                 });
             // A new round shows each living boss's telegraph on the heroes it means to hit.
