@@ -54,7 +54,6 @@ public enum BossMechanicKind
     PreyRelease,
     RellicksHunt,
     ResonantReply,
-    ShadowBolt,
     Sharpen,
     SiegeBell,
     SilkBindings,
@@ -71,5 +70,6 @@ public enum BossMechanicKind
     MarshAngels = RoyalJelly,
     SwellAndSplit = RoyalJelly,
     Skorn = SoulCage,
-    Soulbind = SoulCage
+    Soulbind = SoulCage,
+    ShadowBolt = HuntPincer
 }
