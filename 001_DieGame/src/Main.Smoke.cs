@@ -252,14 +252,14 @@ public partial class Main
         await NativeSmokeSettle();
     }
 
-    async Task MenuSmokeSelectLanguage(string code, string id, bool persist)
+    /// <summary>Taps the menu's language control, as a player does, until the language is <paramref name="code"/>.</summary>
+    async Task MenuSmokeSelectLanguage(string code, string id, bool _)
     {
         if (_mode != UiMode.Menu) ReturnToMenu();
         await NativeSmokeSettle();
         SmokeCheck(NativeSmokeDescendants(this).OfType<Control>().Any(control => control.Name == id && control.IsVisibleInTree()),
             "The menu offers its language control: " + id);
-        SetLanguage(code, persist);
-        await NativeSmokeSettle();
+        for (int tap = 0; tap < Languages.Locales.Count && _language != code; tap++) await NativeSmokeTap(id);
         SmokeCheck(_language == code, "The menu switches the language to " + code);
     }
 
