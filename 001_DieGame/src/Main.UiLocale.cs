@@ -146,7 +146,7 @@ public partial class Main
 		}
 	}
 
-	private static readonly string[] ComposedSeparators = { "\n", " / ", "  ·  ", " · ", ". ", ": " };
+	private static readonly string[] ComposedSeparators = { "\n", " / ", "  ·  ", " · ", ": ", ". " };
 
 	private static string Translate(string source, int depth)
 	{
