@@ -122,6 +122,14 @@ public partial class Main
 		return button;
 	}
 
+	/// <summary>A right click on this button opens the inspector on the unit it shows.</summary>
+	private void NativeInspectable(BaseButton button, Func<Combatant> unit) => button.GuiInput += @event =>
+	{
+		if (@event is not InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: false }) return;
+		button.AcceptEvent();
+		ShowNativeInspector(unit());
+	};
+
 	private Button BattleStatusCloseButton(Node parent, string name, bool compact = false) =>
 		NativeButton(parent, name, compact ? "×" : "Close", CloseNativeOverlay);
 
@@ -366,7 +374,8 @@ public partial class Main
 			for (int slot = 0; slot < heroes.Count; slot++)
 			{
 				int heroSlot = slot;
-				NativeButton(card, "adventure_party_hero_" + option + "_" + slot, UiText(heroes[slot].Name), () => _inspected = _partyPreviews[index][heroSlot]);
+				var heroButton = NativeButton(card, "adventure_party_hero_" + option + "_" + slot, UiText(heroes[slot].Name), () => _inspected = _partyPreviews[index][heroSlot]);
+				NativeInspectable(heroButton, () => _partyPreviews[index][heroSlot]);
 			}
 			if (PartyDraftHasChoice) NativeButton(card, "adventure_party_select_" + option, "Choose party", () => _partyChoice = index);
 		}
@@ -396,13 +405,18 @@ public partial class Main
 		foreach (var role in PartyRoles) NativeButton(roles, "adventure_party_role_" + role, role.ToString(), () => { _customPartyRole = role; _customPartyPage = 0; });
 		var candidates = MenuRow(page, 6);
 		foreach (var (hero, index) in CustomPartyCandidates.Select((hero, index) => (hero, index)).Skip(_customPartyPage * 3).Take(3))
-			NativeButton(candidates, "adventure_party_class_" + index, hero.Name, () => { _setup.SetPartyHero(_customPartySlot, hero.Id); _customPartySlot = Math.Min(4, _customPartySlot + 1); });
+			NativeInspectable(NativeButton(candidates, "adventure_party_class_" + index, hero.Name, () => { _setup.SetPartyHero(_customPartySlot, hero.Id); _customPartySlot = Math.Min(4, _customPartySlot + 1); }),
+				() => hero.CreateHero("inspect_" + hero.Id));
+		var pages = MenuRow(page, 6);
+		NativeButton(pages, "adventure_party_prev", "Previous", () => _customPartyPage = Math.Max(0, _customPartyPage - 1), _customPartyPage == 0);
+		NativeButton(pages, "adventure_party_next", "Next", () => _customPartyPage = Math.Min(CustomPartyPageCount - 1, _customPartyPage + 1), _customPartyPage >= CustomPartyPageCount - 1);
 		var slots = MenuRow(page, 6);
 		var configured = _setup.ConfiguredPartyClassIds;
 		for (int slot = 0; slot < 5; slot++)
 		{
 			int index = slot;
-			NativeButton(slots, "adventure_party_slot_" + slot, slot < configured.Count ? _catalog.GetHero(configured[slot]).Name : "—", () => _customPartySlot = index);
+			var slotButton = NativeButton(slots, "adventure_party_slot_" + slot, slot < configured.Count ? _catalog.GetHero(configured[slot]).Name : "—", () => _customPartySlot = index);
+			if (slot < configured.Count) NativeInspectable(slotButton, () => _catalog.GetHero(configured[index]).CreateHero("inspect_slot_" + index));
 		}
 		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
 	}
@@ -426,6 +440,8 @@ public partial class Main
 	{
 		if (_nativeRefreshQueued) RebuildNativeUi();
 		var control = MenuDescendants(_nativeRoot).OfType<Control>().FirstOrDefault(node => node.Name == name && node.IsVisibleInTree());
+		// Controls built since the last frame have no layout yet: lay the screen out now.
+		if (control != null && control.Size == Vector2.Zero) RenderingServer.ForceDraw(false);
 		return control == null ? new Rect2() : new Rect2(ToCanvas(control.GetGlobalRect().Position), control.GetGlobalRect().Size);
 	}
 
