@@ -309,7 +309,7 @@ public partial class Main
 
 	private void BuildAdventurePage()
 	{
-		var page = NativePage(_mode.ToString(), "adventure_page");
+		var page = NativePage(AdventurePageTitle(_mode), "adventure_page");
 		_adventureRoot = page;
 		var header = MenuRow(page, 8);
 		NativeButton(header, "p_header_menu", "Main menu", ReturnToMenu);
@@ -331,12 +331,30 @@ public partial class Main
 		}
 	}
 
+	private static string AdventurePageTitle(UiMode mode) => mode switch
+	{
+		UiMode.Setup => "New adventure",
+		UiMode.GameMode => "Game mode",
+		UiMode.PartyDraft or UiMode.Party => "Choose party",
+		UiMode.PartyBuilder => "Custom party",
+		UiMode.Reward => "Reward",
+		UiMode.Upgrade => "Upgrade",
+		UiMode.Equipment => "Equipment",
+		UiMode.RunEvent => "Event",
+		UiMode.Complete => "Victory",
+		UiMode.Defeat => "Defeat",
+		_ => "Adventure"
+	};
+
+	/// <summary>The mode's name as shown: RandomGeneration reads "Random generation".</summary>
+	private static string RunModeName(RunMode mode) => System.Text.RegularExpressions.Regex.Replace(mode.ToString(), "(?<=[a-z])[A-Z]", letter => " " + letter.Value.ToLowerInvariant());
+
 	private void BuildSetupPage(VBoxContainer page)
 	{
 		MenuLabel(page, "Mode", 14, "gold");
 		var modes = MenuRow(page, 6);
 		foreach (RunMode mode in Enum.GetValues<RunMode>().Where(mode => mode is not (RunMode.Trailer or RunMode.Practice)))
-			NativeButton(modes, "adventure_mode_" + (int)mode, mode.ToString(), () => { _setup.ChooseMode(mode); _partyDraft = _setup.Draft; }).TooltipText = UiText(RunModeDescription(mode));
+			NativeButton(modes, "adventure_mode_" + (int)mode, RunModeName(mode), () => { _setup.ChooseMode(mode); _partyDraft = _setup.Draft; }).TooltipText = UiText(RunModeDescription(mode));
 		MenuLabel(page, RunModeDescription(_setup.Mode), 12, "muted");
 		MenuLabel(page, "Difficulty", 14, "gold");
 		var difficulties = MenuRow(page, 6);
