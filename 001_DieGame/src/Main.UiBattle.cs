@@ -221,7 +221,8 @@ public partial class Main
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
 		_enemyTurnPresentationPending = true;
-		_enemyTurnPresentationRemaining = _menuReducedMotion ? 0 : EnemyTurnPresentationSeconds;
+		// A battle already won has no enemy turn to show.
+		_enemyTurnPresentationRemaining = _menuReducedMotion || _battleResult == true ? 0 : EnemyTurnPresentationSeconds;
 		_message = "Enemy attacks resolving…";
 	}
 

@@ -367,6 +367,17 @@ public partial class Main
 		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
 	}
 
+	/// <summary>Leaves the setup of a replacement adventure: the previous adventure comes back as it was.</summary>
+	private void ReturnToPreviousAdventure()
+	{
+		(_run, _battle, _) = _newAdventureReturnState;
+		_newAdventureReturnState = default;
+		_setup = null;
+		_partyDraft = null;
+		_mode = UiMode.Adventure;
+		RebuildNativeUi();
+	}
+
 	private void ContinueSetup()
 	{
 		_partyDraft = _setup.Draft;

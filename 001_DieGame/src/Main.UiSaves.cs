@@ -28,7 +28,7 @@ public partial class Main
 	/// <summary>Writes the run's checkpoint through the validating storage (which keeps a backup) and updates its history entry.</summary>
 	private void SaveGame(bool announce = true)
 	{
-		if (_run == null && _setup != null)
+		if (_setup != null && (_run == null || _mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party))
 		{
 			// During setup the checkpoint holds the setup and the screen's choices.
 			File.WriteAllText(ProjectSettings.GlobalizePath(CheckpointPath), SaveRunSetupJson());

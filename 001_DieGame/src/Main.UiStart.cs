@@ -88,7 +88,7 @@ public partial class Main
 		switch (key)
 		{
 			case Key.Escape: RequestPlatformBack("key"); break;
-			case Key.F5 when _run != null: SaveGame(false); break;
+			case Key.F5 when _run != null || _setup != null: SaveGame(false); break;
 			case Key.F9: LoadGame(); if (_run != null) ResumeOrCreateRun(); break;
 			case Key.R when _mode == UiMode.Battle: TableReroll(); break;
 			case Key.Enter when _mode == UiMode.Battle: EndTurn(); break;
@@ -114,6 +114,8 @@ public partial class Main
 			case UiMode.Battle when _selectedHero >= 0 || _spell != null || _tactic != null || _followUp: CancelTableSelection(); break;
 			case UiMode.Menu when _resumeMode != null: ResumeFromMenu(); break;
 			case UiMode.Menu: break;
+			case UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party when PreparingReplacementAdventure:
+				ReturnToPreviousAdventure(); break;
 			case UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party or UiMode.History:
 				ReturnToMenu(); break;
 			default: ReturnToMenu(); break;
