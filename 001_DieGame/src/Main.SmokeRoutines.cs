@@ -199,7 +199,7 @@ public partial class Main
         SmokeCheck(_mode == UiMode.Upgrade && VisibleUpgradeOptions().Count > 0, "A won first battle offers native promotion cards.");
         int promoted = _run.UpgradeHistory.Count;
         await AdventureSmokeTap("adventure_upgrade_select_0");
-        await AdventureSmokeTap("adventure_upgrade_confirm");
+        if (_mode == UiMode.Upgrade) await AdventureSmokeTap("adventure_upgrade_confirm");
         SmokeCheck(_run.UpgradeHistory.Count == promoted + 1, "The native promotion applies once.");
         ReturnToMenu();
     }

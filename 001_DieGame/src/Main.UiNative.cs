@@ -540,18 +540,23 @@ public partial class Main
 		{
 			string selection = options[index].Option.Id;
 			var card = AdventurePanel(page, "adventure_upgrade_" + index, _adventureUpgradeSelection == selection);
-			MenuLabel(card, options[index].Option.NewClass?.Name ?? options[index].Option.ClassId, 16, "ink");
-			MenuLiteralLabel(card, UiFormat("Tier {0}", options[index].Option.Tier), 12, "muted");
-			NativeButton(card, "adventure_upgrade_select_" + index, "Upgrade", () => _adventureUpgradeSelection = selection);
+			var option = options[index].Option;
+			MenuLabel(card, option.Definition.Name, 16, "ink");
+			MenuLiteralLabel(card, UiFormat("Tier {0}", option.Tier), 12, "muted");
+			// A click chooses the card at once; on a handheld a tap selects it for Confirm.
+			var select = NativeButton(card, "adventure_upgrade_select_" + index, "Upgrade", () => { _adventureUpgradeSelection = selection; if (!HandheldUi) ConfirmUpgrade(); });
+			NativeInspectable(select, () => option.Definition.CreateHero(option.OldHeroId));
 		}
-		NativeButton(page, "adventure_upgrade_confirm", "Confirm", () =>
-		{
-			if (_adventureUpgradeSelection.Length == 0) return;
-			_run.ChooseUpgrade(_run.PendingUpgradeHeroIds[0], _adventureUpgradeSelection);
-			_adventureUpgradeSelection = "";
-			AfterRunStep();
-		}, _adventureUpgradeSelection.Length == 0);
+		NativeButton(page, "adventure_upgrade_confirm", "Confirm", ConfirmUpgrade, _adventureUpgradeSelection.Length == 0);
 		if (!_run.IsIntroDemo) NativeButton(page, "adventure_upgrade_skip", "Skip", () => { _run.SkipUpgrade(_run.PendingUpgradeHeroIds[0]); _adventureUpgradeSelection = ""; AfterRunStep(); });
+	}
+
+	private void ConfirmUpgrade()
+	{
+		if (_adventureUpgradeSelection.Length == 0) return;
+		_run.ChooseUpgrade(_run.PendingUpgradeHeroIds[0], _adventureUpgradeSelection);
+		_adventureUpgradeSelection = "";
+		AfterRunStep();
 	}
 
 	private void BuildEquipmentPage(VBoxContainer page)
