@@ -215,8 +215,11 @@ public partial class Main
 
 	private void EndTurn()
 	{
-		if (_battle == null || _enemyTurnPresentationPending || _battleResult != null) return;
-		if (!_battle.CanEndTurn) return;
+		if (_battle == null || _enemyTurnPresentationPending) return;
+		// With every enemy already down, ending the turn ends the won battle.
+		CheckBattleEnd();
+		if (_battleResult == true) { FinishBattle(); return; }
+		if (_battleResult != null || !_battle.CanEndTurn) return;
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();

@@ -94,6 +94,8 @@ public partial class Main
 		else if (_run.AwaitingPreparation) _mode = UiMode.Equipment;
 		else if (_battle != null && _battleResult == null) _mode = UiMode.Battle;
 		else { StartEncounter(); return; }
+		// Between battles the party shown is the run's own.
+		if (_mode != UiMode.Battle) { _heroes.Clear(); _heroes.AddRange(_run.Heroes); }
 		_diceTray?.SetActive(_mode == UiMode.Battle);
 		RebuildNativeUi();
 	}
