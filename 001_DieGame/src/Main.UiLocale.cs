@@ -151,6 +151,8 @@ public partial class Main
 	private static string Translate(string source, int depth)
 	{
 		if (_activeCatalog.Messages.TryGetValue(source, out var message)) return message;
+		// A template's own text (a UiFormat source) shows its translated template.
+		if (_activeCatalog.TemplateTranslations.TryGetValue(source, out var translatedTemplate)) return translatedTemplate;
 		foreach (var (pattern, literals, template) in _activeCatalog.Templates)
 		{
 			var match = MatchTranslationPattern(pattern, literals, source);
