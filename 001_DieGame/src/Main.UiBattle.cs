@@ -176,6 +176,7 @@ public partial class Main
 	private void FinishBattle()
 	{
 		bool won = _battleResult == true;
+		_battleResult = null;
 		_diceTray.SetActive(false);
 		_run.CompleteBattle(won);
 		_battle = null;
