@@ -176,6 +176,7 @@ public partial class Main
 	private void FinishBattle()
 	{
 		bool won = _battleResult == true;
+		_battleResult = null;
 		_diceTray.SetActive(false);
 		_run.CompleteBattle(won);
 		_battle = null;
@@ -224,7 +225,8 @@ public partial class Main
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
 		_enemyTurnPresentationPending = true;
-		_enemyTurnPresentationRemaining = _menuReducedMotion ? 0 : EnemyTurnPresentationSeconds;
+		// A battle already won has no enemy turn to show.
+		_enemyTurnPresentationRemaining = _menuReducedMotion || _battleResult == true ? 0 : EnemyTurnPresentationSeconds;
 		_message = "Enemy attacks resolving…";
 	}
 

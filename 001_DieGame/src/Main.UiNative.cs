@@ -122,6 +122,14 @@ public partial class Main
 		return button;
 	}
 
+	/// <summary>A right click on this button opens the inspector on the unit it shows.</summary>
+	private void NativeInspectable(BaseButton button, Func<Combatant> unit) => button.GuiInput += @event =>
+	{
+		if (@event is not InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: false }) return;
+		button.AcceptEvent();
+		ShowNativeInspector(unit());
+	};
+
 	private Button BattleStatusCloseButton(Node parent, string name, bool compact = false) =>
 		NativeButton(parent, name, compact ? "×" : "Close", CloseNativeOverlay);
 
@@ -302,7 +310,7 @@ public partial class Main
 
 	private void BuildAdventurePage()
 	{
-		var page = NativePage(_mode.ToString(), "adventure_page");
+		var page = NativePage(AdventurePageTitle(_mode), "adventure_page");
 		_adventureRoot = page;
 		var header = MenuRow(page, 8);
 		NativeButton(header, "p_header_menu", "Main menu", ReturnToMenu);
@@ -324,12 +332,30 @@ public partial class Main
 		}
 	}
 
+	private static string AdventurePageTitle(UiMode mode) => mode switch
+	{
+		UiMode.Setup => "New adventure",
+		UiMode.GameMode => "Game mode",
+		UiMode.PartyDraft or UiMode.Party => "Choose party",
+		UiMode.PartyBuilder => "Custom party",
+		UiMode.Reward => "Reward",
+		UiMode.Upgrade => "Upgrade",
+		UiMode.Equipment => "Equipment",
+		UiMode.RunEvent => "Event",
+		UiMode.Complete => "Victory",
+		UiMode.Defeat => "Defeat",
+		_ => "Adventure"
+	};
+
+	/// <summary>The mode's name as shown: RandomGeneration reads "Random generation".</summary>
+	private static string RunModeName(RunMode mode) => System.Text.RegularExpressions.Regex.Replace(mode.ToString(), "(?<=[a-z])[A-Z]", letter => " " + letter.Value.ToLowerInvariant());
+
 	private void BuildSetupPage(VBoxContainer page)
 	{
 		MenuLabel(page, "Mode", 14, "gold");
 		var modes = MenuRow(page, 6);
 		foreach (RunMode mode in Enum.GetValues<RunMode>().Where(mode => mode is not (RunMode.Trailer or RunMode.Practice)))
-			NativeButton(modes, "adventure_mode_" + (int)mode, mode.ToString(), () => { _setup.ChooseMode(mode); _partyDraft = _setup.Draft; }).TooltipText = UiText(RunModeDescription(mode));
+			NativeButton(modes, "adventure_mode_" + (int)mode, RunModeName(mode), () => { _setup.ChooseMode(mode); _partyDraft = _setup.Draft; }).TooltipText = UiText(RunModeDescription(mode));
 		MenuLabel(page, RunModeDescription(_setup.Mode), 12, "muted");
 		MenuLabel(page, "Difficulty", 14, "gold");
 		var difficulties = MenuRow(page, 6);
@@ -342,6 +368,17 @@ public partial class Main
 		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
 	}
 
+	/// <summary>Leaves the setup of a replacement adventure: the previous adventure comes back as it was.</summary>
+	private void ReturnToPreviousAdventure()
+	{
+		(_run, _battle, _) = _newAdventureReturnState;
+		_newAdventureReturnState = default;
+		_setup = null;
+		_partyDraft = null;
+		_mode = UiMode.Adventure;
+		RebuildNativeUi();
+	}
+
 	private void ContinueSetup()
 	{
 		_partyDraft = _setup.Draft;
@@ -352,6 +389,8 @@ public partial class Main
 			_ => UiMode.PartyDraft
 		};
 		_customPartySlot = 0;
+		// The next page's party previews are there at once.
+		RebuildNativeUi();
 	}
 
 	private void BuildPartyDraftPage(VBoxContainer page)
@@ -367,7 +406,8 @@ public partial class Main
 			for (int slot = 0; slot < heroes.Count; slot++)
 			{
 				int heroSlot = slot;
-				NativeButton(card, "adventure_party_hero_" + option + "_" + slot, UiText(heroes[slot].Name), () => _inspected = _partyPreviews[index][heroSlot]);
+				var heroButton = NativeButton(card, "adventure_party_hero_" + option + "_" + slot, UiText(heroes[slot].Name), () => _inspected = _partyPreviews[index][heroSlot]);
+				NativeInspectable(heroButton, () => _partyPreviews[index][heroSlot]);
 			}
 			if (PartyDraftHasChoice) NativeButton(card, "adventure_party_select_" + option, "Choose party", () => _partyChoice = index);
 		}
@@ -397,13 +437,18 @@ public partial class Main
 		foreach (var role in PartyRoles) NativeButton(roles, "adventure_party_role_" + role, role.ToString(), () => { _customPartyRole = role; _customPartyPage = 0; });
 		var candidates = MenuRow(page, 6);
 		foreach (var (hero, index) in CustomPartyCandidates.Select((hero, index) => (hero, index)).Skip(_customPartyPage * 3).Take(3))
-			NativeButton(candidates, "adventure_party_class_" + index, hero.Name, () => { _setup.SetPartyHero(_customPartySlot, hero.Id); _customPartySlot = Math.Min(4, _customPartySlot + 1); });
+			NativeInspectable(NativeButton(candidates, "adventure_party_class_" + index, hero.Name, () => { _setup.SetPartyHero(_customPartySlot, hero.Id); _customPartySlot = Math.Min(4, _customPartySlot + 1); }),
+				() => hero.CreateHero("inspect_" + hero.Id));
+		var pages = MenuRow(page, 6);
+		NativeButton(pages, "adventure_party_prev", "Previous", () => _customPartyPage = Math.Max(0, _customPartyPage - 1), _customPartyPage == 0);
+		NativeButton(pages, "adventure_party_next", "Next", () => _customPartyPage = Math.Min(CustomPartyPageCount - 1, _customPartyPage + 1), _customPartyPage >= CustomPartyPageCount - 1);
 		var slots = MenuRow(page, 6);
 		var configured = _setup.ConfiguredPartyClassIds;
 		for (int slot = 0; slot < 5; slot++)
 		{
 			int index = slot;
-			NativeButton(slots, "adventure_party_slot_" + slot, slot < configured.Count ? _catalog.GetHero(configured[slot]).Name : "—", () => _customPartySlot = index);
+			var slotButton = NativeButton(slots, "adventure_party_slot_" + slot, slot < configured.Count ? _catalog.GetHero(configured[slot]).Name : "—", () => _customPartySlot = index);
+			if (slot < configured.Count) NativeInspectable(slotButton, () => _catalog.GetHero(configured[index]).CreateHero("inspect_slot_" + index));
 		}
 		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
 	}
@@ -427,6 +472,8 @@ public partial class Main
 	{
 		if (_nativeRefreshQueued) RebuildNativeUi();
 		var control = MenuDescendants(_nativeRoot).OfType<Control>().FirstOrDefault(node => node.Name == name && node.IsVisibleInTree());
+		// Controls built since the last frame have no layout yet: lay the screen out now.
+		if (control != null && control.Size == Vector2.Zero) RenderingServer.ForceDraw(false);
 		return control == null ? new Rect2() : new Rect2(ToCanvas(control.GetGlobalRect().Position), control.GetGlobalRect().Size);
 	}
 
@@ -460,9 +507,9 @@ public partial class Main
 			for (int index = 0; index < _run.Heroes.Count; index++)
 			{
 				int hero = index;
-				NativeButton(heroes, "adventure_reward_hero_" + index, _run.Heroes[index].Name, () => { _rewardHero = hero; TakeReward(); });
+				NativeButton(heroes, "adventure_reward_hero_" + index, _run.Heroes[index].Name, () => _rewardHero = hero);
 			}
-			NativeButton(page, "adventure_reward_stash", "Stash", () => { _rewardHero = -1; TakeReward(); });
+			NativeButton(page, "adventure_reward_stash", "Stash", () => _rewardHero = -1);
 		}
 		NativeButton(page, "adventure_reward_confirm", "Confirm", TakeReward, _rewardChoice == -1);
 	}
@@ -496,18 +543,23 @@ public partial class Main
 		{
 			string selection = options[index].Option.Id;
 			var card = AdventurePanel(page, "adventure_upgrade_" + index, _adventureUpgradeSelection == selection);
-			MenuLabel(card, options[index].Option.NewClass?.Name ?? options[index].Option.ClassId, 16, "ink");
-			MenuLiteralLabel(card, UiFormat("Tier {0}", options[index].Option.Tier), 12, "muted");
-			NativeButton(card, "adventure_upgrade_select_" + index, "Upgrade", () => _adventureUpgradeSelection = selection);
+			var option = options[index].Option;
+			MenuLabel(card, option.Definition.Name, 16, "ink");
+			MenuLiteralLabel(card, UiFormat("Tier {0}", option.Tier), 12, "muted");
+			// A click chooses the card at once; on a handheld a tap selects it for Confirm.
+			var select = NativeButton(card, "adventure_upgrade_select_" + index, "Upgrade", () => { _adventureUpgradeSelection = selection; if (!HandheldUi) ConfirmUpgrade(); });
+			NativeInspectable(select, () => option.Definition.CreateHero(option.OldHeroId));
 		}
-		NativeButton(page, "adventure_upgrade_confirm", "Confirm", () =>
-		{
-			if (_adventureUpgradeSelection.Length == 0) return;
-			_run.ChooseUpgrade(_run.PendingUpgradeHeroIds[0], _adventureUpgradeSelection);
-			_adventureUpgradeSelection = "";
-			AfterRunStep();
-		}, _adventureUpgradeSelection.Length == 0);
+		NativeButton(page, "adventure_upgrade_confirm", "Confirm", ConfirmUpgrade, _adventureUpgradeSelection.Length == 0);
 		if (!_run.IsIntroDemo) NativeButton(page, "adventure_upgrade_skip", "Skip", () => { _run.SkipUpgrade(_run.PendingUpgradeHeroIds[0]); _adventureUpgradeSelection = ""; AfterRunStep(); });
+	}
+
+	private void ConfirmUpgrade()
+	{
+		if (_adventureUpgradeSelection.Length == 0) return;
+		_run.ChooseUpgrade(_run.PendingUpgradeHeroIds[0], _adventureUpgradeSelection);
+		_adventureUpgradeSelection = "";
+		AfterRunStep();
 	}
 
 	private void BuildEquipmentPage(VBoxContainer page)

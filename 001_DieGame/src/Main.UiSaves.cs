@@ -28,7 +28,7 @@ public partial class Main
 	/// <summary>Writes the run's checkpoint through the validating storage (which keeps a backup) and updates its history entry.</summary>
 	private void SaveGame(bool announce = true)
 	{
-		if (_run == null && _setup != null)
+		if (_setup != null && (_run == null || _mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party))
 		{
 			// During setup the checkpoint holds the setup and the screen's choices.
 			File.WriteAllText(ProjectSettings.GlobalizePath(CheckpointPath), SaveRunSetupJson());
@@ -96,6 +96,8 @@ public partial class Main
 		else if (_run.AwaitingPreparation) _mode = UiMode.Equipment;
 		else if (_battle != null && _battleResult == null) _mode = UiMode.Battle;
 		else { StartEncounter(); return; }
+		// Between battles the party shown is the run's own.
+		if (_mode != UiMode.Battle) { _heroes.Clear(); _heroes.AddRange(_run.Heroes); }
 		_diceTray?.SetActive(_mode == UiMode.Battle);
 		RebuildNativeUi();
 	}
