@@ -129,6 +129,7 @@ public partial class Main
 		MenuLabel(parent, item.Description, 14, "muted");
 		if (item.BattleRules is { Length: > 0 } rules)
 			MenuLiteralLabel(parent, UiFormat(EquipmentAbilitiesFormat, string.Join(", ", rules.Select(rule => UiText(CombatRuleName(rule))))), 12, "gold");
+		if (item.BattleRules is { Length: > 0 }) foreach (var rule in item.BattleRules) MenuLiteralLabel(parent, CombatRuleDescription(rule), 12, "muted");
 	}
 
 	private string ItemName(ContentCatalog catalog, EquippedCombatRule rule) => UiText(catalog.Items.FirstOrDefault(item => item.Id == rule.ItemId)?.Name ?? CombatRuleName(rule.Rule));
