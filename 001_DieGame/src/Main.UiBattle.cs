@@ -176,6 +176,7 @@ public partial class Main
 	private void FinishBattle()
 	{
 		bool won = _battleResult == true;
+		_battleResult = null;
 		_diceTray.SetActive(false);
 		_run.CompleteBattle(won);
 		_battle = null;
@@ -216,7 +217,8 @@ public partial class Main
 	private void EndTurn()
 	{
 		if (_battle == null || _enemyTurnPresentationPending || _battleResult != null) return;
-		if (!_battle.CanEndTurn) return;
+		CheckBattleEnd();
+		if (_battleResult != null || !_battle.CanEndTurn) return;
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
