@@ -270,6 +270,8 @@ public partial class Main
 		_enemyPage = _spellPage = 0;
 		_battleFocus = null;
 		_hoverHint = "";
+		// A page built for another screen would still cover the table and take its clicks.
+		if (_mode == UiMode.Battle && _nativeRoot?.MouseFilter == Control.MouseFilterEnum.Stop) RebuildNativeUi();
 		if (redraw) RequestNativeRefresh();
 	}
 
