@@ -91,6 +91,7 @@ public partial class Main
 			case Key.F5 when _run != null: SaveGame(false); break;
 			case Key.F9: LoadGame(); if (_run != null) ResumeOrCreateRun(); break;
 			case Key.R when _mode == UiMode.Battle: TableReroll(); break;
+			case Key.Enter when _mode == UiMode.Battle && _battleFocus != null && (IsChoosingFollowUpHero || _hoverTargetId != null): ActivateBattleFocus(); break;
 			case Key.Enter when _mode == UiMode.Battle: EndTurn(); break;
 			case Key.Z when _mode == UiMode.Battle: UndoAction(); break;
 			case Key.Q when _mode == UiMode.Battle: _spellPage = Math.Max(0, _spellPage - 1); RequestNativeRefresh(); break;
