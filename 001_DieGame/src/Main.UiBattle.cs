@@ -385,7 +385,7 @@ public partial class Main
 			_touchIndex = finger;
 			_tablePressPoint = point;
 			_tablePressedDie = TableDieAt(point);
-			if (_tablePressedDie < 0 && TargetAt(point) is { } target && (_selectedHero >= 0 || HasSelectedAbility))
+			if (_tablePressedDie < 0 && !IsChoosingFollowUpHero && TargetAt(point) is { } target && (_selectedHero >= 0 || HasSelectedAbility))
 			{
 				_hoverTargetId = target; _previewingAction = true; RefreshForecast();
 			}
