@@ -165,6 +165,14 @@ public partial class Main
 			var more = AdventurePanel(page, "p_inspect_additional_content");
 			foreach (var lines in InspectorTextPages(new[] { ("Monster rules", recovery) })) foreach (string line in lines) MenuLiteralLabel(more, line, 12, "ink");
 		}
+		if (unit is Hero hero)
+		{
+			NativeButton(page, "p_inspect_additional_toggle", EquipmentPassive, () => { });
+			var more = AdventurePanel(page, "p_inspect_additional_content");
+			MenuLabel(more, "Next encounter", 12, "gold");
+			MenuLabel(more, "Full health next encounter if this hero finishes without falling. Equipment and promotions change the final maximum.", 12, "ink");
+			foreach (var rule in hero.CombatRules) { MenuLabel(more, CombatRuleName(rule.Rule), 12, "gold"); MenuLiteralLabel(more, CombatRuleDescription(rule.Rule), 12, "ink"); }
+		}
 		NativeButton(page, "p_overlay_close", "Close", CloseNativeOverlay);
 	}
 
