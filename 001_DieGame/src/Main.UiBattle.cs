@@ -410,7 +410,7 @@ public partial class Main
 		if (releaseTarget != null && (_selectedHero >= 0 || HasSelectedAbility)) { UseSelectedOn(releaseTarget); return; }
 		if (BattleButtonAt(point) is { } button && _nativeActions.TryGetValue(button, out var press)) { press(); return; }
 		foreach (var hit in _battleStatusHits)
-			if (hit.Rect.HasPoint(point)) { ShowNativeDetails(hit.Status.Name + " " + hit.Status.Value, hit.Status.Description, UiIconTexture(hit.Status.Icon)); return; }
+			if (hit.Rect.HasPoint(point)) { ShowNativeDetails(hit.Status.Name + " " + hit.Status.Value, hit.Status.Description, StatusIconTexture(hit.Status)); return; }
 		int enemy = _enemies.FindIndex(member => IsEnemyVisible(_enemies.IndexOf(member)) && EnemyRect(_enemies.IndexOf(member)).HasPoint(point));
 		if (enemy >= 0) { if (_enemies[enemy].Traits?.Rules?.Boss != null) ShowBossDetails(_enemies[enemy]); else ShowNativeInspector(_enemies[enemy]); }
 	}
@@ -530,6 +530,8 @@ public partial class Main
 		{
 			var chip = new Rect2(rect.Position.X + 4 + index * 26, rect.End.Y - 42, 24, 24);
 			DrawRect(chip, new Color(.2f, .2f, .28f));
+			var icon = StatusIconTexture(statuses[index]);
+			DrawTextureRectRegion(icon, chip.Grow(-3), new Rect2(Vector2.Zero, icon.GetSize()));
 			_battleStatusHits.Add(new BattleStatusHit(chip, unit, statuses[index]));
 		}
 	}
@@ -551,6 +553,9 @@ public partial class Main
 		AddArchetypeStatuses(unit, unit.Statuses.ToDictionary(entry => entry.Key, entry => forecast?.GetValueOrDefault(entry.Key) ?? entry.Value), result);
 		return result;
 	}
+
+	/// <summary>The counter and relay statuses have their own archetype icons; the others use their status icon.</summary>
+	private Texture2D StatusIconTexture(BattleStatusValue status) => UiIconTexture(status.Key is "counterattack" or "relay" ? "archetype_" + status.Key : status.Icon);
 
 	private static string VisualIconName(string key) => string.Join(" ", key.Split('_').Select((part, index) => index == 0 && part.Length > 0 ? char.ToUpperInvariant(part[0]) + part[1..] : part));
 
