@@ -315,6 +315,8 @@ public partial class Main
 	private void RefreshForecast()
 	{
 		if (_battle == null) { _forecast = null; return; }
+		// A follow-up armed while its equipment provider falls is withdrawn with the ability.
+		if (_followUp && !BattleAbilities.Any(ability => ability.EquipmentFollowUp)) ClearFollowUpSelection();
 		_forecast = _previewingAction && _hoverTargetId != null ? PreviewSelected(_hoverTargetId) : _battle.PreviewTurn();
 		_affectedTargetIds.Clear();
 		if (_previewingAction && _forecast != null)
@@ -547,7 +549,12 @@ public partial class Main
 			int live = unit.Statuses.TryGetValue(key, out var value) ? value : 0;
 			int shown = forecast != null ? forecast.GetValueOrDefault(key) : live;
 			if (shown <= 0 && live <= 0) continue;
-			string description = UiText(VisualIconName(key)) + ": " + UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == key)?.Description ?? "");
+			string description = key switch
+			{
+				"poison" => UiText("Poison persists for this battle; at round end it deals damage after regeneration is offset."),
+				"regeneration" => UiText("At round end, regeneration heals after poison is offset, then decreases by 1."),
+				_ => UiText(VisualIconName(key)) + ": " + UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == key)?.Description ?? "")
+			};
 			result.Add(new BattleStatusValue(key, key, UiText(VisualIconName(key)), shown, live, description, UiText("This round")));
 		}
 		AddArchetypeStatuses(unit, unit.Statuses.ToDictionary(entry => entry.Key, entry => forecast?.GetValueOrDefault(entry.Key) ?? entry.Value), result);
