@@ -227,7 +227,7 @@ public partial class Main : Node2D
             bool offensiveStep = net > 0
                 && _forecast != null
                 && _battle != null
-                && _battle.State.Phase is DieCore.Combat.CombatPhase.PlayerTurn
+                && _battle.State.Phase is DieCore.Combat.CombatPhase.Rolling or DieCore.Combat.CombatPhase.PlayerTurn
                     or DieCore.Combat.CombatPhase.EnemyTurn;
             // Sums health damage plus execution health lost from status-sourced damage against
             // this unit in the forecast enemy events. It is null when no poison damage is expected
