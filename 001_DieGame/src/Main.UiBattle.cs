@@ -548,7 +548,7 @@ public partial class Main
 		{
 			int live = unit.Statuses.TryGetValue(key, out var value) ? value : 0;
 			int shown = forecast != null ? forecast.GetValueOrDefault(key) : live;
-			if (shown <= 0 && live <= 0) continue;
+			if (shown <= 0 && (forecast != null || live <= 0)) continue;
 			string description = key switch
 			{
 				"poison" => UiText("Poison persists for this battle; at round end it deals damage after regeneration is offset."),
