@@ -412,7 +412,7 @@ public partial class Main
 		if (releaseTarget != null && (_selectedHero >= 0 || HasSelectedAbility)) { UseSelectedOn(releaseTarget); return; }
 		if (BattleButtonAt(point) is { } button && _nativeActions.TryGetValue(button, out var press)) { press(); return; }
 		foreach (var hit in _battleStatusHits)
-			if (hit.Rect.HasPoint(point)) { ShowNativeDetails(hit.Status.Name + " " + hit.Status.Value, hit.Status.Description, StatusIconTexture(hit.Status)); return; }
+			if (hit.Rect.HasPoint(point)) { ShowNativeDetails(hit.Status.Name, hit.Status.Name + " " + hit.Status.Value + "\n" + hit.Status.Description, StatusIconTexture(hit.Status)); return; }
 		int enemy = _enemies.FindIndex(member => IsEnemyVisible(_enemies.IndexOf(member)) && EnemyRect(_enemies.IndexOf(member)).HasPoint(point));
 		if (enemy >= 0) { if (_enemies[enemy].Traits?.Rules?.Boss != null) ShowBossDetails(_enemies[enemy]); else ShowNativeInspector(_enemies[enemy]); }
 	}
