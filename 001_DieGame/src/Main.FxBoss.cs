@@ -309,7 +309,6 @@ public partial class Main
         {
             var hero = catalog.Heroes[i % catalog.Heroes.Count].CreateHero($"fx_hero_{i}");
             if (i < faces.Length) hero.Die.ReplaceDefinition(new DieDefinition($"fx_hero_die_{i}", Enumerable.Repeat(faces[i], 6)));
-            if (includeShield) hero.AddShield(3);
             return hero;
         }).ToList();
         var enemies = new List<Enemy> { new("fx_boss_0", definition.Name, definition.MaxHealth, new Die.Core.Dice.Die(new DieDefinition(definition.Id, definition.Faces)), new EnemyTraits(rules: definition.Rules)) };

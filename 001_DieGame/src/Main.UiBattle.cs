@@ -557,6 +557,9 @@ public partial class Main
 			};
 			result.Add(new BattleStatusValue(key, key, UiText(VisualIconName(key)), shown, live, description, UiText("This round")));
 		}
+		// Shield shows what the table presents, so a boss impact still being played keeps its pre-impact shield.
+		if (PresentedVitals(unit).Shield is > 0 and var shield)
+			result.Add(new BattleStatusValue("shield", "shield", UiText("Shield"), shield, unit.Shield, UiText("Shield absorbs damage until the round ends."), UiText("This round")));
 		AddArchetypeStatuses(unit, unit.Statuses.ToDictionary(entry => entry.Key, entry => forecast?.GetValueOrDefault(entry.Key) ?? entry.Value), result);
 		return result;
 	}
