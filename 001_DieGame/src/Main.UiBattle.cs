@@ -273,6 +273,8 @@ public partial class Main
 		_enemyPage = _spellPage = 0;
 		_battleFocus = null;
 		_hoverHint = "";
+		// A page built for another screen would still cover the table and take its clicks.
+		if (_mode == UiMode.Battle && _nativeRoot?.MouseFilter == Control.MouseFilterEnum.Stop) RebuildNativeUi();
 		if (redraw) RequestNativeRefresh();
 	}
 
@@ -316,6 +318,8 @@ public partial class Main
 	private void RefreshForecast()
 	{
 		if (_battle == null) { _forecast = null; return; }
+		// A follow-up armed while its equipment provider falls is withdrawn with the ability.
+		if (_followUp && !BattleAbilities.Any(ability => ability.EquipmentFollowUp)) ClearFollowUpSelection();
 		_forecast = _previewingAction && _hoverTargetId != null ? PreviewSelected(_hoverTargetId) : _battle.PreviewTurn();
 		_affectedTargetIds.Clear();
 		if (_previewingAction && _forecast != null)
@@ -386,7 +390,7 @@ public partial class Main
 			_touchIndex = finger;
 			_tablePressPoint = point;
 			_tablePressedDie = TableDieAt(point);
-			if (_tablePressedDie < 0 && TargetAt(point) is { } target && (_selectedHero >= 0 || HasSelectedAbility))
+			if (_tablePressedDie < 0 && !IsChoosingFollowUpHero && TargetAt(point) is { } target && (_selectedHero >= 0 || HasSelectedAbility))
 			{
 				_hoverTargetId = target; _previewingAction = true; RefreshForecast();
 			}
@@ -411,7 +415,7 @@ public partial class Main
 		if (releaseTarget != null && (_selectedHero >= 0 || HasSelectedAbility)) { UseSelectedOn(releaseTarget); return; }
 		if (BattleButtonAt(point) is { } button && _nativeActions.TryGetValue(button, out var press)) { press(); return; }
 		foreach (var hit in _battleStatusHits)
-			if (hit.Rect.HasPoint(point)) { ShowNativeDetails(hit.Status.Name + " " + hit.Status.Value, hit.Status.Description, UiIconTexture(hit.Status.Icon)); return; }
+			if (hit.Rect.HasPoint(point)) { ShowNativeDetails(hit.Status.Name, hit.Status.Name + " " + hit.Status.Value + "\n" + hit.Status.Description, StatusIconTexture(hit.Status)); return; }
 		int enemy = _enemies.FindIndex(member => IsEnemyVisible(_enemies.IndexOf(member)) && EnemyRect(_enemies.IndexOf(member)).HasPoint(point));
 		if (enemy >= 0) { if (_enemies[enemy].Traits?.Rules?.Boss != null) ShowBossDetails(_enemies[enemy]); else ShowNativeInspector(_enemies[enemy]); }
 	}
@@ -531,6 +535,8 @@ public partial class Main
 		{
 			var chip = new Rect2(rect.Position.X + 4 + index * 26, rect.End.Y - 42, 24, 24);
 			DrawRect(chip, new Color(.2f, .2f, .28f));
+			var icon = StatusIconTexture(statuses[index]);
+			DrawTextureRectRegion(icon, chip.Grow(-3), new Rect2(Vector2.Zero, icon.GetSize()));
 			_battleStatusHits.Add(new BattleStatusHit(chip, unit, statuses[index]));
 		}
 	}
@@ -545,13 +551,24 @@ public partial class Main
 		{
 			int live = unit.Statuses.TryGetValue(key, out var value) ? value : 0;
 			int shown = forecast != null ? forecast.GetValueOrDefault(key) : live;
-			if (shown <= 0 && live <= 0) continue;
-			string description = UiText(VisualIconName(key)) + ": " + UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == key)?.Description ?? "");
+			if (shown <= 0 && (forecast != null || live <= 0)) continue;
+			string description = key switch
+			{
+				"poison" => UiText("Poison persists for this battle; at round end it deals damage after regeneration is offset."),
+				"regeneration" => UiText("At round end, regeneration heals after poison is offset, then decreases by 1."),
+				_ => UiText(VisualIconName(key)) + ": " + UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == key)?.Description ?? "")
+			};
 			result.Add(new BattleStatusValue(key, key, UiText(VisualIconName(key)), shown, live, description, UiText("This round")));
 		}
+		// Shield shows what the table presents, so a boss impact still being played keeps its pre-impact shield.
+		if (PresentedVitals(unit).Shield is > 0 and var shield)
+			result.Add(new BattleStatusValue("shield", "shield", UiText("Shield"), shield, unit.Shield, UiText("Shield absorbs damage until the round ends."), UiText("This round")));
 		AddArchetypeStatuses(unit, unit.Statuses.ToDictionary(entry => entry.Key, entry => forecast?.GetValueOrDefault(entry.Key) ?? entry.Value), result);
 		return result;
 	}
+
+	/// <summary>The counter and relay statuses have their own archetype icons; the others use their status icon.</summary>
+	private Texture2D StatusIconTexture(BattleStatusValue status) => UiIconTexture(status.Key is "counterattack" or "relay" ? "archetype_" + status.Key : status.Icon);
 
 	private static string VisualIconName(string key) => string.Join(" ", key.Split('_').Select((part, index) => index == 0 && part.Length > 0 ? char.ToUpperInvariant(part[0]) + part[1..] : part));
 

@@ -129,6 +129,7 @@ public partial class Main
 		MenuLabel(parent, item.Description, 14, "muted");
 		if (item.BattleRules is { Length: > 0 } rules)
 			MenuLiteralLabel(parent, UiFormat(EquipmentAbilitiesFormat, string.Join(", ", rules.Select(rule => UiText(CombatRuleName(rule))))), 12, "gold");
+		if (item.BattleRules is { Length: > 0 }) foreach (var rule in item.BattleRules) MenuLiteralLabel(parent, CombatRuleDescription(rule), 12, "muted");
 	}
 
 	private string ItemName(ContentCatalog catalog, EquippedCombatRule rule) => UiText(catalog.Items.FirstOrDefault(item => item.Id == rule.ItemId)?.Name ?? CombatRuleName(rule.Rule));
@@ -163,6 +164,14 @@ public partial class Main
 			NativeButton(page, "p_inspect_additional_toggle", "Monster rules", () => { });
 			var more = AdventurePanel(page, "p_inspect_additional_content");
 			foreach (var lines in InspectorTextPages(new[] { ("Monster rules", recovery) })) foreach (string line in lines) MenuLiteralLabel(more, line, 12, "ink");
+		}
+		if (unit is Hero hero)
+		{
+			NativeButton(page, "p_inspect_additional_toggle", EquipmentPassive, () => { });
+			var more = AdventurePanel(page, "p_inspect_additional_content");
+			MenuLabel(more, "Next encounter", 12, "gold");
+			MenuLabel(more, "Full health next encounter if this hero finishes without falling. Equipment and promotions change the final maximum.", 12, "ink");
+			foreach (var rule in hero.CombatRules) { MenuLabel(more, CombatRuleName(rule.Rule), 12, "gold"); MenuLiteralLabel(more, CombatRuleDescription(rule.Rule), 12, "ink"); }
 		}
 		NativeButton(page, "p_overlay_close", "Close", CloseNativeOverlay);
 	}
