@@ -46,11 +46,13 @@ public partial class Main
 		float top = size.Y * .58f, height = size.Y * .32f / rows, width = size.X * .9f / HeroColumns;
 		return new Rect2(size.X * .05f + column * width + 3, top + row * height + 2, width - 6, height - 4);
 	}
+	/// <summary>A hero's die rests in the tray above its owner's column (a raid's second row in the tray's lower half).</summary>
 	private Rect2 DieRect(int index)
 	{
-		var card = HeroTargetRect(index);
-		float side = Math.Min(card.Size.Y * .5f, card.Size.X * .4f);
-		return new Rect2(card.Position + new Vector2(card.Size.X - side - 4, 4), new Vector2(side, side));
+		var tray = DiceTrayRect();
+		int rows = _heroes.Count > 5 ? 2 : 1, row = index / HeroColumns;
+		float rowHeight = tray.Size.Y / rows, side = Math.Min(rowHeight - 10, tray.Size.X / HeroColumns * .45f);
+		return new Rect2(HeroTargetRect(index).GetCenter().X - side / 2, tray.Position.Y + row * rowHeight + (rowHeight - side) / 2, side, side);
 	}
 	private Rect2 TableDieTouchRect(int index) => DieRect(index).Grow(Math.Min(4f, DieRect(index).Size.X * .08f));
 	private Rect2 TableRestingDieRect(int index) => DieRect(index);
@@ -156,13 +158,21 @@ public partial class Main
 		CaptureCombatEvents();
 		SyncEnemies();
 		_diceTray.SetActive(true);
-		_diceViewport.Size = new Vector2I((int)DiceTrayRect().Size.X, (int)DiceTrayRect().Size.Y);
+		ResizeDiceTray();
 		_diceTray.Synchronize(TrayDice());
 		var rolledIds = _battle.LastEvents.OfType<DieRolledEvent>().Select(roll => roll.OwnerId).ToArray();
 		if (rolledIds.Length > 0 && !_menuReducedMotion) _diceTray.Roll(rolledIds);
 		RefreshForecast();
 		CheckBattleEnd();
 		RequestNativeRefresh();
+	}
+
+	/// <summary>The tray's viewport covers the tray rect; each die docks at its DieRect (a no-op while nothing changed).</summary>
+	private void ResizeDiceTray()
+	{
+		var tray = DiceTrayRect();
+		var anchors = Enumerable.Range(0, _heroes.Count).Select(index => (DieRect(index).GetCenter() - tray.Position) / tray.Size).ToArray();
+		_diceTray.Resize(new Vector2I((int)tray.Size.X, (int)tray.Size.Y), anchors, _heroes.Count > 0 ? DieRect(0).Size.Y / tray.Size.Y : .5f);
 	}
 
 	private void CheckBattleEnd()
@@ -188,6 +198,7 @@ public partial class Main
 	private void TickBattleTable(float delta)
 	{
 		if (_mode != UiMode.Battle || _battle == null) return;
+		ResizeDiceTray();
 		_trayWasAnimating = _diceTray.IsAnimating;
 		if (_enemyTurnPresentationPending)
 		{
