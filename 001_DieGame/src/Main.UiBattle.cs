@@ -25,7 +25,7 @@ public partial class Main
 	private float _enemyTurnPresentationRemaining;
 	private bool? _battleResult;
 	private int? _touchIndex;
-	private Vector2 _tablePressPoint;
+	private Vector2 _tablePressPoint, _tableHoverPoint = new(-1, -1);
 	private BattleFocusEntry? _battleFocus;
 	private readonly Queue<Action> PresentationQueue = new();
 
@@ -373,6 +373,7 @@ public partial class Main
 
 	private void HandleTableInput(InputEvent @event)
 	{
+		if (@event is InputEventMouseMotion pointer) _tableHoverPoint = ToCanvas(pointer.Position);
 		if (_enemyTurnPresentationPending || _battleResult != null) return;
 		switch (@event)
 		{
@@ -380,6 +381,7 @@ public partial class Main
 			case InputEventMouseButton { ButtonIndex: MouseButton.Left } button: TablePointer(ToCanvas(button.Position), button.Pressed, null); break;
 			case InputEventScreenTouch touch when _touchIndex == null || _touchIndex == touch.Index: TablePointer(ToCanvas(touch.Position), touch.Pressed && !touch.Canceled, touch.Index); break;
 			case InputEventMouseMotion motion when _tablePressed: TableDrag(ToCanvas(motion.Position)); break;
+			case InputEventMouseMotion motion when _selectedHero >= 0 || HasSelectedAbility: TableHover(ToCanvas(motion.Position)); break;
 			case InputEventScreenDrag drag when _tablePressed && drag.Index == _touchIndex: TableDrag(ToCanvas(drag.Position)); break;
 		}
 	}
@@ -435,6 +437,14 @@ public partial class Main
 		}
 		_hoverTargetId = TargetAt(point);
 		_previewingAction = _hoverTargetId != null && _battle.GetValidTargetIds(_heroes[_selectedHero].Id).Contains(_hoverTargetId);
+		RefreshForecast();
+	}
+
+	/// <summary>With a die or an ability selected, pointing at a legal target previews the action on it.</summary>
+	private void TableHover(Vector2 point)
+	{
+		_hoverTargetId = TargetAt(point);
+		_previewingAction = _hoverTargetId != null && (_selectedHero < 0 || _battle.GetValidTargetIds(_heroes[_selectedHero].Id).Contains(_hoverTargetId));
 		RefreshForecast();
 	}
 
@@ -522,6 +532,17 @@ public partial class Main
 		for (int index = 0; index < _heroes.Count; index++) DrawCombatant(_heroes[index], HeroTargetRect(index));
 		for (int index = 0; index < _enemies.Count; index++) if (IsEnemyVisible(index)) DrawCombatant(_enemies[index], EnemyRect(index));
 		DrawArchetypeFeedback(this);
+		_hoverHint = _visualHints.LastOrDefault(hint => hint.Rect.HasPoint(_tableHoverPoint)).Text ?? "";
+	}
+
+	/// <summary>Health now and in the forecast; a changed capacity shows both bands: right after the action and after the enemy turn.</summary>
+	private string HealthBarHint(Combatant unit, int health, int maxHealth)
+	{
+		string text = "HP " + health + "/" + maxHealth;
+		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } before && before.Health != health) text += "\nHP " + health + " → " + before.Health;
+		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } action && action.MaxHealth != maxHealth) text += "\nMaximum HP " + maxHealth + " → " + action.MaxHealth;
+		if (_forecast?.AfterEnemyTurn.GetValueOrDefault(unit.Id) is { } after && after.MaxHealth != maxHealth) text += "\nMaximum HP " + maxHealth + " → " + after.MaxHealth + " after the enemy turn";
+		return text;
 	}
 
 	private void DrawCombatant(Combatant unit, Rect2 rect)
@@ -532,6 +553,7 @@ public partial class Main
 		DrawRect(new Rect2(rect.Position.X + 4, rect.End.Y - 14, (rect.Size.X - 8) * share, 10), new Color("58c46a"));
 		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } forecast && forecast.Health != vitals.Health)
 			DrawRect(new Rect2(rect.Position.X + 4, rect.End.Y - 18, (rect.Size.X - 8) * Math.Clamp(forecast.Health / (float)Math.Max(1, forecast.MaxHealth), 0, 1), 3), new Color("e0c04a"));
+		_visualHints.Add((new Rect2(rect.Position.X + 4, rect.End.Y - 14, rect.Size.X - 8, 10), HealthBarHint(unit, vitals.Health, vitals.MaxHealth)));
 		var statuses = BattleStatusValues(unit);
 		for (int index = 0; index < statuses.Count; index++)
 		{
