@@ -37,6 +37,7 @@ public partial class Main
             if (index < faces.Length)
                 hero.Die.ReplaceDefinition(new DieDefinition($"keyword_die_{index}", faces[index]));
             if (heroHealth is int health && hero.Health > health) hero.TakeDamage(hero.Health - health);
+            else if (heroHealth is int raised) { hero.MaxHealth = Math.Max(hero.MaxHealth, raised); hero.Health = raised; }
             _heroes.Add(hero);
         }
         _run = new RunState(762047, _heroes, _catalog, 20, null, RunMode.Practice);
