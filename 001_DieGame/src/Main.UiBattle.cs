@@ -324,7 +324,9 @@ public partial class Main
 		if (_battle == null) { _forecast = null; return; }
 		_forecast = _previewingAction && _hoverTargetId != null ? PreviewSelected(_hoverTargetId) : _battle.PreviewTurn();
 		_affectedTargetIds.Clear();
-		if (_previewingAction && _forecast != null)
+		if (_previewingAction && _selectedHero >= 0 && !HasSelectedAbility && _hoverTargetId != null)
+			_affectedTargetIds.UnionWith(_battle.GetActionTargetIds(_heroes[_selectedHero].Id, _hoverTargetId));
+		else if (_previewingAction && _forecast != null)
 			foreach (var entry in _forecast.BeforeEnemyTurn)
 			{
 				var unit = _heroes.Cast<Combatant>().Concat(_enemies).FirstOrDefault(member => member.Id == entry.Key);
@@ -591,8 +593,9 @@ public partial class Main
 		string.Join(",", _enemies.Select(enemy => enemy.Id + "=" + enemy.Health + "/" + enemy.MaxHealth + "+" + enemy.Shield + (enemy.IsAlive ? "" : "X")))
 	});
 
+	/// <summary>The live rule state (statuses as they stand, not as forecast), to prove that previews change nothing.</summary>
 	private string RulePresentationSnapshot() => string.Join("\n", _heroes.Cast<Combatant>().Concat(_enemies)
-		.SelectMany(unit => BattleStatusValues(unit).Select(status => unit.Id + ":" + status.Key + ":" + status.Value + ":" + status.Description)));
+		.SelectMany(unit => BattleStatusValues(unit).Where(status => status.LiveValue > 0).Select(status => unit.Id + ":" + status.Key + ":" + status.LiveValue + ":" + status.Description)));
 
 	/// <summary>Advances every presentation clock by <paramref name="seconds"/>; true once nothing is left to present.</summary>
 	private bool SeekPresentation(PresentationHost host, float seconds)

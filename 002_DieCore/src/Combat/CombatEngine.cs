@@ -282,6 +282,9 @@ public sealed partial class CombatEngine
     public string? GetFaceUnavailableReason(string heroId) => FindHero(heroId) is { } hero ? Unavailable(hero) : "Unknown hero";
     public IEnumerable<string> GetValidTargetIds(string heroId) =>
         FindHero(heroId) is { } hero && Unavailable(hero, false) == null ? ValidTargets(hero, hero.Die.CurrentFace!) : [];
+    /// <summary>Whom the hero's current face reaches when used on the target (its shape's full scope).</summary>
+    public IReadOnlyList<string> GetActionTargetIds(string heroId, string? targetId) =>
+        FindHero(heroId) is { Die.CurrentFace: { } face } hero && TargetFits(hero, face, targetId) ? Targets(hero, face, targetId).Select(unit => unit.Id).ToList() : [];
     public int GetIntentValue(string enemyId) => FindEnemy(enemyId) is { } enemy ? IntentValue(enemy) : 0;
     public IReadOnlyList<string> GetIntentTargetIds(string enemyId) =>
         FindEnemy(enemyId) is { IsAlive: true, Intent: { } face } enemy ? IntentTargets(enemy, face).Select(unit => unit.Id).ToList() : [];
