@@ -201,7 +201,7 @@ public partial class Main
 	{
 		HealthCellKind.Invulnerable => "Invulnerable body: at " + cell.Health + " health it ignores damage.",
 		HealthCellKind.Shatter => "Health cell: at " + cell.Health + " health the rest shatters.",
-		HealthCellKind.SpawnCells => "Spawn cells: at " + cell.Health + " health " + UiText("Stun") + ", then Summon 1 " + SummonRuleName(cell.SummonRule) + ".",
+		HealthCellKind.SpawnCells => "Spawn cells: at " + cell.Health + " health Stun, then Summon 1 " + SummonRuleName(cell.SummonRule) + ".",
 		_ => "Health cell: at " + cell.Health + " health it triggers" + (cell.Threshold > 0 ? " (Delayed threshold " + cell.Threshold + ")" : "") + "."
 	};
 
