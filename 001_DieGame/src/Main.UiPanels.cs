@@ -142,7 +142,8 @@ public partial class Main
 		if (unit is Enemy enemy) AddEnemyExplanations(enemy, lines, enemy.Die.Definition.Faces);
 		_inspectRecovery = string.Join("\n", lines.Select(line => UiText(line.Label) + ": " + UiText(line.Text)));
 		// The rule text the inspector explains: the unit's statuses and its monster rules.
-		_nativeDetailText = string.Join("\n", BattleStatusValues(unit).Select(status => status.Name + " " + status.Value + ": " + status.Description).Append(_inspectRecovery).Where(line => line.Length > 0));
+		string intent = unit is Enemy { IsAlive: true, Intent: { } face } foe && _battle != null ? UiText("Intent") + ": " + FullFace(face with { Value = _battle.GetIntentValue(foe.Id) }) : "";
+		_nativeDetailText = string.Join("\n", BattleStatusValues(unit).Select(status => status.Name + " " + status.Value + ": " + status.Description).Append(intent).Append(_inspectRecovery).Where(line => line.Length > 0));
 		RebuildNativeUi();
 	}
 
