@@ -213,7 +213,7 @@ public partial class Main
 	// ---- commands ----
 	private bool CanTableReroll => _battle != null && !_enemyTurnPresentationPending && _battleResult == null
 		&& _battle.State.RerollsRemaining > 0 && !_diceTray.IsAnimating
-		&& _battle.State.Phase is CombatPhase.Rolling or CombatPhase.PlayerRolling or CombatPhase.ChooseDice
+		&& _battle.State.Phase is CombatPhase.Rolling or CombatPhase.PlayerRolling or CombatPhase.ChooseDice or CombatPhase.Actions
 		&& _heroes.Any(hero => hero.IsAlive && !hero.Die.IsLocked && !_battle.IsDieUsed(hero.Id) && !_battle.IsExerted(hero.Id));
 
 	private void TableReroll()
@@ -413,7 +413,7 @@ public partial class Main
 			_previewingAction = false;
 			_hoverTargetId = null;
 			if (releaseTarget != null && (dragged ? die >= 0 : true)) { if (dragged) _selectedHero = die; UseSelectedOn(releaseTarget); }
-			else RefreshForecast();
+			else { if (dragged) _selectedHero = -1; RefreshForecast(); }
 			return;
 		}
 		if (die >= 0) { TapDie(die); return; }
