@@ -381,6 +381,7 @@ public partial class Main
 		{
 			case InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: false } right: InspectAt(ToCanvas(right.Position)); break;
 			case InputEventMouseButton { ButtonIndex: MouseButton.Left } button: TablePointer(ToCanvas(button.Position), button.Pressed, null); break;
+			case InputEventScreenTouch { Canceled: true } touch when _touchIndex == touch.Index: CancelTableSelection(); break;
 			case InputEventScreenTouch touch when _touchIndex == null || _touchIndex == touch.Index: TablePointer(ToCanvas(touch.Position), touch.Pressed && !touch.Canceled, touch.Index); break;
 			case InputEventMouseMotion motion when _tablePressed: TableDrag(ToCanvas(motion.Position)); break;
 			case InputEventMouseMotion motion when _selectedHero >= 0 || HasSelectedAbility: TableHover(ToCanvas(motion.Position)); break;
@@ -402,6 +403,8 @@ public partial class Main
 			}
 			return;
 		}
+		// A release ends only a gesture the table saw begin (Escape or a cancel has already ended it).
+		if (!_tablePressed) return;
 		bool dragged = _tableDragging;
 		int die = _tablePressedDie;
 		_tablePressed = _tableDragging = false;
@@ -489,7 +492,8 @@ public partial class Main
 		_battleCommandLabels.Clear();
 		if (_battle == null) return;
 		var layer = new Control { Name = "p_battle", MouseFilter = Control.MouseFilterEnum.Ignore };
-		_nativeRoot.AddChild(layer);
+		layer.Size = TableSize;
+		_battleRoot.AddChild(layer);
 		Button Place(string key, string name, string text, Rect2 rect, Action action, bool disabled = false)
 		{
 			var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, Position = rect.Position, CustomMinimumSize = rect.Size };

@@ -13,6 +13,7 @@ namespace Die.Game;
 public partial class Main
 {
 	private PanelContainer _nativeRoot;
+	private Control _battleRoot;
 	private Control _menuRoot, _adventureRoot;
 	private ScrollContainer _nativeScroll, _menuScroll;
 	private bool _nativeRefreshQueued;
@@ -30,6 +31,9 @@ public partial class Main
 
 	private void BuildNativeUi()
 	{
+		// The battle's commands sit on the board itself, below the native pages and overlays.
+		_battleRoot = new Control { Name = "battle_root", MouseFilter = Control.MouseFilterEnum.Ignore };
+		AddChild(_battleRoot);
 		_nativeRoot = new PanelContainer { Name = "native_root", MouseFilter = Control.MouseFilterEnum.Ignore };
 		AddChild(_nativeRoot);
 	}
@@ -42,6 +46,7 @@ public partial class Main
 		if (_nativeRoot == null) return;
 		_nativeRefreshQueued = false;
 		foreach (var child in _nativeRoot.GetChildren()) { _nativeRoot.RemoveChild(child); child.QueueFree(); }
+		foreach (var child in _battleRoot.GetChildren()) { _battleRoot.RemoveChild(child); child.QueueFree(); }
 		_nativeActions.Clear();
 		_nativeScroll = null;
 		_menuRoot = _adventureRoot = null;
@@ -61,7 +66,7 @@ public partial class Main
 		switch (_mode)
 		{
 			case UiMode.Menu: case UiMode.Pause: BuildMenu(); break;
-			case UiMode.Battle: BuildBattleControls(); break;
+			case UiMode.Battle: _nativeRoot.Visible = false; BuildBattleControls(); break;
 			case UiMode.History: BuildHistory(); break;
 			default: BuildAdventurePage(); break;
 		}
