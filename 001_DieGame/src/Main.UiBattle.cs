@@ -205,7 +205,7 @@ public partial class Main
 			_enemyTurnPresentationRemaining -= delta;
 			if (_enemyTurnPresentationRemaining > 0 || _diceTray.IsAnimating) return;
 			_enemyTurnPresentationPending = false;
-			if (_battleResult == null) { _battle.StartRound(); AfterBattleCommand(true); SaveGame(false); }
+			if (_battleResult == null) { AfterBattleCommand(true); SaveGame(false); }
 		}
 		if (_battleResult != null && !_enemyTurnPresentationPending && !_diceTray.IsAnimating) FinishBattle();
 	}
@@ -231,6 +231,8 @@ public partial class Main
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
+		// The next round begins at once; its dice are thrown when the enemy turn's presentation ends.
+		if (_battleResult == null) _battle.StartRound();
 		_enemyTurnPresentationPending = true;
 		_enemyTurnPresentationRemaining = _menuReducedMotion ? 0 : EnemyTurnPresentationSeconds;
 		_message = "Enemy attacks resolving…";

@@ -85,17 +85,20 @@ public partial class Main
 
 	private void HandleKey(Key key)
 	{
+		// The table's shortcuts reach it only while no overlay (help, details, inspector) covers it.
+		bool table = _mode == UiMode.Battle && !_help && _nativeDetailTitle == null && _inspected == null && _nativeBossDetails == null;
 		switch (key)
 		{
 			case Key.Escape: RequestPlatformBack("key"); break;
+			case Key.F1: _help = true; RebuildNativeUi(); break;
 			case Key.F5 when _run != null: SaveGame(false); break;
 			case Key.F9: LoadGame(); if (_run != null) ResumeOrCreateRun(); break;
-			case Key.R when _mode == UiMode.Battle: TableReroll(); break;
-			case Key.Enter when _mode == UiMode.Battle: EndTurn(); break;
-			case Key.Z when _mode == UiMode.Battle: UndoAction(); break;
-			case Key.Q when _mode == UiMode.Battle: _spellPage = Math.Max(0, _spellPage - 1); RequestNativeRefresh(); break;
-			case Key.E when _mode == UiMode.Battle: _spellPage = Math.Min(Math.Max(0, (BattleAbilities.Count - 1) / 5), _spellPage + 1); RequestNativeRefresh(); break;
-			case >= Key.Key1 and <= Key.Key5 when _mode == UiMode.Battle:
+			case Key.R when table: TableReroll(); break;
+			case Key.Enter or Key.Space when table: EndTurn(); break;
+			case Key.Z when table: UndoAction(); break;
+			case Key.Q when table: _spellPage = Math.Max(0, _spellPage - 1); RequestNativeRefresh(); break;
+			case Key.E when table: _spellPage = Math.Min(Math.Max(0, (BattleAbilities.Count - 1) / 5), _spellPage + 1); RequestNativeRefresh(); break;
+			case >= Key.Key1 and <= Key.Key5 when table:
 				int index = _spellPage * 5 + (int)(key - Key.Key1);
 				if (index < BattleAbilities.Count) SelectAbility(index);
 				break;
