@@ -499,7 +499,8 @@ public partial class Main
 		Button Place(string key, string name, string text, Rect2 rect, Action action, bool disabled = false)
 		{
 			var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, Position = rect.Position, CustomMinimumSize = rect.Size };
-			Action press = () => { _battleGuiPressed = false; action(); RequestNativeRefresh(); };
+			// Rebuilt at once, so the next press already meets the commands this one changed (a new ability page).
+			Action press = () => { _battleGuiPressed = false; action(); RebuildNativeUi(); };
 			button.Pressed += press;
 			_nativeActions[button] = press;
 			layer.AddChild(button);
