@@ -16,6 +16,8 @@ public partial class Main
 {
 	private const int EnemyPageSize = 10;
 	private const float EnemyTurnPresentationSeconds = .9f;
+	private const float LongPressSeconds = .55f;
+	private float _tableHoldSeconds;
 	private const float TableEnemyTop = -18f;
 	private const float TableRowHeight = 150f;
 	private int _enemyPage, _spellPage;
@@ -199,6 +201,15 @@ public partial class Main
 	{
 		if (_mode != UiMode.Battle || _battle == null) return;
 		ResizeDiceTray();
+		// A finger held still on a die inspects its hero instead of keeping the die.
+		if (_tablePressed && _touchIndex != null && !_tableDragging && _tablePressedDie >= 0 && (_tableHoldSeconds += delta) >= LongPressSeconds)
+		{
+			int held = _tablePressedDie;
+			_tablePressed = false;
+			_tablePressedDie = -1;
+			_touchIndex = null;
+			ShowNativeInspector(_heroes[held]);
+		}
 		_trayWasAnimating = _diceTray.IsAnimating;
 		if (_enemyTurnPresentationPending)
 		{
@@ -253,6 +264,8 @@ public partial class Main
 		else if (_tactic != null) _battle.UseTactic(_tactic, targetId);
 		else if (_selectedHero >= 0) _battle.UseFace(_heroes[_selectedHero].Id, targetId);
 		else return;
+		// A used ability returns the ability bar to its first page.
+		if (HasSelectedAbility) _spellPage = 0;
 		CancelTableSelection();
 		AfterBattleCommand();
 	}
@@ -396,6 +409,7 @@ public partial class Main
 		if (down)
 		{
 			_tablePressed = true;
+			_tableHoldSeconds = 0;
 			_touchIndex = finger;
 			_tablePressPoint = point;
 			_tablePressedDie = TableDieAt(point);
