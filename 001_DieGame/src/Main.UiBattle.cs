@@ -513,8 +513,7 @@ public partial class Main
 		Button Place(string key, string name, string text, Rect2 rect, Action action, bool disabled = false)
 		{
 			var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, Position = rect.Position, CustomMinimumSize = rect.Size };
-			// Rebuilt at once, so the next press already meets the commands this one changed (a new ability page).
-			Action press = () => { _battleGuiPressed = false; action(); RebuildNativeUi(); };
+			Action press = () => { _battleGuiPressed = false; action(); RequestNativeRefresh(); };
 			button.Pressed += press;
 			_nativeActions[button] = press;
 			layer.AddChild(button);
@@ -523,14 +522,15 @@ public partial class Main
 		}
 		var state = _battle.State;
 		Place("Reroll:0", "p_battle_reroll", UiFormat("{0} ({1})", "Reroll", state.RerollsRemaining), TableRerollRect(), TableReroll, !CanTableReroll);
-		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
+		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || _battleResult != null || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
 		var undo = TableEndRect(); undo.Position -= new Vector2(0, undo.Size.Y + 4);
 		Place("Undo:0", "p_battle_undo", "Undo", undo, UndoAction, !_battle.CanUndo);
 		var abilities = BattleAbilities;
 		for (int index = _spellPage * 5; index < Math.Min(abilities.Count, _spellPage * 5 + 5); index++)
 		{
-			int ability = index;
-			Place("Spell:" + index, "p_battle_spell_" + index, abilities[index].Name, SpellRect(index), () => SelectAbility(ability), AbilityUnavailableReason(abilities[index]) != null && !abilities[index].EquipmentFollowUp);
+			// A slot selects the ability on the page shown when it is pressed (a page turn rebuilds the bar only on the next frame).
+			int slot = index % 5;
+			Place("Spell:" + index, "p_battle_spell_" + index, abilities[index].Name, SpellRect(index), () => { if (_spellPage * 5 + slot < BattleAbilities.Count) SelectAbility(_spellPage * 5 + slot); }, AbilityUnavailableReason(abilities[index]) != null && !abilities[index].EquipmentFollowUp);
 		}
 		if (abilities.Count > 5) Place("SpellNext:0", "p_battle_spell_next", "›", SpellNextRect(), () => _spellPage = (_spellPage + 1) % ((abilities.Count + 4) / 5));
 		if (EnemyPageCount > 1)
