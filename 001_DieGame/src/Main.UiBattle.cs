@@ -16,6 +16,8 @@ public partial class Main
 {
 	private const int EnemyPageSize = 10;
 	private const float EnemyTurnPresentationSeconds = .9f;
+	private const float LongPressSeconds = .55f;
+	private float _tableHoldSeconds;
 	private const float TableEnemyTop = -18f;
 	private const float TableRowHeight = 150f;
 	private int _enemyPage, _spellPage;
@@ -25,7 +27,7 @@ public partial class Main
 	private float _enemyTurnPresentationRemaining;
 	private bool? _battleResult;
 	private int? _touchIndex;
-	private Vector2 _tablePressPoint;
+	private Vector2 _tablePressPoint, _tableHoverPoint = new(-1, -1);
 	private BattleFocusEntry? _battleFocus;
 	private readonly Queue<Action> PresentationQueue = new();
 
@@ -46,11 +48,13 @@ public partial class Main
 		float top = size.Y * .58f, height = size.Y * .32f / rows, width = size.X * .9f / HeroColumns;
 		return new Rect2(size.X * .05f + column * width + 3, top + row * height + 2, width - 6, height - 4);
 	}
+	/// <summary>A hero's die rests in the tray above its owner's column (a raid's second row in the tray's lower half).</summary>
 	private Rect2 DieRect(int index)
 	{
-		var card = HeroTargetRect(index);
-		float side = Math.Min(card.Size.Y * .5f, card.Size.X * .4f);
-		return new Rect2(card.Position + new Vector2(card.Size.X - side - 4, 4), new Vector2(side, side));
+		var tray = DiceTrayRect();
+		int rows = _heroes.Count > 5 ? 2 : 1, row = index / HeroColumns;
+		float rowHeight = tray.Size.Y / rows, side = Math.Min(rowHeight - 10, tray.Size.X / HeroColumns * .45f);
+		return new Rect2(HeroTargetRect(index).GetCenter().X - side / 2, tray.Position.Y + row * rowHeight + (rowHeight - side) / 2, side, side);
 	}
 	private Rect2 TableDieTouchRect(int index) => DieRect(index).Grow(Math.Min(4f, DieRect(index).Size.X * .08f));
 	private Rect2 TableRestingDieRect(int index) => DieRect(index);
@@ -156,13 +160,21 @@ public partial class Main
 		CaptureCombatEvents();
 		SyncEnemies();
 		_diceTray.SetActive(true);
-		_diceViewport.Size = new Vector2I((int)DiceTrayRect().Size.X, (int)DiceTrayRect().Size.Y);
+		ResizeDiceTray();
 		_diceTray.Synchronize(TrayDice());
 		var rolledIds = _battle.LastEvents.OfType<DieRolledEvent>().Select(roll => roll.OwnerId).ToArray();
 		if (rolledIds.Length > 0 && !_menuReducedMotion) _diceTray.Roll(rolledIds);
 		RefreshForecast();
 		CheckBattleEnd();
 		RequestNativeRefresh();
+	}
+
+	/// <summary>The tray's viewport covers the tray rect; each die docks at its DieRect (a no-op while nothing changed).</summary>
+	private void ResizeDiceTray()
+	{
+		var tray = DiceTrayRect();
+		var anchors = Enumerable.Range(0, _heroes.Count).Select(index => (DieRect(index).GetCenter() - tray.Position) / tray.Size).ToArray();
+		_diceTray.Resize(new Vector2I((int)tray.Size.X, (int)tray.Size.Y), anchors, _heroes.Count > 0 ? DieRect(0).Size.Y / tray.Size.Y : .5f);
 	}
 
 	private void CheckBattleEnd()
@@ -189,13 +201,23 @@ public partial class Main
 	private void TickBattleTable(float delta)
 	{
 		if (_mode != UiMode.Battle || _battle == null) return;
+		ResizeDiceTray();
+		// A finger held still on a die inspects its hero instead of keeping the die.
+		if (_tablePressed && _touchIndex != null && !_tableDragging && _tablePressedDie >= 0 && (_tableHoldSeconds += delta) >= LongPressSeconds)
+		{
+			int held = _tablePressedDie;
+			_tablePressed = false;
+			_tablePressedDie = -1;
+			_touchIndex = null;
+			ShowNativeInspector(_heroes[held]);
+		}
 		_trayWasAnimating = _diceTray.IsAnimating;
 		if (_enemyTurnPresentationPending)
 		{
 			_enemyTurnPresentationRemaining -= delta;
 			if (_enemyTurnPresentationRemaining > 0 || _diceTray.IsAnimating) return;
 			_enemyTurnPresentationPending = false;
-			if (_battleResult == null) { _battle.StartRound(); AfterBattleCommand(true); SaveGame(false); }
+			if (_battleResult == null) { AfterBattleCommand(true); SaveGame(false); }
 		}
 		if (_battleResult != null && !_enemyTurnPresentationPending && !_diceTray.IsAnimating) FinishBattle();
 	}
@@ -203,7 +225,7 @@ public partial class Main
 	// ---- commands ----
 	private bool CanTableReroll => _battle != null && !_enemyTurnPresentationPending && _battleResult == null
 		&& _battle.State.RerollsRemaining > 0 && !_diceTray.IsAnimating
-		&& _battle.State.Phase is CombatPhase.Rolling or CombatPhase.PlayerRolling or CombatPhase.ChooseDice
+		&& _battle.State.Phase is CombatPhase.Rolling or CombatPhase.PlayerRolling or CombatPhase.ChooseDice or CombatPhase.Actions
 		&& _heroes.Any(hero => hero.IsAlive && !hero.Die.IsLocked && !_battle.IsDieUsed(hero.Id) && !_battle.IsExerted(hero.Id));
 
 	private void TableReroll()
@@ -224,6 +246,8 @@ public partial class Main
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
+		// The next round begins at once; its dice are thrown when the enemy turn's presentation ends.
+		if (_battleResult == null) _battle.StartRound();
 		_enemyTurnPresentationPending = true;
 		// A battle already won has no enemy turn to show.
 		_enemyTurnPresentationRemaining = _menuReducedMotion || _battleResult == true ? 0 : EnemyTurnPresentationSeconds;
@@ -245,6 +269,8 @@ public partial class Main
 		else if (_tactic != null) _battle.UseTactic(_tactic, targetId);
 		else if (_selectedHero >= 0) _battle.UseFace(_heroes[_selectedHero].Id, targetId);
 		else return;
+		// A used ability returns the ability bar to its first page.
+		if (HasSelectedAbility) _spellPage = 0;
 		CancelTableSelection();
 		AfterBattleCommand();
 	}
@@ -322,7 +348,9 @@ public partial class Main
 		if (_followUp && !BattleAbilities.Any(ability => ability.EquipmentFollowUp)) ClearFollowUpSelection();
 		_forecast = _previewingAction && _hoverTargetId != null ? PreviewSelected(_hoverTargetId) : _battle.PreviewTurn();
 		_affectedTargetIds.Clear();
-		if (_previewingAction && _forecast != null)
+		if (_previewingAction && _selectedHero >= 0 && !HasSelectedAbility && _hoverTargetId != null)
+			_affectedTargetIds.UnionWith(_battle.GetActionTargetIds(_heroes[_selectedHero].Id, _hoverTargetId));
+		else if (_previewingAction && _forecast != null)
 			foreach (var entry in _forecast.BeforeEnemyTurn)
 			{
 				var unit = _heroes.Cast<Combatant>().Concat(_enemies).FirstOrDefault(member => member.Id == entry.Key);
@@ -371,13 +399,16 @@ public partial class Main
 
 	private void HandleTableInput(InputEvent @event)
 	{
+		if (@event is InputEventMouseMotion pointer) _tableHoverPoint = ToCanvas(pointer.Position);
 		if (_enemyTurnPresentationPending || _battleResult != null) return;
 		switch (@event)
 		{
 			case InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: false } right: InspectAt(ToCanvas(right.Position)); break;
 			case InputEventMouseButton { ButtonIndex: MouseButton.Left } button: TablePointer(ToCanvas(button.Position), button.Pressed, null); break;
+			case InputEventScreenTouch { Canceled: true } touch when _touchIndex == touch.Index: CancelTableSelection(); break;
 			case InputEventScreenTouch touch when _touchIndex == null || _touchIndex == touch.Index: TablePointer(ToCanvas(touch.Position), touch.Pressed && !touch.Canceled, touch.Index); break;
 			case InputEventMouseMotion motion when _tablePressed: TableDrag(ToCanvas(motion.Position)); break;
+			case InputEventMouseMotion motion when _selectedHero >= 0 || HasSelectedAbility: TableHover(ToCanvas(motion.Position)); break;
 			case InputEventScreenDrag drag when _tablePressed && drag.Index == _touchIndex: TableDrag(ToCanvas(drag.Position)); break;
 		}
 	}
@@ -387,6 +418,7 @@ public partial class Main
 		if (down)
 		{
 			_tablePressed = true;
+			_tableHoldSeconds = 0;
 			_touchIndex = finger;
 			_tablePressPoint = point;
 			_tablePressedDie = TableDieAt(point);
@@ -396,6 +428,8 @@ public partial class Main
 			}
 			return;
 		}
+		// A release ends only a gesture the table saw begin (Escape or a cancel has already ended it).
+		if (!_tablePressed) return;
 		bool dragged = _tableDragging;
 		int die = _tablePressedDie;
 		_tablePressed = _tableDragging = false;
@@ -407,7 +441,7 @@ public partial class Main
 			_previewingAction = false;
 			_hoverTargetId = null;
 			if (releaseTarget != null && (dragged ? die >= 0 : true)) { if (dragged) _selectedHero = die; UseSelectedOn(releaseTarget); }
-			else RefreshForecast();
+			else { if (dragged) _selectedHero = -1; RefreshForecast(); }
 			return;
 		}
 		if (die >= 0) { TapDie(die); return; }
@@ -433,6 +467,14 @@ public partial class Main
 		}
 		_hoverTargetId = TargetAt(point);
 		_previewingAction = _hoverTargetId != null && _battle.GetValidTargetIds(_heroes[_selectedHero].Id).Contains(_hoverTargetId);
+		RefreshForecast();
+	}
+
+	/// <summary>With a die or an ability selected, pointing at a legal target previews the action on it.</summary>
+	private void TableHover(Vector2 point)
+	{
+		_hoverTargetId = TargetAt(point);
+		_previewingAction = _hoverTargetId != null && (_selectedHero < 0 || _battle.GetValidTargetIds(_heroes[_selectedHero].Id).Contains(_hoverTargetId));
 		RefreshForecast();
 	}
 
@@ -475,7 +517,8 @@ public partial class Main
 		_battleCommandLabels.Clear();
 		if (_battle == null) return;
 		var layer = new Control { Name = "p_battle", MouseFilter = Control.MouseFilterEnum.Ignore };
-		_nativeRoot.AddChild(layer);
+		layer.Size = TableSize;
+		_battleRoot.AddChild(layer);
 		Button Place(string key, string name, string text, Rect2 rect, Action action, bool disabled = false)
 		{
 			var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, Position = rect.Position, CustomMinimumSize = rect.Size };
@@ -488,14 +531,15 @@ public partial class Main
 		}
 		var state = _battle.State;
 		Place("Reroll:0", "p_battle_reroll", UiFormat("{0} ({1})", "Reroll", state.RerollsRemaining), TableRerollRect(), TableReroll, !CanTableReroll);
-		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
+		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || _battleResult != null || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
 		var undo = TableEndRect(); undo.Position -= new Vector2(0, undo.Size.Y + 4);
 		Place("Undo:0", "p_battle_undo", "Undo", undo, UndoAction, !_battle.CanUndo);
 		var abilities = BattleAbilities;
 		for (int index = _spellPage * 5; index < Math.Min(abilities.Count, _spellPage * 5 + 5); index++)
 		{
-			int ability = index;
-			Place("Spell:" + index, "p_battle_spell_" + index, abilities[index].Name, SpellRect(index), () => SelectAbility(ability), AbilityUnavailableReason(abilities[index]) != null && !abilities[index].EquipmentFollowUp);
+			// A slot selects the ability on the page shown when it is pressed (a page turn rebuilds the bar only on the next frame).
+			int slot = index % 5;
+			Place("Spell:" + index, "p_battle_spell_" + index, abilities[index].Name, SpellRect(index), () => { if (_spellPage * 5 + slot < BattleAbilities.Count) SelectAbility(_spellPage * 5 + slot); }, AbilityUnavailableReason(abilities[index]) != null && !abilities[index].EquipmentFollowUp);
 		}
 		if (abilities.Count > 5) Place("SpellNext:0", "p_battle_spell_next", "›", SpellNextRect(), () => _spellPage = (_spellPage + 1) % ((abilities.Count + 4) / 5));
 		if (EnemyPageCount > 1)
@@ -520,6 +564,17 @@ public partial class Main
 		for (int index = 0; index < _heroes.Count; index++) DrawCombatant(_heroes[index], HeroTargetRect(index));
 		for (int index = 0; index < _enemies.Count; index++) if (IsEnemyVisible(index)) DrawCombatant(_enemies[index], EnemyRect(index));
 		DrawArchetypeFeedback(this);
+		_hoverHint = _visualHints.LastOrDefault(hint => hint.Rect.HasPoint(_tableHoverPoint)).Text ?? "";
+	}
+
+	/// <summary>Health now and in the forecast; a changed capacity shows both bands: right after the action and after the enemy turn.</summary>
+	private string HealthBarHint(Combatant unit, int health, int maxHealth)
+	{
+		string text = "HP " + health + "/" + maxHealth;
+		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } before && before.Health != health) text += "\nHP " + health + " → " + before.Health;
+		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } action && action.MaxHealth != maxHealth) text += "\nMaximum HP " + maxHealth + " → " + action.MaxHealth;
+		if (_forecast?.AfterEnemyTurn.GetValueOrDefault(unit.Id) is { } after && after.MaxHealth != maxHealth) text += "\nMaximum HP " + maxHealth + " → " + after.MaxHealth + " after the enemy turn";
+		return text;
 	}
 
 	private void DrawCombatant(Combatant unit, Rect2 rect)
@@ -530,6 +585,7 @@ public partial class Main
 		DrawRect(new Rect2(rect.Position.X + 4, rect.End.Y - 14, (rect.Size.X - 8) * share, 10), new Color("58c46a"));
 		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } forecast && forecast.Health != vitals.Health)
 			DrawRect(new Rect2(rect.Position.X + 4, rect.End.Y - 18, (rect.Size.X - 8) * Math.Clamp(forecast.Health / (float)Math.Max(1, forecast.MaxHealth), 0, 1), 3), new Color("e0c04a"));
+		_visualHints.Add((new Rect2(rect.Position.X + 4, rect.End.Y - 14, rect.Size.X - 8, 10), HealthBarHint(unit, vitals.Health, vitals.MaxHealth)));
 		var statuses = BattleStatusValues(unit);
 		for (int index = 0; index < statuses.Count; index++)
 		{
@@ -580,8 +636,9 @@ public partial class Main
 		string.Join(",", _enemies.Select(enemy => enemy.Id + "=" + enemy.Health + "/" + enemy.MaxHealth + "+" + enemy.Shield + (enemy.IsAlive ? "" : "X")))
 	});
 
+	/// <summary>The live rule state (statuses as they stand, not as forecast), to prove that previews change nothing.</summary>
 	private string RulePresentationSnapshot() => string.Join("\n", _heroes.Cast<Combatant>().Concat(_enemies)
-		.SelectMany(unit => BattleStatusValues(unit).Select(status => unit.Id + ":" + status.Key + ":" + status.Value + ":" + status.Description)));
+		.SelectMany(unit => BattleStatusValues(unit).Where(status => status.LiveValue > 0).Select(status => unit.Id + ":" + status.Key + ":" + status.LiveValue + ":" + status.Description)));
 
 	/// <summary>Advances every presentation clock by <paramref name="seconds"/>; true once nothing is left to present.</summary>
 	private bool SeekPresentation(PresentationHost host, float seconds)

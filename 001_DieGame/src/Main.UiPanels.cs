@@ -142,6 +142,9 @@ public partial class Main
 		var lines = new List<(string Label, string Text)>();
 		if (unit is Enemy enemy) AddEnemyExplanations(enemy, lines, enemy.Die.Definition.Faces);
 		_inspectRecovery = string.Join("\n", lines.Select(line => UiText(line.Label) + ": " + UiText(line.Text)));
+		// The rule text the inspector explains: the unit's statuses and its monster rules.
+		string intent = unit is Enemy { IsAlive: true, Intent: { } face } foe && _battle != null ? UiText("Intent") + ": " + FullFace(face with { Value = _battle.GetIntentValue(foe.Id) }) : "";
+		_nativeDetailText = string.Join("\n", BattleStatusValues(unit).Select(status => status.Name + " " + status.Value + ": " + status.Description).Append(intent).Append(_inspectRecovery).Where(line => line.Length > 0));
 		RebuildNativeUi();
 	}
 
@@ -208,7 +211,7 @@ public partial class Main
 	{
 		HealthCellKind.Invulnerable => "Invulnerable body: at " + cell.Health + " health it ignores damage.",
 		HealthCellKind.Shatter => "Health cell: at " + cell.Health + " health the rest shatters.",
-		HealthCellKind.SpawnCells => "Spawn cells: at " + cell.Health + " health " + UiText("Stun") + ", then Summon 1 " + SummonRuleName(cell.SummonRule) + ".",
+		HealthCellKind.SpawnCells => "Spawn cells: at " + cell.Health + " health Stun, then Summon 1 " + SummonRuleName(cell.SummonRule) + ".",
 		_ => "Health cell: at " + cell.Health + " health it triggers" + (cell.Threshold > 0 ? " (Delayed threshold " + cell.Threshold + ")" : "") + "."
 	};
 
