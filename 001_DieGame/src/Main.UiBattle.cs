@@ -230,6 +230,7 @@ public partial class Main
 		if (_battle == null || !_battle.CanUndo) return;
 		CancelTableSelection();
 		_battle.Undo();
+		ResetCombatFxPlayback(true);
 		AfterBattleCommand();
 	}
 

@@ -56,6 +56,10 @@ public partial class Main
 		_enemies.Clear();
 		_resumeMode = null;
 		ResetTacticalUi(false);
+		// Once the game has started, loading opens the checkpoint's screen (a battle restarts its opening).
+		if (!IsNodeReady()) return;
+		ResetCombatFxPlayback(true);
+		ResumeOrCreateRun();
 	}
 
 	private RunState ReadCheckpoint()

@@ -57,6 +57,7 @@ public partial class Main
 		if (_platformSuspended) return;
 		_localClock = DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 		TickBattleTable((float)delta);
+		TickCombatFx((float)delta);
 		if (_nativeRefreshQueued) { _nativeRefreshQueued = false; RebuildNativeUi(); }
 		QueueRedraw();
 	}

@@ -22,7 +22,7 @@ public partial class Node : GodotObject
     Node _parent;
     SceneTree _tree;
     StringName _name = "";
-    bool _ready, _queuedFree;
+    bool _ready, _readyDone, _queuedFree;
     bool? _processing;
 
     public StringName Name { get => _name; set { _name = value ?? ""; _parent?.UniqueName(this, false); } }
@@ -102,7 +102,11 @@ public partial class Node : GodotObject
         _ready = true;
         Notify((int)NotificationReady);
         Loop.Guard(_Ready);
+        _readyDone = true;
     }
+
+    /// <summary>True once the node's _Ready has run.</summary>
+    public bool IsNodeReady() => _readyDone;
 
     void ExitTree()
     {

@@ -242,12 +242,18 @@ public partial class AudioStreamPlayer : Node
     public float PitchScale { get; set; } = 1;
     public float VolumeDb { get; set; }
     public int MaxPolyphony { get; set; } = 1;
-    public void Play(float fromPosition = 0) { if (Stream == null) return; _position = fromPosition; Playing = true; StreamPaused = false; }
+    long _clock = System.Diagnostics.Stopwatch.GetTimestamp();
+    public void Play(float fromPosition = 0) { if (Stream == null) return; _position = fromPosition; _clock = System.Diagnostics.Stopwatch.GetTimestamp(); Playing = true; StreamPaused = false; }
     public void Stop() => Playing = false;
+    // Sound plays in wall-clock time as on the engine's mixer: a frame that stalls longer than its
+    // delta advances the stream by the time that really passed.
     internal override void InternalProcess(double delta)
     {
+        long now = System.Diagnostics.Stopwatch.GetTimestamp(), then = _clock;
+        _clock = now;
         if (!Playing || StreamPaused || Stream == null || Stream.Length <= 0) return;
-        if ((_position += delta * PitchScale) >= Stream.Length) { Playing = false; EmitSignal("finished"); }
+        double elapsed = Math.Max(delta, (now - then) / (double)System.Diagnostics.Stopwatch.Frequency);
+        if ((_position += elapsed * PitchScale) >= Stream.Length) { Playing = false; EmitSignal("finished"); }
     }
 }
 
