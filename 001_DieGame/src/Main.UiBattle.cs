@@ -34,7 +34,7 @@ public partial class Main
 	private int _rollIndicatorToken, _rollIndicatorStatusToken;
 	/// <summary>Nothing on the table animates apart from the dice tray and the effects, which have their own flags.</summary>
 	private bool ArchitectureAnimating => false;
-	private float RollBudget => _battle?.State.RerollsRemaining ?? 0;
+	private float RollBudget => _runPhase == RunPhase.Play ? _battle.State.RerollsRemaining : 0;
 
 	// ---- layout (canvas coordinates) ----
 	private Vector2 TableSize => GetViewportRect().Size;
@@ -178,6 +178,7 @@ public partial class Main
 		bool won = _battleResult == true;
 		_diceTray.SetActive(false);
 		_run.CompleteBattle(won);
+		if (!won || _run.IsComplete) OnRunFinished(_run, won);
 		_battle = null;
 		CancelTableSelection();
 		if (!won) { _gameOver = true; _mode = UiMode.Defeat; _message = "The party has fallen."; RecordRunHistory(); InvalidateMenuCheckpoint(); DeleteCheckpoint(); RebuildNativeUi(); return; }
@@ -220,6 +221,8 @@ public partial class Main
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
+		// A won battle has no enemy turn to present: the next frame finishes it.
+		if (_battleResult == true) return;
 		_enemyTurnPresentationPending = true;
 		_enemyTurnPresentationRemaining = _menuReducedMotion ? 0 : EnemyTurnPresentationSeconds;
 		_message = "Enemy attacks resolving…";
