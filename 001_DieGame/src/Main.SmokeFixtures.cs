@@ -340,7 +340,8 @@ public partial class Main
         _mode = UiMode.Battle;
         _enemyPage = 0;
         ResetTacticalUi(false);
-        RefreshForecast();
+        // The table opens as a battle command does: sized tray, the opening roll, the forecast.
+        AfterBattleCommand(true);
         SaveGame(false);
         SmokeCheck(ReferenceEquals(_battle, preview) && _heroes.Count == run.Heroes.Count, "The layout fixture is attached as the live battle.");
     }

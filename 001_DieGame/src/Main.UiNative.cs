@@ -192,11 +192,20 @@ public partial class Main
 	private bool MenuCanContinue => _run != null || CheckpointExists();
 
 	/// <summary>The saved adventure the menu card describes.</summary>
-	private MenuJourney CurrentMenuJourney => _run == null ? null : new MenuJourney(_run.Heroes, _resumeMode == null, _resumeMode is UiMode.Battle || _resumeMode == null && _run.CurrentNode != null && !_run.IsComplete);
+	/// <summary>The saved adventure the menu card describes: the live run, else the checkpoint on disk.</summary>
+	private MenuJourney CurrentMenuJourney => (_run ?? MenuCheckpointRun()) is not { } run ? null
+		: new MenuJourney(run, run.Heroes, _resumeMode == null, _resumeMode is UiMode.Battle || _resumeMode == null && run.CurrentNode != null && !run.IsComplete);
 
-	private sealed record MenuJourney(IReadOnlyList<Hero> Party, bool Checkpoint, bool RestartsBattle);
+	private sealed record MenuJourney(RunState Run, IReadOnlyList<Hero> Party, bool Checkpoint, bool RestartsBattle);
 
-	private void InvalidateMenuCheckpoint() { _checkpointKnown = null; RequestNativeRefresh(); }
+	private (RunState Run, bool Read) _menuCheckpoint;
+	private RunState MenuCheckpointRun()
+	{
+		if (!_menuCheckpoint.Read) _menuCheckpoint = (ReadCheckpoint(), true);
+		return _menuCheckpoint.Run;
+	}
+
+	private void InvalidateMenuCheckpoint() { _checkpointKnown = null; _menuCheckpoint = default; RequestNativeRefresh(); }
 
 	private void BuildMenu()
 	{
@@ -211,7 +220,7 @@ public partial class Main
 		{
 			var card = AdventurePanel(page, "menu_journey");
 			MenuLabel(card, "Adventure", 12, "gold");
-			if (_run.CurrentNode != null) MenuLiteralLabel(card, UiFormat("Battle {0}/{1}", _run.CurrentNode.Number, _run.Nodes.Count), 14, "ink");
+			if (journey.Run.CurrentNode != null) MenuLiteralLabel(card, UiFormat("Battle {0}/{1}", journey.Run.CurrentNode.Number, journey.Run.Nodes.Count), 14, "ink");
 			var party = new GridContainer { Name = "menu_party", Columns = 5 };
 			card.AddChild(party);
 			foreach (var hero in journey.Party) MenuLiteralLabel(party, UiText(hero.Name) + " " + hero.Health + "/" + hero.MaxHealth, 12, "ink");

@@ -39,6 +39,7 @@ public partial class Main
 		var catalog = _run.Catalog ?? _catalog;
 		CheckpointStorage.Write(ProjectSettings.GlobalizePath(CheckpointPath), json, value => ValidateCheckpointJson(value, catalog));
 		_checkpointKnown = true;
+		_menuCheckpoint = default;
 		RecordRunHistory();
 		if (announce) { _message = "Adventure saved."; RequestNativeRefresh(); }
 	}
@@ -75,6 +76,7 @@ public partial class Main
 		string path = ProjectSettings.GlobalizePath(CheckpointPath);
 		foreach (string candidate in new[] { path, path + ".bak" }) if (File.Exists(candidate)) File.Delete(candidate);
 		_checkpointKnown = false;
+		_menuCheckpoint = default;
 	}
 
 	/// <summary>Opens the screen the run waits for; a battle without a live engine (after loading) restarts its opening.</summary>
