@@ -176,6 +176,7 @@ public partial class Main
 	private void FinishBattle()
 	{
 		bool won = _battleResult == true;
+		_diceTray.SnapToResults();
 		_diceTray.SetActive(false);
 		_run.CompleteBattle(won);
 		if (!won || _run.IsComplete) OnRunFinished(_run, won);

@@ -266,6 +266,8 @@ public partial class Main
 		else if (_mode is UiMode.Complete or UiMode.Defeat) { _run = null; _battle = null; _resumeMode = null; }
 		CancelTableSelection();
 		_mode = UiMode.Menu;
+		// Dice in flight land on their results: nothing is thrown outside a battle.
+		_diceTray?.SnapToResults();
 		_diceTray?.SetActive(false);
 		RebuildNativeUi();
 	}
@@ -357,7 +359,9 @@ public partial class Main
 		{
 			RunMode.Artificer or RunMode.Custom => UiMode.PartyBuilder,
 			RunMode.Scenario => _mode == UiMode.Setup ? UiMode.GameMode : UiMode.PartyDraft,
-			_ => UiMode.PartyDraft
+			RunMode.Classic or RunMode.Generate => UiMode.PartyDraft,
+			// The other modes field the party their rules give, shown on the party page.
+			_ => UiMode.Party
 		};
 		_customPartySlot = 0;
 	}

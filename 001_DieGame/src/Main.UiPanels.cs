@@ -268,7 +268,7 @@ public partial class Main
 		RestoreRunSetup(RunSetup.LoadCheckpointJson(saved.Setup, _catalog), null, null, null, saved.UiCustomSlot, saved.UiPartyChoice);
 		_customPartyPage = saved.UiCustomPage;
 		if (Enum.TryParse<HeroRole>(saved.UiRole, out var role)) _customPartyRole = role;
-		if (Enum.TryParse<UiMode>(saved.UiMode, out var mode) && mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder) _mode = mode;
+		if (Enum.TryParse<UiMode>(saved.UiMode, out var mode) && mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party) _mode = mode;
 		RebuildNativeUi();
 		return true;
 	}

@@ -73,6 +73,11 @@ public partial class Main
 		}
 	}
 
+	public override void _Input(InputEvent @event)
+	{
+		if (!_platformSuspended) PlatformTouchInput(@event);
+	}
+
 	public override void _UnhandledInput(InputEvent @event)
 	{
 		if (_platformSuspended) return;
