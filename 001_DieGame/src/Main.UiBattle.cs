@@ -190,6 +190,8 @@ public partial class Main
 	private void TickBattleTable(float delta)
 	{
 		if (_mode != UiMode.Battle || _battle == null) return;
+		// The commands that wait for the dice are enabled once they land.
+		if (_trayWasAnimating && !_diceTray.IsAnimating) RequestNativeRefresh();
 		_trayWasAnimating = _diceTray.IsAnimating;
 		if (_enemyTurnPresentationPending)
 		{
