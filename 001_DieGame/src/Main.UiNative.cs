@@ -322,8 +322,7 @@ public partial class Main
 		switch (_mode)
 		{
 			case UiMode.Setup: BuildSetupPage(page); break;
-			case UiMode.GameMode: BuildSetupPage(page); break;
-			case UiMode.PartyDraft: case UiMode.Party: BuildPartyDraftPage(page); break;
+			case UiMode.GameMode: case UiMode.PartyDraft: case UiMode.Party: BuildPartyDraftPage(page); break;
 			case UiMode.PartyBuilder: BuildPartyBuilderPage(page); break;
 			case UiMode.Adventure: NativeButton(page, "adventure_continue", "Continue", ResumeOrCreateRun); break;
 			case UiMode.Reward: BuildRewardPage(page); break;
@@ -383,7 +382,23 @@ public partial class Main
 			}
 			if (PartyDraftHasChoice) NativeButton(card, "adventure_party_select_" + option, "Choose party", () => _partyChoice = index);
 		}
-		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
+		var footer = NativeFooter();
+		NativeButton(footer, "adventure_party_save", "Save", () => SaveGame());
+		NativeButton(footer, "adventure_party_confirm", "Confirm party", ConfirmParty);
+	}
+
+	/// <summary>A row of actions fixed under the current page's scroll, always on screen.</summary>
+	private HBoxContainer NativeFooter()
+	{
+		var scroll = _nativeScroll;
+		var frame = new VBoxContainer { Name = "native_frame" };
+		_nativeRoot.RemoveChild(scroll);
+		frame.AddChild(scroll);
+		_nativeRoot.AddChild(frame);
+		scroll.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+		var footer = new HBoxContainer { Name = "native_footer" };
+		frame.AddChild(footer);
+		return footer;
 	}
 
 	private void ConfirmParty()
