@@ -75,7 +75,8 @@ public partial class Main
 
 	public override void _Input(InputEvent @event)
 	{
-		if (!_platformSuspended) PlatformTouchInput(@event);
+		// Pages scroll under a finger; the battle table takes its own touches.
+		if (!_platformSuspended && !DiceCanvasActive) PlatformTouchInput(@event);
 	}
 
 	public override void _UnhandledInput(InputEvent @event)
