@@ -149,8 +149,8 @@ public partial class Main
     (int die, string spell, string tactic, string target)? TrailerChooseAction(CombatEngine battle)
     {
         double baseline = SmokeForecastScore(battle.PreviewTurn());
-        (int die, string spell, string tactic, string target)? best = null;
-        double bestGain = double.MinValue;
+        (int die, string spell, string tactic, string target)? best = null, bestAttack = null;
+        double bestGain = double.MinValue, bestAttackGain = double.MinValue;
         var mandatory = battle.GetMandatoryHeroIds();
         for (int index = 0; index < _heroes.Count; index++)
         {
@@ -161,9 +161,13 @@ public partial class Main
             {
                 double gain = SmokeForecastScore(battle.PreviewTurnAfterFace(hero.Id, target)) - baseline;
                 if (gain > bestGain) { bestGain = gain; best = (index, (string)null, (string)null, target); }
+                if (gain > bestAttackGain && hero.Die.CurrentFace.Kind == FaceKind.Attack && battle.Enemies.Any(enemy => enemy.Id == target))
+                { bestAttackGain = gain; bestAttack = (index, (string)null, (string)null, target); }
             }
         }
-        return mandatory.Count > 0 || bestGain > 0 ? best : null;
+        // An attack that only looks worse for a turn (it splits a monster) still wears the
+        // enemy down, so it is taken before a turn is passed with it unused.
+        return mandatory.Count > 0 || bestGain > 0 ? best : bestAttack;
     }
 
     Rect2 SmokeTargetRect(string targetId)
