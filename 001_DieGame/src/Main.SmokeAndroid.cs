@@ -17,6 +17,7 @@ public partial class Main
     ScrollContainer _touchScroll;
     Vector2 _touchStart, _touchPosition;
     bool _touchDragging;
+    int _touchScrollFrom;
 
     /// <summary>
     /// The finger bridge for scrolled pages (call from _Input): a finger on a ScrollContainer drags
@@ -32,6 +33,7 @@ public partial class Main
                 if (_touchScroll == null) return false;
                 _touchIndex = touch.Index;
                 _touchStart = _touchPosition = touch.Position;
+                _touchScrollFrom = _touchScroll.ScrollVertical;
                 _touchDragging = false;
                 return false;
             case InputEventScreenDrag drag when drag.Index == _touchIndex:
@@ -41,7 +43,9 @@ public partial class Main
                 {
                     var content = _touchScroll.GetChildren().OfType<Control>().FirstOrDefault();
                     int limit = content == null ? 0 : (int)Math.Max(0, content.GetCombinedMinimumSize().Y - _touchScroll.Size.Y);
-                    _touchScroll.ScrollVertical = Math.Clamp(_touchScroll.ScrollVertical - (int)Math.Round(drag.Relative.Y), 0, limit);
+                    // The content follows the finger from where it went down, so a move that
+                    // first overshoots the end and comes back leaves it where the finger is.
+                    _touchScroll.ScrollVertical = Math.Clamp(_touchScrollFrom + (int)Math.Round(_touchStart.Y - _touchPosition.Y), 0, limit);
                     GetViewport().SetInputAsHandled();
                     return true;
                 }

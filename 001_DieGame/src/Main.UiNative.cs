@@ -487,9 +487,9 @@ public partial class Main
 			for (int index = 0; index < _run.Heroes.Count; index++)
 			{
 				int hero = index;
-				NativeButton(heroes, "adventure_reward_hero_" + index, _run.Heroes[index].Name, () => { _rewardHero = hero; TakeReward(); });
+				NativeButton(heroes, "adventure_reward_hero_" + index, _run.Heroes[index].Name, () => _rewardHero = hero);
 			}
-			NativeButton(page, "adventure_reward_stash", "Stash", () => { _rewardHero = -1; TakeReward(); });
+			NativeButton(page, "adventure_reward_stash", "Stash", () => _rewardHero = -1);
 		}
 		NativeButton(page, "adventure_reward_confirm", "Confirm", TakeReward, _rewardChoice == -1);
 	}
