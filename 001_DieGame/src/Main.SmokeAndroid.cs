@@ -30,7 +30,13 @@ public partial class Main
             case InputEventScreenTouch { Pressed: true } touch when _touchIndex == null:
                 _touchScroll = NativeSmokeDescendants(this).OfType<ScrollContainer>()
                     .LastOrDefault(scroll => scroll.IsVisibleInTree() && SmokeArchiveVisibleRect(scroll).HasPoint(touch.Position));
-                if (_touchScroll == null) return false;
+                // Sliders, scroll bars and text fields keep their own drags.
+                if (_touchScroll == null || NativeSmokeDescendants(_touchScroll).OfType<Control>().Any(control => control is Slider or ScrollBar or LineEdit or TextEdit
+                        && control.IsVisibleInTree() && SmokeArchiveVisibleRect(control).HasPoint(touch.Position)))
+                {
+                    _touchScroll = null;
+                    return false;
+                }
                 _touchIndex = touch.Index;
                 _touchStart = _touchPosition = touch.Position;
                 _touchScrollFrom = _touchScroll.ScrollVertical;

@@ -39,8 +39,9 @@ public partial class Main
 		HSlider Volume(string name, string label, float value, Action<float> set)
 		{
 			MenuLabel(page, label, 14, "ink");
-			var slider = new HSlider { Name = name, MinValue = 0, MaxValue = 1, Step = .05, Value = value, CustomMinimumSize = new Vector2(240, 32) };
-			slider.ValueChanged += changed => { set((float)changed); SaveSettings(); };
+			// The slider shows percent; the setting keeps 0–1.
+			var slider = new HSlider { Name = name, MinValue = 0, MaxValue = 100, Step = 1, Value = value * 100, CustomMinimumSize = new Vector2(240, 32) };
+			slider.ValueChanged += changed => { set((float)changed / 100f); SaveSettings(); };
 			page.AddChild(slider);
 			return slider;
 		}

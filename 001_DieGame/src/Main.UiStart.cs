@@ -10,7 +10,8 @@ namespace Die.Game;
 // The start: _Ready and the engine callbacks (frames, input, drawing, platform notifications).
 public partial class Main
 {
-	private const string SettingsPath = "user://settings.cfg";
+	/// <summary>The player's preferences (language, audio, interface) share one file.</summary>
+	private const string SettingsPath = LanguageSettingsPath;
 	private SubViewport _diceViewport;
 	private bool _platformSuspended, _settingsOpen, _help, _menuReducedMotion, _gameOver, _battlePaused;
 	private int _cardTextSize = 1;
@@ -166,6 +167,7 @@ public partial class Main
 	private void SaveSettings()
 	{
 		var settings = new ConfigFile();
+		settings.Load(SettingsPath);
 		settings.SetValue("audio", "master", _masterVolume);
 		settings.SetValue("audio", "music", _musicVolume);
 		settings.SetValue("audio", "sfx", _sfxVolume);

@@ -130,7 +130,27 @@ public partial class TextureRect : Control { public TextureRect() => MouseFilter
 public partial class Range : Control
 {
 }
-public partial class Slider : Range { }
+/// <summary>A pointer (mouse or finger) pressed on the slider sets the value under it and drags it until released.</summary>
+public partial class Slider : Range
+{
+    bool _grabbing;
+    internal override void OnGuiInput(InputEvent @event)
+    {
+        float? x = null;
+        switch (@event)
+        {
+            case InputEventMouseButton { ButtonIndex: MouseButton.Left } button: _grabbing = button.Pressed; if (button.Pressed) x = button.Position.X; break;
+            case InputEventScreenTouch touch: _grabbing = touch.Pressed && !touch.Canceled; if (_grabbing) x = touch.Position.X; break;
+            case InputEventMouseMotion motion when _grabbing: x = motion.Position.X; break;
+            case InputEventScreenDrag drag when _grabbing: x = drag.Position.X; break;
+            default: return;
+        }
+        AcceptEvent();
+        if (x is not { } at || Size.X <= 0) return;
+        double value = MinValue + Math.Clamp(at / Size.X, 0, 1) * (MaxValue - MinValue);
+        Value = Step > 0 ? MinValue + Math.Round((value - MinValue) / Step) * Step : value;
+    }
+}
 public partial class HSlider : Slider { }
 public partial class ScrollBar : Range { }
 
