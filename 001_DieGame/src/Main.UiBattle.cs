@@ -478,7 +478,10 @@ public partial class Main
 		{
 			var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, Position = rect.Position, CustomMinimumSize = rect.Size };
 			Action press = () => { _battleGuiPressed = false; action(); RequestNativeRefresh(); };
-			button.Pressed += press;
+			// A press held on the button is remembered; a platform suspension forgets it, so its
+			// late release commits nothing.
+			button.GuiInput += @event => { if (@event is InputEventScreenTouch { Pressed: true } or InputEventMouseButton { Pressed: true } or InputEventKey { Pressed: true }) _battleGuiPressed = true; };
+			button.Pressed += () => { if (_battleGuiPressed) press(); };
 			_nativeActions[button] = press;
 			layer.AddChild(button);
 			_battleButtons[key] = button;

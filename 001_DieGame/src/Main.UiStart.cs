@@ -138,7 +138,7 @@ public partial class Main
 		_tablePressed = _tableDragging = _previewingAction = false;
 		_tablePressedDie = -1;
 		_battleGuiPressed = false;
-		foreach (var player in _sfxPlayers) { _platformAudioPauseStates[player] = player.StreamPaused; player.StreamPaused = true; }
+		foreach (var player in _sfxPlayers.Append(_musicPlayer).Where(player => player != null)) { _platformAudioPauseStates[player] = player.StreamPaused; player.StreamPaused = true; }
 		GetTree().Paused = true;
 		if (_run != null) SaveGame(false);
 	}
