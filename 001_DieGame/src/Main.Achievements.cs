@@ -84,7 +84,8 @@ public partial class Main
     void PersistAchievementProfile(double now)
     {
         if (_achievementProfile.Revision == _achievementSavedRevision || now < _achievementSaveRetryAt) return;
-        string path = AchievementProfilePath(_achievementOwner);
+        // The profile is written under its own owner, whoever it was loaded or made for.
+        string path = AchievementProfilePath(_achievementProfile.Owner ?? _achievementOwner);
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -172,6 +172,14 @@ public partial class Main
 		var page = NativePage(_nativeDetailTitle, "p_details");
 		if (_nativeDetailArtwork != null) NativeArtwork(page, _nativeDetailArtwork, 64);
 		MenuLiteralLabel(page, _nativeDetailText, 16, "ink");
+		// The achievement catalog lists one row per achievement, with the local profile's unlocks.
+		if (_nativeDetailTitle == UiText("Achievements"))
+			foreach (var entry in AchievementCatalog.All)
+			{
+				var row = new HBoxContainer { Name = "achievement_" + entry.Id };
+				page.AddChild(row);
+				MenuLiteralLabel(row, UiText(entry.Name) + (_achievementProfile.IsUnlocked(entry.Id) ? " ✓" : "") + "  " + UiText(entry.Description), 14, "ink");
+			}
 		BattleStatusCloseButton(page, "p_overlay_close");
 	}
 
@@ -227,14 +235,12 @@ public partial class Main
 		}
 		NativeButton(page, "menu_compendium", "Compendium", OpenCompendium);
 		NativeButton(page, "menu_history", "History", OpenHistory);
-		NativeButton(page, "menu_achievements", "Achievements", () => ShowNativeDetails(UiText("Achievements"), AchievementSummary()));
+		NativeButton(page, "menu_achievements", "Achievements", () => ShowNativeDetails(UiText("Achievements"), ""));
 		NativeButton(page, "menu_mods", "Text mods", OpenModEditor);
 		NativeButton(page, "menu_settings", "Settings", OpenSettings);
 		NativeButton(page, "menu_help", "Help", () => { _help = true; });
 		NativeButton(page, "menu_language", Languages.Locales.FirstOrDefault(locale => locale.Code != _language)?.NativeName ?? "Language", ToggleLanguage);
 	}
-
-	private string AchievementSummary() => string.Join("\n", AchievementCatalog.All.Select(entry => entry.ToString()));
 
 	private void ResumeFromMenu()
 	{
