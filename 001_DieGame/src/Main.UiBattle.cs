@@ -374,6 +374,9 @@ public partial class Main
 		{
 			case InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: false } right: InspectAt(ToCanvas(right.Position)); break;
 			case InputEventMouseButton { ButtonIndex: MouseButton.Left } button: TablePointer(ToCanvas(button.Position), button.Pressed, null); break;
+			// A canceled finger (the system took the gesture) ends the press without acting.
+			case InputEventScreenTouch { Canceled: true } canceled when _touchIndex == canceled.Index:
+				_tablePressed = _tableDragging = _previewingAction = false; _touchIndex = null; _tablePressedDie = -1; _hoverTargetId = null; RefreshForecast(); break;
 			case InputEventScreenTouch touch when _touchIndex == null || _touchIndex == touch.Index: TablePointer(ToCanvas(touch.Position), touch.Pressed && !touch.Canceled, touch.Index); break;
 			case InputEventMouseMotion motion when _tablePressed: TableDrag(ToCanvas(motion.Position)); break;
 			case InputEventScreenDrag drag when _tablePressed && drag.Index == _touchIndex: TableDrag(ToCanvas(drag.Position)); break;
@@ -492,6 +495,8 @@ public partial class Main
 		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
 		var undo = TableEndRect(); undo.Position -= new Vector2(0, undo.Size.Y + 4);
 		Place("Undo:0", "p_battle_undo", "Undo", undo, UndoAction, !_battle.CanUndo);
+		// Undo stays an ordinary button: it has no enlarged table touch target.
+		_battleButtons.Remove("Undo:0");
 		var abilities = BattleAbilities;
 		for (int index = _spellPage * 5; index < Math.Min(abilities.Count, _spellPage * 5 + 5); index++)
 		{
