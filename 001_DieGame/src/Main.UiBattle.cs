@@ -22,7 +22,8 @@ public partial class Main
 	private SpellDefinition _spell;
 	private bool _tablePressed, _tableDragging, _previewingAction, _battleGuiPressed, _trayWasAnimating;
 	private bool _enemyTurnPresentationPending, _presentationPlaying;
-	private float _enemyTurnPresentationRemaining;
+	private float _enemyTurnPresentationRemaining, _tableHoldSeconds;
+	private const float LongPressSeconds = .5f;
 	private bool? _battleResult;
 	private int? _touchIndex;
 	private Vector2 _tablePressPoint;
@@ -190,6 +191,14 @@ public partial class Main
 	private void TickBattleTable(float delta)
 	{
 		if (_mode != UiMode.Battle || _battle == null) return;
+		// Holding a die without moving it opens its hero's inspector; the release then does nothing.
+		if (!_tablePressed || _tableDragging || _tablePressedDie < 0) _tableHoldSeconds = 0;
+		else if ((_tableHoldSeconds += delta) >= LongPressSeconds)
+		{
+			var held = _heroes[_tablePressedDie];
+			_tablePressed = false; _touchIndex = null; _tablePressedDie = -1; _tableHoldSeconds = 0;
+			ShowNativeInspector(held);
+		}
 		// The commands that wait for the dice are enabled once they land.
 		if (_trayWasAnimating && !_diceTray.IsAnimating) RequestNativeRefresh();
 		_trayWasAnimating = _diceTray.IsAnimating;
