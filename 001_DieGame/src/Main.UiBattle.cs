@@ -106,6 +106,7 @@ public partial class Main
 		CancelTableSelection();
 		_mode = UiMode.Battle;
 		_resumeMode = null;
+		_battlePaused = false;
 		_battle.StartRound();
 		AfterBattleCommand(true);
 		SaveGame(false);

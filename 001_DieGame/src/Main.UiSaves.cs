@@ -85,6 +85,7 @@ public partial class Main
 		if (_run == null) { OpenRunSetup(); return; }
 		_settingsOpen = _help = _compendiumOpen = false;
 		_resumeMode = null;
+		_battlePaused = false;
 		if (_run.IsComplete)
 		{
 			_mode = UiMode.Complete;
