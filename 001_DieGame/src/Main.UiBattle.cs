@@ -36,7 +36,7 @@ public partial class Main
 	private int _rollIndicatorToken, _rollIndicatorStatusToken;
 	/// <summary>Nothing on the table animates apart from the dice tray and the effects, which have their own flags.</summary>
 	private bool ArchitectureAnimating => false;
-	private float RollBudget => _battle?.State.RerollsRemaining ?? 0;
+	private float RollBudget => _runPhase == RunPhase.Play ? _battle.State.RerollsRemaining : 0;
 
 	// ---- layout (canvas coordinates) ----
 	private Vector2 TableSize => GetViewportRect().Size;
@@ -109,6 +109,7 @@ public partial class Main
 		CancelTableSelection();
 		_mode = UiMode.Battle;
 		_resumeMode = null;
+		_battlePaused = false;
 		_battle.StartRound();
 		AfterBattleCommand(true);
 		SaveGame(false);
@@ -189,11 +190,13 @@ public partial class Main
 	{
 		bool won = _battleResult == true;
 		_battleResult = null;
+		_diceTray.SnapToResults();
 		_diceTray.SetActive(false);
 		_run.CompleteBattle(won);
+		if (!won || _run.IsComplete) OnRunFinished(_run, won);
 		_battle = null;
 		CancelTableSelection();
-		if (!won) { _gameOver = true; _mode = UiMode.Defeat; _message = "The party has fallen."; RecordRunHistory(); OnRunFinished(_run, false); InvalidateMenuCheckpoint(); DeleteCheckpoint(); RebuildNativeUi(); return; }
+		if (!won) { _gameOver = true; _mode = UiMode.Defeat; _message = "The party has fallen."; RecordRunHistory(); InvalidateMenuCheckpoint(); DeleteCheckpoint(); RebuildNativeUi(); return; }
 		RecordRunHistory();
 		AfterRunStep();
 	}
@@ -202,15 +205,16 @@ public partial class Main
 	{
 		if (_mode != UiMode.Battle || _battle == null) return;
 		ResizeDiceTray();
-		// A finger held still on a die inspects its hero instead of keeping the die.
-		if (_tablePressed && _touchIndex != null && !_tableDragging && _tablePressedDie >= 0 && (_tableHoldSeconds += delta) >= LongPressSeconds)
+		// A finger held still on a die inspects its hero instead of keeping the die; the release then does nothing.
+		if (!_tablePressed || _touchIndex == null || _tableDragging || _tablePressedDie < 0) _tableHoldSeconds = 0;
+		else if ((_tableHoldSeconds += delta) >= LongPressSeconds)
 		{
-			int held = _tablePressedDie;
-			_tablePressed = false;
-			_tablePressedDie = -1;
-			_touchIndex = null;
-			ShowNativeInspector(_heroes[held]);
+			var held = _heroes[_tablePressedDie];
+			_tablePressed = false; _touchIndex = null; _tablePressedDie = -1; _tableHoldSeconds = 0;
+			ShowNativeInspector(held);
 		}
+		// The commands that wait for the dice are enabled once they land.
+		if (_trayWasAnimating && !_diceTray.IsAnimating) RequestNativeRefresh();
 		_trayWasAnimating = _diceTray.IsAnimating;
 		if (_enemyTurnPresentationPending)
 		{
@@ -246,6 +250,8 @@ public partial class Main
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
+		// A won battle has no enemy turn to present: the next frame finishes it.
+		if (_battleResult == true) return;
 		// The next round begins at once; its dice are thrown when the enemy turn's presentation ends.
 		if (_battleResult == null) _battle.StartRound();
 		_enemyTurnPresentationPending = true;
@@ -259,6 +265,7 @@ public partial class Main
 		if (_battle == null || !_battle.CanUndo) return;
 		CancelTableSelection();
 		_battle.Undo();
+		ResetCombatFxPlayback(true);
 		AfterBattleCommand();
 	}
 
@@ -405,7 +412,9 @@ public partial class Main
 		{
 			case InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: false } right: InspectAt(ToCanvas(right.Position)); break;
 			case InputEventMouseButton { ButtonIndex: MouseButton.Left } button: TablePointer(ToCanvas(button.Position), button.Pressed, null); break;
-			case InputEventScreenTouch { Canceled: true } touch when _touchIndex == touch.Index: CancelTableSelection(); break;
+			// A canceled finger (the system took the gesture) ends the press without acting.
+			case InputEventScreenTouch { Canceled: true } canceled when _touchIndex == canceled.Index:
+				_tablePressed = _tableDragging = _previewingAction = false; _touchIndex = null; _tablePressedDie = -1; _hoverTargetId = null; RefreshForecast(); break;
 			case InputEventScreenTouch touch when _touchIndex == null || _touchIndex == touch.Index: TablePointer(ToCanvas(touch.Position), touch.Pressed && !touch.Canceled, touch.Index); break;
 			case InputEventMouseMotion motion when _tablePressed: TableDrag(ToCanvas(motion.Position)); break;
 			case InputEventMouseMotion motion when _selectedHero >= 0 || HasSelectedAbility: TableHover(ToCanvas(motion.Position)); break;
@@ -523,7 +532,10 @@ public partial class Main
 		{
 			var button = new Button { Name = name, Text = UiText(text), Disabled = disabled, Position = rect.Position, CustomMinimumSize = rect.Size };
 			Action press = () => { _battleGuiPressed = false; action(); RequestNativeRefresh(); };
-			button.Pressed += press;
+			// A press held on the button is remembered; a platform suspension forgets it, so its
+			// late release commits nothing.
+			button.GuiInput += @event => { if (@event is InputEventScreenTouch { Pressed: true } or InputEventMouseButton { Pressed: true } or InputEventKey { Pressed: true }) _battleGuiPressed = true; };
+			button.Pressed += () => { if (_battleGuiPressed) press(); };
 			_nativeActions[button] = press;
 			layer.AddChild(button);
 			_battleButtons[key] = button;
@@ -534,6 +546,8 @@ public partial class Main
 		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || _battleResult != null || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
 		var undo = TableEndRect(); undo.Position -= new Vector2(0, undo.Size.Y + 4);
 		Place("Undo:0", "p_battle_undo", "Undo", undo, UndoAction, !_battle.CanUndo);
+		// Undo stays an ordinary button: it has no enlarged table touch target.
+		_battleButtons.Remove("Undo:0");
 		var abilities = BattleAbilities;
 		for (int index = _spellPage * 5; index < Math.Min(abilities.Count, _spellPage * 5 + 5); index++)
 		{

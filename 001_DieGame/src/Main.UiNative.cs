@@ -185,6 +185,14 @@ public partial class Main
 		var page = NativePage(_nativeDetailTitle, "p_details");
 		if (_nativeDetailArtwork != null) NativeArtwork(page, _nativeDetailArtwork, 64);
 		MenuLiteralLabel(page, _nativeDetailText, 16, "ink");
+		// The achievement catalog lists one row per achievement, with the local profile's unlocks.
+		if (_nativeDetailTitle == UiText("Achievements"))
+			foreach (var entry in AchievementCatalog.All)
+			{
+				var row = new HBoxContainer { Name = "achievement_" + entry.Id };
+				page.AddChild(row);
+				MenuLiteralLabel(row, UiText(entry.Name) + (_achievementProfile.IsUnlocked(entry.Id) ? " ✓" : "") + "  " + UiText(entry.Description), 14, "ink");
+			}
 		BattleStatusCloseButton(page, "p_overlay_close");
 	}
 
@@ -205,11 +213,20 @@ public partial class Main
 	private bool MenuCanContinue => _run != null || CheckpointExists();
 
 	/// <summary>The saved adventure the menu card describes.</summary>
-	private MenuJourney CurrentMenuJourney => _run == null ? null : new MenuJourney(_run.Heroes, _resumeMode == null, _resumeMode is UiMode.Battle || _resumeMode == null && _run.CurrentNode != null && !_run.IsComplete);
+	/// <summary>The saved adventure the menu card describes: the live run, else the checkpoint on disk.</summary>
+	private MenuJourney CurrentMenuJourney => (_run ?? MenuCheckpointRun()) is not { } run ? null
+		: new MenuJourney(run, run.Heroes, _resumeMode == null, _resumeMode is UiMode.Battle || _resumeMode == null && run.CurrentNode != null && !run.IsComplete);
 
-	private sealed record MenuJourney(IReadOnlyList<Hero> Party, bool Checkpoint, bool RestartsBattle);
+	private sealed record MenuJourney(RunState Run, IReadOnlyList<Hero> Party, bool Checkpoint, bool RestartsBattle);
 
-	private void InvalidateMenuCheckpoint() { _checkpointKnown = null; RequestNativeRefresh(); }
+	private (RunState Run, bool Read) _menuCheckpoint;
+	private RunState MenuCheckpointRun()
+	{
+		if (!_menuCheckpoint.Read) _menuCheckpoint = (ReadCheckpoint(), true);
+		return _menuCheckpoint.Run;
+	}
+
+	private void InvalidateMenuCheckpoint() { _checkpointKnown = null; _menuCheckpoint = default; RequestNativeRefresh(); }
 
 	private void BuildMenu()
 	{
@@ -224,21 +241,19 @@ public partial class Main
 		{
 			var card = AdventurePanel(page, "menu_journey");
 			MenuLabel(card, "Adventure", 12, "gold");
-			if (_run.CurrentNode != null) MenuLiteralLabel(card, UiFormat("Battle {0}/{1}", _run.CurrentNode.Number, _run.Nodes.Count), 14, "ink");
+			if (journey.Run.CurrentNode != null) MenuLiteralLabel(card, UiFormat("Battle {0}/{1}", journey.Run.CurrentNode.Number, journey.Run.Nodes.Count), 14, "ink");
 			var party = new GridContainer { Name = "menu_party", Columns = 5 };
 			card.AddChild(party);
 			foreach (var hero in journey.Party) MenuLiteralLabel(party, UiText(hero.Name) + " " + hero.Health + "/" + hero.MaxHealth, 12, "ink");
 		}
 		NativeButton(page, "menu_compendium", "Compendium", OpenCompendium);
 		NativeButton(page, "menu_history", "History", OpenHistory);
-		NativeButton(page, "menu_achievements", "Achievements", () => ShowNativeDetails(UiText("Achievements"), AchievementSummary()));
+		NativeButton(page, "menu_achievements", "Achievements", () => ShowNativeDetails(UiText("Achievements"), ""));
 		NativeButton(page, "menu_mods", "Text mods", OpenModEditor);
 		NativeButton(page, "menu_settings", "Settings", OpenSettings);
 		NativeButton(page, "menu_help", "Help", () => { _help = true; });
 		NativeButton(page, "menu_language", Languages.Locales.FirstOrDefault(locale => locale.Code != _language)?.NativeName ?? "Language", ToggleLanguage);
 	}
-
-	private string AchievementSummary() => string.Join("\n", AchievementCatalog.All.Select(entry => entry.ToString()));
 
 	private void ResumeFromMenu()
 	{
@@ -271,6 +286,8 @@ public partial class Main
 		else if (_mode is UiMode.Complete or UiMode.Defeat) { _run = null; _battle = null; _resumeMode = null; }
 		CancelTableSelection();
 		_mode = _mode == UiMode.Pause && _resumeMode != null ? UiMode.Pause : menuMode;
+		// Dice in flight land on their results: nothing is thrown outside a battle.
+		_diceTray?.SnapToResults();
 		_diceTray?.SetActive(false);
 		RebuildNativeUi();
 	}
@@ -325,8 +342,7 @@ public partial class Main
 		switch (_mode)
 		{
 			case UiMode.Setup: BuildSetupPage(page); break;
-			case UiMode.GameMode: BuildSetupPage(page); break;
-			case UiMode.PartyDraft: case UiMode.Party: BuildPartyDraftPage(page); break;
+			case UiMode.GameMode: case UiMode.PartyDraft: case UiMode.Party: BuildPartyDraftPage(page); break;
 			case UiMode.PartyBuilder: BuildPartyBuilderPage(page); break;
 			case UiMode.Adventure: NativeButton(page, "adventure_continue", "Continue", ResumeOrCreateRun); break;
 			case UiMode.Reward: BuildRewardPage(page); break;
@@ -391,7 +407,9 @@ public partial class Main
 		{
 			RunMode.Artificer or RunMode.Custom => UiMode.PartyBuilder,
 			RunMode.Scenario => _mode == UiMode.Setup ? UiMode.GameMode : UiMode.PartyDraft,
-			_ => UiMode.PartyDraft
+			RunMode.Classic or RunMode.Generate => UiMode.PartyDraft,
+			// The other modes field the party their rules give, shown on the party page.
+			_ => UiMode.Party
 		};
 		_customPartySlot = 0;
 		// The next page's party previews are there at once.
@@ -416,7 +434,23 @@ public partial class Main
 			}
 			if (PartyDraftHasChoice) NativeButton(card, "adventure_party_select_" + option, "Choose party", () => _partyChoice = index);
 		}
-		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
+		var footer = NativeFooter();
+		NativeButton(footer, "adventure_party_save", "Save", () => SaveGame());
+		NativeButton(footer, "adventure_party_confirm", "Confirm party", ConfirmParty);
+	}
+
+	/// <summary>A row of actions fixed under the current page's scroll, always on screen.</summary>
+	private HBoxContainer NativeFooter()
+	{
+		var scroll = _nativeScroll;
+		var frame = new VBoxContainer { Name = "native_frame" };
+		_nativeRoot.RemoveChild(scroll);
+		frame.AddChild(scroll);
+		_nativeRoot.AddChild(frame);
+		scroll.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+		var footer = new HBoxContainer { Name = "native_footer" };
+		frame.AddChild(footer);
+		return footer;
 	}
 
 	private void ConfirmParty()

@@ -39,6 +39,7 @@ public partial class Main
 		var catalog = _run.Catalog ?? _catalog;
 		CheckpointStorage.Write(ProjectSettings.GlobalizePath(CheckpointPath), json, value => ValidateCheckpointJson(value, catalog));
 		_checkpointKnown = true;
+		_menuCheckpoint = default;
 		RecordRunHistory();
 		if (announce) { _message = "Adventure saved."; RequestNativeRefresh(); }
 	}
@@ -57,6 +58,10 @@ public partial class Main
 		_enemies.Clear();
 		_resumeMode = null;
 		ResetTacticalUi(false);
+		// Once the game has started, loading opens the checkpoint's screen (a battle restarts its opening).
+		if (!IsNodeReady()) return;
+		ResetCombatFxPlayback(true);
+		ResumeOrCreateRun();
 	}
 
 	private RunState ReadCheckpoint()
@@ -72,6 +77,7 @@ public partial class Main
 		string path = ProjectSettings.GlobalizePath(CheckpointPath);
 		foreach (string candidate in new[] { path, path + ".bak" }) if (File.Exists(candidate)) File.Delete(candidate);
 		_checkpointKnown = false;
+		_menuCheckpoint = default;
 	}
 
 	/// <summary>Opens the screen the run waits for; a battle without a live engine (after loading) restarts its opening.</summary>
@@ -80,12 +86,12 @@ public partial class Main
 		if (_run == null) { OpenRunSetup(); return; }
 		_settingsOpen = _help = _compendiumOpen = false;
 		_resumeMode = null;
+		_battlePaused = false;
 		if (_run.IsComplete)
 		{
 			_mode = UiMode.Complete;
 			_message = "Run complete! All encounters cleared.";
 			RecordRunHistory();
-			OnRunFinished(_run, true);
 			DeleteCheckpoint();
 			RebuildNativeUi();
 			return;

@@ -10,13 +10,15 @@ namespace Die.Game;
 // The start: _Ready and the engine callbacks (frames, input, drawing, platform notifications).
 public partial class Main
 {
-	private const string SettingsPath = "user://settings.cfg";
+	/// <summary>The player's preferences (language, audio, interface) share one file.</summary>
+	private const string SettingsPath = LanguageSettingsPath;
 	private SubViewport _diceViewport;
 	private bool _platformSuspended, _settingsOpen, _help, _menuReducedMotion, _gameOver, _battlePaused;
 	private int _cardTextSize = 1;
 	private UiMode? _resumeMode;
 	private enum RunPhase { Idle, Play }
-	private RunPhase _runPhase;
+	/// <summary>A battle on the table is in play; every other screen is idle.</summary>
+	private RunPhase _runPhase => _mode == UiMode.Battle && _battle != null ? RunPhase.Play : RunPhase.Idle;
 	/// <summary>Seconds between automatic rolls for a roll budget (Android frame-pacing checks compare two budgets).</summary>
 	private static readonly RollIntervalCurve RollInterval = new();
 	private sealed class RollIntervalCurve { public float Evaluate(float budget) => .35f + .05f * Math.Max(0, budget); }
@@ -59,8 +61,8 @@ public partial class Main
 		if (_platformSuspended) return;
 		_localClock = DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 		TickAchievements(System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency);
-		TickCombatFx((float)delta);
 		TickBattleTable((float)delta);
+		TickCombatFx((float)delta);
 		if (_nativeRefreshQueued) { _nativeRefreshQueued = false; RebuildNativeUi(); }
 		QueueRedraw();
 	}
@@ -73,6 +75,12 @@ public partial class Main
 			case NotificationApplicationPaused: SuspendPlatform(); break;
 			case NotificationApplicationResumed: ResumePlatform(); break;
 		}
+	}
+
+	public override void _Input(InputEvent @event)
+	{
+		// Pages scroll under a finger; the battle table takes its own touches.
+		if (!_platformSuspended && !DiceCanvasActive) PlatformTouchInput(@event);
 	}
 
 	public override void _UnhandledInput(InputEvent @event)
@@ -139,7 +147,7 @@ public partial class Main
 		_tablePressed = _tableDragging = _previewingAction = false;
 		_tablePressedDie = -1;
 		_battleGuiPressed = false;
-		foreach (var player in _sfxPlayers) { _platformAudioPauseStates[player] = player.StreamPaused; player.StreamPaused = true; }
+		foreach (var player in _sfxPlayers.Append(_musicPlayer).Where(player => player != null)) { _platformAudioPauseStates[player] = player.StreamPaused; player.StreamPaused = true; }
 		GetTree().Paused = true;
 		if (_run != null) SaveGame(false);
 	}
@@ -168,6 +176,7 @@ public partial class Main
 	private void SaveSettings()
 	{
 		var settings = new ConfigFile();
+		settings.Load(SettingsPath);
 		settings.SetValue("audio", "master", _masterVolume);
 		settings.SetValue("audio", "music", _musicVolume);
 		settings.SetValue("audio", "sfx", _sfxVolume);
