@@ -19,6 +19,10 @@ public partial class Main
 {
     static readonly string[] SmokeHeroClasses = { "warrior", "rogue", "cleric", "mage", "ranger" };
     const int SmokeSeed = 20261008;
+    static readonly string[] TableSmokeClasses = { "warrior", "knight", "cleric", "mage", "trickster" };
+    // Seeds whose opening rolls give the faces the dice-table checks act with (the raid's first hero lives through two enemy turns).
+    const int TableSmokeSeed = 20261019;
+    const int RaidSmokeSeed = 20261017;
 
     /// <summary>
     /// A practice battle against the given enemies: hero i rolls heroFaces[i] (the others keep their
@@ -52,15 +56,17 @@ public partial class Main
         RequestNativeRefresh();
     }
 
-    /// <summary>A fresh first battle of an ordinary adventure with count heroes (five, or a ten-hero raid), entered the normal way.</summary>
+    /// <summary>A fresh first battle of an ordinary adventure with count heroes (the table party of five, or a ten-hero raid), entered the normal way.</summary>
     void SetupTableSmoke(int count)
     {
         _catalog = ContentCatalog.LoadDefault();
-        var setup = RunSetup.Create(SmokeSeed, _catalog);
+        var setup = RunSetup.Create(count > 5 ? RaidSmokeSeed : TableSmokeSeed, _catalog);
         setup.ChooseMode(count > 5 ? RunMode.Raid : RunMode.Classic);
         setup.ChooseDifficulty(RunDifficulty.Normal);
         setup.ChooseParty(0);
-        _run = setup.CreateRun(_catalog);
+        // The table's checks act with an attacker, a shield die, a mana die and a pip (extra reroll) die.
+        _run = count > 5 ? setup.CreateRun(_catalog)
+            : new RunState(TableSmokeSeed, TableSmokeClasses.Select((id, slot) => _catalog.GetHero(id).CreateHero("hero_" + slot)).ToList(), _catalog, RunSetup.NodeCount);
         _setup = null;
         _partyDraft = null;
         _resumeMode = null;

@@ -175,23 +175,28 @@ public sealed partial class CombatEngine
     /// <summary>
     /// Uses a living hero's tactic: the unused dice showing faces of the cost's kind pay for it in
     /// party order until their pips reach the cost (the excess is lost), then its action happens.
+    /// A mana cost is paid from the shared mana pool. A Self tactic may be dropped on any living
+    /// hero and acts on its owner.
     /// </summary>
     public bool UseTactic(string tacticId, string targetId)
     {
         var owner = _heroes.FirstOrDefault(hero => hero.IsAlive && hero.Tactic?.Id == tacticId);
         if (owner?.Tactic is not { } tactic) return false;
         var face = new Face(tactic.Id, tactic.Kind, tactic.Value, tactic.Ranged ? ["ranged"] : null, tactic.Targeting);
+        var fromPool = Category(tactic.CostKind) == Does.Mana;
         var payers = new List<Hero>();
-        var pips = 0;
-        foreach (var hero in _heroes.Where(hero => Unavailable(hero, false) == null
+        var pips = fromPool ? _s.Mana : 0;
+        foreach (var hero in _heroes.Where(hero => !fromPool && Unavailable(hero, false) == null
                      && Category(hero.Die.CurrentFace!.Kind) == Category(tactic.CostKind)))
         {
             if (pips >= tactic.Cost) break;
             payers.Add(hero);
             pips += FaceValue(hero);
         }
-        if (pips < tactic.Cost || _s.Phase == CombatPhase.EnemyTurn || !TargetFits(owner, face, targetId)) return false;
+        var fits = tactic.Targeting == TargetShape.Self ? FindHero(targetId) is { IsAlive: true } : TargetFits(owner, face, targetId);
+        if (pips < tactic.Cost || _s.Phase == CombatPhase.EnemyTurn || !fits) return false;
         BeginAction();
+        if (fromPool) _s.Mana -= tactic.Cost;
         payers.ForEach(hero => _s.Used.Add(hero.Id));
         Apply(owner, face, tactic.Value, Targets(owner, face, targetId), new DamageContext(DamageSource.Ability, owner.Id, ActionOrigin.Tactic));
         End();
@@ -286,8 +291,9 @@ public sealed partial class CombatEngine
     public IReadOnlyList<string> GetActionTargetIds(string heroId, string? targetId) =>
         FindHero(heroId) is { Die.CurrentFace: { } face } hero && TargetFits(hero, face, targetId) ? Targets(hero, face, targetId).Select(unit => unit.Id).ToList() : [];
     public int GetIntentValue(string enemyId) => FindEnemy(enemyId) is { } enemy ? IntentValue(enemy) : 0;
+    /// <summary>The heroes the enemy's intent reaches (none for an intent it uses on itself).</summary>
     public IReadOnlyList<string> GetIntentTargetIds(string enemyId) =>
-        FindEnemy(enemyId) is { IsAlive: true, Intent: { } face } enemy ? IntentTargets(enemy, face).Select(unit => unit.Id).ToList() : [];
+        FindEnemy(enemyId) is { IsAlive: true, Intent: { } face } enemy ? IntentTargets(enemy, face).OfType<Hero>().Select(unit => unit.Id).ToList() : [];
     public IReadOnlyList<ActiveAura> GetActiveAuras(string combatantId) => Find(combatantId) is { } unit ? Auras(unit) : [];
 
     /// <summary>Heroes whose face must be used before the turn can end: Mandatory or turned by an aura.</summary>
