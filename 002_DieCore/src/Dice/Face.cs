@@ -19,7 +19,6 @@ public enum FaceKind
     Heal,
     Cleanse,
     Mana,
-    AddMana,
     Effect,
     KeywordAction,
     Pip,
@@ -27,7 +26,9 @@ public enum FaceKind
     Summon,
     Enrage,
     BossOmen,
-    Invalid
+    Invalid,
+    // Another name for Mana: a face that adds its value to the shared mana pool.
+    AddMana = Mana
 }
 
 /// <summary>
