@@ -100,6 +100,8 @@ public partial class Main
 	{
 		_battle = CreateEncounterEngine();
 		_battleResult = null;
+		// A new battle has no enemy turn of the previous one left to present.
+		_enemyTurnPresentationPending = false;
 		_gameOver = false;
 		_enemyPage = _spellPage = 0;
 		_heroes.Clear();
@@ -214,7 +216,12 @@ public partial class Main
 			ShowNativeInspector(held);
 		}
 		// The commands that wait for the dice are enabled once they land.
-		if (_trayWasAnimating && !_diceTray.IsAnimating) RequestNativeRefresh();
+		// The Reroll button is enabled in place, so a touch aimed at it keeps the same button.
+		if (_trayWasAnimating && !_diceTray.IsAnimating)
+		{
+			if (_battleButtons.TryGetValue("Reroll:0", out var reroll) && IsInstanceValid(reroll) && reroll.IsInsideTree()) reroll.Disabled = !CanTableReroll;
+			else RequestNativeRefresh();
+		}
 		_trayWasAnimating = _diceTray.IsAnimating;
 		if (_enemyTurnPresentationPending)
 		{
