@@ -21,7 +21,7 @@ public partial class Main
     const int SmokeSeed = 20261008;
     static readonly string[] TableSmokeClasses = { "warrior", "knight", "cleric", "mage", "trickster" };
     // Seeds whose opening rolls give the faces the dice-table checks act with (the raid's first hero lives through two enemy turns).
-    const int TableSmokeSeed = 20261019;
+    const int TableSmokeSeed = 20261930;
     const int RaidSmokeSeed = 20261017;
 
     /// <summary>
