@@ -153,7 +153,7 @@ public partial class Main
 	{
 		FaceKind.Attack or FaceKind.Damage or FaceKind.Hit or FaceKind.Single => "damage",
 		FaceKind.Block or FaceKind.Shield or FaceKind.ShieldAndDamage => "shield",
-		FaceKind.Heal => "heal", FaceKind.Mana or FaceKind.AddMana => "mana", FaceKind.Run => "reroll",
+		FaceKind.Heal => "heal", FaceKind.Mana => "mana", FaceKind.Run => "reroll",
 		FaceKind.Summon => "summon", FaceKind.Blank => "blank", _ => "target"
 	};
 
@@ -236,7 +236,7 @@ public partial class Main
 	// ---- commands ----
 	private bool CanTableReroll => _battle != null && !_enemyTurnPresentationPending && _battleResult == null
 		&& _battle.State.RerollsRemaining > 0 && !_diceTray.IsAnimating
-		&& _battle.State.Phase is CombatPhase.Rolling or CombatPhase.PlayerRolling or CombatPhase.ChooseDice or CombatPhase.Actions
+		&& _battle.State.Phase is CombatPhase.Rolling or CombatPhase.Actions
 		&& _heroes.Any(hero => hero.IsAlive && !hero.Die.IsLocked && !_battle.IsDieUsed(hero.Id) && !_battle.IsExerted(hero.Id));
 
 	private void TableReroll()
@@ -677,7 +677,7 @@ public partial class Main
 		string name = face.Kind switch
 		{
 			FaceKind.Attack or FaceKind.Damage or FaceKind.Hit or FaceKind.Single => "Damage",
-			FaceKind.Block or FaceKind.Shield => "Block", FaceKind.Heal => "Heal", FaceKind.Mana or FaceKind.AddMana => "Mana",
+			FaceKind.Block or FaceKind.Shield => "Block", FaceKind.Heal => "Heal", FaceKind.Mana => "Mana",
 			FaceKind.Blank => "Blank", FaceKind.Summon => "Summon", _ => "Effect"
 		};
 		var keywords = (face.Keywords ?? Array.Empty<string>()).Select(id => UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == id)?.Name ?? VisualIconName(id))).ToArray();

@@ -20,7 +20,7 @@ public sealed partial class CombatEngine
         FaceKind.Heal => Does.Heal,
         FaceKind.Cleanse => Does.Cleanse,
         FaceKind.KeywordAction or FaceKind.Effect => Does.Keywords,
-        FaceKind.Mana or FaceKind.AddMana => Does.Mana,
+        FaceKind.Mana => Does.Mana,
         FaceKind.Pip => Does.Rerolls,
         FaceKind.Summon or FaceKind.BossOmen => Does.Summon,
         _ => Does.Nothing
