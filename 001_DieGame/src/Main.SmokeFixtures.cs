@@ -67,11 +67,7 @@ public partial class Main
         // The table's checks act with an attacker, a shield die, a mana die and a pip (extra reroll) die.
         _run = count > 5 ? setup.CreateRun(_catalog)
             : new RunState(TableSmokeSeed, TableSmokeClasses.Select((id, slot) => _catalog.GetHero(id).CreateHero("hero_" + slot)).ToList(), _catalog, RunSetup.NodeCount);
-        _setup = null;
-        _partyDraft = null;
-        _resumeMode = null;
-        _heroes.Clear();
-        _heroes.AddRange(_run.Heroes);
+        SmokeAttachRun(_run);
         SmokeCheck(_heroes.Count == count, $"The table fixture has {count} heroes.");
         ResetTacticalUi(false);
         if (_run.AwaitingPreparation) _run.FinishPreparation();
@@ -104,8 +100,8 @@ public partial class Main
         throw new SmokeCheckException("No seeded adventure offers a " + kind + " event.");
     }
 
-    /// <summary>Makes a fixture run the live adventure, on the screen it is waiting on.</summary>
-    void SmokeLoadEventFixture(RunState run)
+    /// <summary>Makes a fixture's run the live one: its catalog and party, with no setup or paused screen left.</summary>
+    void SmokeAttachRun(RunState run)
     {
         _run = run;
         _catalog = run.Catalog;
@@ -114,6 +110,12 @@ public partial class Main
         _resumeMode = null;
         _heroes.Clear();
         _heroes.AddRange(run.Heroes);
+    }
+
+    /// <summary>Makes a fixture run the live adventure, on the screen it is waiting on.</summary>
+    void SmokeLoadEventFixture(RunState run)
+    {
+        SmokeAttachRun(run);
         ResetTacticalUi(false);
         OpenRunProgression();
         SmokeCheck(_mode == UiMode.RunEvent, "The event fixture opens on its offer.");
@@ -339,13 +341,7 @@ public partial class Main
 
     void SmokeEndAdventureAttach(RunState run, CombatEngine preview)
     {
-        _run = run;
-        _catalog = run.Catalog;
-        _setup = null;
-        _partyDraft = null;
-        _resumeMode = null;
-        _heroes.Clear();
-        _heroes.AddRange(run.Heroes);
+        SmokeAttachRun(run);
         _battle = preview;
         _enemies.Clear();
         _enemies.AddRange(preview.Enemies);

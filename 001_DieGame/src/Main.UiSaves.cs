@@ -48,7 +48,8 @@ public partial class Main
 	private void LoadGame()
 	{
 		string path = ProjectSettings.GlobalizePath(CheckpointPath);
-		if (File.Exists(path) && File.ReadAllText(path).Contains("\"UiPartyChoice\"", StringComparison.Ordinal) && LoadRunSetupJson(File.ReadAllText(path))) { _run = null; _battle = null; return; }
+		string saved = File.Exists(path) ? File.ReadAllText(path) : "";
+		if (saved.Contains("\"UiPartyChoice\"", StringComparison.Ordinal) && LoadRunSetupJson(saved)) { _run = null; _battle = null; return; }
 		var run = ReadCheckpoint();
 		if (run == null) return;
 		_run = run;
