@@ -60,7 +60,7 @@ public partial class Main
 	{
 		if (_platformSuspended) return;
 		_localClock = DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-		TickAchievements(System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency);
+		TickAchievements(System.Environment.TickCount64 / 1000.0);
 		TickBattleTable((float)delta);
 		TickCombatFx((float)delta);
 		if (_nativeRefreshQueued) { _nativeRefreshQueued = false; RebuildNativeUi(); }
