@@ -199,7 +199,7 @@ public partial class Main
 
 	private static string AuraDescription(AuraKind kind, int amount) => kind switch
 	{
-		AuraKind.SourceDamage => "Aura: while this source lives, its allies deal " + amount + " more damage.",
+		AuraKind.SourceDamage => "Aura: while this source lives, the damaging faces of affected heroes deal " + amount + " more damage.",
 		AuraKind.Technique => "Aura: while this source lives, affected faces gain " + amount + ".",
 		AuraKind.Specialization => "Aura: while this source lives, matching faces gain " + amount + ".",
 		AuraKind.ReverseFaction => "Aura: while this source lives, affected heroes must act against their own side.",
