@@ -489,7 +489,26 @@ public partial class Main
 			var slotButton = NativeButton(slots, "adventure_party_slot_" + slot, slot < configured.Count ? _catalog.GetHero(configured[slot]).Name : "—", () => _customPartySlot = index);
 			if (slot < configured.Count) NativeInspectable(slotButton, () => _catalog.GetHero(configured[index]).CreateHero("inspect_slot_" + index));
 		}
+		// The party code: the field shows this party's code to copy; a pasted code takes its difficulty and classes.
+		MenuLabel(page, "Party code", 14, "gold");
+		var codes = MenuRow(page, 6);
+		var code = new LineEdit { Name = "adventure_party_code", Text = _partyCodeDraft.Length > 0 ? _partyCodeDraft : _setup.ExportPartyCode(), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+		code.TextChanged += text => _partyCodeDraft = text;
+		codes.AddChild(code);
+		NativeButton(codes, "adventure_party_code_use", "Use code", UsePartyCode);
+		if (_partyCodeError.Length > 0) MenuLabel(page, _partyCodeError, 12, "danger");
 		NativeButton(page, "adventure_party_confirm", "Confirm party", ConfirmParty);
+	}
+
+	private void UsePartyCode()
+	{
+		try
+		{
+			_setup.ImportPartyCode(_partyCodeDraft.Length > 0 ? _partyCodeDraft : _setup.ExportPartyCode());
+			_setupDifficulty = _setup.Difficulty;
+			_partyCodeDraft = _partyCodeError = "";
+		}
+		catch (System.IO.InvalidDataException exception) { _partyCodeError = exception.Message; }
 	}
 
 	private Rect2 SetupContinueRect() => NativeRect("adventure_setup_continue");

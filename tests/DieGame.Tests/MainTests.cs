@@ -119,4 +119,31 @@ public class MainTests : IDisposable
 		Tap("menu_language");
 		Assert.Equal("Start run", Button("menu_primary")?.Text);
 	}
+
+	[Fact]
+	public void APartyCodeInTheBuilderSetsThePartyAndABadOneIsReported()
+	{
+		Start();
+		Tap("menu_primary");
+		Tap("adventure_mode_" + (int)Die.Core.Run.RunMode.Custom);
+		Tap("adventure_setup_continue");
+		var shared = Die.Core.Run.RunSetup.Create(1, Die.Core.Data.ContentCatalog.LoadDefault());
+		shared.ChooseDifficulty(Die.Core.Run.RunDifficulty.Insane);
+		for (int slot = 0; slot < 5; slot++) shared.SetPartyHero(slot, "mage");
+		LineEdit Code() => Descendants(_main).OfType<LineEdit>().Single(edit => edit.Name == "adventure_party_code");
+		Code().Text = "";
+		Code().InsertTextAtCaret("PS1-not a code");
+		Tap("adventure_party_code_use");
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.Text == "The party code is not readable.");
+		Code().Text = "";
+		Code().InsertTextAtCaret(shared.ExportPartyCode());
+		Tap("adventure_party_code_use");
+		var setup = Field<Die.Core.Run.RunSetup>("_setup");
+		Assert.Equal(Die.Core.Run.RunDifficulty.Insane, setup.Difficulty);
+		Assert.All(setup.ConfiguredPartyClassIds, id => Assert.Equal("mage", id));
+		Assert.Equal(shared.ExportPartyCode(), Code().Text);
+		Tap("adventure_party_confirm");
+		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
+		Assert.All(Field<List<Die.Core.Combat.Hero>>("_heroes"), hero => Assert.Equal("mage", hero.ClassId));
+	}
 }
