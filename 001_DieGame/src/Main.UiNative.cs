@@ -647,6 +647,13 @@ public partial class Main
 					_equipmentIndex = -1;
 				});
 			}
+			// The hero's die as a face net, its items' keywords on the sides they reach.
+			var faces = _run.GetEquippedDefinition(heroId).Faces;
+			var net = new GridContainer { Name = "adventure_equipment_net_" + hero, Columns = 4 };
+			page.AddChild(net);
+			foreach (int side in EquipmentFaceNetSlots)
+				if (side < 0 || side >= faces.Length) net.AddChild(new Control());
+				else MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted").TooltipText = UiText(FacePositions[side]);
 		}
 		for (int index = 0; index < inventory.Count; index++)
 		{
