@@ -624,6 +624,7 @@ public partial class Main
 	{
 		MenuLabel(page, "Preparation", 14, "gold");
 		var inventory = _run.EquipmentInventory;
+		var slotButtons = new List<Button>();
 		// A stash item is chosen first, then a hero's slot receives it; an occupied slot tapped with nothing chosen returns its item to the stash.
 		for (int hero = 0; hero < _run.Heroes.Count; hero++)
 		{
@@ -635,7 +636,7 @@ public partial class Main
 			{
 				int occupant = slot < held.Length ? held[slot] : -1;
 				string label = occupant >= 0 ? ItemName(inventory[occupant].ItemId) : "Empty slot";
-				NativeButton(row, "adventure_equipment_slot_" + hero + "_" + slot, label, () =>
+				slotButtons.Add(NativeButton(row, "adventure_equipment_slot_" + hero + "_" + slot, label, () =>
 				{
 					if (_equipmentIndex >= 0 && _equipmentIndex < _run.EquipmentInventory.Count)
 					{
@@ -645,12 +646,12 @@ public partial class Main
 					}
 					else if (occupant >= 0) _run.Equip(occupant, null);
 					_equipmentIndex = -1;
-				});
+				}));
 			}
 			// The hero's die as a face net, its items' keywords on the sides they reach.
 			var faces = _run.GetEquippedDefinition(heroId).Faces;
 			var net = new GridContainer { Name = "adventure_equipment_net_" + hero, Columns = 4 };
-			page.AddChild(net);
+			row.AddChild(net);
 			foreach (int side in EquipmentFaceNetSlots)
 				if (side < 0 || side >= faces.Length) net.AddChild(new Control());
 				else MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted").TooltipText = UiText(FacePositions[side]);
@@ -659,8 +660,26 @@ public partial class Main
 		{
 			if (inventory[index].HeroId != null) continue;
 			int item = index;
-			NativeButton(page, "adventure_equipment_stash_item_" + index, ItemName(inventory[index].ItemId),
+			var stash = NativeButton(page, "adventure_equipment_stash_item_" + index, ItemName(inventory[index].ItemId),
 				() => _equipmentIndex = _equipmentIndex == item ? -1 : item);
+			// Dragged from the stash and released on a hero's slot, the relic goes into that slot.
+			stash.GuiInput += @event =>
+			{
+				(bool Pressed, Vector2 Position)? pointer = @event switch
+				{
+					InputEventMouseButton { ButtonIndex: MouseButton.Left } button => (button.Pressed, button.Position),
+					InputEventScreenTouch touch => (touch.Pressed, touch.Position),
+					_ => null
+				};
+				if (pointer is not { } input) return;
+				if (input.Pressed) { _equipmentDragIndex = item; return; }
+				var at = stash.GetGlobalTransformWithCanvas() * input.Position;
+				var target = _equipmentDragIndex == item ? slotButtons.FirstOrDefault(slot => new Rect2(Vector2.Zero, slot.Size).HasPoint(slot.GetGlobalTransformWithCanvas().AffineInverse() * at)) : null;
+				_equipmentDragIndex = -1;
+				if (target == null) return;
+				_equipmentIndex = item;
+				_nativeActions[target]();
+			};
 		}
 		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _equipmentIndex = -1; _run.FinishPreparation(); AfterRunStep(); });
 	}

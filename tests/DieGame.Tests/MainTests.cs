@@ -146,4 +146,35 @@ public class MainTests : IDisposable
 		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
 		Assert.All(Field<List<Die.Core.Combat.Hero>>("_heroes"), hero => Assert.Equal("mage", hero.ClassId));
 	}
+
+	[Fact]
+	public void ARelicDraggedFromTheStashToASlotIsEquipped()
+	{
+		Start();
+		StartAdventure();
+		var run = Field<Die.Core.Run.RunState>("_run");
+		// The first battle offers a promotion; the second one a relic, which goes to the stash.
+		for (int step = 0; step < 40 && !(Mode == UiMode.Equipment && run.EquipmentInventory.Count > 0); step++)
+		{
+			if (Mode == UiMode.Battle)
+			{
+				foreach (var enemy in Field<List<Die.Core.Combat.Enemy>>("_enemies")) enemy.TakeDamage(9999);
+				Tap("p_battle_end");
+			}
+			else if (Mode == UiMode.Upgrade) Tap("adventure_upgrade_skip");
+			else if (Mode == UiMode.Reward) { Tap("adventure_reward_select_0"); Tap("adventure_reward_stash"); Tap("adventure_reward_confirm"); }
+			else if (Mode == UiMode.RunEvent) Tap("p_event_skip");
+			else if (Mode == UiMode.Equipment) Tap("adventure_equipment_continue");
+			Frames(30);
+		}
+		int item = Enumerable.Range(0, run.EquipmentInventory.Count).First(index => run.EquipmentInventory[index].HeroId == null);
+		var from = Button("adventure_equipment_stash_item_" + item).GetGlobalRect().GetCenter();
+		var to = Button("adventure_equipment_slot_0_0").GetGlobalRect().GetCenter();
+		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = from });
+		_main.GetViewport().PushInput(new InputEventMouseMotion { Position = to });
+		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = to });
+		Frames(3);
+		Assert.Equal(run.Heroes[0].Id, run.EquipmentInventory[item].HeroId);
+		Assert.Empty(Host.Errors);
+	}
 }
