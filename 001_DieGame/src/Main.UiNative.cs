@@ -461,6 +461,7 @@ public partial class Main
 		_newAdventureReturnState = default;
 		_setup = null;
 		_partyDraft = null;
+		_partyCodeDraft = _partyCodeError = "";
 		RecordRunHistory();
 		ResumeOrCreateRun();
 	}
