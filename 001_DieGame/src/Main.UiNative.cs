@@ -654,7 +654,7 @@ public partial class Main
 			var net = new GridContainer { Name = "adventure_equipment_net_" + hero, Columns = 4 };
 			row.AddChild(net);
 			foreach (int side in EquipmentFaceNetSlots)
-				if (side < 0 || side >= faces.Length) net.AddChild(new Control());
+				if (side < 0) net.AddChild(new Control());
 				else MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted").TooltipText = UiText(FacePositions[side]);
 		}
 		for (int index = 0; index < inventory.Count; index++)
