@@ -570,6 +570,7 @@ public partial class Main
 			Place("EnemyNext:0", "p_battle_enemy_next", "›", new Rect2(size.X * .96f, size.Y * .18f, size.X * .04f, 40), () => ChangeEnemyPage(1), _enemyPage >= EnemyPageCount - 1);
 		}
 		Place("Menu:0", "p_header_menu", "Pause", new Rect2(TableSize.X - 90, 4, 86, 30), ReturnToMenu);
+		Place("RunEffects:0", "p_header_run_effects", "Run effects", new Rect2(TableSize.X - 200, 4, 106, 30), ShowRunEffects);
 		var status = new Label { Name = "adventure_status", Text = UiText(_message), Position = new Vector2(TableSize.X * .05f, TableSize.Y * .36f) };
 		layer.AddChild(status);
 		var round = new Label { Name = "p_battle_round", Text = UiText("ROUND " + state.RoundNumber + "  ·  " + (_run?.CurrentNode?.Number ?? 1) + "/" + (_run?.Nodes.Count ?? 1)), Position = new Vector2(8, 4) };

@@ -337,6 +337,7 @@ public partial class Main
 		var header = MenuRow(page, 8);
 		NativeButton(header, "p_header_menu", "Main menu", ReturnToMenu);
 		NativeButton(header, "adventure_help", "Help", () => { _help = true; });
+		if (_run != null && _setup == null) NativeButton(header, "adventure_run_effects", "Run effects", ShowRunEffects);
 		var status = MenuLiteralLabel(page, UiText(_message), 14, "gold");
 		status.Name = "adventure_status";
 		switch (_mode)
@@ -385,6 +386,17 @@ public partial class Main
 		{
 			var entry = all[index];
 			NativeButton(difficulties, "adventure_difficulty_" + index, entry.Name, () => { _setupDifficulty = entry.Difficulty; _setup.ChooseDifficulty(entry.Difficulty); });
+		}
+		MenuLabel(page, RunDifficulties.Get(_setup.Difficulty).Description, 12, "muted");
+		if (_setup.ComplexModifiers)
+		{
+			MenuLabel(page, "Run modifiers", 14, "gold");
+			foreach (var modifier in _catalog.Modifiers)
+			{
+				var card = AdventurePanel(page, "adventure_modifier_" + modifier.Id, _setup.ModifierIds.Contains(modifier.Id));
+				NativeButton(card, "adventure_modifier_toggle_" + modifier.Id, modifier.Name, () => _setup.ToggleModifier(modifier.Id));
+				MenuLabel(card, modifier.Description, 12, "muted");
+			}
 		}
 		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
 	}

@@ -96,6 +96,18 @@ public class MainTests : IDisposable
 	}
 
 	[Fact]
+	public void AModifierChosenInTheSetupIsCarriedByTheRun()
+	{
+		Start();
+		Tap("menu_primary");
+		Tap("adventure_modifier_toggle_fangs");
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		Assert.Equal(["fangs"], Field<Die.Core.Run.RunState>("_run").Modifiers.Entries.Select(entry => entry.Id));
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
 	public void ContinueRestoresTheSavedRun()
 	{
 		Start();
