@@ -589,8 +589,10 @@ public partial class Main
 	{
 		if (_rewardChoice == -1) return;
 		string itemId = _rewardChoice >= 0 ? _run.CurrentRewards[_rewardChoice].Id : null;
-		_run.ChooseReward(itemId, _rewardHero >= 0 ? _run.Heroes[_rewardHero].Id : null);
-		_rewardChoice = -1; _rewardHero = -1;
+		// A hero whose slots are full is refused: the page says so and the reward can go elsewhere.
+		try { _run.ChooseReward(itemId, _rewardHero >= 0 ? _run.Heroes[_rewardHero].Id : null); }
+		catch (InvalidOperationException exception) { _message = exception.Message; return; }
+		_rewardChoice = -1; _rewardHero = -1; _message = "";
 		AfterRunStep();
 	}
 

@@ -46,6 +46,24 @@ public class MainTests : IDisposable
 		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
 	}
 
+	/// <summary>Wins each battle at once, skips promotions and events, gives each reward's first item to the stash (or a hero's button) until done.</summary>
+	void PlayUntil(Func<bool> done, string rewardTo = "adventure_reward_stash")
+	{
+		for (int step = 0; step < 80 && !done(); step++)
+		{
+			if (Mode == UiMode.Battle)
+			{
+				foreach (var enemy in Field<List<Die.Core.Combat.Enemy>>("_enemies")) enemy.TakeDamage(9999);
+				Tap("p_battle_end");
+			}
+			else if (Mode == UiMode.Upgrade) Tap("adventure_upgrade_skip");
+			else if (Mode == UiMode.Reward) { Tap("adventure_reward_select_0"); Tap(rewardTo); Tap("adventure_reward_confirm"); }
+			else if (Mode == UiMode.RunEvent) Tap("p_event_skip");
+			else if (Mode == UiMode.Equipment) Tap("adventure_equipment_continue");
+			Frames(30);
+		}
+	}
+
 	[Fact]
 	public void TheStartShowsTheMenu()
 	{
@@ -108,6 +126,24 @@ public class MainTests : IDisposable
 	}
 
 	[Fact]
+	public void ARewardForAHeroWithFullSlotsIsRefusedAndCanGoToTheStash()
+	{
+		Start();
+		StartAdventure();
+		var run = Field<Die.Core.Run.RunState>("_run");
+		PlayUntil(() => Mode == UiMode.Reward && run.GetHeroItems(run.Heroes[0].Id).Count == run.EquipmentSlotLimit, "adventure_reward_hero_0");
+		Tap("adventure_reward_select_0");
+		Tap("adventure_reward_hero_0");
+		Tap("adventure_reward_confirm");
+		Assert.Equal(UiMode.Reward, Mode);
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.Name == "adventure_status" && label.Text == "The hero's equipment slots are full.");
+		Tap("adventure_reward_stash");
+		Tap("adventure_reward_confirm");
+		Assert.NotEqual(UiMode.Reward, Mode);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
 	public void ContinueRestoresTheSavedRun()
 	{
 		Start();
@@ -166,19 +202,7 @@ public class MainTests : IDisposable
 		StartAdventure();
 		var run = Field<Die.Core.Run.RunState>("_run");
 		// The first battle offers a promotion; the second one a relic, which goes to the stash.
-		for (int step = 0; step < 40 && !(Mode == UiMode.Equipment && run.EquipmentInventory.Count > 0); step++)
-		{
-			if (Mode == UiMode.Battle)
-			{
-				foreach (var enemy in Field<List<Die.Core.Combat.Enemy>>("_enemies")) enemy.TakeDamage(9999);
-				Tap("p_battle_end");
-			}
-			else if (Mode == UiMode.Upgrade) Tap("adventure_upgrade_skip");
-			else if (Mode == UiMode.Reward) { Tap("adventure_reward_select_0"); Tap("adventure_reward_stash"); Tap("adventure_reward_confirm"); }
-			else if (Mode == UiMode.RunEvent) Tap("p_event_skip");
-			else if (Mode == UiMode.Equipment) Tap("adventure_equipment_continue");
-			Frames(30);
-		}
+		PlayUntil(() => Mode == UiMode.Equipment && run.EquipmentInventory.Count > 0);
 		int item = Enumerable.Range(0, run.EquipmentInventory.Count).First(index => run.EquipmentInventory[index].HeroId == null);
 		var from = Button("adventure_equipment_stash_item_" + item).GetGlobalRect().GetCenter();
 		var to = Button("adventure_equipment_slot_0_0").GetGlobalRect().GetCenter();
