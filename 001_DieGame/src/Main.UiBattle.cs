@@ -228,6 +228,7 @@ public partial class Main
 			_enemyTurnPresentationRemaining -= delta;
 			if (_enemyTurnPresentationRemaining > 0 || _diceTray.IsAnimating) return;
 			_enemyTurnPresentationPending = false;
+			_message = "";
 			if (_battleResult == null) { AfterBattleCommand(true); SaveGame(false); }
 		}
 		if (_battleResult != null && !_enemyTurnPresentationPending && !_diceTray.IsAnimating) FinishBattle();
