@@ -165,7 +165,7 @@ public partial class Main
 				_historySelectedId = entry.Id;
 				_historyDetailRun = entry.RestoreRun();
 			});
-			MenuLabel(row, entry.Outcome.ToString(), 12, "gold");
+			MenuLabel(row, entry.Outcome == RunHistoryOutcome.InProgress ? "In progress" : entry.Outcome.ToString(), 12, "gold");
 		}
 		if (_historySelectedId != null && _runHistory.Entries.FirstOrDefault(entry => entry.Id == _historySelectedId) is { } selected)
 		{
