@@ -469,6 +469,8 @@ public partial class Main
 	{
 		if (_mode == UiMode.PartyBuilder) _setup.ConfirmCustomParty();
 		else _setup.ChooseParty(_partyChoice);
+		EndReplacedAdventure();
+		_battle = null;
 		_run = _setup.CreateRun(_catalog);
 		_newAdventureReturnState = default;
 		_setup = null;

@@ -125,11 +125,12 @@ public partial class Main
 		_runHistorySavedRevision = _runHistory.Revision;
 	}
 
-	private void RecordRunHistory()
+	/// <summary>Records the run; ended marks a run left unfinished (a lost run is recorded without it and comes out Defeat).</summary>
+	private void RecordRunHistory(bool ended = false)
 	{
 		if (!RunHistoryEnabled || _run == null) return;
 		InitializeRunHistory();
-		_runHistory.Record(_run, _run.IsComplete || _mode == UiMode.Defeat);
+		_runHistory.Record(_run, ended);
 		if (!_runHistoryWritable || _runHistory.Revision == _runHistorySavedRevision) return;
 		try
 		{
@@ -140,6 +141,12 @@ public partial class Main
 			_runHistorySavedRevision = _runHistory.Revision;
 		}
 		catch (IOException exception) { _runHistoryError = exception.Message; }
+	}
+
+	/// <summary>The live adventure that a new adventure or a retry replaces is recorded Ended.</summary>
+	private void EndReplacedAdventure()
+	{
+		if (_run is { IsComplete: false, IsDefeated: false }) RecordRunHistory(true);
 	}
 
 	private void OpenHistory()
@@ -200,6 +207,7 @@ public partial class Main
 		ClearArchetypeFeedback();
 		var run = _historyRetryEntry.RestoreRun().Retry();
 		_historyRetryEntry = null;
+		EndReplacedAdventure();
 		_battle = null;
 		_run = run;
 		ResetTacticalUi(false);

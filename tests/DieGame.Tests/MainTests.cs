@@ -144,6 +144,27 @@ public class MainTests : IDisposable
 	}
 
 	[Fact]
+	public void AReplacedAdventureIsEndedAndALostOneIsADefeat()
+	{
+		Start();
+		StartAdventure();
+		string replaced = Field<Die.Core.Run.RunState>("_run").HistoryRunId;
+		Tap("p_header_menu");
+		Tap("menu_new");
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
+		foreach (var hero in Field<List<Die.Core.Combat.Hero>>("_heroes")) hero.TakeDamage(9999);
+		Tap("p_battle_end");
+		Frames(30);
+		Assert.Equal(UiMode.Defeat, Mode);
+		var history = Field<Die.Core.Run.RunHistory>("_runHistory").Entries;
+		Assert.Equal(Die.Core.Run.RunHistoryOutcome.Ended, history.Single(entry => entry.Id == replaced).Outcome);
+		Assert.Equal(Die.Core.Run.RunHistoryOutcome.Defeat, history.Single(entry => entry.Id == Field<Die.Core.Run.RunState>("_run").HistoryRunId).Outcome);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
 	public void ContinueRestoresTheSavedRun()
 	{
 		Start();
