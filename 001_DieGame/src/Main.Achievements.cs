@@ -130,6 +130,7 @@ public partial class Main
     /// <summary>Sends the winning team to the team server; the victory screen shows the outcome.</summary>
     internal void PublishTeam(RunState run)
     {
+        _teamUploadStatus = null;
         string url = TeamServerUrl();
         if (url == null) return;
         if (GodotObject.IsInstanceValid(_teamUploadRequest)) _teamUploadRequest.QueueFree();

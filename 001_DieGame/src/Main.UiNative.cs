@@ -338,7 +338,8 @@ public partial class Main
 		NativeButton(header, "p_header_menu", "Main menu", ReturnToMenu);
 		NativeButton(header, "adventure_help", "Help", () => { _help = true; });
 		if (_run != null && _setup == null) NativeButton(header, "adventure_run_effects", "Run effects", ShowRunEffects);
-		var status = MenuLiteralLabel(page, UiText(_message), 14, "gold");
+		// The victory page says what became of the team once its upload ends.
+		var status = MenuLiteralLabel(page, _mode == UiMode.Complete && _teamUploadStatus != null ? _teamUploadStatus : UiText(_message), 14, "gold");
 		status.Name = "adventure_status";
 		switch (_mode)
 		{

@@ -49,7 +49,7 @@ public class MainTests : IDisposable
 	/// <summary>Wins each battle at once, skips promotions and events, gives each reward's first item to the stash (or a hero's button) until done.</summary>
 	void PlayUntil(Func<bool> done, string rewardTo = "adventure_reward_stash")
 	{
-		for (int step = 0; step < 80 && !done(); step++)
+		for (int step = 0; step < 200 && !done(); step++)
 		{
 			if (Mode == UiMode.Battle)
 			{
@@ -161,6 +161,22 @@ public class MainTests : IDisposable
 		var history = Field<Die.Core.Run.RunHistory>("_runHistory").Entries;
 		Assert.Equal(Die.Core.Run.RunHistoryOutcome.Ended, history.Single(entry => entry.Id == replaced).Outcome);
 		Assert.Equal(Die.Core.Run.RunHistoryOutcome.Defeat, history.Single(entry => entry.Id == Field<Die.Core.Run.RunState>("_run").HistoryRunId).Outcome);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void TheVictoryPageSaysTheTeamIsPublished()
+	{
+		using var server = new Die.TeamServer.TeamServer(PublishingTests.FreePort());
+		var config = new ConfigFile();
+		config.SetValue("team", "url", server.Url);
+		config.Save("user://team_server.cfg");
+		Start();
+		StartAdventure();
+		PlayUntil(() => Mode == UiMode.Complete);
+		for (int frame = 0; frame < 600 && _main.TeamUploadStatus == null; frame++) { Thread.Sleep(10); Frames(1); }
+		Frames(2);
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.Name == "adventure_status" && label.Text == "Victory complete. The team is published.");
 		Assert.Empty(Host.Errors);
 	}
 

@@ -8,7 +8,7 @@ namespace Die.Game.Tests;
 
 public class PublishingTests
 {
-    static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
