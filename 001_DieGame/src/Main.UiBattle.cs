@@ -685,6 +685,9 @@ public partial class Main
 		var keywords = (face.Keywords ?? Array.Empty<string>()).Select(id => UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == id)?.Name ?? VisualIconName(id))).ToArray();
 		return UiText(name) + " " + face.Value + (keywords.Length > 0 ? " [" + string.Join(", ", keywords) + "]" : "");
 	}
+	/// <summary>A side as the inspector and the compendium write it: only an attack side reads "ATK".</summary>
+	private string SideText(int side, Face face) => VisualIconForFace(face) == "damage"
+		? UiFormat("Side {0}: ATK {1}", side, face.Value) + " " + FullFace(face) : UiFormat("Side {0}: {1}", side, FullFace(face));
 	private string FaceRuleDescription(Face face, int value) => FullFace(face with { Value = value }) + string.Concat((face.Keywords ?? Array.Empty<string>())
 		.Select(id => "\n" + (_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == id) is { } keyword ? keyword.Name + ": " + keyword.Description : id)));
 }

@@ -123,7 +123,7 @@ public partial class Main
 	}
 
 	private string HeroSummary(HeroDefinition hero) => UiFormat("Tier {0}", hero.Tier) + " · " + UiText(hero.Role.ToString()) + " · " + hero.MaxHealth + " HP\n"
-		+ string.Join("\n", hero.Faces.Select((face, index) => UiFormat("Side {0}: ATK {1}", index + 1, face.Value) + " " + FullFace(face)));
+		+ string.Join("\n", hero.Faces.Select((face, index) => SideText(index + 1, face)));
 
 	private void BuildCompendiumItem(Node parent, ItemDefinition item)
 	{
@@ -159,7 +159,7 @@ public partial class Main
 		for (int side = 0; side < faces.Length; side++)
 		{
 			int index = side;
-			NativeButton(page, "p_inspect_face_" + side, UiFormat("Side {0}: ATK {1}", side + 1, faces[side].Value) + " " + FullFace(faces[side]), () => _inspectFace = index);
+			NativeButton(page, "p_inspect_face_" + side, SideText(side + 1, faces[side]), () => _inspectFace = index);
 		}
 		if (_inspectFace >= 0) MenuLiteralLabel(page, FaceStateDescription(unit, _inspectFace), 12, "muted");
 		foreach (var status in BattleStatusValues(unit)) MenuLiteralLabel(page, status.Name + " " + status.Value + ": " + status.Description, 12, "muted");
