@@ -104,6 +104,7 @@ public partial class Main
 		_enemyTurnPresentationPending = false;
 		_gameOver = false;
 		_enemyPage = _spellPage = 0;
+		_battleFocus = null;
 		_heroes.Clear();
 		_heroes.AddRange(_battle.Heroes);
 		_battlefieldEnemies.Clear();
@@ -397,8 +398,26 @@ public partial class Main
 	private void ActivateBattleFocus()
 	{
 		if (_battleFocus is not { } focus) return;
+		// A focused die is selected as a tap selects it (not while the table ignores taps).
+		if (focus.Kind == BattleFocusKind.Die) { if (!_enemyTurnPresentationPending && _battleResult == null) TapDie(focus.Index); return; }
 		if (IsChoosingFollowUpHero && focus.Kind == BattleFocusKind.HeroTarget) { SelectFollowUpHero(_heroes[focus.Index].Id); return; }
 		if (_hoverTargetId != null) UseSelectedOn(_hoverTargetId);
+	}
+
+	/// <summary>The arrow keys move the focus along a row (left, right) and between the rows (up, down): the enemies on the page, the dice, the heroes.</summary>
+	private void MoveBattleFocus(Key key)
+	{
+		var entries = Enumerable.Range(0, _enemies.Count).Where(index => IsEnemyVisible(index) && _enemies[index].IsAlive).Select(index => new BattleFocusEntry(BattleFocusKind.EnemyTarget, index, EnemyRect(index)))
+			.Concat(Enumerable.Range(0, _heroes.Count).Where(index => _heroes[index].IsAlive).Select(index => new BattleFocusEntry(BattleFocusKind.Die, index, DieRect(index))))
+			.Concat(Enumerable.Range(0, _heroes.Count).Select(index => new BattleFocusEntry(BattleFocusKind.HeroTarget, index, HeroTargetRect(index)))).ToList();
+		var rows = entries.GroupBy(entry => entry.Rect.Position.Y).OrderBy(row => row.Key).Select(row => row.OrderBy(entry => entry.Rect.Position.X).ToList()).ToList();
+		int line = rows.FindIndex(row => row.Any(entry => entry.Kind == _battleFocus?.Kind && entry.Index == _battleFocus?.Index));
+		// Nothing focused yet: the first press focuses the first die.
+		if (line < 0) { if (entries.FindIndex(entry => entry.Kind == BattleFocusKind.Die) is var die and >= 0) SetBattleFocus(entries[die]); return; }
+		int column = rows[line].FindIndex(entry => entry.Kind == _battleFocus.Value.Kind && entry.Index == _battleFocus.Value.Index);
+		float x = rows[line][column].Rect.GetCenter().X;
+		if (key is Key.Left or Key.Right) SetBattleFocus(rows[line][Math.Clamp(column + (key == Key.Left ? -1 : 1), 0, rows[line].Count - 1)]);
+		else SetBattleFocus(rows[Math.Clamp(line + (key == Key.Up ? -1 : 1), 0, rows.Count - 1)].MinBy(entry => Math.Abs(entry.Rect.GetCenter().X - x)));
 	}
 
 	// ---- touch and mouse on the table ----
@@ -585,6 +604,8 @@ public partial class Main
 		for (int index = 0; index < _heroes.Count; index++) DrawCombatant(_heroes[index], HeroTargetRect(index));
 		for (int index = 0; index < _enemies.Count; index++) if (IsEnemyVisible(index)) DrawCombatant(_enemies[index], EnemyRect(index));
 		DrawArchetypeFeedback(this);
+		// The keyboard focus: an outline around the focused die, hero or enemy.
+		if (_battleFocus is { } focus) DrawRect(focus.Rect.Grow(3), new Color("ffd17b"), false, 2);
 		_hoverHint = _visualHints.LastOrDefault(hint => hint.Rect.HasPoint(_tableHoverPoint)).Text ?? "";
 	}
 

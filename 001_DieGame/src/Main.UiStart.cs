@@ -106,9 +106,10 @@ public partial class Main
 			case Key.F5 when _run != null || _setup != null: SaveGame(false); break;
 			case Key.F9: LoadGame(); if (_run != null) ResumeOrCreateRun(); break;
 			case Key.R when table: TableReroll(); break;
-			case Key.Enter when table && _battleFocus != null && (IsChoosingFollowUpHero || _hoverTargetId != null): ActivateBattleFocus(); break;
+			case Key.Enter when table && _battleFocus != null: ActivateBattleFocus(); break;
 			case Key.Enter or Key.Space when table: EndTurn(); break;
 			case Key.Z when table: UndoAction(); break;
+			case Key.Left or Key.Right or Key.Up or Key.Down when table: MoveBattleFocus(key); break;
 			case Key.Q when table: _spellPage = Math.Max(0, _spellPage - 1); RequestNativeRefresh(); break;
 			case Key.E when table: _spellPage = Math.Min(Math.Max(0, (BattleAbilities.Count - 1) / 5), _spellPage + 1); RequestNativeRefresh(); break;
 			case >= Key.Key1 and <= Key.Key5 when table:
@@ -127,7 +128,7 @@ public partial class Main
 		if (_historyRetryConfirmOpen) { _historyRetryConfirmOpen = false; RequestNativeRefresh(); return; }
 		switch (_mode)
 		{
-			case UiMode.Battle when _selectedHero >= 0 || _spell != null || _tactic != null || _followUp: CancelTableSelection(); break;
+			case UiMode.Battle when _selectedHero >= 0 || _spell != null || _tactic != null || _followUp || _battleFocus != null: CancelTableSelection(); _battleFocus = null; break;
 			case UiMode.Menu or UiMode.Pause when _resumeMode != null: ResumeFromMenu(); break;
 			case UiMode.Menu: break;
 			case UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party when PreparingReplacementAdventure:

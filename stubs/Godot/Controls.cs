@@ -288,7 +288,7 @@ public partial class ScrollContainer : Container
 public enum Key : long
 {
     None = 0, Space = 32, Key1 = 49, Key2 = 50, Key3 = 51, Key4 = 52, Key5 = 53, E = 69, Q = 81, R = 82, Z = 90,
-    Escape = 4194305, Enter = 4194309, F1 = 4194332, F5 = 4194336, F9 = 4194340,
+    Escape = 4194305, Enter = 4194309, Left = 4194319, Up = 4194320, Right = 4194321, Down = 4194322, F1 = 4194332, F5 = 4194336, F9 = 4194340,
 }
 
 public enum MouseButton : long { None, Left, Right, Middle }

@@ -96,6 +96,27 @@ public class MainTests : IDisposable
 	}
 
 	[Fact]
+	public void ADieIsUsedOnAnEnemyWithTheArrowKeysAndEnter()
+	{
+		Start();
+		StartAdventure();
+		void Press(Key key) { _main.GetViewport().PushInput(new InputEventKey { Keycode = key, Pressed = true }); _main.GetViewport().PushInput(new InputEventKey { Keycode = key }); Frames(2); }
+		var heroes = Field<List<Die.Core.Combat.Hero>>("_heroes");
+		for (int roll = 0; roll < 3 && !heroes.Any(hero => hero.Die.CurrentFace.Kind == Die.Core.Dice.FaceKind.Attack); roll++) { Press(Key.R); Frames(120); }
+		int attacker = heroes.FindIndex(hero => hero.Die.CurrentFace.Kind == Die.Core.Dice.FaceKind.Attack);
+		for (int press = 0; press <= attacker; press++) Press(Key.Right);
+		Press(Key.Enter);
+		Press(Key.Up);
+		var focus = Field<BattleFocusEntry?>("_battleFocus")!.Value;
+		Assert.Equal(BattleFocusKind.EnemyTarget, focus.Kind);
+		var enemy = Field<List<Die.Core.Combat.Enemy>>("_enemies")[focus.Index];
+		int health = enemy.Health;
+		Press(Key.Enter);
+		Assert.Equal(health - heroes[attacker].Die.CurrentFace.Value, enemy.Health);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
 	public void ContinueRestoresTheSavedRun()
 	{
 		Start();
