@@ -651,11 +651,7 @@ public partial class Main
 			}
 			// The hero's die as a face net, its items' keywords on the sides they reach.
 			var faces = _run.GetEquippedDefinition(heroId).Faces;
-			var net = new GridContainer { Name = "adventure_equipment_net_" + hero, Columns = 4 };
-			row.AddChild(net);
-			foreach (int side in EquipmentFaceNetSlots)
-				if (side < 0) net.AddChild(new Control());
-				else MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted").TooltipText = UiText(FacePositions[side]);
+			FaceNet(row, "adventure_equipment_net_" + hero, false, (net, side) => MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted"));
 		}
 		for (int index = 0; index < inventory.Count; index++)
 		{

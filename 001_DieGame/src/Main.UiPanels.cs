@@ -24,7 +24,7 @@ public partial class Main
 	private string _modText = "", _modStatus = "";
 	private bool _modStatusError;
 	private string _inspectRecovery;
-	private bool _archiveFlatDie;
+	private bool _archiveFlatDie, _inspectAdditionalHidden;
 	private Theme ArchiveTheme => MenuTheme;
 	private static readonly string[] HelpIconKeysAll = VisualIconKeys;
 
@@ -109,13 +109,16 @@ public partial class Main
 		foreach (var (id, name, text) in entries)
 		{
 			var row = MenuRow(page, 8);
-			NativeButton(row, "p_compendium_open_" + id, name, () => { _compendiumHistory.Push(new(_compendiumCategory, _compendiumSelectedId, _compendiumSearch)); _compendiumSelectedId = id; });
+			NativeButton(row, "p_compendium_open_" + id, name, () => { _compendiumHistory.Push(new(_compendiumCategory, _compendiumSelectedId, _compendiumSearch)); _compendiumSelectedId = id; _compendiumItemSide = -1; });
 			if (id == _compendiumSelectedId)
 			{
 				var detail = AdventurePanel(page, "p_compendium_detail", true);
 				MenuLabel(detail, name, 18, "ink");
 				if (_compendiumCategory == CompendiumCategory.Items && CompendiumCatalog.Items.FirstOrDefault(item => item.Id == id) is { } item) BuildCompendiumItem(detail, item);
 				else MenuLabel(detail, text, 14, "muted");
+				var faces = _compendiumCategory switch { CompendiumCategory.Heroes => CompendiumCatalog.Heroes.First(hero => hero.Id == id).Faces, CompendiumCategory.Monsters => CompendiumCatalog.Monsters.First(monster => monster.Id == id).Faces, _ => null };
+				if (faces != null) ArchiveDie(detail, "p_compendium", side => faces[side], _compendiumItemSide, side => _compendiumItemSide = side);
+				if (faces != null && _compendiumItemSide >= 0) MenuLiteralLabel(detail, FaceRuleDescription(faces[_compendiumItemSide], faces[_compendiumItemSide].Value), 12, "muted");
 				NativeButton(detail, "p_compendium_copy", "Copy", () => DisplayServer.ClipboardSet(UiText(name) + "\n" + UiText(text)));
 			}
 		}
@@ -155,29 +158,55 @@ public partial class Main
 		var page = NativePage(UiText(unit.Name), "p_inspect");
 		var vitals = PresentedVitals(unit);
 		MenuLiteralLabel(page, UiText("Health") + " " + vitals.Health + "/" + vitals.MaxHealth + " · " + UiText("Shield") + " " + vitals.Shield, 14, "ink");
-		var faces = unit.Die.Definition.Faces;
-		for (int side = 0; side < faces.Length; side++)
-		{
-			int index = side;
-			NativeButton(page, "p_inspect_face_" + side, UiFormat("Side {0}: ATK {1}", side + 1, faces[side].Value) + " " + FullFace(faces[side]), () => _inspectFace = index);
-		}
+		var inspect = new InspectScope { owner = this, subject = unit };
+		ArchiveDie(page, "p_inspect", inspect.FaceAt, _inspectFace, _archiveFlatDie ? inspect.SelectFlatFace : inspect.SelectNetFace);
 		if (_inspectFace >= 0) MenuLiteralLabel(page, FaceStateDescription(unit, _inspectFace), 12, "muted");
 		foreach (var status in BattleStatusValues(unit)) MenuLiteralLabel(page, status.Name + " " + status.Value + ": " + status.Description, 12, "muted");
+		// The section's toggle shows and hides its content.
+		VBoxContainer Additional(string title)
+		{
+			NativeButton(page, "p_inspect_additional_toggle", title, () => _inspectAdditionalHidden = !_inspectAdditionalHidden);
+			var more = AdventurePanel(page, "p_inspect_additional_content");
+			((Control)more.GetParent()).Visible = !_inspectAdditionalHidden;
+			return more;
+		}
 		if (_inspectRecovery is { Length: > 0 } recovery)
 		{
-			NativeButton(page, "p_inspect_additional_toggle", "Monster rules", () => { });
-			var more = AdventurePanel(page, "p_inspect_additional_content");
+			var more = Additional("Monster rules");
 			foreach (var lines in InspectorTextPages(new[] { ("Monster rules", recovery) })) foreach (string line in lines) MenuLiteralLabel(more, line, 12, "ink");
 		}
 		if (unit is Hero hero)
 		{
-			NativeButton(page, "p_inspect_additional_toggle", EquipmentPassive, () => { });
-			var more = AdventurePanel(page, "p_inspect_additional_content");
+			var more = Additional(EquipmentPassive);
 			MenuLabel(more, "Next encounter", 12, "gold");
 			MenuLabel(more, "Full health next encounter if this hero finishes without falling. Equipment and promotions change the final maximum.", 12, "ink");
 			foreach (var rule in hero.CombatRules) { MenuLabel(more, CombatRuleName(rule.Rule), 12, "gold"); MenuLiteralLabel(more, CombatRuleDescription(rule.Rule), 12, "ink"); }
 		}
 		NativeButton(page, "p_overlay_close", "Close", CloseNativeOverlay);
+	}
+
+	/// <summary>A die on its dotted board, as a net or a flat row switched by the layout buttons; each side a button that selects it. The focus is linked once the page is built.</summary>
+	private void ArchiveDie(Node parent, string prefix, Func<int, Face> faceAt, int selected, Action<int> select)
+	{
+		var scope = new ArchiveDieScope { owner = this, select = select };
+		var layouts = MenuRow(parent, 6);
+		NativeButton(layouts, prefix + "_layout_net", "Net", scope.ShowNet);
+		NativeButton(layouts, prefix + "_layout_flat", "Flat", scope.ShowFlat);
+		var board = new PanelContainer { Name = prefix + "_die_board" };
+		board.Draw += new DiceBoardPainter { panel = board, scope = scope }.Draw;
+		parent.AddChild(board);
+		FaceNet(board, prefix + "_die", _archiveFlatDie, (net, side) => NativeButton(net, prefix + "_face_" + side + "_activate", UiFormat("Side {0}: ATK {1}", side + 1, faceAt(side).Value) + " " + FullFace(faceAt(side)), new FaceButton { side = side, scope = scope }.Pressed));
+		Callable.From(new ArchiveFocus { root = _nativeRoot, prefix = prefix, name = selected >= 0 ? prefix + "_face_" + selected + "_activate" : null }.Apply).CallDeferred();
+	}
+
+	/// <summary>A die's six sides in a grid: a net (EquipmentFaceNetSlots) or a flat row. side adds a side's control to the grid; its tooltip names the side's position.</summary>
+	private void FaceNet(Node parent, string name, bool flat, Func<GridContainer, int, Control> side)
+	{
+		var net = new GridContainer { Name = name, Columns = flat ? 6 : 4 };
+		parent.AddChild(net);
+		foreach (int index in flat ? Enumerable.Range(0, 6) : EquipmentFaceNetSlots)
+			if (index < 0) net.AddChild(new Control());
+			else side(net, index).TooltipText = UiText(FacePositions[index]);
 	}
 
 	/// <summary>Monster rules in words (label, text): defenses, health cells, execution, auras and round-start shield.</summary>

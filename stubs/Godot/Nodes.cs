@@ -335,7 +335,7 @@ public partial class SceneTree : GodotObject
     {
         UpdateLayout();
         foreach (var node in Root.Subtree())
-            if (node is CanvasItem item && item.RedrawQueued && item.IsVisibleInTree()) { item.RedrawQueued = false; Loop.Guard(item._Draw); }
+            if (node is CanvasItem item && item.RedrawQueued && item.IsVisibleInTree()) { item.RedrawQueued = false; Loop.Guard(item._Draw); if (item.DrawSignal != null) Loop.Guard(item.DrawSignal); }
         RenderingServer.PostDraw();
     }
 
@@ -493,6 +493,9 @@ public partial class CanvasItem : Node
     }
     public void QueueRedraw() => RedrawQueued = true;
     public virtual void _Draw() { }
+    /// <summary>The draw signal, emitted after _Draw.</summary>
+    public event Action Draw { add => DrawSignal += value; remove => DrawSignal -= value; }
+    internal Action DrawSignal;
     internal virtual Transform2D LocalTransform => Transform2D.Identity;
     /// <summary>The item's transform up through its canvas-item parents (the canvas transform is identity).</summary>
     public Transform2D GetGlobalTransformWithCanvas()

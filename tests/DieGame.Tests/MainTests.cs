@@ -177,4 +177,23 @@ public class MainTests : IDisposable
 		Assert.Equal(run.Heroes[0].Id, run.EquipmentInventory[item].HeroId);
 		Assert.Empty(Host.Errors);
 	}
+
+	[Fact]
+	public void TheInspectorShowsAHerosDieFlatAndItsSectionToggles()
+	{
+		Start();
+		StartAdventure();
+		var hero = Field<List<Die.Core.Combat.Hero>>("_heroes")[0];
+		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = false, Position = Call<Rect2>("HeroTargetRect", 0).GetCenter() });
+		Tap("p_inspect_layout_flat");
+		Tap("p_inspect_face_2_activate");
+		Assert.True(Field<bool>("_archiveFlatDie"));
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.IsVisibleInTree() && label.Text == Call<string>("FaceStateDescription", hero, 2));
+		Control Content() => Descendants(_main).OfType<Control>().Single(control => control.Name == "p_inspect_additional_content");
+		Tap("p_inspect_additional_toggle");
+		Assert.False(Content().Visible);
+		Tap("p_inspect_additional_toggle");
+		Assert.True(Content().Visible);
+		Assert.Empty(Host.Errors);
+	}
 }
