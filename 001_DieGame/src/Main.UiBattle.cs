@@ -140,7 +140,7 @@ public partial class Main
 	}
 
 	private IReadOnlyList<TrayDie> TrayDice() => _heroes.Select((hero, index) => new TrayDie(hero.Id, HeroColor(hero),
-		hero.Die.Definition.Faces.Select(face => new TrayFace(UiIconTexture(VisualIconForFace(face)), face.Value.ToString(), Array.Empty<Texture2D>())).ToArray(),
+		hero.Die.Definition.Faces.Select(face => new TrayFace(UiIconTexture(VisualIconForFace(face)), face.Value.ToString(), face.Keywords.Where(KeywordIconKeys.Contains).Select(UiIconTexture).ToArray())).ToArray(),
 		hero.Die.CurrentFaceIndex ?? 0, hero.IsAlive, hero.Die.IsLocked, _battle != null && _battle.IsDieUsed(hero.Id), _battle != null && _battle.GetFaceUnavailableReason(hero.Id) != null)).ToArray();
 
 	private static Color HeroColor(Hero hero) => hero.Definition.Role.ToString() switch
@@ -584,8 +584,10 @@ public partial class Main
 		_visualHints.Clear();
 		for (int index = 0; index < _heroes.Count; index++) DrawCombatant(_heroes[index], HeroTargetRect(index));
 		for (int index = 0; index < _enemies.Count; index++) if (IsEnemyVisible(index)) DrawCombatant(_enemies[index], EnemyRect(index));
+		DrawBattleTable();
 		DrawArchetypeFeedback(this);
 		_hoverHint = _visualHints.LastOrDefault(hint => hint.Rect.HasPoint(_tableHoverPoint)).Text ?? "";
+		DrawHoverHint();
 	}
 
 	/// <summary>Health now and in the forecast; a changed capacity shows both bands: right after the action and after the enemy turn.</summary>

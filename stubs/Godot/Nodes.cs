@@ -335,7 +335,7 @@ public partial class SceneTree : GodotObject
     {
         UpdateLayout();
         foreach (var node in Root.Subtree())
-            if (node is CanvasItem item && item.RedrawQueued && item.IsVisibleInTree()) { item.RedrawQueued = false; Loop.Guard(item._Draw); }
+            if (node is CanvasItem item && item.RedrawQueued && item.IsVisibleInTree()) { item.RedrawQueued = false; item.Drawn.Clear(); Loop.Guard(item._Draw); }
         RenderingServer.PostDraw();
     }
 
@@ -503,18 +503,27 @@ public partial class CanvasItem : Node
     }
     internal override void OnNotification(int what) { if (what == NotificationEnterTree) RedrawQueued = true; }
 
-    // Drawing records nothing: there is no renderer.
+    /// <summary>One thing a _Draw drew: a string at its position and font size, or a texture in its rect.</summary>
+    public sealed record DrawnItem(string Text, Vector2 Position, int FontSize, Texture2D Texture, Rect2 Rect);
+    internal readonly List<DrawnItem> Drawn = new();
+    /// <summary>What the last _Draw drew (strings and textures); nothing is rendered.</summary>
+    public IReadOnlyList<DrawnItem> LastDrawn => Drawn;
+
+    // Drawing renders nothing (there is no renderer); strings and textures are kept in LastDrawn.
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
-    public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) { }
+    public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null)
+    {
+        if (texture != null) Drawn.Add(new(null, default, 0, texture, new Rect2(points.Aggregate((a, b) => a.Min(b)), points.Aggregate((a, b) => a.Max(b)) - points.Aggregate((a, b) => a.Min(b)))));
+    }
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) { }
     public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawSetTransform(Vector2 position, float rotation = 0, Vector2? scale = null) { }
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null,
         TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
-    public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
+        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) => Drawn.Add(new(text, pos, fontSize, null, default));
+    public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) => Drawn.Add(new(null, default, 0, texture, rect));
 }
 
 public partial class TextServer : GodotObject

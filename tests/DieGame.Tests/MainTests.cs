@@ -177,4 +177,37 @@ public class MainTests : IDisposable
 		Assert.Equal(run.Heroes[0].Id, run.EquipmentInventory[item].HeroId);
 		Assert.Empty(Host.Errors);
 	}
+	[Fact]
+	public void TheBattleTableDrawsTheHeroesEnemiesAndMana()
+	{
+		Start();
+		StartAdventure();
+		for (int frame = 0; frame < 300 && Field<DiceTray3D>("_diceTray").IsAnimating; frame++) Frames(1);
+		var battle = Field<Die.Core.Combat.CombatEngine>("_battle");
+		var heroes = Field<List<Die.Core.Combat.Hero>>("_heroes");
+		var enemies = Field<List<Die.Core.Combat.Enemy>>("_enemies");
+		bool Drew(string text, Rect2 within) => _main.LastDrawn.Any(item => item.Text == text && within.HasPoint(item.Position));
+		for (int hero = 0; hero < heroes.Count; hero++)
+		{
+			Assert.True(Drew(heroes[hero].Name, Call<Rect2>("HeroTargetRect", hero)), heroes[hero].Name);
+			Assert.True(Drew(battle.GetFaceValue(heroes[hero].Id).ToString(), Call<Rect2>("HeroTargetRect", hero)), heroes[hero].Name);
+		}
+		for (int enemy = 0; enemy < enemies.Count; enemy++)
+			if (Call<bool>("IsEnemyVisible", enemy))
+			{
+				Assert.True(Drew(enemies[enemy].Name, Call<Rect2>("EnemyRect", enemy)), enemies[enemy].Name);
+				Assert.True(Drew(battle.GetIntentValue(enemies[enemy].Id).ToString(), Call<Rect2>("EnemyRect", enemy)), enemies[enemy].Name);
+			}
+		Assert.True(Drew("Mana " + battle.TotalMana, Call<Rect2>("TableManaRect")));
+		int NameSize() => _main.LastDrawn.First(item => item.Text == heroes[0].Name).FontSize;
+		int medium = NameSize();
+		Tap("p_header_menu");
+		Tap("menu_settings");
+		Tap("menu_card_text_2");
+		Tap("p_overlay_close");
+		Tap("menu_primary");
+		Frames(2);
+		Assert.True(NameSize() > medium);
+		Assert.Empty(Host.Errors);
+	}
 }
