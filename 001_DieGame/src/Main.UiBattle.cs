@@ -253,12 +253,14 @@ public partial class Main
 		// A battle already decided (its last enemy fallen) ends at once instead of playing an enemy turn.
 		CheckBattleEnd();
 		if (_battleResult != null) { FinishBattle(); return; }
-		if (!_battle.CanEndTurn) return;
+		if (!_battle.CanEndTurn && !_battle.HasPendingCantrips) return;
+		// While cantrips are pending the button reads Continue: a press resolves the next one.
+		bool cantrip = _battle.HasPendingCantrips;
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
-		// A won battle has no enemy turn to present: the next frame finishes it.
-		if (_battleResult == true) return;
+		// After a cantrip the turn goes on; a won battle has no enemy turn to present: the next frame finishes it.
+		if (cantrip || _battleResult == true) return;
 		// The next round begins at once; its dice are thrown when the enemy turn's presentation ends.
 		if (_battleResult == null) _battle.StartRound();
 		_enemyTurnPresentationPending = true;
@@ -553,6 +555,9 @@ public partial class Main
 		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || _battleResult != null || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
 		var undo = TableEndRect(); undo.Position -= new Vector2(0, undo.Size.Y + 4);
 		Place("Undo:0", "p_battle_undo", "Undo", undo, UndoAction, !_battle.CanUndo);
+		// The cantrip that Continue resolves next, named above Undo.
+		if (_heroes.FirstOrDefault(hero => hero.Id == _battle.PendingCantripHeroId) is { } caster)
+			layer.AddChild(new Label { Name = "p_battle_cantrip", Text = UiFormat("{0} ({1})", "Cantrip", caster.Name), Position = undo.Position - new Vector2(0, undo.Size.Y) });
 		// Undo stays an ordinary button: it has no enlarged table touch target.
 		_battleButtons.Remove("Undo:0");
 		var abilities = BattleAbilities;

@@ -335,6 +335,24 @@ public class CombatEngineTests
     }
 
     [Fact]
+    public void ARolledCantripWaitsForContinueThenTheTurnEnds()
+    {
+        var arcanist = Catalog.GetHero("mage_t2b").CreateHero("arcanist");
+        var target = NewEnemy("target", 10, Faces(FaceKind.Blank, 0));
+        var battle = new CombatEngine([arcanist], [target], new FixedRandom(2), 2);
+        battle.StartRound();
+        Assert.True(battle.HasPendingCantrips);
+        Assert.Equal(10, target.Health);
+
+        Assert.DoesNotContain(battle.EndPlayerTurn(), e => e is RoundEndedEvent);
+        Assert.Equal(8, target.Health);
+        Assert.False(battle.HasPendingCantrips);
+
+        Assert.Contains(battle.EndPlayerTurn(), e => e is RoundEndedEvent);
+        Assert.Equal((8, CombatPhase.EnemyTurn), (target.Health, battle.State.Phase));
+    }
+
+    [Fact]
     public void BossMechanicsPlayOutThroughTheEngine()
     {
         Hero Hitter(string id, int value, params string[] keywords) => NewHero(id, Faces(FaceKind.Attack, value, keywords), 30);

@@ -154,8 +154,25 @@ public sealed partial class CombatEngine
     {
         var face = hero.Die.Roll(_random);
         Emit(new DieRolledEvent(hero.Id, face.Id, reroll));
-        if (face.Keywords.Contains("cantrip") && Unavailable(hero) == null)
-            ResolveFace(hero, face, hero.Die.CurrentFaceIndex!.Value, FaceValue(hero), ValidTargets(hero, face)[0], ActionOrigin.AutomaticFace);
+        if (face.Keywords.Contains("cantrip") && Unavailable(hero) == null) _s.Cantrips.Add((hero.Id, hero.Die.CurrentFaceIndex!.Value));
+    }
+
+    /// <summary>
+    /// Resolves the next pending cantrip as an action on its first valid target. It acts with the
+    /// side it was rolled on, even when the die was used or rolled again since, and leaves the die
+    /// free; it fizzles when the hero or its targets are gone.
+    /// </summary>
+    private IReadOnlyList<GameEvent> ResolveCantrip()
+    {
+        BeginAction();
+        var (hero, side) = (FindHero(_s.Cantrips[0].Hero)!, _s.Cantrips[0].Side);
+        _s.Cantrips.RemoveAt(0);
+        var shown = hero.Die.CurrentFaceIndex;
+        hero.Die.CurrentFaceIndex = side;
+        if (Unavailable(hero, true, true) == null)
+            ResolveFace(hero, hero.Die.CurrentFace!, side, FaceValue(hero), ValidTargets(hero, hero.Die.CurrentFace!)[0], ActionOrigin.AutomaticFace);
+        hero.Die.CurrentFaceIndex = shown;
+        return End();
     }
 
     private void ResolveFace(Hero hero, Face face, int side, int value, string? targetId, ActionOrigin origin)

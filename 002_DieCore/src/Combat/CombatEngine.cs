@@ -57,8 +57,10 @@ public sealed partial class CombatEngine
     public IReadOnlyList<GameEvent> LastEvents { get; private set; } = [];
     public int TotalMana => _s.Mana;
     public bool CanUndo => _undo.Count > 0;
-    /// <summary>Always false: a cantrip takes effect in the roll that shows it.</summary>
-    public bool HasPendingCantrips => false;
+    /// <summary>True while a rolled cantrip waits for Continue (an end-turn press) to resolve it.</summary>
+    public bool HasPendingCantrips => PendingCantripHeroId != null;
+    /// <summary>The hero whose rolled cantrip resolves next, or null.</summary>
+    public string? PendingCantripHeroId => _s.Cantrips.FirstOrDefault().Hero;
     public bool CanEndTurn => _s.Phase != CombatPhase.EnemyTurn && GetMandatoryHeroIds().Count == 0;
     public CombatSequenceState State => new(_s.Round, _s.Phase, _s.Rerolls, _s.Mana, Snapshot(), Relay);
 
@@ -237,11 +239,13 @@ public sealed partial class CombatEngine
 
     /// <summary>
     /// Ends the party's turn: the enemies act on their intents, then the round ends. The next
-    /// round starts with <see cref="StartRound"/>.
+    /// round starts with <see cref="StartRound"/>. While cantrips are pending it resolves the
+    /// next one instead and the turn goes on.
     /// </summary>
     public IReadOnlyList<GameEvent> EndPlayerTurn()
     {
         if (_s.Phase == CombatPhase.EnemyTurn) return LastEvents = [];
+        if (HasPendingCantrips) return ResolveCantrip();
         Begin();
         _s.Phase = CombatPhase.EnemyTurn;
         foreach (var hero in _heroes) hero.Statuses.Remove("weaken");
@@ -317,8 +321,10 @@ public sealed partial class CombatEngine
         var actionEvents = fork.LastEvents;
         var before = fork.Snapshot();
         var relay = fork.Relay;
-        fork.EndPlayerTurn();
-        return new CombatForecast(before, fork.Snapshot(), actionEvents, fork.LastEvents, relay);
+        var turn = new List<GameEvent>();
+        while (fork.HasPendingCantrips) turn.AddRange(fork.EndPlayerTurn());
+        turn.AddRange(fork.EndPlayerTurn());
+        return new CombatForecast(before, fork.Snapshot(), actionEvents, turn, relay);
     }
 
     private Dictionary<string, CombatantForecast> Snapshot()
@@ -379,6 +385,8 @@ public sealed partial class CombatEngine
         public HashSet<(string Hero, int Side)> Spent = [], Petrified = [];
         public Dictionary<(string Hero, int Side), int> Growth = [];
         public List<string> RelayHeroes = [];
+        /// <summary>Rolled cantrips waiting to resolve, in the order they were rolled.</summary>
+        public List<(string Hero, int Side)> Cantrips = [];
         /// <summary>Per wearer: manual shield gained and damage returned this round.</summary>
         public Dictionary<string, (int Manual, int Paid)> Counters = [];
 
@@ -387,7 +395,7 @@ public sealed partial class CombatEngine
             var copy = (BattleState)MemberwiseClone();
             (copy.Used, copy.Exerted, copy.ExertNext) = ([.. Used], [.. Exerted], [.. ExertNext]);
             (copy.Spent, copy.Petrified, copy.Growth) = ([.. Spent], [.. Petrified], new(Growth));
-            (copy.RelayHeroes, copy.Counters) = ([.. RelayHeroes], new(Counters));
+            (copy.RelayHeroes, copy.Counters, copy.Cantrips) = ([.. RelayHeroes], new(Counters), [.. Cantrips]);
             return copy;
         }
     }
