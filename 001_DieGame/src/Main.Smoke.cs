@@ -79,6 +79,7 @@ public partial class Main
         foreach (var (name, run) in routines)
         {
             CurrentSmokeStep = name;
+            _fullGameChecks = name != nameof(DemoSmokeAsync);
             try
             {
                 await run();

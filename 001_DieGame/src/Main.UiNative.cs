@@ -237,6 +237,7 @@ public partial class Main
 		else if (MenuCanContinue) NativeButton(page, "menu_primary", "Continue", ContinueFromMenu);
 		else NativeButton(page, "menu_primary", "Start run", () => OpenRunSetup());
 		if (MenuCanContinue || _resumeMode != null) NativeButton(page, "menu_new", "New adventure", () => OpenRunSetup());
+		if (_otherKindCheckpoint != null) MenuLabel(page, _otherKindCheckpoint, 12, "muted");
 		if (CurrentMenuJourney is { } journey)
 		{
 			var card = AdventurePanel(page, "menu_journey");
@@ -305,7 +306,7 @@ public partial class Main
 	{
 		if (DemoBuildEnabled) seed = 20261008;
 		if (_run != null) _newAdventureReturnState = (_run, _battle, _resumeMode ?? _mode);
-		_setup = RunSetup.Create(seed ?? System.Random.Shared.Next(1, int.MaxValue), _catalog);
+		_setup = RunSetup.Create(seed ?? System.Random.Shared.Next(1, int.MaxValue), _catalog, DemoBuildEnabled);
 		_setupDifficulty = _setup.Difficulty;
 		_partyDraft = _setup.Draft;
 		_partyChoice = 0;
@@ -373,6 +374,7 @@ public partial class Main
 
 	private void BuildSetupPage(VBoxContainer page)
 	{
+		if (!_setup.AllowTweaks) { BuildDemoSetupPage(page); return; }
 		MenuLabel(page, "Mode", 14, "gold");
 		var modes = MenuRow(page, 6);
 		foreach (RunMode mode in Enum.GetValues<RunMode>().Where(mode => mode is not (RunMode.Trailer or RunMode.Practice)))
@@ -386,6 +388,17 @@ public partial class Main
 			var entry = all[index];
 			NativeButton(difficulties, "adventure_difficulty_" + index, entry.Name, () => { _setupDifficulty = entry.Difficulty; _setup.ChooseDifficulty(entry.Difficulty); });
 		}
+		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
+	}
+
+	/// <summary>The demo's fixed setup: its difficulty and party are shown, not chosen.</summary>
+	private void BuildDemoSetupPage(VBoxContainer page)
+	{
+		MenuLabel(page, "Difficulty", 14, "gold");
+		MenuLiteralLabel(page, UiText(RunDifficulties.Get(_setup.Difficulty).Name).ToUpperInvariant(), 14, "ink");
+		MenuLabel(page, "Party", 14, "gold");
+		var party = MenuRow(page, 6);
+		foreach (string id in _setup.Draft.Options[0].HeroClassIds) MenuLabel(party, _catalog.GetHero(id).Name, 12, "ink");
 		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
 	}
 
@@ -598,6 +611,8 @@ public partial class Main
 	{
 		MenuLabel(page, "Choose a promotion", 14, "gold");
 		var options = VisibleUpgradeOptions();
+		// The demo's promotion is fixed: Confirm takes its one result.
+		if (_run.IsIntroDemo && options.Count > 0) _adventureUpgradeSelection = options[0].Option.Id;
 		for (int index = 0; index < options.Count; index++)
 		{
 			string selection = options[index].Option.Id;
@@ -605,6 +620,7 @@ public partial class Main
 			var option = options[index].Option;
 			MenuLabel(card, option.Definition.Name, 16, "ink");
 			MenuLiteralLabel(card, UiFormat("Tier {0}", option.Tier), 12, "muted");
+			if (_run.IsIntroDemo) continue;
 			// A click chooses the card at once; on a handheld a tap selects it for Confirm.
 			var select = NativeButton(card, "adventure_upgrade_select_" + index, "Upgrade", () => { _adventureUpgradeSelection = selection; if (!HandheldUi) ConfirmUpgrade(); });
 			NativeInspectable(select, () => option.Definition.CreateHero(option.OldHeroId));

@@ -81,7 +81,7 @@ public partial class Main
 	private void OpenCompendium()
 	{
 		_compendiumOpen = true;
-		_compendiumCatalog ??= _catalog;
+		_compendiumCatalog ??= DemoBuildEnabled ? DemoRunRules.CreateCatalog(_catalog) : _catalog;
 		_compendiumHistory.Clear();
 		RebuildNativeUi();
 	}
@@ -278,7 +278,9 @@ public partial class Main
 		try { saved = JsonSerializer.Deserialize<SetupUiCheckpoint>(json); }
 		catch (JsonException) { return false; }
 		if (saved?.Setup == null) return false;
-		RestoreRunSetup(RunSetup.LoadCheckpointJson(saved.Setup, _catalog), null, null, null, saved.UiCustomSlot, saved.UiPartyChoice);
+		var setup = RunSetup.LoadCheckpointJson(saved.Setup, _catalog);
+		if (setup.IsDemo != DemoBuildEnabled) return false;
+		RestoreRunSetup(setup, null, null, null, saved.UiCustomSlot, saved.UiPartyChoice);
 		_customPartyPage = saved.UiCustomPage;
 		if (Enum.TryParse<HeroRole>(saved.UiRole, out var role)) _customPartyRole = role;
 		if (Enum.TryParse<UiMode>(saved.UiMode, out var mode) && mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party) _mode = mode;

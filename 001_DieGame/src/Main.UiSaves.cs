@@ -14,7 +14,7 @@ public partial class Main
 	private bool? _checkpointKnown;
 	private RunHistoryEntry _historyRetryEntry;
 	private RunState _historyDetailRun;
-	private string _historySelectedId, _runHistoryError;
+	private string _historySelectedId, _runHistoryError, _otherKindCheckpoint;
 	private bool _historyRetryConfirmOpen, _runHistoryLoaded;
 	private bool RunHistoryEnabled => !_trailerCapture;
 
@@ -28,6 +28,7 @@ public partial class Main
 	/// <summary>Writes the run's checkpoint through the validating storage (which keeps a backup) and updates its history entry.</summary>
 	private void SaveGame(bool announce = true)
 	{
+		_otherKindCheckpoint = null;
 		if (_setup != null && (_run == null || _mode is UiMode.Setup or UiMode.GameMode or UiMode.PartyDraft or UiMode.PartyBuilder or UiMode.Party))
 		{
 			// During setup the checkpoint holds the setup and the screen's choices.
@@ -68,7 +69,12 @@ public partial class Main
 	private RunState ReadCheckpoint()
 	{
 		string json = CheckpointStorage.Read(ProjectSettings.GlobalizePath(CheckpointPath), value => ValidateCheckpointJson(value, _catalog));
-		return json == null ? null : RunState.LoadCheckpointJson(json, _catalog);
+		var run = json == null ? null : RunState.LoadCheckpointJson(json, _catalog);
+		// A checkpoint of the other kind (the demo's or the full game's) is not loaded; the menu says why.
+		_otherKindCheckpoint = run == null || run.IsDemo == DemoBuildEnabled ? null : run.IsDemo
+			? "This save belongs to the demo. Relaunch with --demo to continue it."
+			: "This save belongs to the full game. Start a new demo adventure.";
+		return _otherKindCheckpoint == null ? run : null;
 	}
 
 	private bool CheckpointExists() => _checkpointKnown ??= ReadCheckpoint() != null;
@@ -79,6 +85,7 @@ public partial class Main
 		foreach (string candidate in new[] { path, path + ".bak" }) if (File.Exists(candidate)) File.Delete(candidate);
 		_checkpointKnown = false;
 		_menuCheckpoint = default;
+		_otherKindCheckpoint = null;
 	}
 
 	/// <summary>Opens the screen the run waits for; a battle without a live engine (after loading) restarts its opening.</summary>

@@ -25,7 +25,9 @@ public partial class Main
 
 	private static bool IsAndroidPlatform => OS.HasFeature("android");
 	private static bool HandheldUi => OS.HasFeature("android") || OS.HasFeature("mobile");
-	private static bool DemoBuildEnabled => OS.GetCmdlineUserArgs().Contains("--demo");
+	/// <summary>The self-checks after the demo's own check play the full game, as they do without --demo.</summary>
+	private bool _fullGameChecks;
+	private bool DemoBuildEnabled => !_fullGameChecks && OS.GetCmdlineUserArgs().Contains("--demo");
 	/// <summary>The phone layout draws the party in one compact row.</summary>
 	private bool CompactParty => HandheldUi || GetViewportRect().Size.X < 900;
 
