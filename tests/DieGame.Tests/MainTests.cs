@@ -15,7 +15,7 @@ public class MainTests : IDisposable
 	public MainTests() { Directory.CreateDirectory(_userDir); System.Environment.SetEnvironmentVariable("DIE_USER_DIR", _userDir); }
 	public void Dispose() { System.Environment.SetEnvironmentVariable("DIE_USER_DIR", null); try { Directory.Delete(_userDir, true); } catch (IOException) { } }
 
-	void Start() { _main = new Main(); Host.Start(_main); Frames(5); }
+	void Start(params string[] userArgs) { _main = new Main(); Host.Start(_main, null, userArgs); Frames(5); }
 	static void Frames(int count) { for (int i = 0; i < count; i++) Host.Step(); }
 	T Field<T>(string name) => (T)typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.GetValue(_main)!;
 	T Call<T>(string name, params object[] args) => (T)typeof(Main).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_main, args)!;
@@ -108,6 +108,23 @@ public class MainTests : IDisposable
 		Assert.Equal(UiMode.Battle, Mode);
 		Assert.Equal(identity, Field<Die.Core.Run.RunState>("_run").HistoryRunId);
 		Assert.Equal(1, Field<Die.Core.Combat.CombatEngine>("_battle").State.RoundNumber);
+	}
+
+	[Fact]
+	public void TheDemoStartsItsTenBattleRunWithTheFixedParty()
+	{
+		Start("--demo");
+		Tap("menu_primary");
+		Assert.Null(Button("adventure_mode_" + (int)Die.Core.Run.RunMode.Classic));
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
+		Assert.Equal(UiMode.Battle, Mode);
+		var run = Field<Die.Core.Run.RunState>("_run");
+		Assert.True(run.IsDemo);
+		Assert.Equal(10, run.Nodes.Count);
+		Assert.Equal(Die.Core.Run.DemoRunRules.StartingClassIds, run.Heroes.Select(hero => hero.ClassId));
+		Assert.Empty(Host.Errors);
 	}
 
 	[Fact]
