@@ -1,4 +1,4 @@
-// Engine options before "--" (--quit-after N frames, feature tags such as "android"), the game's user arguments after it.
+// Engine options before "--" (--quit-after N frames, --display-driver NAME, feature tags such as "android"), the game's user arguments after it.
 using Godot;
 using Host = Godot.StandIn.Host;
 
@@ -9,6 +9,7 @@ long quitAfter = -1;
 for (var i = 0; i < engineArgs.Length; i++)
 {
 	if (engineArgs[i] == "--quit-after" && i + 1 < engineArgs.Length) quitAfter = long.Parse(engineArgs[++i]);
+	else if (engineArgs[i] == "--display-driver" && i + 1 < engineArgs.Length) Host.DisplayName = engineArgs[++i];
 	else if (!engineArgs[i].StartsWith('-')) Host.Features.Add(engineArgs[i]);
 }
 Host.Start(() => new Die.Game.Main(), engineArgs, userArgs);
