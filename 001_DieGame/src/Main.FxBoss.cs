@@ -11,7 +11,7 @@ namespace Die.Game;
 
 // Boss effects: each boss action (a release) and each mechanic reaction gets its own clock; the
 // damage it owns is held back until its impact, and its sound plays at the start or, for
-// selected animations, at the impact.
+// selected animations other than a summon's spell, at the impact.
 public partial class Main
 {
     private const float BossFxImpactTime = .28f;
@@ -154,7 +154,7 @@ public partial class Main
 
     private void PlayDueBossCues()
     {
-        foreach (var fx in _bossFx.Where(fx => !fx.SoundPlayed && fx.Age >= (fx.SelectedAnimation ? fx.ImpactTime : 0)))
+        foreach (var fx in _bossFx.Where(fx => !fx.SoundPlayed && fx.Age >= (fx.SelectedAnimation && fx.ActionKind != FaceKind.Summon ? fx.ImpactTime : 0)))
         {
             fx.SoundPlayed = true;
             PlayBossCue(fx.Cue);
@@ -298,14 +298,16 @@ public partial class Main
     }
 
     /// <summary>
-    /// A boss fixture: "fx_boss_0" against five heroes (ten in a raid), every die landing on the
-    /// given face index; faces[i] becomes hero i's only face.
+    /// A boss fixture: "fx_boss_0" against five heroes (ten in a raid; outside a raid the echoing
+    /// mirror faces the one hero it mirrors), every die landing on the given face index; faces[i]
+    /// becomes hero i's only face.
     /// </summary>
     internal void PrepareBossFxSmoke(string bossId, bool includeMinion, bool includeShield, bool includeSoul, int damage, params Face[] faces)
     {
         var catalog = ContentCatalog.LoadDefault();
         var definition = catalog.GetMonster(bossId);
-        var heroes = Enumerable.Range(0, includeMinion ? 10 : 5).Select(i =>
+        var echo = definition.Rules.Boss?.Kind == BossMechanicKind.SummonMinion;
+        var heroes = Enumerable.Range(0, includeMinion ? 10 : echo ? 1 : 5).Select(i =>
         {
             var hero = catalog.Heroes[i % catalog.Heroes.Count].CreateHero($"fx_hero_{i}");
             if (i < faces.Length) hero.Die.ReplaceDefinition(new DieDefinition($"fx_hero_die_{i}", Enumerable.Repeat(faces[i], 6)));

@@ -49,6 +49,23 @@ public class PresentationTests
     }
 
     [Fact]
+    public void MirrorEchoSoundsOnItsOneHeroAndNotOnADeadOne()
+    {
+        foreach (var dead in new[] { false, true })
+        {
+            var main = BossBattle("boss_hex_mirror");
+            var hero = Field<List<Hero>>(main, "_heroes").Single(hero => hero.IsAlive);
+            if (dead) hero.TakeDamage(hero.Health);
+            var before = Field<ulong[]>(main, "_sfxVoiceVersions").ToArray();
+            Field<CombatEngine>(main, "_battle").EndPlayerTurn();
+            main.CaptureCombatEvents();
+            main.TickBossFx(2f);
+            var echo = Field<Dictionary<BossMechanicKind, AudioStream>>(main, "_bossSkillCues")[BossMechanicKind.SummonMinion];
+            Assert.Equal(!dead, main.AudioSmokeCuePlaying(echo, before));
+        }
+    }
+
+    [Fact]
     public void PoisonFaceQueuesItsFeedbackOnce()
     {
         var main = BossBattle("boss_golem", Main.BossFace(3, "poison"));

@@ -47,7 +47,6 @@ public enum BossMechanicKind
     LashOut,
     MaddeningTick,
     Marivale,
-    MovePenalty,
     Nyvrrc,
     PenanceTremor,
     Predation,
@@ -59,7 +58,6 @@ public enum BossMechanicKind
     SilkBindings,
     SpentPlague,
     SubstrateBarrage,
-    SummonMinion,
     SurfaceFear,
     WebMother,
     ZeroFill,
@@ -69,6 +67,10 @@ public enum BossMechanicKind
     BronzeCandidate = TripleBell,
     MarshAngels = RoyalJelly,
     SwellAndSplit = RoyalJelly,
+    // The silk cocoon's web, which holds its hero in place.
+    MovePenalty = SilkCocoon,
+    // The mirror's echo: the boss details name its first echo target.
+    SummonMinion = MirrorShard,
     Skorn = SoulCage,
     Soulbind = SoulCage,
     ShadowBolt = HuntPincer
