@@ -104,6 +104,7 @@ public partial class Main
 		_enemyTurnPresentationPending = false;
 		_gameOver = false;
 		_enemyPage = _spellPage = 0;
+		_battleFocus = null;
 		_heroes.Clear();
 		_heroes.AddRange(_battle.Heroes);
 		_battlefieldEnemies.Clear();
@@ -140,7 +141,7 @@ public partial class Main
 	}
 
 	private IReadOnlyList<TrayDie> TrayDice() => _heroes.Select((hero, index) => new TrayDie(hero.Id, HeroColor(hero),
-		hero.Die.Definition.Faces.Select(face => new TrayFace(UiIconTexture(VisualIconForFace(face)), face.Value.ToString(), Array.Empty<Texture2D>())).ToArray(),
+		hero.Die.Definition.Faces.Select(face => new TrayFace(UiIconTexture(VisualIconForFace(face)), face.Value.ToString(), face.Keywords.Where(KeywordIconKeys.Contains).Select(UiIconTexture).ToArray())).ToArray(),
 		hero.Die.CurrentFaceIndex ?? 0, hero.IsAlive, hero.Die.IsLocked, _battle != null && _battle.IsDieUsed(hero.Id), _battle != null && _battle.GetFaceUnavailableReason(hero.Id) != null)).ToArray();
 
 	private static Color HeroColor(Hero hero) => hero.Definition.Role.ToString() switch
@@ -254,12 +255,14 @@ public partial class Main
 		// A battle already decided (its last enemy fallen) ends at once instead of playing an enemy turn.
 		CheckBattleEnd();
 		if (_battleResult != null) { FinishBattle(); return; }
-		if (!_battle.CanEndTurn) return;
+		if (!_battle.CanEndTurn && !_battle.HasPendingCantrips) return;
+		// While cantrips are pending the button reads Continue: a press resolves the next one.
+		bool cantrip = _battle.HasPendingCantrips;
 		CancelTableSelection();
 		_battle.EndPlayerTurn();
 		AfterBattleCommand();
-		// A won battle has no enemy turn to present: the next frame finishes it.
-		if (_battleResult == true) return;
+		// After a cantrip the turn goes on; a won battle has no enemy turn to present: the next frame finishes it.
+		if (cantrip || _battleResult == true) return;
 		// The next round begins at once; its dice are thrown when the enemy turn's presentation ends.
 		if (_battleResult == null) _battle.StartRound();
 		_enemyTurnPresentationPending = true;
@@ -398,8 +401,26 @@ public partial class Main
 	private void ActivateBattleFocus()
 	{
 		if (_battleFocus is not { } focus) return;
+		// A focused die is selected as a tap selects it (not while the table ignores taps).
+		if (focus.Kind == BattleFocusKind.Die) { if (!_enemyTurnPresentationPending && _battleResult == null) TapDie(focus.Index); return; }
 		if (IsChoosingFollowUpHero && focus.Kind == BattleFocusKind.HeroTarget) { SelectFollowUpHero(_heroes[focus.Index].Id); return; }
 		if (_hoverTargetId != null) UseSelectedOn(_hoverTargetId);
+	}
+
+	/// <summary>The arrow keys move the focus along a row (left, right) and between the rows (up, down): the enemies on the page, the dice, the heroes.</summary>
+	private void MoveBattleFocus(Key key)
+	{
+		var entries = Enumerable.Range(0, _enemies.Count).Where(index => IsEnemyVisible(index) && _enemies[index].IsAlive).Select(index => new BattleFocusEntry(BattleFocusKind.EnemyTarget, index, EnemyRect(index)))
+			.Concat(Enumerable.Range(0, _heroes.Count).Where(index => _heroes[index].IsAlive).Select(index => new BattleFocusEntry(BattleFocusKind.Die, index, DieRect(index))))
+			.Concat(Enumerable.Range(0, _heroes.Count).Select(index => new BattleFocusEntry(BattleFocusKind.HeroTarget, index, HeroTargetRect(index)))).ToList();
+		var rows = entries.GroupBy(entry => entry.Rect.Position.Y).OrderBy(row => row.Key).Select(row => row.OrderBy(entry => entry.Rect.Position.X).ToList()).ToList();
+		int line = rows.FindIndex(row => row.Any(entry => entry.Kind == _battleFocus?.Kind && entry.Index == _battleFocus?.Index));
+		// Nothing focused yet: the first press focuses the first die.
+		if (line < 0) { if (entries.FindIndex(entry => entry.Kind == BattleFocusKind.Die) is var die and >= 0) SetBattleFocus(entries[die]); return; }
+		int column = rows[line].FindIndex(entry => entry.Kind == _battleFocus.Value.Kind && entry.Index == _battleFocus.Value.Index);
+		float x = rows[line][column].Rect.GetCenter().X;
+		if (key is Key.Left or Key.Right) SetBattleFocus(rows[line][Math.Clamp(column + (key == Key.Left ? -1 : 1), 0, rows[line].Count - 1)]);
+		else SetBattleFocus(rows[Math.Clamp(line + (key == Key.Up ? -1 : 1), 0, rows.Count - 1)].MinBy(entry => Math.Abs(entry.Rect.GetCenter().X - x)));
 	}
 
 	// ---- touch and mouse on the table ----
@@ -554,6 +575,9 @@ public partial class Main
 		Place("EndTurn:0", "p_battle_end", _battle.HasPendingCantrips ? "Continue" : "End turn", TableEndRect(), EndTurn, _enemyTurnPresentationPending || _battleResult != null || !_battle.CanEndTurn && !_battle.HasPendingCantrips);
 		var undo = TableEndRect(); undo.Position -= new Vector2(0, undo.Size.Y + 4);
 		Place("Undo:0", "p_battle_undo", "Undo", undo, UndoAction, !_battle.CanUndo);
+		// The cantrip that Continue resolves next, named above Undo.
+		if (_heroes.FirstOrDefault(hero => hero.Id == _battle.PendingCantripHeroId) is { } caster)
+			layer.AddChild(new Label { Name = "p_battle_cantrip", Text = UiFormat("{0} ({1})", "Cantrip", caster.Name), Position = undo.Position - new Vector2(0, undo.Size.Y) });
 		// Undo stays an ordinary button: it has no enlarged table touch target.
 		_battleButtons.Remove("Undo:0");
 		var abilities = BattleAbilities;
@@ -586,8 +610,12 @@ public partial class Main
 		_visualHints.Clear();
 		for (int index = 0; index < _heroes.Count; index++) DrawCombatant(_heroes[index], HeroTargetRect(index));
 		for (int index = 0; index < _enemies.Count; index++) if (IsEnemyVisible(index)) DrawCombatant(_enemies[index], EnemyRect(index));
+		DrawBattleTable();
 		DrawArchetypeFeedback(this);
+		// The keyboard focus: an outline around the focused die, hero or enemy.
+		if (_battleFocus is { } focus) DrawRect(focus.Rect.Grow(3), new Color("ffd17b"), false, 2);
 		_hoverHint = _visualHints.LastOrDefault(hint => hint.Rect.HasPoint(_tableHoverPoint)).Text ?? "";
+		DrawHoverHint();
 	}
 
 	/// <summary>Health now and in the forecast; a changed capacity shows both bands: right after the action and after the enemy turn.</summary>

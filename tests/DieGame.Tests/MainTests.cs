@@ -15,7 +15,7 @@ public class MainTests : IDisposable
 	public MainTests() { Directory.CreateDirectory(_userDir); System.Environment.SetEnvironmentVariable("DIE_USER_DIR", _userDir); }
 	public void Dispose() { System.Environment.SetEnvironmentVariable("DIE_USER_DIR", null); try { Directory.Delete(_userDir, true); } catch (IOException) { } }
 
-	void Start() { _main = new Main(); Host.Start(_main); Frames(5); }
+	void Start(params string[] userArgs) { _main = new Main(); Host.Start(_main, null, userArgs); Frames(5); }
 	static void Frames(int count) { for (int i = 0; i < count; i++) Host.Step(); }
 	T Field<T>(string name) => (T)typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.GetValue(_main)!;
 	T Call<T>(string name, params object[] args) => (T)typeof(Main).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_main, args)!;
@@ -181,6 +181,27 @@ public class MainTests : IDisposable
 	}
 
 	[Fact]
+	public void ADieIsUsedOnAnEnemyWithTheArrowKeysAndEnter()
+	{
+		Start();
+		StartAdventure();
+		void Press(Key key) { _main.GetViewport().PushInput(new InputEventKey { Keycode = key, Pressed = true }); _main.GetViewport().PushInput(new InputEventKey { Keycode = key }); Frames(2); }
+		var heroes = Field<List<Die.Core.Combat.Hero>>("_heroes");
+		for (int roll = 0; roll < 3 && !heroes.Any(hero => hero.Die.CurrentFace.Kind == Die.Core.Dice.FaceKind.Attack); roll++) { Press(Key.R); Frames(120); }
+		int attacker = heroes.FindIndex(hero => hero.Die.CurrentFace.Kind == Die.Core.Dice.FaceKind.Attack);
+		for (int press = 0; press <= attacker; press++) Press(Key.Right);
+		Press(Key.Enter);
+		Press(Key.Up);
+		var focus = Field<BattleFocusEntry?>("_battleFocus")!.Value;
+		Assert.Equal(BattleFocusKind.EnemyTarget, focus.Kind);
+		var enemy = Field<List<Die.Core.Combat.Enemy>>("_enemies")[focus.Index];
+		int health = enemy.Health;
+		Press(Key.Enter);
+		Assert.Equal(health - heroes[attacker].Die.CurrentFace.Value, enemy.Health);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
 	public void ContinueRestoresTheSavedRun()
 	{
 		Start();
@@ -193,6 +214,23 @@ public class MainTests : IDisposable
 		Assert.Equal(UiMode.Battle, Mode);
 		Assert.Equal(identity, Field<Die.Core.Run.RunState>("_run").HistoryRunId);
 		Assert.Equal(1, Field<Die.Core.Combat.CombatEngine>("_battle").State.RoundNumber);
+	}
+
+	[Fact]
+	public void TheDemoStartsItsTenBattleRunWithTheFixedParty()
+	{
+		Start("--demo");
+		Tap("menu_primary");
+		Assert.Null(Button("adventure_mode_" + (int)Die.Core.Run.RunMode.Classic));
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
+		Assert.Equal(UiMode.Battle, Mode);
+		var run = Field<Die.Core.Run.RunState>("_run");
+		Assert.True(run.IsDemo);
+		Assert.Equal(10, run.Nodes.Count);
+		Assert.Equal(Die.Core.Run.DemoRunRules.StartingClassIds, run.Heroes.Select(hero => hero.ClassId));
+		Assert.Empty(Host.Errors);
 	}
 
 	[Fact]
@@ -248,6 +286,59 @@ public class MainTests : IDisposable
 		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = to });
 		Frames(3);
 		Assert.Equal(run.Heroes[0].Id, run.EquipmentInventory[item].HeroId);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void TheInspectorShowsAHerosDieFlatAndItsSectionToggles()
+	{
+		Start();
+		StartAdventure();
+		var hero = Field<List<Die.Core.Combat.Hero>>("_heroes")[0];
+		_main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = false, Position = Call<Rect2>("HeroTargetRect", 0).GetCenter() });
+		Tap("p_inspect_layout_flat");
+		Tap("p_inspect_face_2_activate");
+		Assert.True(Field<bool>("_archiveFlatDie"));
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.IsVisibleInTree() && label.Text == Call<string>("FaceStateDescription", hero, 2));
+		Control Content() => Descendants(_main).OfType<Control>().Single(control => control.Name == "p_inspect_additional_content");
+		Tap("p_inspect_additional_toggle");
+		Assert.False(Content().Visible);
+		Tap("p_inspect_additional_toggle");
+		Assert.True(Content().Visible);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void TheBattleTableDrawsTheHeroesEnemiesAndMana()
+	{
+		Start();
+		StartAdventure();
+		for (int frame = 0; frame < 300 && Field<DiceTray3D>("_diceTray").IsAnimating; frame++) Frames(1);
+		var battle = Field<Die.Core.Combat.CombatEngine>("_battle");
+		var heroes = Field<List<Die.Core.Combat.Hero>>("_heroes");
+		var enemies = Field<List<Die.Core.Combat.Enemy>>("_enemies");
+		bool Drew(string text, Rect2 within) => _main.LastDrawn.Any(item => item.Text == text && within.HasPoint(item.Position));
+		for (int hero = 0; hero < heroes.Count; hero++)
+		{
+			Assert.True(Drew(heroes[hero].Name, Call<Rect2>("HeroTargetRect", hero)), heroes[hero].Name);
+			Assert.True(Drew(battle.GetFaceValue(heroes[hero].Id).ToString(), Call<Rect2>("HeroTargetRect", hero)), heroes[hero].Name);
+		}
+		for (int enemy = 0; enemy < enemies.Count; enemy++)
+			if (Call<bool>("IsEnemyVisible", enemy))
+			{
+				Assert.True(Drew(enemies[enemy].Name, Call<Rect2>("EnemyRect", enemy)), enemies[enemy].Name);
+				Assert.True(Drew(battle.GetIntentValue(enemies[enemy].Id).ToString(), Call<Rect2>("EnemyRect", enemy)), enemies[enemy].Name);
+			}
+		Assert.True(Drew("Mana " + battle.TotalMana, Call<Rect2>("TableManaRect")));
+		int NameSize() => _main.LastDrawn.First(item => item.Text == heroes[0].Name).FontSize;
+		int medium = NameSize();
+		Tap("p_header_menu");
+		Tap("menu_settings");
+		Tap("menu_card_text_2");
+		Tap("p_overlay_close");
+		Tap("menu_primary");
+		Frames(2);
+		Assert.True(NameSize() > medium);
 		Assert.Empty(Host.Errors);
 	}
 }
