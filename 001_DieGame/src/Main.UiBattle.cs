@@ -229,6 +229,7 @@ public partial class Main
 			_enemyTurnPresentationRemaining -= delta;
 			if (_enemyTurnPresentationRemaining > 0 || _diceTray.IsAnimating) return;
 			_enemyTurnPresentationPending = false;
+			_message = "";
 			if (_battleResult == null) { AfterBattleCommand(true); SaveGame(false); }
 		}
 		if (_battleResult != null && !_enemyTurnPresentationPending && !_diceTray.IsAnimating) FinishBattle();
@@ -594,6 +595,7 @@ public partial class Main
 			Place("EnemyNext:0", "p_battle_enemy_next", "›", new Rect2(size.X * .96f, size.Y * .18f, size.X * .04f, 40), () => ChangeEnemyPage(1), _enemyPage >= EnemyPageCount - 1);
 		}
 		Place("Menu:0", "p_header_menu", "Pause", new Rect2(TableSize.X - 90, 4, 86, 30), ReturnToMenu);
+		Place("RunEffects:0", "p_header_run_effects", "Run effects", new Rect2(TableSize.X - 200, 4, 106, 30), ShowRunEffects);
 		var status = new Label { Name = "adventure_status", Text = UiText(_message), Position = new Vector2(TableSize.X * .05f, TableSize.Y * .36f) };
 		layer.AddChild(status);
 		var round = new Label { Name = "p_battle_round", Text = UiText("ROUND " + state.RoundNumber + "  ·  " + (_run?.CurrentNode?.Number ?? 1) + "/" + (_run?.Nodes.Count ?? 1)), Position = new Vector2(8, 4) };
@@ -711,6 +713,9 @@ public partial class Main
 		var keywords = (face.Keywords ?? Array.Empty<string>()).Select(id => UiText(_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == id)?.Name ?? VisualIconName(id))).ToArray();
 		return UiText(name) + " " + face.Value + (keywords.Length > 0 ? " [" + string.Join(", ", keywords) + "]" : "");
 	}
+	/// <summary>A side as the inspector and the compendium write it: only an attack side reads "ATK".</summary>
+	private string SideText(int side, Face face) => VisualIconForFace(face) == "damage"
+		? UiFormat("Side {0}: ATK {1}", side, face.Value) + " " + FullFace(face) : UiFormat("Side {0}: {1}", side, FullFace(face));
 	private string FaceRuleDescription(Face face, int value) => FullFace(face with { Value = value }) + string.Concat((face.Keywords ?? Array.Empty<string>())
 		.Select(id => "\n" + (_catalog.Keywords.FirstOrDefault(keyword => keyword.Id == id) is { } keyword ? keyword.Name + ": " + keyword.Description : id)));
 }

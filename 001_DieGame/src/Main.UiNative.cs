@@ -338,7 +338,9 @@ public partial class Main
 		var header = MenuRow(page, 8);
 		NativeButton(header, "p_header_menu", "Main menu", ReturnToMenu);
 		NativeButton(header, "adventure_help", "Help", () => { _help = true; });
-		var status = MenuLiteralLabel(page, UiText(_message), 14, "gold");
+		if (_run != null && _setup == null) NativeButton(header, "adventure_run_effects", "Run effects", ShowRunEffects);
+		// The victory page says what became of the team once its upload ends.
+		var status = MenuLiteralLabel(page, _mode == UiMode.Complete && _teamUploadStatus != null ? _teamUploadStatus : UiText(_message), 14, "gold");
 		status.Name = "adventure_status";
 		switch (_mode)
 		{
@@ -387,6 +389,17 @@ public partial class Main
 		{
 			var entry = all[index];
 			NativeButton(difficulties, "adventure_difficulty_" + index, entry.Name, () => { _setupDifficulty = entry.Difficulty; _setup.ChooseDifficulty(entry.Difficulty); });
+		}
+		MenuLabel(page, RunDifficulties.Get(_setup.Difficulty).Description, 12, "muted");
+		if (_setup.ComplexModifiers)
+		{
+			MenuLabel(page, "Run modifiers", 14, "gold");
+			foreach (var modifier in _catalog.Modifiers)
+			{
+				var card = AdventurePanel(page, "adventure_modifier_" + modifier.Id, _setup.ModifierIds.Contains(modifier.Id));
+				NativeButton(card, "adventure_modifier_toggle_" + modifier.Id, modifier.Name, () => _setup.ToggleModifier(modifier.Id));
+				MenuLabel(card, modifier.Description, 12, "muted");
+			}
 		}
 		NativeButton(page, "adventure_setup_continue", "Continue", ContinueSetup);
 	}
@@ -470,6 +483,8 @@ public partial class Main
 	{
 		if (_mode == UiMode.PartyBuilder) _setup.ConfirmCustomParty();
 		else _setup.ChooseParty(_partyChoice);
+		EndReplacedAdventure();
+		_battle = null;
 		_run = _setup.CreateRun(_catalog);
 		_newAdventureReturnState = default;
 		_setup = null;
@@ -590,8 +605,10 @@ public partial class Main
 	{
 		if (_rewardChoice == -1) return;
 		string itemId = _rewardChoice >= 0 ? _run.CurrentRewards[_rewardChoice].Id : null;
-		_run.ChooseReward(itemId, _rewardHero >= 0 ? _run.Heroes[_rewardHero].Id : null);
-		_rewardChoice = -1; _rewardHero = -1;
+		// A hero whose slots are full is refused: the page says so and the reward can go elsewhere.
+		try { _run.ChooseReward(itemId, _rewardHero >= 0 ? _run.Heroes[_rewardHero].Id : null); }
+		catch (InvalidOperationException exception) { _message = exception.Message; return; }
+		_rewardChoice = -1; _rewardHero = -1; _message = "";
 		AfterRunStep();
 	}
 

@@ -126,7 +126,7 @@ public partial class Main
 	}
 
 	private string HeroSummary(HeroDefinition hero) => UiFormat("Tier {0}", hero.Tier) + " · " + UiText(hero.Role.ToString()) + " · " + hero.MaxHealth + " HP\n"
-		+ string.Join("\n", hero.Faces.Select((face, index) => UiFormat("Side {0}: ATK {1}", index + 1, face.Value) + " " + FullFace(face)));
+		+ string.Join("\n", hero.Faces.Select((face, index) => SideText(index + 1, face)));
 
 	private void BuildCompendiumItem(Node parent, ItemDefinition item)
 	{
@@ -195,7 +195,7 @@ public partial class Main
 		var board = new PanelContainer { Name = prefix + "_die_board" };
 		board.Draw += new DiceBoardPainter { panel = board, scope = scope }.Draw;
 		parent.AddChild(board);
-		FaceNet(board, prefix + "_die", _archiveFlatDie, (net, side) => NativeButton(net, prefix + "_face_" + side + "_activate", UiFormat("Side {0}: ATK {1}", side + 1, faceAt(side).Value) + " " + FullFace(faceAt(side)), new FaceButton { side = side, scope = scope }.Pressed));
+		FaceNet(board, prefix + "_die", _archiveFlatDie, (net, side) => NativeButton(net, prefix + "_face_" + side + "_activate", SideText(side + 1, faceAt(side)), new FaceButton { side = side, scope = scope }.Pressed));
 		Callable.From(new ArchiveFocus { root = _nativeRoot, prefix = prefix, name = selected >= 0 ? prefix + "_face_" + selected + "_activate" : null }.Apply).CallDeferred();
 	}
 

@@ -46,6 +46,24 @@ public class MainTests : IDisposable
 		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
 	}
 
+	/// <summary>Wins each battle at once, skips promotions and events, gives each reward's first item to the stash (or a hero's button) until done.</summary>
+	void PlayUntil(Func<bool> done, string rewardTo = "adventure_reward_stash")
+	{
+		for (int step = 0; step < 200 && !done(); step++)
+		{
+			if (Mode == UiMode.Battle)
+			{
+				foreach (var enemy in Field<List<Die.Core.Combat.Enemy>>("_enemies")) enemy.TakeDamage(9999);
+				Tap("p_battle_end");
+			}
+			else if (Mode == UiMode.Upgrade) Tap("adventure_upgrade_skip");
+			else if (Mode == UiMode.Reward) { Tap("adventure_reward_select_0"); Tap(rewardTo); Tap("adventure_reward_confirm"); }
+			else if (Mode == UiMode.RunEvent) Tap("p_event_skip");
+			else if (Mode == UiMode.Equipment) Tap("adventure_equipment_continue");
+			Frames(30);
+		}
+	}
+
 	[Fact]
 	public void TheStartShowsTheMenu()
 	{
@@ -92,6 +110,73 @@ public class MainTests : IDisposable
 		}
 		Assert.NotEqual(UiMode.Defeat, Mode);
 		Assert.True(run.CurrentNodeIndex > node || Mode is UiMode.Upgrade or UiMode.Reward or UiMode.RunEvent or UiMode.Equipment);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void AModifierChosenInTheSetupIsCarriedByTheRun()
+	{
+		Start();
+		Tap("menu_primary");
+		Tap("adventure_modifier_toggle_fangs");
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		Assert.Equal(["fangs"], Field<Die.Core.Run.RunState>("_run").Modifiers.Entries.Select(entry => entry.Id));
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void ARewardForAHeroWithFullSlotsIsRefusedAndCanGoToTheStash()
+	{
+		Start();
+		StartAdventure();
+		var run = Field<Die.Core.Run.RunState>("_run");
+		PlayUntil(() => Mode == UiMode.Reward && run.GetHeroItems(run.Heroes[0].Id).Count == run.EquipmentSlotLimit, "adventure_reward_hero_0");
+		Tap("adventure_reward_select_0");
+		Tap("adventure_reward_hero_0");
+		Tap("adventure_reward_confirm");
+		Assert.Equal(UiMode.Reward, Mode);
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.Name == "adventure_status" && label.Text == "The hero's equipment slots are full.");
+		Tap("adventure_reward_stash");
+		Tap("adventure_reward_confirm");
+		Assert.NotEqual(UiMode.Reward, Mode);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void AReplacedAdventureIsEndedAndALostOneIsADefeat()
+	{
+		Start();
+		StartAdventure();
+		string replaced = Field<Die.Core.Run.RunState>("_run").HistoryRunId;
+		Tap("p_header_menu");
+		Tap("menu_new");
+		Tap("adventure_setup_continue");
+		Tap("adventure_party_confirm");
+		for (int frame = 0; frame < 600 && Mode != UiMode.Battle; frame++) Frames(1);
+		foreach (var hero in Field<List<Die.Core.Combat.Hero>>("_heroes")) hero.TakeDamage(9999);
+		Tap("p_battle_end");
+		Frames(30);
+		Assert.Equal(UiMode.Defeat, Mode);
+		var history = Field<Die.Core.Run.RunHistory>("_runHistory").Entries;
+		Assert.Equal(Die.Core.Run.RunHistoryOutcome.Ended, history.Single(entry => entry.Id == replaced).Outcome);
+		Assert.Equal(Die.Core.Run.RunHistoryOutcome.Defeat, history.Single(entry => entry.Id == Field<Die.Core.Run.RunState>("_run").HistoryRunId).Outcome);
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void TheVictoryPageSaysTheTeamIsPublished()
+	{
+		using var server = new Die.TeamServer.TeamServer(PublishingTests.FreePort());
+		var config = new ConfigFile();
+		config.SetValue("team", "url", server.Url);
+		config.Save("user://team_server.cfg");
+		Start();
+		StartAdventure();
+		PlayUntil(() => Mode == UiMode.Complete);
+		for (int frame = 0; frame < 600 && _main.TeamUploadStatus == null; frame++) { Thread.Sleep(10); Frames(1); }
+		Frames(2);
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.Name == "adventure_status" && label.Text == "Victory complete. The team is published.");
 		Assert.Empty(Host.Errors);
 	}
 
@@ -192,19 +277,7 @@ public class MainTests : IDisposable
 		StartAdventure();
 		var run = Field<Die.Core.Run.RunState>("_run");
 		// The first battle offers a promotion; the second one a relic, which goes to the stash.
-		for (int step = 0; step < 40 && !(Mode == UiMode.Equipment && run.EquipmentInventory.Count > 0); step++)
-		{
-			if (Mode == UiMode.Battle)
-			{
-				foreach (var enemy in Field<List<Die.Core.Combat.Enemy>>("_enemies")) enemy.TakeDamage(9999);
-				Tap("p_battle_end");
-			}
-			else if (Mode == UiMode.Upgrade) Tap("adventure_upgrade_skip");
-			else if (Mode == UiMode.Reward) { Tap("adventure_reward_select_0"); Tap("adventure_reward_stash"); Tap("adventure_reward_confirm"); }
-			else if (Mode == UiMode.RunEvent) Tap("p_event_skip");
-			else if (Mode == UiMode.Equipment) Tap("adventure_equipment_continue");
-			Frames(30);
-		}
+		PlayUntil(() => Mode == UiMode.Equipment && run.EquipmentInventory.Count > 0);
 		int item = Enumerable.Range(0, run.EquipmentInventory.Count).First(index => run.EquipmentInventory[index].HeroId == null);
 		var from = Button("adventure_equipment_stash_item_" + item).GetGlobalRect().GetCenter();
 		var to = Button("adventure_equipment_slot_0_0").GetGlobalRect().GetCenter();
