@@ -643,7 +643,7 @@ public partial class Main
 			var chip = new Rect2(rect.Position.X + 4 + index * 26, rect.End.Y - 42, 24, 24);
 			DrawRect(chip, new Color(.2f, .2f, .28f));
 			var icon = StatusIconTexture(statuses[index]);
-			DrawTextureRectRegion(icon, chip.Grow(-3), new Rect2(Vector2.Zero, icon.GetSize()));
+			DrawTexture(icon, chip.Grow(-3));
 			_battleStatusHits.Add(new BattleStatusHit(chip, unit, statuses[index]));
 		}
 	}

@@ -18,8 +18,7 @@ public partial class Main
 		for (int index = 0; index < _enemies.Count; index++) if (IsEnemyVisible(index)) DrawEnemyCard(index);
 		var mana = TableManaRect();
 		DrawRect(mana, new Color(.12f, .13f, .18f));
-		var manaIcon = UiIconTexture("mana");
-		DrawTextureRectRegion(manaIcon, new Rect2(mana.Position + new Vector2(4, 4), new Vector2(mana.Size.Y - 8, mana.Size.Y - 8)), new Rect2(Vector2.Zero, manaIcon.GetSize()));
+		DrawTexture(UiIconTexture("mana"), new Rect2(mana.Position + new Vector2(4, 4), new Vector2(mana.Size.Y - 8, mana.Size.Y - 8)));
 		DrawString(_font, new Vector2(mana.Position.X + mana.Size.Y, mana.GetCenter().Y + 6), UiFormat("Mana {0}", _battle.TotalMana), HorizontalAlignment.Left, -1, 16);
 		for (int index = 0; index < Math.Min(_heroes.Count, _diceTray.BodyCount); index++) DrawTableDie(index);
 		if (_selectedHero < 0 || _selectedHero >= _heroes.Count) return;
