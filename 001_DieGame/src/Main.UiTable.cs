@@ -36,7 +36,7 @@ public partial class Main
 		var sizes = HeroCardTextPresets[_cardTextSize];
 		var card = HeroTargetRect(index);
 		var art = TableHeroArtworkRect(index);
-		DrawTexture(LoadCachedTexture("res://art/heroes/" + hero.ClassId + ".png"), art);
+		DrawTexture(LoadCachedTexture("res://art/heroes/" + hero.ClassId + ".png"), new Rect2(art.Position + HeroBossImpactOffset(hero.Id), art.Size));
 		float x = art.End.X + 4, width = card.End.X - x - 4;
 		DrawString(_font, new Vector2(x, card.Position.Y + 4 + sizes.Name), UiText(hero.Name), HorizontalAlignment.Left, width, sizes.Name);
 		DrawVitals(hero, TableHeroHealthBarRect(index), sizes.Small);
