@@ -636,6 +636,7 @@ public partial class Main
 		DrawRect(new Rect2(rect.Position.X + 4, rect.End.Y - 14, (rect.Size.X - 8) * share, 10), new Color("58c46a"));
 		if (_forecast?.BeforeEnemyTurn.GetValueOrDefault(unit.Id) is { } forecast && forecast.Health != vitals.Health)
 			DrawRect(new Rect2(rect.Position.X + 4, rect.End.Y - 18, (rect.Size.X - 8) * Math.Clamp(forecast.Health / (float)Math.Max(1, forecast.MaxHealth), 0, 1), 3), new Color("e0c04a"));
+		if (_followUp && _followUpHeroId != null && _battle.GetActionTargetIds(_followUpHeroId, unit.Id).Count > 0) _visualHints.Add((rect, FollowUpEffectText(unit.Id)));
 		_visualHints.Add((new Rect2(rect.Position.X + 4, rect.End.Y - 14, rect.Size.X - 8, 10), HealthBarHint(unit, vitals.Health, vitals.MaxHealth)));
 		var statuses = BattleStatusValues(unit);
 		for (int index = 0; index < statuses.Count; index++)

@@ -341,4 +341,30 @@ public class MainTests : IDisposable
 		Assert.True(NameSize() > medium);
 		Assert.Empty(Host.Errors);
 	}
+
+	[Fact]
+	public void AFollowUpTargetHintsItsLineAndABossCastShakesOnlyItsHerosArt()
+	{
+		Start();
+		Call<object>("SmokeArchetypeBattle");
+		Call<object>("SmokeFinishRolling");
+		var heroes = Field<List<Die.Core.Combat.Hero>>("_heroes");
+		var enemy = Call<Rect2>("EnemyRect", 0).GetCenter();
+		foreach (var (die, target) in new[] { (0, Call<Rect2>("HeroTargetRect", 0).GetCenter()), (1, enemy) }) { TapAt(Call<Rect2>("DieRect", die).GetCenter()); TapAt(target); }
+		Call<object>("SelectAbility", Call<System.Collections.IList>("get_BattleAbilities").Count - 1);
+		TapAt(Call<Rect2>("HeroTargetRect", 1).GetCenter());
+		_main.GetViewport().PushInput(new InputEventMouseMotion { Position = enemy });
+		Frames(2);
+		Assert.Contains(_main.LastDrawn, item => item.Text == Call<string>("FollowUpEffectText", Field<List<Die.Core.Combat.Enemy>>("_enemies")[0].Id));
+		var fx = new BossFx { IsRelease = true, Beat = BossFxBeat.Cast, Targets = [heroes[2].Id] };
+		fx.Age = fx.ImpactTime + .05f;
+		Field<List<BossFx>>("_bossFx").Add(fx);
+		Frames(1);
+		bool Still(int hero) => _main.LastDrawn.Any(item => item.Texture != null && item.Rect == Call<Rect2>("TableHeroArtworkRect", hero));
+		Assert.Equal(Enumerable.Range(0, heroes.Count).Select(hero => hero != 2), Enumerable.Range(0, heroes.Count).Select(Still));
+		typeof(Main).GetField("_menuReducedMotion", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_main, true);
+		Frames(1);
+		Assert.All(Enumerable.Range(0, heroes.Count), hero => Assert.True(Still(hero)));
+		Assert.Empty(Host.Errors);
+	}
 }
