@@ -598,8 +598,23 @@ public partial class Main
 			}
 			NativeButton(page, "adventure_reward_stash", "Stash", () => _rewardHero = -1);
 		}
+		// The chosen hero's equipment comparison, or the library's refusal (full slots).
+		if (_rewardChoice >= 0 && _rewardHero >= 0)
+		{
+			string comparison;
+			try { comparison = EquipmentComparison(_run.GetRewardPreview(_run.CurrentRewards[_rewardChoice].Id, _run.Heroes[_rewardHero].Id)); }
+			catch (InvalidOperationException exception) { comparison = UiText(exception.Message); }
+			MenuLiteralLabel(page, comparison, 12, "muted").Name = "adventure_reward_preview";
+		}
 		NativeButton(page, "adventure_reward_confirm", "Confirm", TakeReward, _rewardChoice == -1);
 	}
+
+	/// <summary>The sides whose face changes (before → after), the maximum health when it changes, and the equipment abilities.</summary>
+	private string EquipmentComparison(RewardPreview preview) => string.Join("\n", Enumerable.Range(0, preview.Before.Faces.Length)
+		.Select(side => (side, before: FullFace(preview.Before.Faces[side]), after: FullFace(preview.After.Faces[side])))
+		.Where(face => face.before != face.after).Select(face => UiFormat("Side {0}: {1}", face.side + 1, face.before + " → " + face.after))
+		.Concat(preview.Before.MaxHealth == preview.After.MaxHealth ? [] : [UiFormat("MAX HP {0}>{1}", preview.Before.MaxHealth, preview.After.MaxHealth)])
+		.Append(CombatRulePreviewText(preview)));
 
 	private void TakeReward()
 	{

@@ -144,6 +144,23 @@ public class MainTests : IDisposable
 	}
 
 	[Fact]
+	public void TheRewardPageComparesTheChosenHeroAndConfirmGivesTheItem()
+	{
+		Start();
+		StartAdventure();
+		var run = Field<Die.Core.Run.RunState>("_run");
+		PlayUntil(() => Mode == UiMode.Reward);
+		int mage = run.Heroes.ToList().FindIndex(hero => hero.ClassId == "mage");
+		Tap("adventure_reward_select_" + run.CurrentRewards.ToList().FindIndex(item => item.Id == "iron_ring"));
+		Tap("adventure_reward_hero_" + mage);
+		Frames(2);
+		Assert.Contains(Descendants(_main).OfType<Label>(), label => label.Name == "adventure_reward_preview" && label.Text.Contains("MAX HP 4>6"));
+		Tap("adventure_reward_confirm");
+		Assert.Equal(["iron_ring"], run.GetHeroItems(run.Heroes[mage].Id).Select(item => item.Id));
+		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
 	public void AReplacedAdventureIsEndedAndALostOneIsADefeat()
 	{
 		Start();

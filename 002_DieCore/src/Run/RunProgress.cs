@@ -138,6 +138,7 @@ public sealed partial class RunState
 
     public RewardPreview GetRewardPreview(string itemId, string heroId)
     {
+        Require(GetHeroItems(heroId).Count < EquipmentSlotLimit, "The hero's equipment slots are full.");
         var hero = _heroes[HeroSlot(heroId)];
         var item = ResolveItem(itemId);
         var rules = GetCombatRules(heroId);
