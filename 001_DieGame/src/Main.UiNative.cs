@@ -674,6 +674,7 @@ public partial class Main
 		MenuLabel(page, "Preparation", 14, "gold");
 		var inventory = _run.EquipmentInventory;
 		var slotButtons = new List<Button>();
+		var dropRows = new List<(Control Row, Label Preview)>();
 		// A stash item is chosen first, then a hero's slot receives it; an occupied slot tapped with nothing chosen returns its item to the stash.
 		for (int hero = 0; hero < _run.Heroes.Count; hero++)
 		{
@@ -700,6 +701,11 @@ public partial class Main
 			// The hero's die as a face net, its items' keywords on the sides they reach.
 			var faces = _run.GetEquippedDefinition(heroId).Faces;
 			FaceNet(row, "adventure_equipment_net_" + hero, false, (net, side) => MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted"));
+			// While a stash item is dragged over this hero, its equipment comparison shows here.
+			var preview = MenuLiteralLabel(page, "", 12, "muted");
+			preview.Name = "adventure_equipment_preview_" + hero;
+			preview.Visible = false;
+			dropRows.Add((row, preview));
 		}
 		for (int index = 0; index < inventory.Count; index++)
 		{
@@ -710,6 +716,18 @@ public partial class Main
 			// Dragged from the stash and released on a hero's slot, the relic goes into that slot.
 			stash.GuiInput += @event =>
 			{
+				Vector2? moved = @event switch { InputEventMouseMotion motion => motion.Position, InputEventScreenDrag drag => drag.Position, _ => null };
+				if (moved is { } point && _equipmentDragIndex == item)
+				{
+					var over = stash.GetGlobalTransformWithCanvas() * point;
+					for (int hero = 0; hero < dropRows.Count; hero++)
+					{
+						var (row, preview) = dropRows[hero];
+						preview.Text = Under(row, over) ? EquipmentComparison(_equipmentDropPreviews[hero]) : "";
+						preview.Visible = preview.Text.Length > 0;
+					}
+					return;
+				}
 				(bool Pressed, Vector2 Position)? pointer = @event switch
 				{
 					InputEventMouseButton { ButtonIndex: MouseButton.Left } button => (button.Pressed, button.Position),
@@ -717,16 +735,25 @@ public partial class Main
 					_ => null
 				};
 				if (pointer is not { } input) return;
-				if (input.Pressed) { _equipmentDragIndex = item; return; }
+				if (input.Pressed)
+				{
+					_equipmentDragIndex = item;
+					var dragged = _catalog.GetItem(_run.EquipmentInventory[item].ItemId);
+					_equipmentDropPreviews = _run.Heroes.Select(hero => RunState.PreviewItem(_run.GetEquippedDefinition(hero.Id), dragged)).ToArray();
+					return;
+				}
 				var at = stash.GetGlobalTransformWithCanvas() * input.Position;
-				var target = _equipmentDragIndex == item ? slotButtons.FirstOrDefault(slot => new Rect2(Vector2.Zero, slot.Size).HasPoint(slot.GetGlobalTransformWithCanvas().AffineInverse() * at)) : null;
+				var target = _equipmentDragIndex == item ? slotButtons.FirstOrDefault(slot => Under(slot, at)) : null;
 				_equipmentDragIndex = -1;
-				if (target == null) return;
+				_equipmentDropPreviews = Array.Empty<RewardPreview>();
+				if (target == null) { RequestNativeRefresh(); return; }
 				_equipmentIndex = item;
 				_nativeActions[target]();
 			};
 		}
 		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _equipmentIndex = -1; _run.FinishPreparation(); AfterRunStep(); });
+
+		static bool Under(Control control, Vector2 at) => new Rect2(Vector2.Zero, control.Size).HasPoint(control.GetGlobalTransformWithCanvas().AffineInverse() * at);
 	}
 
 	private string ItemName(string itemId) => _catalog.Items.FirstOrDefault(definition => definition.Id == itemId)?.Name ?? itemId;
