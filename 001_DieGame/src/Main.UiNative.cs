@@ -598,8 +598,23 @@ public partial class Main
 			}
 			NativeButton(page, "adventure_reward_stash", "Stash", () => _rewardHero = -1);
 		}
+		// The chosen hero's equipment comparison, or the library's refusal (full slots).
+		if (_rewardChoice >= 0 && _rewardHero >= 0)
+		{
+			string comparison;
+			try { comparison = EquipmentComparison(_run.GetRewardPreview(_run.CurrentRewards[_rewardChoice].Id, _run.Heroes[_rewardHero].Id)); }
+			catch (InvalidOperationException exception) { comparison = UiText(exception.Message); }
+			MenuLiteralLabel(page, comparison, 12, "muted").Name = "adventure_reward_preview";
+		}
 		NativeButton(page, "adventure_reward_confirm", "Confirm", TakeReward, _rewardChoice == -1);
 	}
+
+	/// <summary>The sides whose face changes (before → after), the maximum health when it changes, and the equipment abilities.</summary>
+	private string EquipmentComparison(RewardPreview preview) => string.Join("\n", Enumerable.Range(0, preview.Before.Faces.Length)
+		.Select(side => (side, before: FullFace(preview.Before.Faces[side]), after: FullFace(preview.After.Faces[side])))
+		.Where(face => face.before != face.after).Select(face => UiFormat("Side {0}: {1}", face.side + 1, face.before + " → " + face.after))
+		.Concat(preview.Before.MaxHealth == preview.After.MaxHealth ? [] : [UiFormat("MAX HP {0}>{1}", preview.Before.MaxHealth, preview.After.MaxHealth)])
+		.Append(CombatRulePreviewText(preview)));
 
 	private void TakeReward()
 	{
@@ -659,6 +674,7 @@ public partial class Main
 		MenuLabel(page, "Preparation", 14, "gold");
 		var inventory = _run.EquipmentInventory;
 		var slotButtons = new List<Button>();
+		var dropRows = new List<(Control Row, Label Preview)>();
 		// A stash item is chosen first, then a hero's slot receives it; an occupied slot tapped with nothing chosen returns its item to the stash.
 		for (int hero = 0; hero < _run.Heroes.Count; hero++)
 		{
@@ -685,6 +701,11 @@ public partial class Main
 			// The hero's die as a face net, its items' keywords on the sides they reach.
 			var faces = _run.GetEquippedDefinition(heroId).Faces;
 			FaceNet(row, "adventure_equipment_net_" + hero, false, (net, side) => MenuLiteralLabel(net, FullFace(faces[side]), 11, "muted"));
+			// While a stash item is dragged over this hero, its equipment comparison shows here.
+			var preview = MenuLiteralLabel(page, "", 12, "muted");
+			preview.Name = "adventure_equipment_preview_" + hero;
+			preview.Visible = false;
+			dropRows.Add((row, preview));
 		}
 		for (int index = 0; index < inventory.Count; index++)
 		{
@@ -695,6 +716,18 @@ public partial class Main
 			// Dragged from the stash and released on a hero's slot, the relic goes into that slot.
 			stash.GuiInput += @event =>
 			{
+				Vector2? moved = @event switch { InputEventMouseMotion motion => motion.Position, InputEventScreenDrag drag => drag.Position, _ => null };
+				if (moved is { } point && _equipmentDragIndex == item)
+				{
+					var over = stash.GetGlobalTransformWithCanvas() * point;
+					for (int hero = 0; hero < dropRows.Count; hero++)
+					{
+						var (row, preview) = dropRows[hero];
+						preview.Text = Under(row, over) ? EquipmentComparison(_equipmentDropPreviews[hero]) : "";
+						preview.Visible = preview.Text.Length > 0;
+					}
+					return;
+				}
 				(bool Pressed, Vector2 Position)? pointer = @event switch
 				{
 					InputEventMouseButton { ButtonIndex: MouseButton.Left } button => (button.Pressed, button.Position),
@@ -702,16 +735,25 @@ public partial class Main
 					_ => null
 				};
 				if (pointer is not { } input) return;
-				if (input.Pressed) { _equipmentDragIndex = item; return; }
+				if (input.Pressed)
+				{
+					_equipmentDragIndex = item;
+					var dragged = _catalog.GetItem(_run.EquipmentInventory[item].ItemId);
+					_equipmentDropPreviews = _run.Heroes.Select(hero => RunState.PreviewItem(_run.GetEquippedDefinition(hero.Id), dragged)).ToArray();
+					return;
+				}
 				var at = stash.GetGlobalTransformWithCanvas() * input.Position;
-				var target = _equipmentDragIndex == item ? slotButtons.FirstOrDefault(slot => new Rect2(Vector2.Zero, slot.Size).HasPoint(slot.GetGlobalTransformWithCanvas().AffineInverse() * at)) : null;
+				var target = _equipmentDragIndex == item ? slotButtons.FirstOrDefault(slot => Under(slot, at)) : null;
 				_equipmentDragIndex = -1;
-				if (target == null) return;
+				_equipmentDropPreviews = Array.Empty<RewardPreview>();
+				if (target == null) { RequestNativeRefresh(); return; }
 				_equipmentIndex = item;
 				_nativeActions[target]();
 			};
 		}
 		NativeButton(page, "adventure_equipment_continue", "Continue", () => { _equipmentIndex = -1; _run.FinishPreparation(); AfterRunStep(); });
+
+		static bool Under(Control control, Vector2 at) => new Rect2(Vector2.Zero, control.Size).HasPoint(control.GetGlobalTransformWithCanvas().AffineInverse() * at);
 	}
 
 	private string ItemName(string itemId) => _catalog.Items.FirstOrDefault(definition => definition.Id == itemId)?.Name ?? itemId;
