@@ -23,27 +23,6 @@ public partial class Main : Node2D
 {
     private async Task SmokeAndroidPerformance()
     {
-        var active = default(AndroidPerformanceWindow?);
-        // Records one timestamp per rendered frame while a window is active. When the timestamp
-        // array is full, recording stops for that window and Overflow is set, so later frames are
-        // dropped instead of overrunning the array.
-        Action renderFrame = () =>
-        {
-            if (active?.Active is not true)
-            {
-                return;
-            }
-            // The count is read once, so the bounds check and the write use the same index.
-            var count = active.Count;
-            if (count >= active.Timestamps.Length)
-            {
-                active.Active = false;
-                active.Overflow = true;
-                return;
-            }
-            active.Timestamps[count] = Stopwatch.GetTimestamp();
-            active.Count = count + 1;
-        };
         SmokeCheck(IsAndroidPlatform && _smokeTesting && !_trailerCapture,
             "Frame timing requires the isolated Android performance APK.");
         var runId = Guid.NewGuid().ToString("N");
@@ -61,12 +40,12 @@ public partial class Main : Node2D
         var maxFps = Engine.MaxFps;
         var timeScale = Engine.TimeScale;
         var physicsRate = Engine.PhysicsTicksPerSecond;
-        double? firstMeasurementStartedSeconds = null;
+        var probe = new PerformanceProbe { owner = this, started = started, windowSize = windowSize, maxFps = maxFps, timeScale = timeScale, physicsRate = physicsRate, stages = stages };
         string? failure = null;
         object? reroll = null;
         // The frame hook is attached before the try block, and it is always detached in the
         // finally block.
-        RenderingServer.FramePostDraw += renderFrame;
+        RenderingServer.FramePostDraw += probe.SampleFrame;
         try
         {
             _dicePhysicsSmoke = true;
@@ -97,7 +76,7 @@ public partial class Main : Node2D
             // Ten seconds of settling before the first measured window keeps the work from
             // entering the battle out of the idle-before data.
             await Task.Delay(TimeSpan.FromSeconds(10));
-            await RunWindow(windows[0]);
+            await probe.Measure(windows[0]);
             // The battle object, the UI mode and the visual snapshot must all be unchanged, which
             // shows that nothing acted during the idle window.
             SmokeCheck(ReferenceEquals(_battle, battle) && _mode == UiMode.Battle && beforeIdle == VisualBattleSnapshot(),
@@ -118,9 +97,9 @@ public partial class Main : Node2D
             button.Pressed += pressed;
             try
             {
-                await RunWindow(windows[1], async () =>
+                await probe.Measure(windows[1], async () =>
                 {
-                    await AndroidSmokeTouchDirect(point);
+                    await new TouchBattleProbe { probe = probe, point = point, battle = battle }.Tap();
                     await AndroidSmokeSettle();
                 });
             }
@@ -143,9 +122,9 @@ public partial class Main : Node2D
             reroll = new { presses, expected = expected.Count, rolled = rolled.Count, beforeRerolls, battle.State.RerollsRemaining, embermark, windows[1].SawRolling };
             // The per-frame callback cannot await gameplay settlement, so wait for the
             // already-running Reroll resolution before the second truly idle window.
-            await AndroidSmokeWait(() => _diceTray!.IsAnimating, "The actual reroll naturally settles before the second idle window.", 12);
+            await AndroidSmokeWait(probe.DiceSettled, "The actual reroll naturally settles before the second idle window.", 12);
             var afterRoll = VisualBattleSnapshot();
-            await RunWindow(windows[2]);
+            await probe.Measure(windows[2]);
             SmokeCheck(ReferenceEquals(_battle, battle) && _mode == UiMode.Battle && afterRoll == VisualBattleSnapshot(),
                 "The second idle window preserves the post-roll battle without taking an action.");
             GD.Print("PIPSQUAD_ANDROID_PERFORMANCE_STEP: all-measurements-complete");
@@ -169,8 +148,8 @@ public partial class Main : Node2D
         {
             // Clearing the active window before unsubscribing means a frame callback that still
             // fires records nothing.
-            active = null;
-            RenderingServer.FramePostDraw -= renderFrame;
+            probe.active = null;
+            RenderingServer.FramePostDraw -= probe.SampleFrame;
             var summaries = windows.Select(capture =>
             {
                 // N timestamps give N-1 periods between neighbouring frames. For example, 3
@@ -204,7 +183,7 @@ public partial class Main : Node2D
                 stages,
                 seed = 20261008,
                 language = _language,
-                firstMeasurementStartedSeconds = firstMeasurementStartedSeconds,
+                firstMeasurementStartedSeconds = probe.firstMeasurementStartedSeconds,
                 totalElapsedSeconds = Stopwatch.GetElapsedTime(started).TotalSeconds,
                 windows = summaries,
                 gameplayAction = reroll,
@@ -263,18 +242,19 @@ public partial class Main : Node2D
         {
             SmokeCheck(IsAndroidPlatform && _smokeTesting, "Android validation must run in the opt-in Android APK.");
             _dicePhysicsSmoke = true;
-            await Stage("runtime-and-bundled-assets", SmokeAndroidRuntime);
-            await Stage("four-modes-frozen-generated-mod-and-legacy-checkpoints", SmokeAndroidCoreCheckpoints);
-            await Stage("nine-locales-fonts-and-bilingual-menu", SmokeAndroidLocales);
-            await Stage("phone-menu-setup-party-layouts", SmokeAndroidExpandedLayouts);
-            await Stage("phone-archive-and-touch-help", SmokeAndroidArchive);
-            await Stage("touch-buttons-preserve-canvas-targets", SmokeAndroidHitTargets);
-            await Stage("classic-real-touch-dice-actions", SmokeAndroidBattle);
-            await Stage("raid-ten-dice-real-touch-actions", SmokeAndroidRaidTouch);
-            await Stage("settings-slider-real-touch-drag", SmokeAndroidSlider);
-            await Stage("back-pause-resume-and-atomic-node-recovery", SmokeAndroidLifecycle);
-            await Stage("local-achievements-history-and-retry", SmokeAndroidLocalProgress);
-            await Stage("promotion-reward-modifier-card-touch", SmokeAndroidCardTouch);
+            var run = new SmokeRun { stages = stages, owner = this, directory = directory };
+            await run.RunStage("runtime-and-bundled-assets", run.CheckPlatform);
+            await run.RunStage("four-modes-frozen-generated-mod-and-legacy-checkpoints", SmokeAndroidCoreCheckpoints);
+            await run.RunStage("nine-locales-fonts-and-bilingual-menu", SmokeAndroidLocales);
+            await run.RunStage("phone-menu-setup-party-layouts", SmokeAndroidExpandedLayouts);
+            await run.RunStage("phone-archive-and-touch-help", SmokeAndroidArchive);
+            await run.RunStage("touch-buttons-preserve-canvas-targets", SmokeAndroidHitTargets);
+            await run.RunStage("classic-real-touch-dice-actions", run.TouchBattleSmall);
+            await run.RunStage("raid-ten-dice-real-touch-actions", run.TouchBattlePage);
+            await run.RunStage("settings-slider-real-touch-drag", SmokeAndroidSlider);
+            await run.RunStage("back-pause-resume-and-atomic-node-recovery", SmokeAndroidLifecycle);
+            await run.RunStage("local-achievements-history-and-retry", SmokeAndroidLocalProgress);
+            await run.RunStage("promotion-reward-modifier-card-touch", SmokeAndroidCardTouch);
         }
         catch (Exception exception)
         {

@@ -9,8 +9,7 @@ using Godot;
 
 namespace Die.Game;
 
-// The Android probes: the finger bridge for scrolled pages, stages and timing windows of the
-// Android suites, and the stages those suites name.
+// The Android probes: the finger bridge for scrolled pages and the stages the Android suites name.
 public partial class Main
 {
     // _touchIndex (the finger that holds the table or a page) is the battle table's, declared with it.
@@ -87,14 +86,6 @@ public partial class Main
         if (release) AndroidSmokeTouch(to, false, index);
     }
 
-    async Task AndroidSmokeTouchDirect(Vector2 point)
-    {
-        await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        AndroidSmokeTouch(point, true);
-        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        AndroidSmokeTouch(point, false);
-    }
-
     async Task AndroidJourneyWait(Func<bool> ready, string message, double seconds)
     {
         var started = Stopwatch.GetTimestamp();
@@ -105,74 +96,7 @@ public partial class Main
         }
     }
 
-    /// <summary>One named stage of the Android suite; a failure saves the frame it failed on.</summary>
-    async Task Stage(string name, Func<Task> action)
-    {
-        GD.Print("PIPSQUAD_ANDROID_SMOKE_STEP: " + name);
-        CurrentSmokeStep = name;
-        try { await action(); }
-        catch
-        {
-            using var frame = GetViewport().GetTexture().GetImage();
-            frame.SavePng(ProjectSettings.GlobalizePath("user://android-validation/failure-" + name + ".png"));
-            throw;
-        }
-    }
-
-    /// <summary>Records one timestamp per drawn frame for the window's length while the input runs.</summary>
-    async Task RunWindow(AndroidPerformanceWindow capture, Func<Task> input = null)
-    {
-        var windowSize = GetWindow().Size;
-        int maxFps = Engine.MaxFps, physicsRate = Engine.PhysicsTicksPerSecond;
-        double timeScale = Engine.TimeScale;
-        void Sample()
-        {
-            if (!capture.Active) return;
-            if (capture.Count < capture.Timestamps.Length) capture.Timestamps[capture.Count++] = Stopwatch.GetTimestamp();
-            else capture.Overflow = true;
-            if (_diceTray.IsRolling) capture.SawRolling = true;
-        }
-        long started = Stopwatch.GetTimestamp();
-        capture.StartedSeconds = Stopwatch.GetElapsedTime(started).TotalSeconds;
-        ulong physics = Engine.GetPhysicsFrames();
-        capture.Active = true;
-        RenderingServer.FramePostDraw += Sample;
-        try
-        {
-            if (input != null) await input();
-            while (Stopwatch.GetElapsedTime(started).TotalSeconds < capture.RequestedSeconds)
-                await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        }
-        finally
-        {
-            capture.Active = false;
-            RenderingServer.FramePostDraw -= Sample;
-        }
-        capture.EndedSeconds = capture.StartedSeconds + Stopwatch.GetElapsedTime(started).TotalSeconds;
-        capture.PhysicsFrames = Engine.GetPhysicsFrames() - physics;
-        SmokeCheck(!capture.Overflow && capture.Count > 2 && capture.PhysicsFrames != 0,
-            "The complete timing window has frame samples and normal physics, without overflowing its fixed buffer: " + capture.Name);
-        SmokeCheck(GetWindow().Size == windowSize && Engine.MaxFps == maxFps && Engine.TimeScale == timeScale
-                && Engine.PhysicsTicksPerSecond == physicsRate && _dicePhysicsSmoke,
-            "Timing preserves the actual window, normal clock/physics and original frame-rate setting.");
-    }
-
     // ---- stages of the Android suite --------------------------------------------------------
-
-    async Task SmokeAndroidRuntime()
-    {
-        EnsureAudioReady();
-        SmokeCheck(System.Environment.Version.Major == 10, "Android uses the packaged .NET 10 runtime.");
-        SmokeCheck(SteamAchievementTransport.TryCreate() == null && _steamAchievements == null
-                && !AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == "Steamworks.NET"),
-            "Android cannot initialize or load the desktop Steam transport.");
-        foreach (string path in new[] { "res://art/pipsquad_logo.png", "res://art/pipsquad_logo_zh.png", "res://art/pipsquad_icon.png" })
-        {
-            var artwork = GD.Load<Texture2D>(path);
-            SmokeCheck(artwork != null && artwork.GetWidth() > 0, "Official image loads: " + path);
-        }
-        await AndroidSmokeSettle();
-    }
 
     async Task SmokeAndroidArchive()
     {
@@ -202,8 +126,6 @@ public partial class Main
         }
     }
 
-    Task SmokeAndroidBattle() => SmokeAndroidTouchBattle(5);
-    Task SmokeAndroidRaidTouch() => SmokeAndroidTouchBattle(EnemyPageSize);
     Task SmokeAndroidTouchBattle(int count) => AndroidSmokeTouchRouteAndQuit(count);
 
     async Task SmokeAndroidCardTouch()

@@ -341,4 +341,22 @@ public class MainTests : IDisposable
 		Assert.True(NameSize() > medium);
 		Assert.Empty(Host.Errors);
 	}
+
+	[Fact]
+	public void TheAndroidSuiteReportsItsStages()
+	{
+		Start();
+		Host.Features.Add("android");
+		try
+		{
+			typeof(Main).GetField("_smokeTesting", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_main, true);
+			Task suite = null;
+			Callable.From(() => suite = Call<Task>("SmokeAndroid")).CallDeferred();
+			for (int frame = 0; frame < 20000 && suite?.IsCompleted != true; frame++) Frames(1);
+		}
+		finally { Host.Features.Remove("android"); }
+		var stages = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(_userDir, "android-validation", "report.json"))).RootElement.GetProperty("stages");
+		// The runner records a failed stage too: here the runtime stage fails, since the desktop start has loaded Steamworks.NET.
+		Assert.Equal("runtime-and-bundled-assets", stages[0].GetProperty("Name").GetString());
+	}
 }
