@@ -27,6 +27,7 @@ public sealed class AndroidPerformanceWindow
     public double RequestedSeconds { get; }
     public long[] Timestamps { get; }
     public int Count { get; set; }
+    public bool Active { get; set; }
     public bool Overflow { get; set; }
     public bool SawRolling { get; set; }
     public double StartedSeconds { get; set; }

@@ -23,6 +23,27 @@ public partial class Main : Node2D
 {
     private async Task SmokeAndroidPerformance()
     {
+        var active = default(AndroidPerformanceWindow?);
+        // Records one timestamp per rendered frame while a window is active. When the timestamp
+        // array is full, recording stops for that window and Overflow is set, so later frames are
+        // dropped instead of overrunning the array.
+        Action renderFrame = () =>
+        {
+            if (active?.Active is not true)
+            {
+                return;
+            }
+            // The count is read once, so the bounds check and the write use the same index.
+            var count = active.Count;
+            if (count >= active.Timestamps.Length)
+            {
+                active.Active = false;
+                active.Overflow = true;
+                return;
+            }
+            active.Timestamps[count] = Stopwatch.GetTimestamp();
+            active.Count = count + 1;
+        };
         SmokeCheck(IsAndroidPlatform && _smokeTesting && !_trailerCapture,
             "Frame timing requires the isolated Android performance APK.");
         var runId = Guid.NewGuid().ToString("N");
@@ -148,6 +169,7 @@ public partial class Main : Node2D
         {
             // Clearing the active window before unsubscribing means a frame callback that still
             // fires records nothing.
+            active = null;
             probe.active = null;
             RenderingServer.FramePostDraw -= probe.SampleFrame;
             var summaries = windows.Select(capture =>
