@@ -1046,7 +1046,7 @@ public partial class Main
             HtmlJellyBody(h, target.X + burst * 11f,
                 target.Y, 1f + burst * 0.26f,
                 1f - burst * 0.2f, fade);
-            HtmlWildShards(h, (source.X + target.X) / 2f,
+            HtmlWildShards(h, target.X,
                 target.Y + 12f,
                 clock - 1190f, "#79d7b4", 8, 34f);
         }

@@ -87,7 +87,7 @@ public partial class Main
         }
         // The growing cocoon appears once wrap passes 0.4 and is revealed from 690 to 1180 ms,
         // after which the closed cocoon at full size takes over.
-        if (wrap > .4f) HtmlClosedCocoon(h, cocoon, .8f + .2f * wrap, .93f * inky, HtmlStep(t, 690f, 1180f));
+        if (wrap > .4f && t < 1180f) HtmlClosedCocoon(h, cocoon, .8f + .2f * wrap, .93f * inky, HtmlStep(t, 690f, 1180f));
         if (t >= 1180f) HtmlClosedCocoon(h, cocoon, 1f, inky * .86f, 1f);
     }
     private static bool SameBossReaction(BossFx previous, BossFx next)

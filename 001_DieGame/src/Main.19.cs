@@ -62,7 +62,7 @@ public partial class Main : Node2D
         public void Line(Vector2[] points, string color, float width = 2f, float alpha = 1f) { _primitives?.Add(new HtmlPrimitiveCall("line", [], points.Select(p => new float[] { p.X, p.Y }).ToArray(), color, Math.Clamp(alpha, 0f, 1f), width)); if (_canvas is null || points.Length < 2 || alpha <= 0 || width <= 0) return; _canvas.DrawPolyline(points.Select(p => Point(p.X, p.Y)).ToArray(), Ink(color, alpha), width * Scale); }
         public void Poly(Vector2[] points, string color, float alpha = 1f, bool stroke = false, float width = 2f)
         {
-            if (_canvas is null || points.Length < 3 || alpha <= 0) return;
+            if ((_canvas is null && !stroke) || points.Length < 3 || alpha <= 0) return;
             // A closed outline repeats the first vertex, so it is sent through Line and recorded
             // as a line primitive.
             if (stroke) { Line(points.Append(points[0]).ToArray(), color, width, alpha); return; }
