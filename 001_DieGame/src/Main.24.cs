@@ -34,6 +34,11 @@ public partial class Main : Node2D
         byte[] originalLanguageSettings = File.Exists(languageSettingsPath)
             ? File.ReadAllBytes(languageSettingsPath)
             : null;
+        // The player's checkpoint and its backup are kept the same way, because the check below
+        // writes demo checkpoints over them.
+        string checkpointPath = ProjectSettings.GlobalizePath(CheckpointPath);
+        Dictionary<string, byte[]> originalCheckpoints = new[] { checkpointPath, CheckpointStorage.BackupPath(checkpointPath) }
+            .ToDictionary(path => path, path => File.Exists(path) ? File.ReadAllBytes(path) : null);
         HashSet<string> missingDemoText = new();
         try
         {
@@ -281,9 +286,13 @@ public partial class Main : Node2D
             else File.WriteAllBytes(languageSettingsPath, originalLanguageSettings);
             GetWindow().Size = originalSize;
             // The checkpoint file is removed in every case, because it holds the rewritten demo
-            // state and must not be loaded on a later launch.
+            // state and must not be loaded on a later launch; the player's own files, if any, are
+            // then written back.
             DirAccess.RemoveAbsolute(
                 ProjectSettings.GlobalizePath(CheckpointPath));
+            foreach ((string path, byte[] bytes) in originalCheckpoints)
+                if (bytes == null) File.Delete(path);
+                else File.WriteAllBytes(path, bytes);
         }
     }
 }

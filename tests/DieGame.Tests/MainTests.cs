@@ -248,6 +248,16 @@ public class MainTests : IDisposable
 		Assert.Equal(10, run.Nodes.Count);
 		Assert.Equal(Die.Core.Run.DemoRunRules.StartingClassIds, run.Heroes.Select(hero => hero.ClassId));
 		Assert.Empty(Host.Errors);
+		// The demo's self-check writes its own checkpoints and puts the player's saved run back.
+		Call<object>("ReturnToMenu");
+		Frames(5);
+		string checkpoint = Path.Combine(_userDir, "checkpoint.json");
+		byte[] saved = File.ReadAllBytes(checkpoint);
+		Task check = null;
+		Callable.From(() => check = _main.DemoSmokeAsync()).CallDeferred();
+		for (int frame = 0; frame < 20000 && check?.IsCompleted != true; frame++) Frames(1);
+		Assert.True(check.IsCompletedSuccessfully, check.Exception?.ToString());
+		Assert.Equal(saved, File.ReadAllBytes(checkpoint));
 	}
 
 	[Fact]
@@ -383,6 +393,20 @@ public class MainTests : IDisposable
 		Frames(1);
 		Assert.All(Enumerable.Range(0, heroes.Count), hero => Assert.True(Still(hero)));
 		Assert.Empty(Host.Errors);
+	}
+
+	[Fact]
+	public void TheBossStudyExportRecordsTheSilkSignOutline()
+	{
+		Start();
+		Task export = null;
+		Callable.From(() => export = Call<Task>("SmokeBossHtmlParity")).CallDeferred();
+		for (int frame = 0; frame < 2000 && export?.IsCompleted != true; frame++) Frames(1);
+		Assert.True(export.IsCompletedSuccessfully, export.Exception?.ToString());
+		var frames = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(_userDir, "boss-html-parity", "html-parity.json"))).RootElement;
+		// The matriarch's sign is an outlined diamond, recorded as a closed five-point line.
+		Assert.Contains(frames.EnumerateArray().Where(frame => frame.GetProperty("boss").GetString() == "boss_silk_matriarch").SelectMany(frame => frame.GetProperty("primitives").EnumerateArray()),
+			primitive => primitive.GetProperty("Color").GetString() == "#9685b7" && primitive.GetProperty("Points").GetArrayLength() == 5);
 	}
 
 	[Fact]
