@@ -430,7 +430,9 @@ public partial class Main : Node2D
         SmokeCheck(_battle.LastEvents.OfType<CounterattackTriggeredEvent>().Any()
             && _battle.LastEvents.OfType<DamageResolvedEvent>().Any(damage =>
                 damage.Resolution.Context.Source == DamageSource.AreaAttack
-                && damage.Resolution.HealthDamage > 0),
+                && damage.Resolution.HealthDamage > 0)
+            && _battle.LastEvents.OfType<DamageResolvedEvent>().Any(damage =>
+                damage.Resolution.Context.Source == DamageSource.Poison),
             "The real area attack and round-end poison produce both payout events.");
         CaptureCombatEvents();
         await TrailerArchetypeCue("counter", "poison-tick");

@@ -330,7 +330,7 @@ public partial class Main
             // width, so long labels stay centred over the target.
             var width = font.GetStringSize(label, HorizontalAlignment.Left, -1, 8).X;
             canvas.DrawString(font, target + new Vector2(-Mathf.Min(width, 130) / 2, -18 - progress * 7), label,
-                HorizontalAlignment.Center, 130, 8, color);
+                HorizontalAlignment.Left, 130, 8, color);
         }
     }
 

@@ -30,13 +30,13 @@ public partial class Main
             // legal free pass happens before targeting, dice drags, or the Pass
             // Turn button and uses the ordinary combat event path.
             await AndroidJourneyResolveCantrips(battle);
-            if (_mode != UiMode.Battle) return;
+            if (_mode != UiMode.Battle || _battle != battle) return;
             if (battle.State.Phase == CombatPhase.ChooseDice) await AndroidJourneyChooseDice(battle);
-            if (_mode != UiMode.Battle) return;
+            if (_mode != UiMode.Battle || _battle != battle) return;
             // Choosing dice can make new free cantrips legal, so they are resolved a second time
             // before picking an action.
             await AndroidJourneyResolveCantrips(battle);
-            if (_mode != UiMode.Battle) return;
+            if (_mode != UiMode.Battle || _battle != battle) return;
 
             (int die, string spell, string tactic, string target)? action = battle.AliveEnemies == 0 ? null : TrailerChooseAction(battle);
             if (action == null)

@@ -344,7 +344,7 @@ public partial class Main
                 seed = 20261008,
                 difficulty = RunDifficulty.Normal.ToString(),
                 mode = RunMode.Classic.ToString(),
-                eventRulesVersion = 0,
+                eventRulesVersion = 1,
                 eventChoice = "TrailerChooseAction / SmokeForecastScore / SmokeBuildGain; optional events declined through their actual UI.",
                 primaryInput = "ScreenTouch and ScreenDrag through the real viewport. Native controls are reached by the short Android suite's shared touch-swipe helper, with viewport and ancestor-scroll clipping checks before every tap.",
                 acquisition = "OpenRunSetup injects only the deterministic seed; mode, difficulty and party confirmation use actual touch controls.",
