@@ -16,6 +16,6 @@ public sealed record RoundStartedEvent(int RoundNumber) : GameEvent;
 /// Fired after a die has been rolled.
 /// </summary>
 /// <param name="OwnerId">Unit ID of the die owner.</param>
-/// <param name="FaceId">The resolved <c>DieFace.Id</c> that was rolled.</param>
+/// <param name="FaceId">The resolved <c>Face.Id</c> that was rolled.</param>
 /// <param name="IsReroll">True for a reroll, false for the first roll of the round.</param>
 public sealed record DieRolledEvent(string OwnerId, string FaceId, bool IsReroll) : GameEvent;
