@@ -37,12 +37,12 @@ public sealed partial class CombatEngine
         var face = hero.Die.CurrentFace;
         var side = (hero.Id, hero.Die.CurrentFaceIndex ?? -1);
         return !hero.IsAlive ? "Fallen"
-            : _s.Phase == CombatPhase.EnemyTurn ? "Enemy turn"
-            : !usedAllowed && _s.Used.Contains(hero.Id) ? "Used"
-            : _s.Exerted.Contains(hero.Id) ? "Exerted"
+            : _state.Phase == CombatPhase.EnemyTurn ? "Enemy turn"
+            : !usedAllowed && _state.Used.Contains(hero.Id) ? "Used"
+            : _state.Exerted.Contains(hero.Id) ? "Exerted"
             : face == null ? "Not rolled"
-            : _s.Petrified.Contains(side) ? "Petrified"
-            : _s.Spent.Contains(side) ? "Spent"
+            : _state.Petrified.Contains(side) ? "Petrified"
+            : _state.Spent.Contains(side) ? "Spent"
             : face.Kind is FaceKind.Blank or FaceKind.Invalid ? "Blank"
             : needTarget && ValidTargets(hero, face).Count == 0 ? "No target"
             : null;
@@ -56,14 +56,14 @@ public sealed partial class CombatEngine
     {
         if (hero.Die.CurrentFace is not { } face) return 0;
         var keywords = face.Keywords;
-        var value = face.Strength + _s.Growth.GetValueOrDefault((hero.Id, hero.Die.CurrentFaceIndex!.Value))
+        var value = face.Strength + _state.Growth.GetValueOrDefault((hero.Id, hero.Die.CurrentFaceIndex!.Value))
             + PipBonus(hero) - Stacks(hero, "weaken")
-            + (keywords.Contains("era") ? Math.Max(0, _s.Round - 1) : 0)
+            + (keywords.Contains("era") ? Math.Max(0, _state.Round - 1) : 0)
             + (keywords.Contains("steel") ? hero.Shield : 0)
             + (keywords.Contains("bloodlust") ? _enemies.Count(enemy => enemy.IsAlive && enemy.Health < enemy.MaxHealth) : 0)
             + (IsHostile(face) ? AuraTotal(hero, AuraKind.SourceDamage) : 0);
         value = Math.Max(0, value);
-        return keywords.Contains("pair") && value == _s.LastDieValue ? value * 2 : value;
+        return keywords.Contains("pair") && value == _state.LastDieValue ? value * 2 : value;
     }
 
     /// <summary>The enemy's intent value; a Bounded Core boss's single-target attacks deal its authored damage.</summary>
@@ -154,7 +154,7 @@ public sealed partial class CombatEngine
     {
         var face = hero.Die.Roll(_random);
         Emit(new DieRolledEvent(hero.Id, face.Id, reroll));
-        if (face.Keywords.Contains("cantrip") && Unavailable(hero) == null) _s.Cantrips.Add((hero.Id, hero.Die.CurrentFaceIndex!.Value));
+        if (face.Keywords.Contains("cantrip") && Unavailable(hero) == null) _state.Cantrips.Add((hero.Id, hero.Die.CurrentFaceIndex!.Value));
     }
 
     /// <summary>
@@ -165,8 +165,8 @@ public sealed partial class CombatEngine
     private IReadOnlyList<GameEvent> ResolveCantrip()
     {
         BeginAction();
-        var (hero, side) = (FindHero(_s.Cantrips[0].Hero)!, _s.Cantrips[0].Side);
-        _s.Cantrips.RemoveAt(0);
+        var (hero, side) = (FindHero(_state.Cantrips[0].Hero)!, _state.Cantrips[0].Side);
+        _state.Cantrips.RemoveAt(0);
         var shown = hero.Die.CurrentFaceIndex;
         hero.Die.CurrentFaceIndex = side;
         if (Unavailable(hero, true, true) == null)
@@ -215,11 +215,11 @@ public sealed partial class CombatEngine
                 Emit(new MaxHealthIncreasedEvent(target.Id, value, target.MaxHealth));
             }
         }
-        if (does == Does.Mana) _s.Mana += value;
+        if (does == Does.Mana) _state.Mana += value;
         if (does == Does.Rerolls && value > 0)
         {
-            _s.Rerolls += value;
-            _s.Phase = CombatPhase.Rolling;
+            _state.Rerolls += value;
+            _state.Phase = CombatPhase.Rolling;
             Emit(new RerollsGainedEvent(user.Id, value));
         }
         if (face.Kind == FaceKind.ShieldAndDamage) GainShield(user, value);
@@ -238,17 +238,17 @@ public sealed partial class CombatEngine
         var damage = events.OfType<DamageResolvedEvent>().Any(hit => FindEnemy(hit.Resolution.TargetId) != null
             && hit.Resolution.HealthDamage + hit.Resolution.ExecutionHealthLost > 0);
         var effective = damage || events.Any(e => e is ShieldGainedEvent or HealedEvent or StatusAppliedEvent or MaxHealthIncreasedEvent);
-        var changed = effective && !_s.RelayHeroes.Contains(hero.Id);
-        if (changed) _s.RelayHeroes.Add(hero.Id);
-        changed |= damage && !_s.RelayDamage;
-        _s.RelayDamage |= damage;
+        var changed = effective && !_state.RelayHeroes.Contains(hero.Id);
+        if (changed) _state.RelayHeroes.Add(hero.Id);
+        changed |= damage && !_state.RelayDamage;
+        _state.RelayDamage |= damage;
         if (changed && RelayProvider().Item1 != null) Emit(new RelayProgressEvent(Relay));
         foreach (var gained in events.OfType<ShieldGainedEvent>().GroupBy(shield => shield.TargetId))
         {
             if (FindHero(gained.Key) is not { } wearer || CounterRule(wearer) is not { } rule) continue;
-            var (manual, paid) = _s.Counters.GetValueOrDefault(wearer.Id);
+            var (manual, paid) = _state.Counters.GetValueOrDefault(wearer.Id);
             var amount = gained.Sum(shield => shield.Amount);
-            _s.Counters[wearer.Id] = (manual + amount, paid);
+            _state.Counters[wearer.Id] = (manual + amount, paid);
             Emit(new CounterattackStanceEvent(wearer.Id, rule.InstanceId, amount, GetCounterattackState(wearer.Id).BudgetRemaining));
         }
     }
@@ -265,9 +265,9 @@ public sealed partial class CombatEngine
     {
         foreach (var status in Harmful)
             if (target.Statuses.Remove(status, out var stacks)) Emit(new StatusCleansedEvent(target.Id, status, stacks));
-        foreach (var stone in _s.Petrified.Where(stone => stone.Hero == target.Id).ToList())
+        foreach (var stone in _state.Petrified.Where(stone => stone.Hero == target.Id).ToList())
         {
-            _s.Petrified.Remove(stone);
+            _state.Petrified.Remove(stone);
             Emit(new FaceRestoredEvent(target.Id, stone.Side));
         }
     }
@@ -363,8 +363,8 @@ public sealed partial class CombatEngine
         if (rules.PetrifyAttackingFace && attacker is Hero && _actingFace is { } acting && acting.Hero == attacker.Id)
             after.Add(() =>
             {
-                if (_s.Petrified.Add(acting)) Emit(new FacePetrifiedEvent(new PetrifiedFaceState(acting.Hero, acting.Side)));
-                _s.Spent.Add(acting);
+                if (_state.Petrified.Add(acting)) Emit(new FacePetrifiedEvent(new PetrifiedFaceState(acting.Hero, acting.Side)));
+                _state.Spent.Add(acting);
             });
         return executed;
     }
@@ -448,7 +448,7 @@ public sealed partial class CombatEngine
             BossPart = kind,
             BoundHeroId = boundHeroId,
             PartExpiresRound = kind == BossPartKind.Phylactery ? 0
-                : _s.Round + rule.DelayRounds - (_s.Phase == CombatPhase.EnemyTurn ? 1 : 0)
+                : _state.Round + rule.DelayRounds - (_state.Phase == CombatPhase.EnemyTurn ? 1 : 0)
         };
         _enemies.Add(part);
         Emit(new BossMechanicEvent(boss.Id, "Part appeared", part.Id, part.Health));
@@ -471,7 +471,7 @@ public sealed partial class CombatEngine
     private string NewId(string prefix)
     {
         string id;
-        do id = $"{prefix}_{++_s.Spawned}";
+        do id = $"{prefix}_{++_state.Spawned}";
         while (Find(id) != null);
         return id;
     }
@@ -523,8 +523,8 @@ public sealed partial class CombatEngine
             var shield = hits.Sum(hit => hit.ShieldAbsorbed);
             var damage = Math.Min(Math.Min(shield, rule.Rule.ActionCap), GetCounterattackState(wearer.Id).BudgetRemaining);
             if (damage <= 0) continue;
-            var (manual, paid) = _s.Counters[wearer.Id];
-            _s.Counters[wearer.Id] = (manual, paid + damage);
+            var (manual, paid) = _state.Counters[wearer.Id];
+            _state.Counters[wearer.Id] = (manual, paid + damage);
             Emit(new CounterattackTriggeredEvent(wearer.Id, enemy.Id, rule.InstanceId, shield, damage,
                 GetCounterattackState(wearer.Id).BudgetRemaining));
             Hit(enemy, damage, new DamageContext(DamageSource.Ability, wearer.Id, ActionOrigin.Counterattack), wearer);
@@ -538,7 +538,7 @@ public sealed partial class CombatEngine
     /// </summary>
     private void EndRound()
     {
-        foreach (var part in _enemies.Where(part => part.IsAlive && part.PartExpiresRound > 0 && part.PartExpiresRound <= _s.Round).ToList())
+        foreach (var part in _enemies.Where(part => part.IsAlive && part.PartExpiresRound > 0 && part.PartExpiresRound <= _state.Round).ToList())
         {
             var owner = FindEnemy(part.BossOwnerId);
             var amount = part.Health;
@@ -575,7 +575,7 @@ public sealed partial class CombatEngine
         if (_enemies.Where(enemy => enemy.IsAlive).ToList() is [{ Traits.FleesWhenAlone: true } last]) last.HasFled = true;
         foreach (var hero in _heroes) hero.Shield = 0;
         foreach (var enemy in _enemies) enemy.Statuses.Remove("weaken");
-        _s.Mana = 0;
-        Emit(new RoundEndedEvent(_s.Round));
+        _state.Mana = 0;
+        Emit(new RoundEndedEvent(_state.Round));
     }
 }

@@ -20,7 +20,7 @@ public sealed partial class CombatEngine
     private readonly IRandomSource _random;
     private readonly int _rerollsPerRound;
     private ContentCatalog? _catalog;
-    private BattleState _s = new();
+    private BattleState _state = new();
     private List<GameEvent> _events = [];
     private readonly Stack<Memento> _undo = new();
     /// <summary>The hero side in use while a face resolves, for petrification.</summary>
@@ -47,7 +47,7 @@ public sealed partial class CombatEngine
         _random = new SeededRandomSource(0);
         _rerollsPerRound = source._rerollsPerRound;
         _catalog = source._catalog;
-        _s = source._s.Clone();
+        _state = source._state.Clone();
     }
 
     public IReadOnlyList<Hero> Heroes => _heroes;
@@ -55,14 +55,14 @@ public sealed partial class CombatEngine
     public int AliveEnemies => _enemies.Count(enemy => enemy.IsAlive);
     /// <summary>The events of the last command; an undo brings back those before the undone action.</summary>
     public IReadOnlyList<GameEvent> LastEvents { get; private set; } = [];
-    public int TotalMana => _s.Mana;
+    public int TotalMana => _state.Mana;
     public bool CanUndo => _undo.Count > 0;
     /// <summary>True while a rolled cantrip waits for Continue (an end-turn press) to resolve it.</summary>
     public bool HasPendingCantrips => PendingCantripHeroId != null;
     /// <summary>The hero whose rolled cantrip resolves next, or null.</summary>
-    public string? PendingCantripHeroId => _s.Cantrips.FirstOrDefault().Hero;
-    public bool CanEndTurn => _s.Phase != CombatPhase.EnemyTurn && GetMandatoryHeroIds().Count == 0;
-    public CombatSequenceState State => new(_s.Round, _s.Phase, _s.Rerolls, _s.Mana, Snapshot(), Relay);
+    public string? PendingCantripHeroId => _state.Cantrips.FirstOrDefault().Hero;
+    public bool CanEndTurn => _state.Phase != CombatPhase.EnemyTurn && GetMandatoryHeroIds().Count == 0;
+    public CombatSequenceState State => new(_state.Round, _state.Phase, _state.Rerolls, _state.Mana, Snapshot(), Relay);
 
     public IEnumerable<TacticDefinition> AvailableTactics =>
         _heroes.Where(hero => hero.IsAlive && hero.Tactic != null).Select(hero => hero.Tactic!).DistinctBy(tactic => tactic.Id);
@@ -76,8 +76,8 @@ public sealed partial class CombatEngine
         get
         {
             var (provider, rule) = RelayProvider();
-            return new RelayState(_s.RelayHeroes.ToList(), _s.RelayDamage,
-                provider != null && _s.RelayHeroes.Count >= 2 && _s.RelayDamage, _s.RelayUsed, provider?.Id, rule?.InstanceId);
+            return new RelayState(_state.RelayHeroes.ToList(), _state.RelayDamage,
+                provider != null && _state.RelayHeroes.Count >= 2 && _state.RelayDamage, _state.RelayUsed, provider?.Id, rule?.InstanceId);
         }
     }
 
@@ -85,22 +85,22 @@ public sealed partial class CombatEngine
     public IReadOnlyList<GameEvent> StartRound()
     {
         Begin();
-        _s.Round++;
-        _s.Phase = CombatPhase.Rolling;
-        _s.Rerolls = _rerollsPerRound;
-        _s.Used.Clear();
-        (_s.Exerted, _s.ExertNext) = (_s.ExertNext, []);
-        _s.RelayHeroes.Clear();
-        _s.RelayDamage = _s.RelayUsed = false;
-        _s.Counters.Clear();
-        _s.LastDieValue = null;
-        Emit(new RoundStartedEvent(_s.Round));
+        _state.Round++;
+        _state.Phase = CombatPhase.Rolling;
+        _state.Rerolls = _rerollsPerRound;
+        _state.Used.Clear();
+        (_state.Exerted, _state.ExertNext) = (_state.ExertNext, []);
+        _state.RelayHeroes.Clear();
+        _state.RelayDamage = _state.RelayUsed = false;
+        _state.Counters.Clear();
+        _state.LastDieValue = null;
+        Emit(new RoundStartedEvent(_state.Round));
         ReturnMinions();
         foreach (var enemy in _enemies.Where(enemy => enemy.IsAlive)) GainShield(enemy, enemy.Traits.RoundStartShield);
         foreach (var hero in _heroes)
         {
             hero.Die.IsLocked = false;
-            if (hero.IsAlive && !_s.Exerted.Contains(hero.Id)) Roll(hero, false);
+            if (hero.IsAlive && !_state.Exerted.Contains(hero.Id)) Roll(hero, false);
         }
         foreach (var enemy in _enemies.Where(enemy => enemy.IsAlive))
         {
@@ -118,11 +118,11 @@ public sealed partial class CombatEngine
     /// </summary>
     public bool Reroll()
     {
-        if (_s.Phase == CombatPhase.EnemyTurn || _s.Rerolls <= 0) return false;
+        if (_state.Phase == CombatPhase.EnemyTurn || _state.Rerolls <= 0) return false;
         Begin();
-        _s.Rerolls--;
-        foreach (var hero in _heroes.Where(hero => hero.IsAlive && !hero.Die.IsLocked && !_s.Used.Contains(hero.Id)
-                     && !_s.Exerted.Contains(hero.Id)))
+        _state.Rerolls--;
+        foreach (var hero in _heroes.Where(hero => hero.IsAlive && !hero.Die.IsLocked && !_state.Used.Contains(hero.Id)
+                     && !_state.Exerted.Contains(hero.Id)))
             Roll(hero, true);
         End();
         return true;
@@ -131,7 +131,7 @@ public sealed partial class CombatEngine
     /// <summary>Ends rolling: the dice shown are the ones the party acts with.</summary>
     public void FinishRolling()
     {
-        if (_s.Phase == CombatPhase.Rolling) _s.Phase = CombatPhase.Actions;
+        if (_state.Phase == CombatPhase.Rolling) _state.Phase = CombatPhase.Actions;
     }
 
     /// <summary>Uses the hero's current face on the target (null for faces that need none).</summary>
@@ -144,15 +144,15 @@ public sealed partial class CombatEngine
         var side = hero.Die.CurrentFaceIndex!.Value;
         var value = FaceValue(hero);
         var encore = face.Keywords.Contains("encore") && !_heroes.Any(other => other != hero && other.IsAlive
-            && !_s.Used.Contains(other.Id) && !_s.Exerted.Contains(other.Id));
-        _s.Used.Add(hero.Id);
+            && !_state.Used.Contains(other.Id) && !_state.Exerted.Contains(other.Id));
+        _state.Used.Add(hero.Id);
         var start = _events.Count;
         for (var times = encore ? 2 : 1; times > 0; times--)
             ResolveFace(hero, face, side, value, targetId, ActionOrigin.ManualFace);
-        if (face.Keywords.Contains("growth")) _s.Growth[(hero.Id, side)] = _s.Growth.GetValueOrDefault((hero.Id, side)) + 1;
-        if (face.Keywords.Contains("exert")) _s.ExertNext.Add(hero.Id);
-        if (face.Keywords.Contains("single_use")) _s.Spent.Add((hero.Id, side));
-        _s.LastDieValue = value;
+        if (face.Keywords.Contains("growth")) _state.Growth[(hero.Id, side)] = _state.Growth.GetValueOrDefault((hero.Id, side)) + 1;
+        if (face.Keywords.Contains("exert")) _state.ExertNext.Add(hero.Id);
+        if (face.Keywords.Contains("single_use")) _state.Spent.Add((hero.Id, side));
+        _state.LastDieValue = value;
         Progress(hero, start);
         End();
         return true;
@@ -164,11 +164,11 @@ public sealed partial class CombatEngine
         var caster = _heroes.FirstOrDefault(hero => hero.IsAlive && hero.Spell?.Id == spellId)
                      ?? (spellId == Burst.Id ? _heroes.FirstOrDefault(hero => hero.IsAlive) : null);
         var spell = caster?.Spell?.Id == spellId ? caster.Spell : Burst;
-        if (caster == null || _s.Mana < spell.Cost || _s.Phase == CombatPhase.EnemyTurn) return false;
+        if (caster == null || _state.Mana < spell.Cost || _state.Phase == CombatPhase.EnemyTurn) return false;
         var face = new Face(spell.Id, spell.Kind, spell.Value, null, spell.Targeting);
         if (!TargetFits(caster, face, targetId)) return false;
         BeginAction();
-        _s.Mana -= spell.Cost;
+        _state.Mana -= spell.Cost;
         Apply(caster, face, spell.Value, Targets(caster, face, targetId), new DamageContext(DamageSource.Ability, caster.Id, ActionOrigin.Spell));
         End();
         return true;
@@ -187,7 +187,7 @@ public sealed partial class CombatEngine
         var face = new Face(tactic.Id, tactic.Kind, tactic.Value, tactic.Ranged ? ["ranged"] : null, tactic.Targeting);
         var fromPool = Category(tactic.CostKind) == Does.Mana;
         var payers = new List<Hero>();
-        var pips = fromPool ? _s.Mana : 0;
+        var pips = fromPool ? _state.Mana : 0;
         foreach (var hero in _heroes.Where(hero => !fromPool && Unavailable(hero, false) == null
                      && Category(hero.Die.CurrentFace!.Kind) == Category(tactic.CostKind)))
         {
@@ -196,10 +196,10 @@ public sealed partial class CombatEngine
             pips += FaceValue(hero);
         }
         var fits = tactic.Targeting == TargetShape.Self ? FindHero(targetId) is { IsAlive: true } : TargetFits(owner, face, targetId);
-        if (pips < tactic.Cost || _s.Phase == CombatPhase.EnemyTurn || !fits) return false;
+        if (pips < tactic.Cost || _state.Phase == CombatPhase.EnemyTurn || !fits) return false;
         BeginAction();
-        if (fromPool) _s.Mana -= tactic.Cost;
-        payers.ForEach(hero => _s.Used.Add(hero.Id));
+        if (fromPool) _state.Mana -= tactic.Cost;
+        payers.ForEach(hero => _state.Used.Add(hero.Id));
         Apply(owner, face, tactic.Value, Targets(owner, face, targetId), new DamageContext(DamageSource.Ability, owner.Id, ActionOrigin.Tactic));
         End();
         return true;
@@ -228,14 +228,14 @@ public sealed partial class CombatEngine
             return false;
         BeginAction();
         var (provider, rule) = RelayProvider();
-        _s.RelayUsed = true;
+        _state.RelayUsed = true;
         Emit(new FollowUpUsedEvent(provider!.Id, rule!.InstanceId, heroId, targetId));
         ResolveFace(hero, hero.Die.CurrentFace!, hero.Die.CurrentFaceIndex!.Value, FaceValue(hero), targetId, ActionOrigin.FollowUp);
         End();
         return true;
     }
 
-    public void GainMana(int amount) => _s.Mana += Math.Max(0, amount);
+    public void GainMana(int amount) => _state.Mana += Math.Max(0, amount);
 
     /// <summary>
     /// Ends the party's turn: the enemies act on their intents, then the round ends. The next
@@ -244,10 +244,10 @@ public sealed partial class CombatEngine
     /// </summary>
     public IReadOnlyList<GameEvent> EndPlayerTurn()
     {
-        if (_s.Phase == CombatPhase.EnemyTurn) return LastEvents = [];
+        if (_state.Phase == CombatPhase.EnemyTurn) return LastEvents = [];
         if (HasPendingCantrips) return ResolveCantrip();
         Begin();
-        _s.Phase = CombatPhase.EnemyTurn;
+        _state.Phase = CombatPhase.EnemyTurn;
         foreach (var hero in _heroes) hero.Statuses.Remove("weaken");
         foreach (var enemy in _enemies.Where(enemy => enemy.IsAlive)) enemy.Shield = 0;
         foreach (var enemy in _enemies.ToList().Where(enemy => enemy.IsAlive && enemy.Intent != null)) EnemyAct(enemy);
@@ -259,7 +259,7 @@ public sealed partial class CombatEngine
     public bool Undo()
     {
         if (!_undo.TryPop(out var memento)) return false;
-        _s = memento.State;
+        _state = memento.State;
         _enemies = memento.Enemies.ToList();
         var units = All().ToList();
         for (var index = 0; index < units.Count; index++) units[index].Restore(memento.Copies[index]);
@@ -276,13 +276,13 @@ public sealed partial class CombatEngine
     public CombatForecast PreviewTactic(string tacticId, string targetId) => Preview(fork => fork.UseTactic(tacticId, targetId));
     public CombatForecast PreviewFollowUp(string heroId, string targetId) => Preview(fork => fork.UseFollowUp(heroId, targetId));
 
-    public bool IsDieUsed(string heroId) => _s.Used.Contains(heroId);
+    public bool IsDieUsed(string heroId) => _state.Used.Contains(heroId);
     /// <summary>True when the hero's die sits this round out after an Exert face.</summary>
-    public bool IsExerted(string heroId) => _s.Exerted.Contains(heroId);
-    public bool IsFacePetrified(string heroId, int faceIndex) => _s.Petrified.Contains((heroId, faceIndex));
+    public bool IsExerted(string heroId) => _state.Exerted.Contains(heroId);
+    public bool IsFacePetrified(string heroId, int faceIndex) => _state.Petrified.Contains((heroId, faceIndex));
     /// <summary>The hero's sides used up for the battle (single use or petrified).</summary>
     public IReadOnlyCollection<int> GetSpentFaceIndices(string heroId) =>
-        _s.Spent.Where(spent => spent.Hero == heroId).Select(spent => spent.Side).ToHashSet();
+        _state.Spent.Where(spent => spent.Hero == heroId).Select(spent => spent.Side).ToHashSet();
     public int GetFaceValue(string heroId) => FindHero(heroId) is { } hero ? FaceValue(hero) : 0;
     /// <summary>The hero's current face with the value it would act with now.</summary>
     public Face? GetEffectiveFace(string heroId) =>
@@ -309,7 +309,7 @@ public sealed partial class CombatEngine
     public CounterattackState GetCounterattackState(string heroId)
     {
         if (FindHero(heroId) is not { } hero || CounterRule(hero) is not { } rule) return new(heroId, null, 0, 0, 0, 0);
-        var (manual, paid) = _s.Counters.GetValueOrDefault(heroId);
+        var (manual, paid) = _state.Counters.GetValueOrDefault(heroId);
         return new(heroId, rule.InstanceId, manual, Math.Max(0, Math.Min(rule.Rule.RoundCap, manual) - paid),
             rule.Rule.RoundCap, rule.Rule.ActionCap);
     }
@@ -333,7 +333,7 @@ public sealed partial class CombatEngine
         foreach (var unit in All())
             units[unit.Id] = new CombatantForecast(unit.Id, unit.Health, unit.MaxHealth, unit.Shield, unit.IsAlive,
                 new Dictionary<string, int>(unit.Statuses),
-                _s.Petrified.Where(stone => stone.Hero == unit.Id).Select(stone => new PetrifiedFaceState(unit.Id, stone.Side)).ToList(),
+                _state.Petrified.Where(stone => stone.Hero == unit.Id).Select(stone => new PetrifiedFaceState(unit.Id, stone.Side)).ToList(),
                 unit is Hero ? GetCounterattackState(unit.Id) : null);
         return units;
     }
@@ -348,7 +348,7 @@ public sealed partial class CombatEngine
     /// <summary>Starts an undoable action; the first action of the round ends rolling.</summary>
     private void BeginAction()
     {
-        _undo.Push(new Memento(_s.Clone(), _enemies.ToArray(), All().Select(unit => unit.Copy()).ToArray(), LastEvents));
+        _undo.Push(new Memento(_state.Clone(), _enemies.ToArray(), All().Select(unit => unit.Copy()).ToArray(), LastEvents));
         _events = [];
         FinishRolling();
     }
