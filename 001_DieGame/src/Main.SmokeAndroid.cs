@@ -204,9 +204,9 @@ public partial class Main
 
     // ---- the closures of the first commit's probes ------------------------------------------
 
-    private sealed partial class mc
+    private sealed partial class ScrollGestureProbe
     {
-        public Main fof;
+        public Main owner;
         public string id;
         public bool active, dragged;
         public ScrollContainer scroll;

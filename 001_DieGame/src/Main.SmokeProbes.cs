@@ -17,25 +17,25 @@ namespace Die.Game;
 
 public partial class Main : Node2D
 {
-    private sealed partial class mc
+    private sealed partial class ScrollGestureProbe
     {
         internal void Observe() {
             // A gesture starts only on the first observation where the touch index is 7 while no
             // gesture is open, so repeated calls during one touch count it once in both gesture
             // totals.
-            if (!this.active && this.fof._touchIndex == 7) {
+            if (!this.active && this.owner._touchIndex == 7) {
                 this.active = true;
                 this.dragged = false;
-                this.scroll = this.fof._touchScroll;
+                this.scroll = this.owner._touchScroll;
                 // When the scroll container has been freed, the starting offset is recorded as 0
                 // so the trace still carries a number.
                 this.before = GodotObject.IsInstanceValid(this.scroll) ? this.scroll.ScrollVertical : 0;
-                this.fof._androidJourneyGestures = this.fof._androidJourneyGestures + 1;
-                this.fof._androidJourneyScrollGestures = this.fof._androidJourneyScrollGestures + 1;
-                this.fof._androidJourneyTrace?.Invoke("scroll_begin", new {
+                this.owner._androidJourneyGestures = this.owner._androidJourneyGestures + 1;
+                this.owner._androidJourneyScrollGestures = this.owner._androidJourneyScrollGestures + 1;
+                this.owner._androidJourneyTrace?.Invoke("scroll_begin", new {
                     id = this.id,
-                    x = this.fof._touchStart.X,
-                    y = this.fof._touchStart.Y,
+                    x = this.owner._touchStart.X,
+                    y = this.owner._touchStart.Y,
                     target = GodotObject.IsInstanceValid(this.scroll) ? this.scroll.Name.ToString() : null,
                     before = this.before
                 });
@@ -47,17 +47,17 @@ public partial class Main : Node2D
 
             // This is OR-ed rather than assigned, so a drag seen on any frame of the gesture is
             // kept even if the flag clears before release.
-            this.dragged |= this.fof._touchDragging;
+            this.dragged |= this.owner._touchDragging;
             // While the index stays 7 the gesture is still open, and nothing else is traced until
             // it changes.
-            if (this.fof._touchIndex == 7) {
+            if (this.owner._touchIndex == 7) {
                 return;
             }
 
-            this.fof._androidJourneyTrace?.Invoke("scroll_end", new {
+            this.owner._androidJourneyTrace?.Invoke("scroll_end", new {
                 id = this.id,
-                x = this.fof._touchPosition.X,
-                y = this.fof._touchPosition.Y,
+                x = this.owner._touchPosition.X,
+                y = this.owner._touchPosition.Y,
                 dragged = this.dragged,
                 before = this.before,
                 after = GodotObject.IsInstanceValid(this.scroll) ? this.scroll.ScrollVertical : (int?)null
