@@ -213,12 +213,12 @@ public partial class Main
         public int before;
     }
 
-    private sealed class ot
+    private sealed class LiveKeywordMatch
     {
-        public op fvn;
+        public KnightReferenceProbe probe;
         public string keyword;
 
-        internal bool fvo(Label label) => label.IsVisibleInTree()
-            && label.Text == UiText(fvn.owner._compendiumCatalog.GetKeyword(keyword).Description);
+        internal bool Matches(Label label) => label.IsVisibleInTree()
+            && label.Text == UiText(probe.owner._compendiumCatalog.GetKeyword(keyword).Description);
     }
 }

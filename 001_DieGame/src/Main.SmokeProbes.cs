@@ -559,7 +559,7 @@ public partial class Main : Node2D
 
     }
 
-    private sealed partial class op
+    private sealed partial class KnightReferenceProbe
     {
         public HeroDefinition knight;
         public Control references;
@@ -595,10 +595,10 @@ public partial class Main : Node2D
         }
 
         internal bool ShowsLiveKeyword(string keyword) {
-            ot match = new ot();
-            match.fvn = this;
+            LiveKeywordMatch match = new LiveKeywordMatch();
+            match.probe = this;
             match.keyword = keyword;
-            return NativeSmokeDescendants(this.liveReferences).OfType<Label>().Any(match.fvo);
+            return NativeSmokeDescendants(this.liveReferences).OfType<Label>().Any(match.Matches);
         }
 
         internal bool ShowsLiveTactic(Label label) {
