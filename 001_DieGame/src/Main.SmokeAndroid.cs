@@ -202,7 +202,7 @@ public partial class Main
         }
     }
 
-    // ---- the closures of the first commit's probes ------------------------------------------
+    // ---- the scroll gesture probe's state and the live keyword match ------------------------
 
     private sealed partial class ScrollGestureProbe
     {
