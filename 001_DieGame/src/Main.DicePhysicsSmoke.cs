@@ -16,7 +16,7 @@ public partial class Main
     /// Drives the whole dice-table smoke run in order; each step depends on the table state left by
     /// the previous one, so reordering steps changes what later checks compare against.
     /// </summary>
-    private async Task _SmokeDicePhysics()
+    private async Task SmokeDicePhysics()
     {
         // Captured before any resize so the finally block can put the window back even when a
         // check throws midway.

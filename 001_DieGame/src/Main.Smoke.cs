@@ -57,7 +57,7 @@ public partial class Main
             routines.AddRange(new (string, Func<Task>)[]
             {
                 (nameof(SmokeLocalization), SmokeLocalization),
-                (nameof(_SmokeDicePhysics), _SmokeDicePhysics),
+                (nameof(SmokeDicePhysics), SmokeDicePhysics),
                 (nameof(RunPartyDraftSmoke), RunPartyDraftSmoke),
                 (nameof(AdventureSmokeAsync), AdventureSmokeAsync),
                 (nameof(SmokeHousecatFullRun), SmokeHousecatFullRun),
