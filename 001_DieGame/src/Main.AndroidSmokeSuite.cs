@@ -322,9 +322,9 @@ public partial class Main : Node2D
             };
             // Same temp-then-move pattern as the performance report, so report.json is never left
             // partly written.
-            var md = Path.Combine(directory, "report.json.tmp");
-            File.WriteAllText(md, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(md, Path.Combine(directory, "report.json"), true);
+            var temporaryPath = Path.Combine(directory, "report.json.tmp");
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
+            File.Move(temporaryPath, Path.Combine(directory, "report.json"), true);
 
             var bytes = JsonSerializer.SerializeToUtf8Bytes(report);
             var encoded = Convert.ToBase64String(bytes);
