@@ -256,7 +256,7 @@ public partial class Main : Node2D
         var started = Stopwatch.GetTimestamp();
         var directory = ProjectSettings.GlobalizePath("user://android-validation");
         Directory.CreateDirectory(directory);
-        var old = _language;
+        var oldLanguage = _language;
         var oldPhysicsSmoke = _dicePhysicsSmoke;
         var oldProfile = _achievementProfile;
         string? failure = null;
@@ -298,7 +298,7 @@ public partial class Main : Node2D
             // stages passed or failed.
             _dicePhysicsSmoke = oldPhysicsSmoke;
             _achievementProfile = oldProfile;
-            SetLanguage(old);
+            SetLanguage(oldLanguage);
             var report = new
             {
                 mode = "android",
