@@ -74,7 +74,7 @@ public partial class Main : Node2D
             CloseNativeOverlay();
             SetLanguage("en");
             EnsureAudioReady();
-            OpenRunSetup(20261008);
+            OpenRunSetup(SmokeSeed);
             await AndroidJourneyTapControl("adventure_mode_" + ((int)RunMode.Classic).ToString());
             // The difficulty control name uses Core's position in RunDifficulties.All, so
             // reordering that list changes which control is tapped.
@@ -87,7 +87,7 @@ public partial class Main : Node2D
             }
             await AndroidJourneyTapControl("adventure_party_confirm");
             await AndroidJourneySettleBattle();
-            SmokeCheck(_mode == UiMode.Battle && _run?.Mode == RunMode.Classic && _run.Seed == 20261008 &&
+            SmokeCheck(_mode == UiMode.Battle && _run?.Mode == RunMode.Classic && _run.Seed == SmokeSeed &&
                 _run.CurrentNode.Number == 1 && _battle != null && !_diceTray!.IsAnimating && CanTableReroll,
                 "Actual touch setup reaches the unmodified first Classic battle with a legal Reroll.");
             var battle = _battle;
@@ -203,7 +203,7 @@ public partial class Main : Node2D
                 ok = failure == null,
                 failure,
                 stages,
-                seed = 20261008,
+                seed = SmokeSeed,
                 language = _language,
                 firstMeasurementStartedSeconds = probe.firstMeasurementStartedSeconds,
                 totalElapsedSeconds = Stopwatch.GetElapsedTime(started).TotalSeconds,
