@@ -73,8 +73,7 @@ public partial class Main : Node2D
         public int presses;
 
         internal void Press() {
-            int a = this.presses;
-            this.presses = a + 1;
+            this.presses++;
         }
 
     }
@@ -235,8 +234,7 @@ public partial class Main : Node2D
         public PerformanceProbe probe;
 
         internal void Press() {
-            int a = this.presses;
-            this.presses = a + 1;
+            this.presses++;
         }
 
         internal bool CanActivate(Hero hero) {
@@ -346,8 +344,7 @@ public partial class Main : Node2D
         }
 
         internal void OnEndTurn() {
-            int a = this.endSignals;
-            this.endSignals = a + 1;
+            this.endSignals++;
         }
 
         internal bool CanEndTurn() {
