@@ -339,7 +339,7 @@ public partial class Main : Node2D
         public int round;
         public Main owner;
 
-        internal bool IsOtherHero(Hero a, int index) {
+        internal bool IsOtherHero(Hero hero, int index) {
             return index != this.actor;
         }
 
