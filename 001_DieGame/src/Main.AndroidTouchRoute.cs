@@ -16,7 +16,7 @@ public partial class Main : Node2D
     /// Drives one full touch scenario against a table battle of count party dice; any failed
     /// SmokeCheck or wait ends the run with an exception.
     /// </summary>
-    private async Task AndroidSmokeTouchRouteAndQuit(int count)
+    private async Task AndroidSmokeTouchRoute(int count)
     {
         CancelPlatformGestures();
         CloseNativeOverlay();

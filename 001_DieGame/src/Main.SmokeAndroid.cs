@@ -126,7 +126,7 @@ public partial class Main
         }
     }
 
-    Task SmokeAndroidTouchBattle(int count) => AndroidSmokeTouchRouteAndQuit(count);
+    Task SmokeAndroidTouchBattle(int count) => AndroidSmokeTouchRoute(count);
 
     async Task SmokeAndroidCardTouch()
     {
