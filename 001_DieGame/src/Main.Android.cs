@@ -272,12 +272,12 @@ public partial class Main
         {
             // The tray's die state and its displayed state must both match the hero in the same
             // slot, with six faces and a blend fully at 1.
-            TrayDie displayed = _diceTray.GetDieState(i), ownership = _diceTray.GetDisplayedDieState(i);
-            SmokeCheck(displayed.Id == _heroes[i].Id &&
-                displayed.FaceIndex == _heroes[i].Die.CurrentFaceIndex &&
+            TrayDie committed = _diceTray.GetDieState(i), displayed = _diceTray.GetDisplayedDieState(i);
+            SmokeCheck(committed.Id == _heroes[i].Id &&
+                committed.FaceIndex == _heroes[i].Die.CurrentFaceIndex &&
+                committed.Faces.Count == 6 &&
+                displayed.Id == committed.Id &&
                 displayed.Faces.Count == 6 &&
-                ownership.Id == displayed.Id &&
-                ownership.Faces.Count == 6 &&
                 _diceTray.GetFaceBlend(i) == 1f,
                 "Every first-frame layout die belongs to the current hero and opening result.");
         }
