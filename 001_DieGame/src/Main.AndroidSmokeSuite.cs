@@ -78,8 +78,8 @@ public partial class Main : Node2D
             await AndroidJourneyTapControl("adventure_mode_" + ((int)RunMode.Classic).ToString());
             // The difficulty control name uses Core's position in RunDifficulties.All, so
             // reordering that list changes which control is tapped.
-            var classicIndex = RunDifficulties.All.Select(entry => entry.Difficulty).ToList().IndexOf(RunDifficulty.Core);
-            await AndroidJourneyTapControl("adventure_difficulty_" + classicIndex.ToString());
+            var coreIndex = RunDifficulties.All.Select(entry => entry.Difficulty).ToList().IndexOf(RunDifficulty.Core);
+            await AndroidJourneyTapControl("adventure_difficulty_" + coreIndex.ToString());
             await AndroidJourneyTapControl("adventure_setup_continue");
             if (PartyDraftHasChoice)
             {
