@@ -284,14 +284,14 @@ public partial class Main
             // These are arbitrary touch indices; index 8 plays a second finger that is pressed and
             // released while 7 still holds the drag.
             int touchSource = 7;
-            int touchTarget = 8;
+            int secondFinger = 8;
             // Touch events use viewport coordinates, so canvas rects are converted first.
             Vector2 touchSourcePoint = CanvasToViewport(DieRect(0).GetCenter());
             Vector2 touchTargetPoint = CanvasToViewport(EnemyRect(0).GetCenter());
             Vector2 secondFingerPoint = CanvasToViewport(DieRect(1).GetCenter());
             NativeSmokeTouch(touchSourcePoint, true, touchSource);
-            NativeSmokeTouch(secondFingerPoint, true, touchTarget);
-            NativeSmokeTouch(secondFingerPoint, false, touchTarget);
+            NativeSmokeTouch(secondFingerPoint, true, secondFinger);
+            NativeSmokeTouch(secondFingerPoint, false, secondFinger);
             GetViewport().PushInput(new InputEventScreenDrag
             {
                 Index = touchSource,
