@@ -74,12 +74,12 @@ public partial class Main : Node2D
             CloseNativeOverlay();
             SetLanguage("en");
             EnsureAudioReady();
-            OpenRunSetup(20261008);
+            OpenRunSetup(SmokeSeed);
             await AndroidJourneyTapControl("adventure_mode_" + ((int)RunMode.Classic).ToString());
             // The difficulty control name uses Core's position in RunDifficulties.All, so
             // reordering that list changes which control is tapped.
-            var classicIndex = RunDifficulties.All.Select(entry => entry.Difficulty).ToList().IndexOf(RunDifficulty.Core);
-            await AndroidJourneyTapControl("adventure_difficulty_" + classicIndex.ToString());
+            var coreIndex = RunDifficulties.All.Select(entry => entry.Difficulty).ToList().IndexOf(RunDifficulty.Core);
+            await AndroidJourneyTapControl("adventure_difficulty_" + coreIndex.ToString());
             await AndroidJourneyTapControl("adventure_setup_continue");
             if (PartyDraftHasChoice)
             {
@@ -87,7 +87,7 @@ public partial class Main : Node2D
             }
             await AndroidJourneyTapControl("adventure_party_confirm");
             await AndroidJourneySettleBattle();
-            SmokeCheck(_mode == UiMode.Battle && _run?.Mode == RunMode.Classic && _run.Seed == 20261008 &&
+            SmokeCheck(_mode == UiMode.Battle && _run?.Mode == RunMode.Classic && _run.Seed == SmokeSeed &&
                 _run.CurrentNode.Number == 1 && _battle != null && !_diceTray!.IsAnimating && CanTableReroll,
                 "Actual touch setup reaches the unmodified first Classic battle with a legal Reroll.");
             var battle = _battle;
@@ -203,7 +203,7 @@ public partial class Main : Node2D
                 ok = failure == null,
                 failure,
                 stages,
-                seed = 20261008,
+                seed = SmokeSeed,
                 language = _language,
                 firstMeasurementStartedSeconds = probe.firstMeasurementStartedSeconds,
                 totalElapsedSeconds = Stopwatch.GetElapsedTime(started).TotalSeconds,
@@ -256,7 +256,7 @@ public partial class Main : Node2D
         var started = Stopwatch.GetTimestamp();
         var directory = ProjectSettings.GlobalizePath("user://android-validation");
         Directory.CreateDirectory(directory);
-        var old = _language;
+        var oldLanguage = _language;
         var oldPhysicsSmoke = _dicePhysicsSmoke;
         var oldProfile = _achievementProfile;
         string? failure = null;
@@ -298,7 +298,7 @@ public partial class Main : Node2D
             // stages passed or failed.
             _dicePhysicsSmoke = oldPhysicsSmoke;
             _achievementProfile = oldProfile;
-            SetLanguage(old);
+            SetLanguage(oldLanguage);
             var report = new
             {
                 mode = "android",
@@ -322,9 +322,9 @@ public partial class Main : Node2D
             };
             // Same temp-then-move pattern as the performance report, so report.json is never left
             // partly written.
-            var md = Path.Combine(directory, "report.json.tmp");
-            File.WriteAllText(md, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(md, Path.Combine(directory, "report.json"), true);
+            var temporaryPath = Path.Combine(directory, "report.json.tmp");
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
+            File.Move(temporaryPath, Path.Combine(directory, "report.json"), true);
 
             var bytes = JsonSerializer.SerializeToUtf8Bytes(report);
             var encoded = Convert.ToBase64String(bytes);

@@ -16,7 +16,7 @@ public partial class Main
     /// Drives the whole dice-table smoke run in order; each step depends on the table state left by
     /// the previous one, so reordering steps changes what later checks compare against.
     /// </summary>
-    private async Task _SmokeDicePhysics()
+    private async Task SmokeDicePhysics()
     {
         // Captured before any resize so the finally block can put the window back even when a
         // check throws midway.
@@ -284,14 +284,14 @@ public partial class Main
             // These are arbitrary touch indices; index 8 plays a second finger that is pressed and
             // released while 7 still holds the drag.
             int touchSource = 7;
-            int touchTarget = 8;
+            int secondFinger = 8;
             // Touch events use viewport coordinates, so canvas rects are converted first.
             Vector2 touchSourcePoint = CanvasToViewport(DieRect(0).GetCenter());
             Vector2 touchTargetPoint = CanvasToViewport(EnemyRect(0).GetCenter());
             Vector2 secondFingerPoint = CanvasToViewport(DieRect(1).GetCenter());
             NativeSmokeTouch(touchSourcePoint, true, touchSource);
-            NativeSmokeTouch(secondFingerPoint, true, touchTarget);
-            NativeSmokeTouch(secondFingerPoint, false, touchTarget);
+            NativeSmokeTouch(secondFingerPoint, true, secondFinger);
+            NativeSmokeTouch(secondFingerPoint, false, secondFinger);
             GetViewport().PushInput(new InputEventScreenDrag
             {
                 Index = touchSource,

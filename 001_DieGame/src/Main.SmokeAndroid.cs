@@ -126,7 +126,7 @@ public partial class Main
         }
     }
 
-    Task SmokeAndroidTouchBattle(int count) => AndroidSmokeTouchRouteAndQuit(count);
+    Task SmokeAndroidTouchBattle(int count) => AndroidSmokeTouchRoute(count);
 
     async Task SmokeAndroidCardTouch()
     {
@@ -202,23 +202,23 @@ public partial class Main
         }
     }
 
-    // ---- the closures of the first commit's probes ------------------------------------------
+    // ---- the scroll gesture probe's state and the live keyword match ------------------------
 
-    private sealed partial class mc
+    private sealed partial class ScrollGestureProbe
     {
-        public Main fof;
+        public Main owner;
         public string id;
         public bool active, dragged;
         public ScrollContainer scroll;
         public int before;
     }
 
-    private sealed class ot
+    private sealed class LiveKeywordMatch
     {
-        public op fvn;
+        public KnightReferenceProbe probe;
         public string keyword;
 
-        internal bool fvo(Label label) => label.IsVisibleInTree()
-            && label.Text == UiText(fvn.owner._compendiumCatalog.GetKeyword(keyword).Description);
+        internal bool Matches(Label label) => label.IsVisibleInTree()
+            && label.Text == UiText(probe.owner._compendiumCatalog.GetKeyword(keyword).Description);
     }
 }
