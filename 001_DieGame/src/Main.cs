@@ -709,7 +709,7 @@ public partial class Main
         CombatEngine battle)
     {
         for (int roll = 0;
-             roll < BossFxLimit && _mode == UiMode.Battle
+             roll < 12 && _mode == UiMode.Battle
                  && ReferenceEquals(_battle, battle)
                  && battle.State.Phase == CombatPhase.PlayerRolling
                  && battle.State.RerollsRemaining > 0;
