@@ -152,7 +152,7 @@ public partial class Main
             SetLanguage(language, false);
             CheckInitialization("after-language");
             _androidJourneyTrace("setup", null);
-            OpenRunSetup(20261008);
+            OpenRunSetup(SmokeSeed);
             await AndroidJourneyFrames(3);
             await AndroidJourneyTapControl(
                 "adventure_mode_" + ((int)RunMode.Classic).ToString());
@@ -178,7 +178,7 @@ public partial class Main
             SmokeCheck(
                 _run != null
                     && _run.Mode == RunMode.Classic
-                    && _run.Seed == 20261008
+                    && _run.Seed == SmokeSeed
                     && _run.Nodes.Count == 20
                     && _run.Modifiers.Difficulty == RunDifficulty.Normal
                     && _run.EventRulesVersion == 1,
@@ -187,7 +187,7 @@ public partial class Main
                 "run_started",
                 new
                 {
-                    seed = 20261008,
+                    seed = SmokeSeed,
                     heroes = _heroes.Select(hero => hero.ClassId).ToArray()
                 });
             // The 200-iteration cap bounds the loop even if the screen never reaches Complete.
@@ -341,7 +341,7 @@ public partial class Main
                 runId,
                 passed,
                 failure,
-                seed = 20261008,
+                seed = SmokeSeed,
                 difficulty = RunDifficulty.Normal.ToString(),
                 mode = RunMode.Classic.ToString(),
                 eventRulesVersion = 1,
