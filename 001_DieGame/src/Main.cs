@@ -280,8 +280,7 @@ public partial class Main
                             "Unexpected full-journey screen: " + _mode);
                 }
                 await AndroidJourneyFrames(2);
-                string exitStage = screen + " exit";
-                _androidJourneyTrace(exitStage, null);
+                _androidJourneyTrace(screen + " exit", null);
             }
             // The run must reach Complete with exactly nodes 1 through 20 visited.
             SmokeCheck(
