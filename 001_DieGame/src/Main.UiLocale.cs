@@ -203,11 +203,10 @@ public partial class Main
 	private Font LocaleFontFor(string code)
 	{
 		// Fonts are kept per locale; a locale without a packaged font uses the default font file.
-		var fonts = _localeFonts;
-		if (fonts.TryGetValue(code, out var font)) return font;
+		if (_localeFonts.TryGetValue(code, out var font)) return font;
 		string path = Languages.Locales.FirstOrDefault(locale => locale.Code == code)?.Font ?? "";
 		font = path.Length > 0 && Godot.FileAccess.FileExists(path) ? GD.Load<Font>(path) ?? new FontFile() : new FontFile();
-		return fonts[code] = font;
+		return _localeFonts[code] = font;
 	}
 
 	/// <summary>Switches the catalog, optionally stores the choice in its own settings file and rebuilds the screens.</summary>
