@@ -370,7 +370,7 @@ public partial class Main : Node2D
             // Outside the Play phase this compares RollInterval at a budget of 0 with RollInterval
             // at the current budget. During Play both sides are the same, so the check always
             // passes.
-            var previous = RollInterval.Evaluate(_runPhase == RunPhase.Play ? RollBudget : 0);
+            var previous = RollInterval.Evaluate(CurrentRunPhase == RunPhase.Play ? RollBudget : 0);
             var current = RollInterval.Evaluate(RollBudget);
             // The tolerance is relative: 0.0001 times |current|, but never less than 0.0001 in
             // absolute terms, because of Max(1, …).

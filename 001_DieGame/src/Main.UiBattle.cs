@@ -36,7 +36,7 @@ public partial class Main
 	private int _rollIndicatorToken, _rollIndicatorStatusToken;
 	/// <summary>Nothing on the table animates apart from the dice tray and the effects, which have their own flags.</summary>
 	private bool ArchitectureAnimating => false;
-	private float RollBudget => _runPhase == RunPhase.Play ? _battle.State.RerollsRemaining : 0;
+	private float RollBudget => CurrentRunPhase == RunPhase.Play ? _battle.State.RerollsRemaining : 0;
 
 	// ---- layout (canvas coordinates) ----
 	private Vector2 TableSize => GetViewportRect().Size;

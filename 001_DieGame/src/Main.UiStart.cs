@@ -18,7 +18,7 @@ public partial class Main
 	private UiMode? _resumeMode;
 	private enum RunPhase { Idle, Play }
 	/// <summary>A battle on the table is in play; every other screen is idle.</summary>
-	private RunPhase _runPhase => _mode == UiMode.Battle && _battle != null ? RunPhase.Play : RunPhase.Idle;
+	private RunPhase CurrentRunPhase => _mode == UiMode.Battle && _battle != null ? RunPhase.Play : RunPhase.Idle;
 	/// <summary>Seconds between automatic rolls for a roll budget (Android frame-pacing checks compare two budgets).</summary>
 	private static readonly RollIntervalCurve RollInterval = new();
 	private sealed class RollIntervalCurve { public float Evaluate(float budget) => .35f + .05f * Math.Max(0, budget); }
