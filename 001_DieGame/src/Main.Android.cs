@@ -130,7 +130,7 @@ public partial class Main
         // First throws when no upgrade option is visible, so an empty offer list fails the journey
         // here.
         var best = VisibleUpgradeOptions().Select((offer, index) => new { offer, index })
-            .OrderByDescending(option => run.GetUpgradePreviews(option.offer.team, option.offer.option.Id)
+            .OrderByDescending(option => run.GetUpgradePreviews(option.offer.heroId, option.offer.option.Id)
                 .Sum(SmokeBuildGain)).First();
         await AndroidJourneyTapControl("adventure_upgrade_select_" + best.index);
         await AndroidJourneyTapControl("adventure_upgrade_confirm");

@@ -157,14 +157,14 @@ public partial class Main
         SmokeCheck(_mode == UiMode.Upgrade && VisibleUpgradeOptions().Count == 2,
             "Repeated-class party receives normal promotion choices");
         var upgrade = VisibleUpgradeOptions()[0];
-        // The signature pairs category with offered class, so a reload that reorders or rerolls
+        // The signature pairs hero id with offered class, so a reload that reorders or rerolls
         // offers changes the sequence.
         var offerSignature = VisibleUpgradeOptions()
-            .Select(value => $"{value.Category}:{value.Option.ClassId}").ToArray();
+            .Select(value => $"{value.HeroId}:{value.Option.ClassId}").ToArray();
         SmokeKey(Key.F5);
         SmokeKey(Key.F9);
         SmokeCheck(VisibleUpgradeOptions()
-            .Select(value => $"{value.Category}:{value.Option.ClassId}")
+            .Select(value => $"{value.HeroId}:{value.Option.ClassId}")
             .SequenceEqual(offerSignature),
             "Repeated-class promotion offers are frozen by checkpoint");
         await SmokeScreenshot("37-repeated-class-promotion");

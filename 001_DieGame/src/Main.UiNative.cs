@@ -627,11 +627,11 @@ public partial class Main
 		AfterRunStep();
 	}
 
-	private sealed record UpgradeChoice(string Category, UpgradeOption Option)
+	private sealed record UpgradeChoice(string HeroId, UpgradeOption Option)
 	{
-		public string Item1 => Category;
+		public string Item1 => HeroId;
 		public UpgradeOption Item2 => Option;
-		public string team => Category;
+		public string heroId => HeroId;
 		public UpgradeOption option => Option;
 	}
 
