@@ -110,16 +110,16 @@ public partial class DiceTray3D:Node3D{
    // on any frame off the floor.
    if(piece.Rolling){bool onFloorContact=piece.Body.Position.Y<.75f&&Math.Abs(piece.Body.LinearVelocity.Y)<.6f;piece.ContactAge=onFloorContact?piece.ContactAge+time:0;if(!piece.Body.Spinning&&(piece.Age>.85f||(piece.Age>.3f&&piece.ContactAge>.05f)))BeginDock(piece);}
    if(!piece.Docking)continue;
-   float amount2=Mathf.Clamp(piece.Age/piece.DockDuration,0,1),eased=SmootherStep(amount2);if(piece.FromThrow)piece.FaceBlend=eased;Vector3 target=DockPosition(index);
-   float amount2Squared=amount2*amount2,amount2Cubed=amount2Squared*amount2;
+   float dockProgress=Mathf.Clamp(piece.Age/piece.DockDuration,0,1),eased=SmootherStep(dockProgress);if(piece.FromThrow)piece.FaceBlend=eased;Vector3 target=DockPosition(index);
+   float dockProgressSquared=dockProgress*dockProgress,dockProgressCubed=dockProgressSquared*dockProgress;
    // Cubic Hermite curve from From, starting at FromVelocity scaled by DockDuration, to the anchor
-   // at zero velocity. At amount2=0 it sits at From, at 1 at target, so a thrown die leaves along
+   // at zero velocity. At dockProgress=0 it sits at From, at 1 at target, so a thrown die leaves along
    // its flight direction without a kink.
-   piece.Body.Position=piece.From*(2*amount2Cubed-3*amount2Squared+1)+piece.FromVelocity*piece.DockDuration*(amount2Cubed-2*amount2Squared+amount2)+target*(-2*amount2Cubed+3*amount2Squared);
+   piece.Body.Position=piece.From*(2*dockProgressCubed-3*dockProgressSquared+1)+piece.FromVelocity*piece.DockDuration*(dockProgressCubed-2*dockProgressSquared+dockProgress)+target*(-2*dockProgressCubed+3*dockProgressSquared);
    // A thrown die keeps its landed rotation while FaceBlend fades in the overlay face; only a
    // non-throw redock slerps toward the result basis.
    piece.Body.Quaternion=piece.FromThrow?piece.FromRotation:piece.FromRotation.Slerp(ResultBasis(index).GetRotationQuaternion(),eased);
-   if(amount2>=1){piece.Docking=piece.FromThrow=false;piece.FaceBlend=1;piece.Body.Visible=false;piece.Body.CollisionLayer=1;}
+   if(dockProgress>=1){piece.Docking=piece.FromThrow=false;piece.FaceBlend=1;piece.Body.Visible=false;piece.Body.CollisionLayer=1;}
   }
  }
  /// <summary>
