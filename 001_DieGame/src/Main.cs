@@ -152,7 +152,7 @@ public partial class Main
             SetLanguage(language, false);
             CheckInitialization("after-language");
             _androidJourneyTrace("setup", null);
-            OpenRunSetup(20261008);
+            OpenRunSetup(SmokeSeed);
             await AndroidJourneyFrames(3);
             await AndroidJourneyTapControl(
                 "adventure_mode_" + ((int)RunMode.Classic).ToString());
@@ -178,7 +178,7 @@ public partial class Main
             SmokeCheck(
                 _run != null
                     && _run.Mode == RunMode.Classic
-                    && _run.Seed == 20261008
+                    && _run.Seed == SmokeSeed
                     && _run.Nodes.Count == 20
                     && _run.Modifiers.Difficulty == RunDifficulty.Normal
                     && _run.EventRulesVersion == 1,
@@ -187,7 +187,7 @@ public partial class Main
                 "run_started",
                 new
                 {
-                    seed = 20261008,
+                    seed = SmokeSeed,
                     heroes = _heroes.Select(hero => hero.ClassId).ToArray()
                 });
             // The 200-iteration cap bounds the loop even if the screen never reaches Complete.
@@ -280,8 +280,7 @@ public partial class Main
                             "Unexpected full-journey screen: " + _mode);
                 }
                 await AndroidJourneyFrames(2);
-                string exitStage = screen + " exit";
-                _androidJourneyTrace(exitStage, null);
+                _androidJourneyTrace(screen + " exit", null);
             }
             // The run must reach Complete with exactly nodes 1 through 20 visited.
             SmokeCheck(
@@ -341,7 +340,7 @@ public partial class Main
                 runId,
                 passed,
                 failure,
-                seed = 20261008,
+                seed = SmokeSeed,
                 difficulty = RunDifficulty.Normal.ToString(),
                 mode = RunMode.Classic.ToString(),
                 eventRulesVersion = 1,
@@ -709,7 +708,7 @@ public partial class Main
         CombatEngine battle)
     {
         for (int roll = 0;
-             roll < BossFxLimit && _mode == UiMode.Battle
+             roll < 12 && _mode == UiMode.Battle
                  && ReferenceEquals(_battle, battle)
                  && battle.State.Phase == CombatPhase.PlayerRolling
                  && battle.State.RerollsRemaining > 0;
