@@ -101,7 +101,7 @@ public partial class Main
             float x = HtmlLerp(source.X, target.X, rise);
             float y = HtmlLerp(source.Y + 18f, target.Y - 38f, rise);
             float scale = Math.Max(0.2f, lit);
-            float alpha = fade * EnemyTurnPresentationSeconds;
+            float alpha = fade * .9f;
             for (int lane = 0; lane < 3; lane++)
             {
                 h.Art(
@@ -137,8 +137,8 @@ public partial class Main
                 h.Line(new[]
                 {
                     target + new Vector2(-24f, 34f),
-                    target + new Vector2(-24f, TableEnemyTop),
-                    target + new Vector2(25f, TableEnemyTop)
+                    target + new Vector2(-24f, -18f),
+                    target + new Vector2(25f, -18f)
                 }, "#ac90d1", 2f, fade);
                 h.Line(new[]
                 {
@@ -233,7 +233,7 @@ public partial class Main
                         h,
                         target.X + lane * 9f,
                         target.Y - 17f,
-                        brace ? 8 : EffectLinesPerPage,
+                        brace ? 8 : 13,
                         fade * (1f - Math.Clamp(age * 2.2f, 0f, 1f)),
                         lane * 7);
                 }
@@ -324,7 +324,7 @@ public partial class Main
             return;
         }
 
-        h.Art("ember-flame", x, y + size * BossFxImpactTime,
+        h.Art("ember-flame", x, y + size * .28f,
             size * 1.2f * widthScale, size * 1.35f, tilt * 0.008f,
             alpha, false, null, true, 1f, 0.5f, 1f);
     }
@@ -503,7 +503,7 @@ public partial class Main
             {
                 b + new Vector2(-30f, 32f),
                 b + new Vector2(-18f, 40f),
-                b + new Vector2(0f, TableEnemyTop),
+                b + new Vector2(0f, -18f),
                 b + new Vector2(18f, 40f),
                 b + new Vector2(30f, 32f)
             }, "#dd8249", 2f, 0.7f);
@@ -765,7 +765,7 @@ public partial class Main
                     h.Rect(
                         target.X - 24f + HtmlRand(drop + 21) * 48f,
                         target.Y - 25f
-                            + HtmlRand(drop + EffectLinesPerPage) * 38f
+                            + HtmlRand(drop + 13) * 38f
                             - age * 40f,
                         4f,
                         6f,
@@ -890,7 +890,7 @@ public partial class Main
         float clock)
     {
         float fade = 1f - HtmlStep(clock, 1780f, 2100f);
-        float warn = HtmlStep(clock, 0f, 220f) * fade * EnemyTurnPresentationSeconds;
+        float warn = HtmlStep(clock, 0f, 220f) * fade * .9f;
         h.Line(new[]
         {
             target + new Vector2(-31f, -52f),
@@ -904,7 +904,7 @@ public partial class Main
             target + new Vector2(31f, -26f)
         }, "#dfb365", 4f, warn);
         h.Rect(target.X - 9f,
-            target.Y - TableEnemyTop,
+            target.Y + 18f,
             18f,
             5f,
             "#dfb365",
@@ -916,7 +916,7 @@ public partial class Main
         // The claws close in from 110 px to 17 px on each side.
         float distance = (1f - HtmlEase(s)) * 93f + 17f;
         float impactY = target.Y - 15f;
-        float impactWidth = TableEnemyTop;
+        float impactWidth = -18f;
         foreach (int side in new[] { -1, 1 })
         {
             float x = target.X + side * distance;
@@ -1001,7 +1001,7 @@ public partial class Main
             float py = MathF.Floor((y + MathF.Sin(angle) * dist * 0.65f + life * life * 32f) / 3f + 0.5f) * 3f;
             h.Poly(new[]
             {
-                new Vector2(px - 2 * 3, py - 4),
+                new Vector2(px - 6, py - 4),
                 new Vector2(px + 3, py - 7),
                 new Vector2(px + 7, py + 4),
                 new Vector2(px - 3, py + 6)
@@ -1028,7 +1028,7 @@ public partial class Main
                 source + new Vector2(58f, 26f),
                 source + new Vector2(123f, 38f),
                 new Vector2(x, y + 10f)
-            }, "#278c91", tether + 8f, EnemyTurnPresentationSeconds);
+            }, "#278c91", tether + 8f, .9f);
             h.Line(new[]
             {
                 source + new Vector2(60f, 22f),
