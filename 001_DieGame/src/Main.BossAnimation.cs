@@ -145,7 +145,7 @@ public partial class Main
             float phase = hitAge / .3f;
             float amount = fx.Detail == "boss_core_slam" ? 4f : 2f;
             if (fx.ShieldedTargets.Contains(id)) amount *= .65f;
-            offset += new Vector2(MathF.Sin(phase * 6.2831855f) * amount * (1f - phase),
+            offset += new Vector2(MathF.Sin(phase * MathF.Tau) * amount * (1f - phase),
                 MathF.Sin(phase * MathF.PI) * amount * .5f);
         }
         // Several effects can hit the same hero at once, so their offsets are summed and the total
@@ -241,7 +241,7 @@ public partial class Main
             int x = q < 2 ? -1 : 1, y = q % 2 == 0 ? 1 : -1;
             float offset = _menuReducedMotion ? 4f : p * 20f;
             FxStudySprite(c, "royal-seal",
-                at + new Vector2(x, y) * (size * BossFxImpactTime + offset), Vector2.One * size * .7f,
+                at + new Vector2(x, y) * (size * .28f + offset), Vector2.One * size * .7f,
                 _menuReducedMotion ? 0f : x * y * p * .8f, ink.A * (1f - p), false,
                 new(q < 2 ? 0f : .5f, q % 2 == 0 ? .5f : 0f, .5f, .5f));
         }
@@ -368,7 +368,7 @@ public partial class Main
         float falling = EaseOut(FinalStudyPhase(fx, t, .65f, .82f, .82f));
         float studyAge = age - fx.ImpactTime;
         float height = FinalStudyFallHeight(65f);
-        var seal = CompactParty ? new Vector2(30f, 30f) : new Vector2(37f, TableEnemyTop);
+        var seal = CompactParty ? new Vector2(30f, 30f) : new Vector2(37f, -18f);
         if (fill > 0f && studyAge < .45f)
         {
             // Targets are grouped into rows by Y in 12-pixel bands, and each row gets one rail
@@ -385,7 +385,7 @@ public partial class Main
                 FxStudySprite(c, "royal-seal", new Vector2(target.X, at - (CompactParty ? 5f : 8f)),
                     seal, _menuReducedMotion ? 0f : (1f - falling) * MathF.PI * .15f, ink.A * fade);
                 foreach (var sx in new[] {-1, 1}) FxLine(c, target + new Vector2(sx * 14,
-                    -height - (CompactParty ? 17f : EnemyPageSize)), new Vector2(target.X + sx * 14, at - (CompactParty ? 18f : 23)),
+                    -height - (CompactParty ? 17f : 10f)), new Vector2(target.X + sx * 14, at - (CompactParty ? 18f : 23)),
                     FxDim(broken, fade * .7f));
             }
         }
@@ -433,7 +433,7 @@ public partial class Main
                 for (int ghost = 0; ghost < display; ghost++)
                     FxStudySprite(c, "wager-die", d + new Vector2((ghost == 0 ? -1 : 1) * (CompactParty ? 16f : 8f),
                         CompactParty ? -4f - ghost * 4f
-                            : -18f - ghost * 4f), Vector2.One * (CompactParty ? EnemyPageSize
+                            : -18f - ghost * 4f), Vector2.One * (CompactParty ? 10f
                             : 15f), (ghost == 0 ? -1 : 1) * .24f, ink.A * fade * .78f);
                 float slowFlip = _menuReducedMotion ? 0f : (i - centered) * .19f * (1f - flight)
                     + flight * (i % 2 == 0 ? .3f : -.3f);
@@ -501,13 +501,13 @@ public partial class Main
                 // Each marker starts to fill .075 of the shrink later than the one before it. All
                 // are full once the shrink reaches .5 plus the offset.
                 float lost = Math.Clamp(shrink * 2f - i * .15f, 0f, 1f);
-                var p = target + new Vector2(-16 + i * EnemyPageSize, 24);
+                var p = target + new Vector2(-16 + i * 10, 24);
                 c.DrawRect(new Rect2(p, new(7, 5)), FxDim(new("536348"), ink.A * lost), true);
                 FxLine(c, p, p + new Vector2(7, 5), FxDim(ink, lost));
             }
             if (!_menuReducedMotion) for (int i = 0; i < 8; i++)
                 {
-                    var p = target + new Vector2(-16 + i * 7 % BossParticleEmitterLimit, -17 + i * 11 % 25 - shrink * 27f);
+                    var p = target + new Vector2(-16 + i * 7 % 32, -17 + i * 11 % 25 - shrink * 27f);
                     c.DrawRect(new Rect2(p.Round(), new(2, 4)), FxDim(ink, (1f - shrink) * .7f), true);
                 }
         }

@@ -19,9 +19,9 @@ public partial class Main : Node2D
         // A delayed effect fades out over the last 35% of its duration, while any other effect
         // uses the study fade curve.
         float fade = delayed ? 1f - FxPhase(age, fx.Duration * .65f, fx.Duration) : FinalStudyFade(fx, t);
-        // The windup is measured against the presentation length, so the ring shrink finishes at
-        // 54% of the impact time as that length scales it.
-        float windup = FxPhase(age, 0, fx.ImpactTime * .54f / EnemyTurnPresentationSeconds);
+        // The windup is measured against the study's .9 s impact, so the ring shrink finishes at
+        // the study's .54 s as this effect's impact time scales it.
+        float windup = FxPhase(age, 0, fx.ImpactTime * .54f / .9f);
         // With no boss anchor the rings are skipped, but the gears can still fall onto the
         // targets.
         if (s != Vector2.Zero)
@@ -44,8 +44,8 @@ public partial class Main : Node2D
         // A delayed collapse picks its own party targets from the boss position instead of using
         // the given targets.
         Vector2[] ts = delayed ? FinalStudyPartyTargets(targets, s) : targets;
-        float rise = delayed ? EaseOut(FxPhase(age, 0, fx.Duration * .42f)) : EaseOut(FinalStudyPhase(fx, t, .24f, .60f, EnemyTurnPresentationSeconds));
-        float impact = delayed ? 0 : EaseOut(FinalStudyPhase(fx, t, .67f, EnemyTurnPresentationSeconds, EnemyTurnPresentationSeconds));
+        float rise = delayed ? EaseOut(FxPhase(age, 0, fx.Duration * .42f)) : EaseOut(FinalStudyPhase(fx, t, .24f, .60f, .9f));
+        float impact = delayed ? 0 : EaseOut(FinalStudyPhase(fx, t, .67f, .9f, .9f));
         float after = age - fx.ImpactTime;
         // Gears stay visible until .75 s after impact, unless the collapse is delayed, where they
         // are drawn for the whole effect.
