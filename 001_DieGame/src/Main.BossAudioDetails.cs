@@ -199,12 +199,12 @@ public partial class Main : Node2D
             CustomMinimumSize = new Vector2(Math.Min(720, root.Size.X - 32), 0) };
         center.AddChild(panel);
         var body = MenuColumn(panel, 18);
-        var header = MenuRow(body, BossParticlesPerEmitter);
+        var header = MenuRow(body, 16);
         var artwork = NativeArtwork(header, d.Artwork, 76); artwork.TextureFilter = TextureFilterEnum.Nearest; artwork.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         var titles = MenuColumn(header, 5);
         MenuLabel(titles, "Boss", 11, "gold");
         MenuLiteralLabel(titles, d.Name, 26, "ink").ThemeTypeVariation = "MenuTitle";
-        MenuLiteralLabel(titles, d.Title, BossParticlesPerEmitter, "gold");
+        MenuLiteralLabel(titles, d.Title, 16, "gold");
         var close = BattleStatusCloseButton(header, "p_boss_close", true); close.TooltipText = UiText("Close");
         MenuRule(body);
         // Height is root height minus 280, kept between 100 and 420.
@@ -221,9 +221,9 @@ public partial class Main : Node2D
         }
         var rules = AdventurePanel(content, "p_boss_rules");
         MenuLabel(rules, "Monster rules", 12, "gold");
-        MenuLiteralLabel(rules, d.Counterplay, BossParticlesPerEmitter, "ink");
+        MenuLiteralLabel(rules, d.Counterplay, 16, "ink");
         if (d.Description.Length > 0) MenuLiteralLabel(content, d.Description, 14, "muted");
-        if (d.Raid) MenuLabel(content, "Each boss keeps its own counters. Repeated bosses begin their cycles one round apart.", EffectLinesPerPage, "muted");
+        if (d.Raid) MenuLabel(content, "Each boss keeps its own counters. Repeated bosses begin their cycles one round apart.", 13, "muted");
         var actions = MenuRow(body, 12);
         if (!HandheldUi) MenuLiteralLabel(actions, "Esc", 12, "muted"); var back = BattleStatusCloseButton(actions, "p_overlay_close"); back.CustomMinimumSize = new Vector2(160, 44); back.SizeFlagsHorizontal = HandheldUi ? Control.SizeFlags.ExpandFill : Control.SizeFlags.ShrinkEnd;
         // The two buttons are linked both ways, so focus cycles between them and never leaves the

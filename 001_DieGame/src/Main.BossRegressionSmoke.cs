@@ -89,7 +89,7 @@ namespace Die.Game
 				var rows = WildArmSweepRows(sweepTargets);
 				// Each sweep target must sit 8 units below one of the two rows and within its
 				// horizontal span.
-				SmokeCheck(sweepTargets.Length == EnemyPageSize && rows.Length == 2 && sweepTargets.All(target => rows.Any(row => Math.Abs(row.Y + 8f - target.Y) < .01f && target.X >= row.Left && target.X <= row.Right)), "The real Raid sweep traverses both hero rows and spans every actual damage target.");
+				SmokeCheck(sweepTargets.Length == 10 && rows.Length == 2 && sweepTargets.All(target => rows.Any(row => Math.Abs(row.Y + 8f - target.Y) < .01f && target.X >= row.Left && target.X <= row.Right)), "The real Raid sweep traverses both hero rows and spans every actual damage target.");
 				// Drawing the frame turns processing back on, so it is switched off again right
 				// after.
 				await BossFxFrame("regression-bog-raid-sweep", .75f / sweep.Duration);
