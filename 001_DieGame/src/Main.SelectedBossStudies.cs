@@ -29,13 +29,13 @@ public partial class Main : Node2D
             for (int i = 0; i < 3; i++)
             {
                 // When delayed, only the top ring is lit and carries the small side marker.
-                bool by = delayed && i == 0;
+                bool lit = delayed && i == 0;
                 Vector2 o = s + new Vector2(0, -23 + i * 21);
-                Color cc = by ? FxLight(ink) : FxDim(new("e6b864"), ink.A * .75f);
+                Color ringInk = lit ? FxLight(ink) : FxDim(new("e6b864"), ink.A * .75f);
                 // Each lower ring is 2 units smaller. The windup shrinks them by up to 5 more, and
                 // this happens only when the collapse is not delayed.
-                FinalStudyRing(c, o, 23f - i * 2 - (delayed ? 0 : windup * 5f), cc, .30f);
-                if (by) FxShape(c, FxRing(o + new Vector2(35, 0), 5f, 4, 0), FxLight(ink), true);
+                FinalStudyRing(c, o, 23f - i * 2 - (delayed ? 0 : windup * 5f), ringInk, .30f);
+                if (lit) FxShape(c, FxRing(o + new Vector2(35, 0), 5f, 4, 0), FxLight(ink), true);
             }
         }
         // Only a collapse or a delayed collapse goes on to draw gears; a plain wind-up draws just
@@ -234,10 +234,10 @@ public partial class Main : Node2D
     private void DrawSelectedJelly(CanvasItem c, BossFx fx, Vector2 s, Vector2[] targets, float t, Color ink)
     {
         float age = WildAge(fx, t);
-        var cc = WildInk("79d7b4", ink);
+        var jellyInk = WildInk("79d7b4", ink);
         if (fx.Beat == BossFxBeat.Charge)
         {
-            if (s != Vector2.Zero) WildEllipse(c, s + Vector2.Down * 17, 19, .25f, FxDim(cc, .5f));
+            if (s != Vector2.Zero) WildEllipse(c, s + Vector2.Down * 17, 19, .25f, FxDim(jellyInk, .5f));
             return;
         }
         foreach (var target in targets)
@@ -264,13 +264,13 @@ public partial class Main : Node2D
                         // i / 2.
                         FxStudySprite(c, "royal-jelly", o, new(21, 19), side * after * .65f, ink.A * (1 - after), false, new Rect2(i % 2 * .5f, i / 2 * .5f, .5f, .5f));
                     }
-                    WildShards(c, target, after, cc, 25, 12);
+                    WildShards(c, target, after, jellyInk, 25, 12);
                 }
                 float flight = FxPhase(age, windup, fx.ImpactTime);
                 // A defeated source gets no return flow.
                 if (s != Vector2.Zero && flight > 0 && fx.Detail != "Source defeated")
                 {
-                    FxThread(c, target, s, flight, FxDim(cc, .6f), 13);
+                    FxThread(c, target, s, flight, FxDim(jellyInk, .6f), 13);
                     for (int i = 0; i < 3; i++)
                     {
                         // Each of the three blobs sets off .025 s after the last.
@@ -288,7 +288,7 @@ public partial class Main : Node2D
                 float p = FxPhase(age, 0, fx.ImpactTime);
                 var o = target.Lerp(s, p) + Vector2.Up * MathF.Sin(p * MathF.PI) * 15;
                 FxStudySprite(c, "royal-jelly", o, new Vector2(42, 37) * (1 - p * .7f), 0, ink.A * (1 - p));
-                FxThread(c, target, s, p, FxDim(cc, .65f), -15);
+                FxThread(c, target, s, p, FxDim(jellyInk, .65f), -15);
             }
             else
             {
@@ -302,14 +302,14 @@ public partial class Main : Node2D
                     // size.
                     float settle = 1 - FxPhase(WildAfter(fx, t), 0, .32f);
                     FxStudySprite(c, "royal-jelly", target + Vector2.Right * settle * 5, new Vector2(42 * (1 + settle * .26f), 37 * (1 - settle * .2f)), 0, ink.A);
-                    WildShards(c, (start + target) / 2 + Vector2.Down * 5, FxPhase(WildAfter(fx, t), 0, .55f), cc, 16, 8);
+                    WildShards(c, (start + target) / 2 + Vector2.Down * 5, FxPhase(WildAfter(fx, t), 0, .55f), jellyInk, 16, 8);
                     continue;
                 }
                 if (s != Vector2.Zero)
                 {
                     var sag = start + new Vector2((target.X - start.X) * .44f, 6);
                     WildPolyline(c, new[] { start, sag, jelly + Vector2.Down * 5 }, WildInk("278c91", ink, .85f), 4 + (1 - travel) * 11);
-                    WildPolyline(c, new[] { start + Vector2.Up * 2, sag + Vector2.Up * 4, jelly }, FxDim(cc, .8f), 1 + (1 - travel) * 6);
+                    WildPolyline(c, new[] { start + Vector2.Up * 2, sag + Vector2.Up * 4, jelly }, FxDim(jellyInk, .8f), 1 + (1 - travel) * 6);
                 }
                 FxStudySprite(c, "royal-jelly", jelly, new Vector2(42 * (.42f + .58f * travel), 37), 0, ink.A);
             }
@@ -318,7 +318,7 @@ public partial class Main : Node2D
     private void DrawSelectedLich(CanvasItem c, BossFx fx, Vector2 s, Vector2[] targets, float t, Color ink)
     {
         float age = WildAge(fx, t);
-        var cc = WildInk("86d9ce", ink);
+        var soulInk = WildInk("86d9ce", ink);
         var bone = WildInk("d7c8a5", ink);
         var phylactery = WildPart(fx, BossPartKind.Phylactery);
         // A broken reliquary is drawn at each target.
@@ -336,7 +336,7 @@ public partial class Main : Node2D
                 // Without a boss, before the flight starts, or once the source is defeated, only
                 // the breaking is drawn.
                 if (s == Vector2.Zero || flight <= 0 || fx.Detail == "Source defeated") continue;
-                FxThread(c, target, s, flight, FxDim(cc, .65f), 0);
+                FxThread(c, target, s, flight, FxDim(soulInk, .65f), 0);
                 if (flight < 1) FxStudySprite(c, "soul-reliquary", target.Lerp(s, flight), new(11, 15), 0, ink.A, false, new Rect2(.31f, .2f, .38f, .56f));
             }
             return;
@@ -347,9 +347,9 @@ public partial class Main : Node2D
             foreach (var target in targets)
             {
                 float p = FxPhase(age, 0, fx.ImpactTime);
-                FxThread(c, target, s, p, cc, -13);
+                FxThread(c, target, s, p, soulInk, -13);
                 if (p < 1) FxStudySprite(c, "soul-reliquary", WildPathPoint(target, s, p, -13), new Vector2(32, 44) * (1 - p * .6f), 0, ink.A * (1 - p));
-                WildEllipse(c, s, 10 + p * 10, .7f, FxDim(cc, p * (1 - p)));
+                WildEllipse(c, s, 10 + p * 10, .7f, FxDim(soulInk, p * (1 - p)));
             }
             return;
         }
@@ -363,14 +363,14 @@ public partial class Main : Node2D
         {
             // When the part sits at the boss anchor a thread is skipped, as there is no distance
             // to span.
-            if (s != Vector2.Zero && phylactery != Vector2.Zero && phylactery != s) FxThread(c, s, phylactery, .65f, FxDim(cc, .5f), -12);
+            if (s != Vector2.Zero && phylactery != Vector2.Zero && phylactery != s) FxThread(c, s, phylactery, .65f, FxDim(soulInk, .5f), -12);
             return;
         }
         if (s != Vector2.Zero && phylactery != Vector2.Zero) FxThread(c, s, phylactery, FxPhase(age, .10f, fx.ImpactTime - .14f), WildInk("655380", ink), -13);
         float grave = FxPhase(age, .30f, fx.ImpactTime);
         foreach (var target in targets)
         {
-            if (phylactery != Vector2.Zero && phylactery != target) FxThread(c, phylactery, target, grave, FxDim(cc, .55f), -13);
+            if (phylactery != Vector2.Zero && phylactery != target) FxThread(c, phylactery, target, grave, FxDim(soulInk, .55f), -13);
             WildEllipse(c, target + Vector2.Down * 19, 20 + (1 - grave) * 9, .28f, FxDim(ink, .65f));
             for (int i = 0; i < 12; i++)
             {
@@ -387,7 +387,7 @@ public partial class Main : Node2D
                 FxLine(c, o + across - step, o + across + step, boneClr, 2);
             }
             FxStudySprite(c, "bone-soldier", target + Vector2.Up * 2, new Vector2(42, 42), 0, ink.A * grave);
-            if (age >= fx.ImpactTime) WildShards(c, target + Vector2.Down * 8, FxPhase(WildAfter(fx, t), 0, .46f), cc, 18, 10);
+            if (age >= fx.ImpactTime) WildShards(c, target + Vector2.Down * 8, FxPhase(WildAfter(fx, t), 0, .46f), soulInk, 18, 10);
         }
     }
     private bool DrawSelectedBossPortrait(CanvasItem c, Enemy enemy, Rect2 art)
@@ -417,7 +417,7 @@ public partial class Main : Node2D
     private void DrawSelectedBell(CanvasItem c, BossFx fx, Vector2 s, Vector2[] targets, float t, Color ink)
     {
         float age = WildAge(fx, t);
-        var cc = WildInk("d5a55f", ink);
+        var bellInk = WildInk("d5a55f", ink);
         var wave = WildInk("86d9ce", ink);
         if (fx.Detail == "Bell recoil" || fx.Beat == BossFxBeat.Return)
         {
@@ -432,7 +432,7 @@ public partial class Main : Node2D
             return;
         }
         float windup = FxPhase(age, .08f, Math.Max(.09f, fx.ImpactTime - .21f));
-        if (s != Vector2.Zero) WildEllipse(c, s + Vector2.Down * 16, 13 + windup * 6, .2f, FxDim(cc, .65f));
+        if (s != Vector2.Zero) WildEllipse(c, s + Vector2.Down * 16, 13 + windup * 6, .2f, FxDim(bellInk, .65f));
         if (fx.Beat == BossFxBeat.Charge) return;
         // Average, Min and Max below would throw on an empty array.
         if (targets.Length == 0) return;
@@ -447,14 +447,14 @@ public partial class Main : Node2D
                 float progress = FxPhase(age, fx.ImpactTime - .46f + i * .068f, fx.ImpactTime);
                 if (progress <= 0) continue;
                 var o = (s + Vector2.Down * 14).Lerp(bell, progress);
-                WildEllipse(c, o, 13 + progress * half, .11f, i == 1 ? FxDim(FxLight(cc), fade * .65f) : FxDim(cc, fade * .65f), 2);
+                WildEllipse(c, o, 13 + progress * half, .11f, i == 1 ? FxDim(FxLight(bellInk), fade * .65f) : FxDim(bellInk, fade * .65f), 2);
             }
         foreach (var target in targets)
         {
             float travel = FxSelectedTravel(fx, t);
             var source = new Vector2(target.X, bell.Y);
-            FxLine(c, source, source.Lerp(target + Vector2.Down * 5, travel), FxDim(cc, travel * fade), 2);
-            if (age >= fx.ImpactTime) WildEllipse(c, target + Vector2.Down * 12, 9 + WildAfter(fx, t) * 25, .5f, FxDim(cc, WildRetreat(fx, t, 0, .5f)), 2);
+            FxLine(c, source, source.Lerp(target + Vector2.Down * 5, travel), FxDim(bellInk, travel * fade), 2);
+            if (age >= fx.ImpactTime) WildEllipse(c, target + Vector2.Down * 12, 9 + WildAfter(fx, t) * 25, .5f, FxDim(bellInk, WildRetreat(fx, t, 0, .5f)), 2);
         }
     }
 }
