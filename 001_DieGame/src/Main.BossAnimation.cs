@@ -298,8 +298,8 @@ public partial class Main
             // and never with reduced motion.
             if (age >= fx.WindupTime && hit < .38f && o != Vector2.Zero && !_menuReducedMotion)
             {
-                var normal = target + new Vector2(0f, -4f) - o;
-                var d = normal.Normalized(); float len = normal.Length() * p;
+                var toTarget = target + new Vector2(0f, -4f) - o;
+                var d = toTarget.Normalized(); float len = toTarget.Length() * p;
                 FxStudySprite(c, "ember-flame", o + d * len * .5f,
                     new Vector2((19f + p * 17f) * growth, len),
                     d.Angle() + MathF.PI / 2f, ink.A * fade * .75f);
@@ -373,11 +373,11 @@ public partial class Main
         {
             // Targets are grouped into rows by Y in 12-pixel bands, and each row gets one rail
             // spanning its members.
-            foreach (var column in targets.GroupBy(v => MathF.Round(v.Y / 12f)))
+            foreach (var row in targets.GroupBy(v => MathF.Round(v.Y / 12f)))
             {
-                float rail = column.Min(v => v.Y) - height - (CompactParty ? 18 : 11);
-                FxLine(c, new Vector2(column.Min(v => v.X) - 25f, rail),
-                    new Vector2(column.Max(v => v.X) + 25f, rail), FxDim(broken, fade * fill), 2f);
+                float rail = row.Min(v => v.Y) - height - (CompactParty ? 18 : 11);
+                FxLine(c, new Vector2(row.Min(v => v.X) - 25f, rail),
+                    new Vector2(row.Max(v => v.X) + 25f, rail), FxDim(broken, fade * fill), 2f);
             }
             foreach (var target in targets)
             {
@@ -470,14 +470,14 @@ public partial class Main
                 c.DrawRect(new Rect2(target + new Vector2(-2f, -47f), new Vector2(4f, 58f)), column, true);
                 for (int bit = 0; bit < 5; bit++)
                 {
-                    float bitP = FxPhase(age, bit * .006f, fx.ImpactTime);
+                    float bitProgress = FxPhase(age, bit * .006f, fx.ImpactTime);
                     var from = target + new Vector2((bit - 2) * 7, -28 - bit * 5);
                     if (mark && station != Vector2.Zero)
-                        FinalStudyReturn(c, "plague-crown", from, station, bitP,
+                        FinalStudyReturn(c, "plague-crown", from, station, bitProgress,
                             new(15f, 15f), FxDim(ink, 1f - FxPhase(age, fx.ImpactTime, fx.ImpactTime + .25f)),
                             -36 - bit * 5, new(.15f, .45f, .7f, .55f));
-                    else FxStudySprite(c, "plague-crown", from + new Vector2((bit - 2) * bitP * 7, bitP * 20),
-                        new(15F, 15F), 0, ink.A * (1f - bitP), false, new(.15f, .45f, .7f, .55f));
+                    else FxStudySprite(c, "plague-crown", from + new Vector2((bit - 2) * bitProgress * 7, bitProgress * 20),
+                        new(15F, 15F), 0, ink.A * (1f - bitProgress), false, new(.15f, .45f, .7f, .55f));
                 }
                 FinalStudyRing(c, target + new Vector2(0f, 10f), 15f + p * 28f,
                     FxDim(ink, 1f - p), .4f);
