@@ -165,7 +165,7 @@ public partial class Main
         float launch = HtmlStep(clock, 970f, 1230f);
         float swirl = HtmlStep(clock, 810f, 950f);
         // The hovering mirrors fade in over 800–870 ms, just after the shine finishes.
-        float lobby = fade * HtmlStep(clock, 800f, 870f);
+        float hover = fade * HtmlStep(clock, 800f, 870f);
         bool released = clock >= 1230f;
         float age = Math.Max(0f, clock - 1230f) / 1000f;
         string color = brace ? "#86d9ce" : "#ac90d1";
@@ -194,7 +194,7 @@ public partial class Main
                     mirror.X,
                     mirror.Y,
                     15f + swirl * 4f,
-                    lobby * (1f - launch * 0.6f),
+                    hover * (1f - launch * 0.6f),
                     lane * 5);
                 // Each lane bends its path by a different amount. The same phase is passed to the
                 // tip lookup, so the moving shard stays on its own drawn path.
@@ -435,10 +435,10 @@ public partial class Main
             }
         }
         const float travel = 430f;
-        const float width = 290f;
+        const float span = 290f;
         // The jets extend over 290 ms starting at 430, so they reach full length at the 720 ms
         // impact.
-        float eased = HtmlEase((t - travel) / width);
+        float eased = HtmlEase((t - travel) / span);
         // Jets run from 430 ms until 0.38 s after the 720 ms impact, that is until 1100 ms.
         if (t > travel && elapsed < 0.38f)
         {

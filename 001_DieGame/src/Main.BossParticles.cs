@@ -26,7 +26,7 @@ public partial class Main
         Vector2 source = h.ReferenceLayout || sourceWild == Vector2.Zero ? b + new Vector2(217f, 10f) : sourceWild / h.Scale;
         HtmlBogArm(h, b + new Vector2(47f, 4f), source + new Vector2(-42f, 18f), source, 26f, .68f * ready);
         float grow = HtmlStep(t, 510f, 1060f);
-        float restover = t - 1060f;
+        float sinceLanding = t - 1060f;
         // Targets sharing a Y value form one row, and rows are handled top to bottom so a single
         // sweep spans each row from its leftmost to its rightmost target.
         foreach (var row in targets.GroupBy(target => target.Y).OrderBy(row => row.Key))
@@ -50,23 +50,23 @@ public partial class Main
                     h.Line([new Vector2(System.Math.Max(left - 53f, leading - 210f - streak * 27), row.Key - 73f + streak * 11), new Vector2(leading - 50f, row.Key - 73f + streak * 11)], "#8196aa", 3f, fade * .5f);
             }
             if (t >= 1060f)
-                h.Line([new Vector2(left - 42f, row.Key - 54f), new Vector2(right + 82f, row.Key - 54f)], "#667e54", 12f, (1f - HtmlStep(restover, 40f, 340f)) * .8f);
+                h.Line([new Vector2(left - 42f, row.Key - 54f), new Vector2(right + 82f, row.Key - 54f)], "#667e54", 12f, (1f - HtmlStep(sinceLanding, 40f, 340f)) * .8f);
         }
-        // The per-target bursts and rings begin only at the 1060 ms landing, and restover counts
+        // The per-target bursts and rings begin only at the 1060 ms landing, and sinceLanding counts
         // from that point.
         if (t < 1060f) return;
         foreach (var target in targets)
         {
-            h.Burst(target.X, target.Y - 6f, restover / 1000f, "#667e54", h.Reduced ? 5 : 9, 32f);
-            h.Ring(target.X, target.Y + 32f, 21f + HtmlStep(t, 1060f, 1390f) * 15f, "#79d7b4", (1f - HtmlStep(restover, 80f, 430f)) * .65f, 3f, .35f);
-            if (!h.Reduced && restover < 40f) h.Rect(target.X - 24f, target.Y - 39f, 48f, 53f, "#dedbcc", .12f);
+            h.Burst(target.X, target.Y - 6f, sinceLanding / 1000f, "#667e54", h.Reduced ? 5 : 9, 32f);
+            h.Ring(target.X, target.Y + 32f, 21f + HtmlStep(t, 1060f, 1390f) * 15f, "#79d7b4", (1f - HtmlStep(sinceLanding, 80f, 430f)) * .65f, 3f, .35f);
+            if (!h.Reduced && sinceLanding < 40f) h.Rect(target.X - 24f, target.Y - 39f, 48f, 53f, "#dedbcc", .12f);
         }
     }
     private static void HtmlClosedCocoon(BossStudyCanvas h, Vector2 at, float size, float alpha, float reveal = 1f) =>
         h.Art("silk-cocoon", at.X, at.Y, 64f * size, 110f * size, 0f, alpha, false, new Rect2(0f, .2f, 1f, .8f), true, reveal);
     private static void DrawHtmlSilk(BossStudyCanvas h, Vector2 b, Vector2 s, float t)
     {
-        float inky = 1f - HtmlStep(t, 2040f, 2300f);
+        float fade = 1f - HtmlStep(t, 2040f, 2300f);
         Vector2 cocoon = s + new Vector2(0f, -2f);
         float sign = HtmlStep(t, 0f, 240f) * (1f - HtmlStep(t, 1180f, 1340f));
         h.Diamond(s.X, s.Y - 75f, 15f, "#9685b7", sign, false);
@@ -87,8 +87,8 @@ public partial class Main
         }
         // The growing cocoon appears once wrap passes 0.4 and is revealed from 690 to 1180 ms,
         // after which the closed cocoon at full size takes over.
-        if (wrap > .4f && t < 1180f) HtmlClosedCocoon(h, cocoon, .8f + .2f * wrap, .93f * inky, HtmlStep(t, 690f, 1180f));
-        if (t >= 1180f) HtmlClosedCocoon(h, cocoon, 1f, inky * .86f, 1f);
+        if (wrap > .4f && t < 1180f) HtmlClosedCocoon(h, cocoon, .8f + .2f * wrap, .93f * fade, HtmlStep(t, 690f, 1180f));
+        if (t >= 1180f) HtmlClosedCocoon(h, cocoon, 1f, fade * .86f, 1f);
     }
     private static bool SameBossReaction(BossFx previous, BossFx next)
     {
