@@ -131,8 +131,8 @@ public partial class Main : Node2D
             var phylactery = _battle.Enemies.First(e => e.BossOwnerId == "fx_boss_0" && !e.BossPart.HasValue);
             _battle.UseFace(_heroes[0].Id, phylactery.Id); _battle.EndPlayerTurn(); ResetCombatFxPlayback(true);
             before = _sfxVoiceVersions.ToArray();
-            var bone = _battle.StartRound(); CaptureCombatEvents();
-            var returned = bone.OfType<EnemySummonedEvent>().Select(e => e.EnemyId).ToArray();
+            var roundEvents = _battle.StartRound(); CaptureCombatEvents();
+            var returned = roundEvents.OfType<EnemySummonedEvent>().Select(e => e.EnemyId).ToArray();
             // Exactly one bone must come back, and its release effect must target that unit.
             Check(returned.Length == 1 && _bossFx.Any(fx => fx.IsRelease && fx.Targets.SequenceEqual(returned)),
                 "A phylactery's returned bone must receive its actual materialization effect.");

@@ -36,7 +36,7 @@ public partial class Main : Node2D
                 var animation = SelectedBossAnimations[kind];
                 // Dissolving-body and final-part casts are studied from their windup beat with
                 // IsRelease off. Every other kind is studied at its impact beat as a release.
-                bool sample = kind is BossMechanicKind.DissolvingBody or BossMechanicKind.FinalPart;
+                bool windupStudy = kind is BossMechanicKind.DissolvingBody or BossMechanicKind.FinalPart;
                 var targets = kind switch
                 {
                     BossMechanicKind.JellyPanic => new[] { new Vector2(280 + 424, 194) },
@@ -46,8 +46,8 @@ public partial class Main : Node2D
                 };
                 var fx = new BossFx
                 {
-                    BossId = "fx_boss_0", Kind = kind, Beat = sample ? BossFxBeat.Windup : BossFxBeat.Impact,
-                    Detail = kind is BossMechanicKind.JellyPanic ? "Part appeared" : "boss_html_parity", IsRelease = !sample,
+                    BossId = "fx_boss_0", Kind = kind, Beat = windupStudy ? BossFxBeat.Windup : BossFxBeat.Impact,
+                    Detail = kind is BossMechanicKind.JellyPanic ? "Part appeared" : "boss_html_parity", IsRelease = !windupStudy,
                     SelectedAnimation = true, ActionKind = kind is BossMechanicKind.PreyRelease ? FaceKind.Attack : FaceKind.Invalid,
                     Targets = Enumerable.Range(0, targets.Length).Select(i => $"fx_hero_{i}").ToArray(), Strength = kind is BossMechanicKind.DoomEscape ? 8 : 0,
                     Progress = kind is BossMechanicKind.MaddeningTick ? 2 : 0, Duration = animation.Duration, WindupTime = animation.Windup, ImpactTime = animation.Impact,

@@ -99,11 +99,11 @@ namespace Die.Game
 				ResetCombatFxPlayback(true);
 				_battle.EndPlayerTurn();
 				CaptureCombatEvents();
-				BossFx artBoss = _bossFx.Single(fx => fx.IsRelease && fx.Kind == BossMechanicKind.ShadowBolt);
-				Vector2 initialClaw = WildHuntClawOffset(artBoss, .635f);
-				Vector2 heldClaw = WildHuntClawOffset(artBoss, .779f);
-				Vector2 descendingClaw = WildHuntClawOffset(artBoss, .84f);
-				Vector2 impactClaw = WildHuntClawOffset(artBoss, artBoss.ImpactTime);
+				BossFx hunt = _bossFx.Single(fx => fx.IsRelease && fx.Kind == BossMechanicKind.ShadowBolt);
+				Vector2 initialClaw = WildHuntClawOffset(hunt, .635f);
+				Vector2 heldClaw = WildHuntClawOffset(hunt, .779f);
+				Vector2 descendingClaw = WildHuntClawOffset(hunt, .84f);
+				Vector2 impactClaw = WildHuntClawOffset(hunt, hunt.ImpactTime);
 				// The claw holds at height -36 between about 0.635 and 0.779, then drops, and
 				// arrives exactly at (8, -5) on impact.
 				SmokeCheck(initialClaw.Y == -36f && heldClaw.Y == -36f && heldClaw.X < initialClaw.X && descendingClaw.Y > heldClaw.Y && descendingClaw.Y < impactClaw.Y && impactClaw == new Vector2(8, -5), "The actual hunt approaches sideways, holds until 780 ms, then descends to its single impact.");
