@@ -89,7 +89,7 @@ namespace Die.Game
 				var rows = WildArmSweepRows(sweepTargets);
 				// Each sweep target must sit 8 units below one of the two rows and within its
 				// horizontal span.
-				SmokeCheck(sweepTargets.Length == EnemyPageSize && rows.Length == 2 && sweepTargets.All(target => rows.Any(row => Math.Abs(row.Y + 8f - target.Y) < .01f && target.X >= row.Left && target.X <= row.Right)), "The real Raid sweep traverses both hero rows and spans every actual damage target.");
+				SmokeCheck(sweepTargets.Length == 10 && rows.Length == 2 && sweepTargets.All(target => rows.Any(row => Math.Abs(row.Y + 8f - target.Y) < .01f && target.X >= row.Left && target.X <= row.Right)), "The real Raid sweep traverses both hero rows and spans every actual damage target.");
 				// Drawing the frame turns processing back on, so it is switched off again right
 				// after.
 				await BossFxFrame("regression-bog-raid-sweep", .75f / sweep.Duration);
@@ -99,11 +99,11 @@ namespace Die.Game
 				ResetCombatFxPlayback(true);
 				_battle.EndPlayerTurn();
 				CaptureCombatEvents();
-				BossFx artBoss = _bossFx.Single(fx => fx.IsRelease && fx.Kind == BossMechanicKind.ShadowBolt);
-				Vector2 initialClaw = WildHuntClawOffset(artBoss, .635f);
-				Vector2 heldClaw = WildHuntClawOffset(artBoss, .779f);
-				Vector2 descendingClaw = WildHuntClawOffset(artBoss, .84f);
-				Vector2 impactClaw = WildHuntClawOffset(artBoss, artBoss.ImpactTime);
+				BossFx hunt = _bossFx.Single(fx => fx.IsRelease && fx.Kind == BossMechanicKind.ShadowBolt);
+				Vector2 initialClaw = WildHuntClawOffset(hunt, .635f);
+				Vector2 heldClaw = WildHuntClawOffset(hunt, .779f);
+				Vector2 descendingClaw = WildHuntClawOffset(hunt, .84f);
+				Vector2 impactClaw = WildHuntClawOffset(hunt, hunt.ImpactTime);
 				// The claw holds at height -36 between about 0.635 and 0.779, then drops, and
 				// arrives exactly at (8, -5) on impact.
 				SmokeCheck(initialClaw.Y == -36f && heldClaw.Y == -36f && heldClaw.X < initialClaw.X && descendingClaw.Y > heldClaw.Y && descendingClaw.Y < impactClaw.Y && impactClaw == new Vector2(8, -5), "The actual hunt approaches sideways, holds until 780 ms, then descends to its single impact.");
