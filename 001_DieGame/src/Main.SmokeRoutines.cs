@@ -11,8 +11,8 @@ using Godot;
 
 namespace Die.Game;
 
-// The self-check steps the first commit's routines call: the Housecat run, the expanded rule
-// presentations and the archetype entry checks.
+// Steps shared by the self-check routines: the Housecat run, the expanded rule presentations
+// and the archetype entry checks.
 public partial class Main
 {
     // ---- Housecat ---------------------------------------------------------------------------
