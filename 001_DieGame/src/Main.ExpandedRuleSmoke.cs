@@ -25,7 +25,7 @@ namespace Die.Game
                 await NativeSmokeResize(new Vector2I(1280, 720));
                 var enemies = new Enemy[]
                 {
-                    new Enemy("rule_armor", "Armor and Tough", EnemyPageSize, SmokeDie(
+                    new Enemy("rule_armor", "Armor and Tough", 10, SmokeDie(
                         "armor", FaceKind.Attack, 4), new EnemyTraits(
                         rules: new EnemyRules
                         {
@@ -33,10 +33,10 @@ namespace Die.Game
                             HealthCells =
                             [new HealthCellRule(8, threshold: 1)]
                         })),
-                    new Enemy("rule_counter", "Five-hit execution", EnemyPageSize, SmokeDie(
+                    new Enemy("rule_counter", "Five-hit execution", 10, SmokeDie(
                         "counter", FaceKind.Attack, 4), new EnemyTraits(
                         rules: new EnemyRules { ExecutionHitThreshold = 5 })),
-                    new Enemy("rule_ghost", "Invulnerability cell", EnemyPageSize, SmokeDie(
+                    new Enemy("rule_ghost", "Invulnerability cell", 10, SmokeDie(
                         "ghost", FaceKind.Attack, 4), new EnemyTraits(
                         rules: new EnemyRules
                         {

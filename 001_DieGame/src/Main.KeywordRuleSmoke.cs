@@ -21,7 +21,7 @@ namespace Die.Game
                     new HealthCellRule(8, HealthCellKind.Damage, 1, null, TriggerTarget.AllHeroes, null, DamageSource.Attack),
                 },
             };
-            var enemy = new Enemy("source_witness", "Practice target", EnemyPageSize, SmokeDie("witness", FaceKind.Single), new EnemyTraits(rules: enemyRules), null, null);
+            var enemy = new Enemy("source_witness", "Practice target", 10, SmokeDie("witness", FaceKind.Single), new EnemyTraits(rules: enemyRules), null, null);
             SmokeKeywordBattle([enemy], [KeywordFaces(FaceKind.Heal, 3, "vitality", "self_shield", "bloodlust", "pain")]);
             enemy.TakeDamage(1);
             _heroes[0].TakeDamage(5);
@@ -74,7 +74,7 @@ namespace Die.Game
             // checked against live keyword state.
             SetLanguage("zh-CN", false);
             SmokeTranslatedRules(enemy);
-            SmokeKeywordBattle([new Enemy("capacity_witness", "Practice target", EnemyPageSize, SmokeDie("capacity", FaceKind.Single), null, null, null)], [KeywordFaces(FaceKind.Heal, 2, "vitality", "self_heal")], null, EnemyPageSize);
+            SmokeKeywordBattle([new Enemy("capacity_witness", "Practice target", 10, SmokeDie("capacity", FaceKind.Single), null, null, null)], [KeywordFaces(FaceKind.Heal, 2, "vitality", "self_heal")], null, 10);
             SmokeAdvance();
             hero = _heroes[0];
             SmokeClick(DieRect(0).GetCenter());
@@ -83,7 +83,7 @@ namespace Die.Game
             var beforeForecast = RulePresentationSnapshot();
             SmokeMove(HeroTargetRect(0).GetCenter());
             var grownForecast = _forecast.BeforeEnemyTurn[hero.Id];
-            SmokeCheck(hero.Health == EnemyPageSize && hero.MaxHealth == EnemyPageSize &&
+            SmokeCheck(hero.Health == 10 && hero.MaxHealth == 10 &&
                 grownForecast.Health == 12 && grownForecast.MaxHealth == 12 &&
                 RulePresentationSnapshot() == beforeForecast,
                 "Vitality plus Self-heal forecasts health beyond the original capacity without changing the live hero.");
@@ -93,7 +93,7 @@ namespace Die.Game
             SmokeCheck(hero.Health == 12 && hero.MaxHealth == 12,
                 "Confirmed health growth matches the capacity used by both forecast-bar bands.");
             SmokeUndoLastAction();
-            SmokeCheck(hero.Health == EnemyPageSize && hero.MaxHealth == EnemyPageSize,
+            SmokeCheck(hero.Health == 10 && hero.MaxHealth == 10,
                 "Undo restores the original capacity after the bounded forecast.");
         }
 

@@ -93,7 +93,7 @@ public partial class Main
     /// </summary>
     async Task SmokeRulePresentation(string name, Enemy enemy, Face[] faces)
     {
-        SmokeKeywordBattle([enemy, new Enemy(name + "_witness", "Practice target", EnemyPageSize, SmokeDie(name + "_witness", FaceKind.Blank, 0))], [faces]);
+        SmokeKeywordBattle([enemy, new Enemy(name + "_witness", "Practice target", 10, SmokeDie(name + "_witness", FaceKind.Blank, 0))], [faces]);
         SmokeAdvance();
         await NativeSmokeSettle();
         string before = RulePresentationSnapshot();
