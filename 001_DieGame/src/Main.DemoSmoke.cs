@@ -62,7 +62,7 @@ public partial class Main : Node2D
             // The catalog is checked before any run setup exists. The demo limits must already
             // apply in the guide itself, not only once a demo run has been created.
             SmokeCheck(
-                _compendiumCatalog.Heroes.Count == EnemyPageSize
+                _compendiumCatalog.Heroes.Count == 10
                     && _compendiumCatalog.Items.Count == 5
                     && _compendiumCatalog.Keywords.Count == 3
                     && _compendiumCatalog.GetHero("rogue").Faces
@@ -79,7 +79,7 @@ public partial class Main : Node2D
                 "The explicit demo launcher opens the restricted setup.");
             SmokeCheck(_setup.Difficulty == DifficultySettings.Normal
                     && !_setup.ComplexModifiers && !_setup.AllowTweaks
-                    && _setup.Seed == 20261008
+                    && _setup.Seed == DemoRunRules.Seed
                     && _setup.Draft.Options[0].HeroClassIds.SequenceEqual(DemoRunRules.StartingClassIds),
                 "The demo exposes Normal difficulty and the deterministic five-hero party.");
             SmokeCheck(!NativeSmokeDescendants(_adventureRoot).OfType<Button>().Any(button =>
@@ -153,7 +153,7 @@ public partial class Main : Node2D
             SmokeCheck(
                 _mode == UiMode.Battle
                     && _run?.IsDemo == true
-                    && _run.Nodes.Count == EnemyPageSize
+                    && _run.Nodes.Count == DemoRunRules.NodeCount
                     && _run.Modifiers.Difficulty == DifficultySettings.Normal
                     && _run.Modifiers.Entries.Count == 0,
                 "Starting the demo creates a Normal ten-battle run with no modifiers.");
@@ -163,7 +163,7 @@ public partial class Main : Node2D
                 _run.SaveCheckpointJson(), _run.Catalog);
             SmokeCheck(
                 demoCheckpoint.IsDemo
-                    && demoCheckpoint.Nodes.Count == 10
+                    && demoCheckpoint.Nodes.Count == DemoRunRules.NodeCount
                     && demoCheckpoint.StartingPartyClassIds.SequenceEqual(DemoRunRules.StartingClassIds),
                 "A demo run checkpoint preserves its boundary and starting party.");
             // Rolling has to finish before the action and help pages, so their labels are the ones
@@ -228,7 +228,7 @@ public partial class Main : Node2D
                 {
                     await SmokeDemoLocalizedPage($"reward-{battle:00}", missingDemoText);
                     SmokeCheck(
-                        _run.CurrentRewards.Count == 2
+                        _run.CurrentRewards.Count == DemoRunRules.RewardCount
                             && !_run.CanChooseRandomReward
                             && !NativeSmokeDescendants(_adventureRoot).OfType<Control>()
                                 .Any(control => control.Name.ToString().StartsWith("adventure_reward_random")),
@@ -254,7 +254,7 @@ public partial class Main : Node2D
             }
 
             await SmokeDemoLocalizedPage("11-complete", missingDemoText);
-            SmokeCheck(_mode == UiMode.Complete && _run.Nodes.Count == EnemyPageSize,
+            SmokeCheck(_mode == UiMode.Complete && _run.Nodes.Count == DemoRunRules.NodeCount,
                 "The Chinese demo reaches its ten-battle completion page.");
             // Also audit the restricted English prompts' Chinese catalog while
             // the active language remains Chinese.
