@@ -27,7 +27,7 @@ public partial class Main
             // English is set first because later checks compare rendered text against English
             // UiText values.
             SetLanguage("en", persist: false);
-            await NativeSmokeResize(new Vector2I(1280, 720));
+            await NativeSmokeResize(new Vector2I(W, H));
             await SmokeArchetypePrototypeEntry();
             await SmokeArchetypePrototypeIntegration();
             await SmokeArchetypeArtwork();

@@ -48,7 +48,7 @@ public partial class Main : Node2D
             // This must start empty before the first page is shown, because every string looked up
             // from here on is checked for translation at the end.
             _localizationAudit = new HashSet<string>();
-            await NativeSmokeResize(new Vector2I(1280, 720));
+            await NativeSmokeResize(new Vector2I(W, H));
 
             await SmokeDemoLocalizedPage("01-menu", missingDemoText);
             await NativeSmokeTap(MenuSmokeButton("menu_help"));
@@ -108,7 +108,7 @@ public partial class Main : Node2D
             await NativeSmokeResize(new Vector2I(W, H));
             await SmokeDemoLocalizedPage("05-setup-small", missingDemoText);
             AdventureSmokeBounds();
-            await NativeSmokeResize(new Vector2I(1280, 720));
+            await NativeSmokeResize(new Vector2I(W, H));
 
             await NativeSmokeTap(AdventureSmokeControl<Button>("adventure_help"));
             await SmokeDemoLocalizedPage("06-setup-help", missingDemoText);

@@ -22,7 +22,7 @@ namespace Die.Game
             Exception rulePresentationException = null;
             try
             {
-                await NativeSmokeResize(new Vector2I(1280, 720));
+                await NativeSmokeResize(new Vector2I(W, H));
                 var enemies = new Enemy[]
                 {
                     new Enemy("rule_armor", "Armor and Tough", 10, SmokeDie(

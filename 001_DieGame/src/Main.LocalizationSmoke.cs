@@ -32,7 +32,7 @@ namespace Die.Game
                 // Keyword rule text is mapped to the current catalog English, while unrelated or
                 // unknown text must pass through byte-for-byte in English as well.
                 SmokeCheck(UiText(durableRule) == durableSource && UiText("Pair: " + durableRule) == "Pair: " + durableSource && UiText("Damage") == "Damage" && UiText("My custom sentence.") == "My custom sentence." && UiText("Six blank sides. Death deals 5 damage to adjacent enemies, allowing a controlled explosion.") == "Six blank sides. Death deals 5 damage to adjacent enemies, allowing a controlled explosion.", "Frozen keyword rules show current English while unrelated text and frozen monster effects stay unchanged.");
-                await NativeSmokeResize(new Vector2I(1280, 720));
+                await NativeSmokeResize(new Vector2I(W, H));
                 await MenuSmokeSelectLanguage("zh-CN", "menu_language", false);
                 SmokeCheck(_language == "zh-CN" && UiText("Start run") == "开始冒险", "The landscape menu changes language.");
                 var preference = new ConfigFile();
