@@ -223,7 +223,7 @@ namespace Die.Game
                 // This only checks the configured timeout; regexes are built here just for checks,
                 // since lookups elsewhere stay lazy.
                 foreach (var (pattern, _, _) in parsed.Templates.Concat(parsed.TemplateFragments))
-                    SmokeCheck(pattern.Value.MatchTimeout == TimeSpan.FromMilliseconds(50), "Every registered template compiles with its bounded timeout: " + locale.Code);
+                    SmokeCheck(pattern.Value.MatchTimeout == TranslationTimeout, "Every registered template compiles with its bounded timeout: " + locale.Code);
             }
         }
         private static void SmokeTranslationPatternLaziness()
@@ -250,7 +250,7 @@ namespace Die.Game
                 var match = MatchTranslationPattern(duplicate, new[] { literal, " END" }, literal.ToLowerInvariant() + " -2.5 END");
                 // After the first match, both handles point at the same Regex instance, and
                 // NonBacktracking has been added to the requested options.
-                SmokeCheck(numeric.IsValueCreated && match?.Success == true && match.Groups["p0"].Value == "-2.5" && ReferenceEquals(numeric.Value, duplicate.Value) && numeric.Value.Options == (options | RegexOptions.NonBacktracking) && numeric.Value.MatchTimeout == TimeSpan.FromMilliseconds(50), "First use preserves numeric captures, case handling, shared identity, NonBacktracking and the 50ms timeout.");
+                SmokeCheck(numeric.IsValueCreated && match?.Success == true && match.Groups["p0"].Value == "-2.5" && ReferenceEquals(numeric.Value, duplicate.Value) && numeric.Value.Options == (options | RegexOptions.NonBacktracking) && numeric.Value.MatchTimeout == TranslationTimeout, "First use preserves numeric captures, case handling, shared identity, NonBacktracking and the 50ms timeout.");
                 var fragment = MatchTranslationPattern(CreateTranslationPattern(fragmentPattern, options), new[] { literal }, "before " + literal + " 12 after");
                 // The fragment is not anchored, so the match starts after "before " at index 7
                 // instead of at 0, which lets callers splice the translation into composed text.
@@ -265,7 +265,7 @@ namespace Die.Game
                     && MatchTranslationPattern(fallback, new[] { literal, " / " }, literal + " 2 / 2")?.Success == true
                     && MatchTranslationPattern(fallback, new[] { literal, " / " }, literal + " 2 / 3")?.Success == false
                     && fallback.Value.Options == options
-                    && fallback.Value.MatchTimeout == TimeSpan.FromMilliseconds(50), "Unsupported NonBacktracking backreferences retain the original bounded fallback and equality semantics.");
+                    && fallback.Value.MatchTimeout == TranslationTimeout, "Unsupported NonBacktracking backreferences retain the original bounded fallback and equality semantics.");
             }
             finally
             {
