@@ -86,7 +86,6 @@ public partial class Main : Node2D
                 ]
             }
         };
-        TextModDocument attempt = document;
         string actualPath = CheckpointPath;
         string[] paths =
         [
@@ -100,7 +99,7 @@ public partial class Main : Node2D
             path => System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : null);
         try
         {
-            _run = TextMod.Parse(System.Text.Json.JsonSerializer.Serialize(attempt, options)).CreateRun();
+            _run = TextMod.Parse(System.Text.Json.JsonSerializer.Serialize(document, options)).CreateRun();
             _catalog = _run.Catalog;
             _setup = null;
             _partyDraft = null;
