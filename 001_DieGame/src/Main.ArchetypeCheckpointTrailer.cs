@@ -117,12 +117,12 @@ public partial class Main : Node2D
             // The snapshot is taken after rolling finishes and before the load, so the
             // cleared-audio check compares against the feedback and voices that existed when the
             // loader ran.
-            var preSaveState = ArchetypeAudioSmokeSnapshot();
+            var beforeLoad = ArchetypeAudioSmokeSnapshot();
             LoadGame();
-            SmokeRequireArchetypeAudioCleared(preSaveState, "The real checkpoint loader");
+            SmokeRequireArchetypeAudioCleared(beforeLoad, "The real checkpoint loader");
             // Loading must build a new battle object. Reusing the old reference would let the
             // previous battle's queued cues carry into the reloaded one.
-            SmokeCheck(_mode == UiMode.Battle && !ReferenceEquals(_battle, preSaveState.battle)
+            SmokeCheck(_mode == UiMode.Battle && !ReferenceEquals(_battle, beforeLoad.battle)
                 && _battle!.State.RoundNumber == 1 && !_battle.Relay.Ready
                 && _battle.GetCounterattackState(_heroes[0].Id).BudgetRemaining == 0
                 && _heroes[0].CombatRules.Any(rule => rule.Rule.Kind == CombatRuleKind.Counterattack)
