@@ -174,8 +174,6 @@ public partial class Main
 
     void CaptureArchetypeFeedback(IReadOnlyList<GameEvent> events, IReadOnlyDictionary<DamageResolvedEvent, DamageDealtEvent> damagePairs)
     {
-        // This set is never filled or read here.
-        var sounded = new HashSet<string>(StringComparer.Ordinal);
         foreach (var gameEvent in events)
         {
             switch (gameEvent)
