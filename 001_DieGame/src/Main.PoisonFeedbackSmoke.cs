@@ -307,7 +307,7 @@ public partial class Main : Node2D
 
         // This advances the presentation by the given number of seconds. It keeps the playing flag
         // set while the queue is non-empty or a boss defeat is still being shown.
-        void DraftStep(float seconds)
+        void AdvancePresentation(float seconds)
         {
             var presentation = boss.IsPresentationDefeated || BossDeathPresentations.ContainsKey(boss.Id) ||
                 !SeekPresentation(new PresentationHost(this, Language), seconds);
@@ -315,16 +315,16 @@ public partial class Main : Node2D
         }
 
         // This steps just past the boss impact. Only the boss damage is revealed, leaving 1 HP.
-        DraftStep(impact.ImpactTime - impact.Age + 0.001f);
+        AdvancePresentation(impact.ImpactTime - impact.Age + 0.001f);
         SmokeCheck(PresentedVitals(target) is { Health: 1, IsAlive: true } && heroFx.Age < 0 && payout.Age < 0,
             "At the real presentation impact the Boss hit reveals one living HP, while poison and KO remain hidden.");
         // This stops 1 ms short of the poison delay boundary, so the KO is still hidden.
-        DraftStep(BossVitalDelay(dealt[poison]).Value - 0.001f);
+        AdvancePresentation(BossVitalDelay(dealt[poison]).Value - 0.001f);
         SmokeCheck(PresentedVitals(target) is { Health: 1, IsAlive: true } && heroFx.Age < 0 && payout.Age < 0,
             "The hero remains visibly alive immediately before the poison cleanup boundary.");
         // A 3 ms step crosses the boundary. The KO, zero HP and the "-1" payout all appear
         // together.
-        DraftStep(0.003f);
+        AdvancePresentation(0.003f);
         SmokeCheck(PresentedVitals(target) is { Health: 0, IsAlive: false } && heroFx.Age >= 0 && payout.Age >= 0 &&
             ArchetypeFeedbackLabel(payout) == UiText("Poison at turn end") + " -1" &&
             SmokeArchetypeSnapshot() == committed,
