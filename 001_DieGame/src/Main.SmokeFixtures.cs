@@ -168,9 +168,9 @@ public partial class Main
             foreach (var target in battle.GetValidTargetIds(hero.Id))
             {
                 double gain = SmokeForecastScore(battle.PreviewTurnAfterFace(hero.Id, target)) - baseline;
-                if (gain > bestGain) { bestGain = gain; best = (index, (string)null, (string)null, target); }
+                if (gain > bestGain) { bestGain = gain; best = (index, null, null, target); }
                 if (gain > bestAttackGain && hero.Die.CurrentFace.Kind == FaceKind.Attack && battle.Enemies.Any(enemy => enemy.Id == target))
-                { bestAttackGain = gain; bestAttack = (index, (string)null, (string)null, target); }
+                { bestAttackGain = gain; bestAttack = (index, null, null, target); }
             }
         }
         // An attack that only looks worse for a turn (it splits a monster) still wears the
