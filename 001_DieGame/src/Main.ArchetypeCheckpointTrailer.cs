@@ -336,7 +336,7 @@ public partial class Main : Node2D
         var lifecycle = await TrailerArchetypeQueueLifecycle();
         TrailerArchetypeMark("load_begin");
         LoadGame();
-        TrailerArchetypeCleared("load_cleared", lifecycle.version, lifecycle.queued);
+        TrailerArchetypeCleared("load_cleared", lifecycle.voice, lifecycle.queued);
         TrailerArchetypeCheck("load_restored", _mode == UiMode.Battle
             && !ReferenceEquals(_battle, lifecycle.battle)
             && _battle!.State.RoundNumber == 1 && !_battle.Relay.Ready
@@ -375,14 +375,14 @@ public partial class Main : Node2D
         TrailerArchetypeCheck("retry_cancelled", _run.HistoryRunId == retryOriginalId
             && ReferenceEquals(_battle, secondLifecycle.battle)
             && secondLifecycle.queued.All(_archetypeFeedback.Contains)
-            && (_sfxPlayers[secondLifecycle.version.player].Playing
-                || _sfxPlayers[secondLifecycle.version.player].StreamPaused),
+            && (_sfxPlayers[secondLifecycle.voice.player].Playing
+                || _sfxPlayers[secondLifecycle.voice.player].StreamPaused),
             "Cancelling retry preserves its original battle, delayed cues and active voice.");
 
         RequestHistoryRetry(retryEntry);
         TrailerArchetypeMark("retry_begin");
         StartHistoryRetry();
-        TrailerArchetypeCleared("retry_cleared", secondLifecycle.version, secondLifecycle.queued);
+        TrailerArchetypeCleared("retry_cleared", secondLifecycle.voice, secondLifecycle.queued);
         TrailerArchetypeCheck("retry_preparation", _run.HistoryRunId != retryOriginalId
             && _mode == UiMode.Equipment && _run.AwaitingPreparation,
             "Confirmed retry creates a distinct attempt in its authored initial preparation.");

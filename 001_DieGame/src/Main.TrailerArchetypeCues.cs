@@ -121,7 +121,7 @@ public partial class Main
         return observed.Values.Last();
     }
 
-    async Task<(CombatEngine battle, (int player, ulong version) version, ArchetypeFeedback[] queued)> TrailerArchetypeQueueLifecycle()
+    async Task<(CombatEngine battle, (int player, ulong version) voice, ArchetypeFeedback[] queued)> TrailerArchetypeQueueLifecycle()
     {
         _battle.UseFace(_heroes[0].Id, _heroes[0].Id);
         CaptureCombatEvents();
