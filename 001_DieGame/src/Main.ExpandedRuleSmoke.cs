@@ -132,13 +132,13 @@ namespace Die.Game
 
                 // A spawn-cell marker with a summon rule and no ordered effects. Its description
                 // must still name the stun and the summon.
-                var auraFrame = new HealthCellRule(
+                var spawnCell = new HealthCellRule(
                     8, kind: HealthCellKind.SpawnCells, summonRule: "monster_04");
-                var auraDescription = HealthCellDescription(auraFrame);
+                var spawnCellDescription = HealthCellDescription(spawnCell);
                 SmokeCheck(
-                    auraDescription.Contains("Stun", StringComparison.Ordinal) &&
-                    auraDescription.Contains("Summon 1 " + SummonRuleName("monster_04"), StringComparison.Ordinal) &&
-                    !System.Text.RegularExpressions.Regex.IsMatch(UiText(auraDescription), "[A-Za-z]{2,}"),
+                    spawnCellDescription.Contains("Stun", StringComparison.Ordinal) &&
+                    spawnCellDescription.Contains("Summon 1 " + SummonRuleName("monster_04"), StringComparison.Ordinal) &&
+                    !System.Text.RegularExpressions.Regex.IsMatch(UiText(spawnCellDescription), "[A-Za-z]{2,}"),
                     "A non-damage health marker describes and translates its independent summon payload even without ordered effects.");
                 // EnemyPageSize source names plus eight repeated aura sentences make the text long
                 // enough to need more than one page.
