@@ -245,7 +245,7 @@ public partial class Main
         }
         // The run and battle use the same fixed seed, so rolls and forecasts repeat from one smoke
         // run to the next.
-        _run = new RunState(762047, _heroes, _catalog, 20, null, RunMode.Practice);
+        _run = new RunState(762047, _heroes, _catalog, RunSetup.NodeCount, null, RunMode.Practice);
         var spells = _catalog.Heroes.Where(hero => hero.Spell != null).Select(hero => hero.Spell!)
             .DistinctBy(spell => spell.Id).Take(5).ToArray();
         // Assumes the catalog holds at least five distinct hero spells; with fewer, indexing

@@ -64,12 +64,12 @@ public partial class Main : Node2D
         // Slot five is the only hero that can level up, so its id is captured once before the
         // battles begin.
         var activeId = _heroes[4].Id;
-        for (var battle = 1; battle <= 20; battle++) {
+        for (var battle = 1; battle <= RunSetup.NodeCount; battle++) {
             SmokeCheck(_mode == UiMode.Battle && _run.CurrentLevel == battle, $"Four-cat fixture reaches battle {battle}");
             await SmokeHousecatWinBattle();
             // The final battle leads straight to completion, so it skips the upgrade, reward and
             // continue steps that every earlier battle needs.
-            if (battle == 20)
+            if (battle == RunSetup.NodeCount)
                 break;
             if (battle % 2 == 1) {
                 // Odd battles promote slot five by one tier each time: battle 1 gives (2/2)+1 = 2,

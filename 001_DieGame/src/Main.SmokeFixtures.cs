@@ -43,7 +43,7 @@ public partial class Main
             else if (heroHealth is int raised) { hero.MaxHealth = Math.Max(hero.MaxHealth, raised); hero.Health = raised; }
             _heroes.Add(hero);
         }
-        _run = new RunState(762047, _heroes, _catalog, 20, null, RunMode.Practice);
+        _run = new RunState(762047, _heroes, _catalog, RunSetup.NodeCount, null, RunMode.Practice);
         _battle = new CombatEngine(_heroes, enemies.ToArray(), new SeededRandomSource(762047), 2);
         _enemies.Clear();
         _enemies.AddRange(_battle.Enemies);
