@@ -86,7 +86,6 @@ public partial class Main : Node2D
                 ]
             }
         };
-        TextModDocument attempt = document;
         string actualPath = CheckpointPath;
         string[] paths =
         [
@@ -100,7 +99,7 @@ public partial class Main : Node2D
             path => System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : null);
         try
         {
-            _run = TextMod.Parse(System.Text.Json.JsonSerializer.Serialize(attempt, options)).CreateRun();
+            _run = TextMod.Parse(System.Text.Json.JsonSerializer.Serialize(document, options)).CreateRun();
             _catalog = _run.Catalog;
             _setup = null;
             _partyDraft = null;
@@ -118,12 +117,12 @@ public partial class Main : Node2D
             // The snapshot is taken after rolling finishes and before the load, so the
             // cleared-audio check compares against the feedback and voices that existed when the
             // loader ran.
-            var preSaveState = ArchetypeAudioSmokeSnapshot();
+            var beforeLoad = ArchetypeAudioSmokeSnapshot();
             LoadGame();
-            SmokeRequireArchetypeAudioCleared(preSaveState, "The real checkpoint loader");
+            SmokeRequireArchetypeAudioCleared(beforeLoad, "The real checkpoint loader");
             // Loading must build a new battle object. Reusing the old reference would let the
             // previous battle's queued cues carry into the reloaded one.
-            SmokeCheck(_mode == UiMode.Battle && !ReferenceEquals(_battle, preSaveState.battle)
+            SmokeCheck(_mode == UiMode.Battle && !ReferenceEquals(_battle, beforeLoad.battle)
                 && _battle!.State.RoundNumber == 1 && !_battle.Relay.Ready
                 && _battle.GetCounterattackState(_heroes[0].Id).BudgetRemaining == 0
                 && _heroes[0].CombatRules.Any(rule => rule.Rule.Kind == CombatRuleKind.Counterattack)
@@ -337,7 +336,7 @@ public partial class Main : Node2D
         var lifecycle = await TrailerArchetypeQueueLifecycle();
         TrailerArchetypeMark("load_begin");
         LoadGame();
-        TrailerArchetypeCleared("load_cleared", lifecycle.version, lifecycle.queued);
+        TrailerArchetypeCleared("load_cleared", lifecycle.voice, lifecycle.queued);
         TrailerArchetypeCheck("load_restored", _mode == UiMode.Battle
             && !ReferenceEquals(_battle, lifecycle.battle)
             && _battle!.State.RoundNumber == 1 && !_battle.Relay.Ready
@@ -376,14 +375,14 @@ public partial class Main : Node2D
         TrailerArchetypeCheck("retry_cancelled", _run.HistoryRunId == retryOriginalId
             && ReferenceEquals(_battle, secondLifecycle.battle)
             && secondLifecycle.queued.All(_archetypeFeedback.Contains)
-            && (_sfxPlayers[secondLifecycle.version.player].Playing
-                || _sfxPlayers[secondLifecycle.version.player].StreamPaused),
+            && (_sfxPlayers[secondLifecycle.voice.player].Playing
+                || _sfxPlayers[secondLifecycle.voice.player].StreamPaused),
             "Cancelling retry preserves its original battle, delayed cues and active voice.");
 
         RequestHistoryRetry(retryEntry);
         TrailerArchetypeMark("retry_begin");
         StartHistoryRetry();
-        TrailerArchetypeCleared("retry_cleared", secondLifecycle.version, secondLifecycle.queued);
+        TrailerArchetypeCleared("retry_cleared", secondLifecycle.voice, secondLifecycle.queued);
         TrailerArchetypeCheck("retry_preparation", _run.HistoryRunId != retryOriginalId
             && _mode == UiMode.Equipment && _run.AwaitingPreparation,
             "Confirmed retry creates a distinct attempt in its authored initial preparation.");

@@ -22,10 +22,10 @@ namespace Die.Game
             Exception rulePresentationException = null;
             try
             {
-                await NativeSmokeResize(new Vector2I(1280, 720));
+                await NativeSmokeResize(new Vector2I(W, H));
                 var enemies = new Enemy[]
                 {
-                    new Enemy("rule_armor", "Armor and Tough", EnemyPageSize, SmokeDie(
+                    new Enemy("rule_armor", "Armor and Tough", 10, SmokeDie(
                         "armor", FaceKind.Attack, 4), new EnemyTraits(
                         rules: new EnemyRules
                         {
@@ -33,10 +33,10 @@ namespace Die.Game
                             HealthCells =
                             [new HealthCellRule(8, threshold: 1)]
                         })),
-                    new Enemy("rule_counter", "Five-hit execution", EnemyPageSize, SmokeDie(
+                    new Enemy("rule_counter", "Five-hit execution", 10, SmokeDie(
                         "counter", FaceKind.Attack, 4), new EnemyTraits(
                         rules: new EnemyRules { ExecutionHitThreshold = 5 })),
-                    new Enemy("rule_ghost", "Invulnerability cell", EnemyPageSize, SmokeDie(
+                    new Enemy("rule_ghost", "Invulnerability cell", 10, SmokeDie(
                         "ghost", FaceKind.Attack, 4), new EnemyTraits(
                         rules: new EnemyRules
                         {
@@ -132,13 +132,13 @@ namespace Die.Game
 
                 // A spawn-cell marker with a summon rule and no ordered effects. Its description
                 // must still name the stun and the summon.
-                var auraFrame = new HealthCellRule(
+                var spawnCell = new HealthCellRule(
                     8, kind: HealthCellKind.SpawnCells, summonRule: "monster_04");
-                var auraDescription = HealthCellDescription(auraFrame);
+                var spawnCellDescription = HealthCellDescription(spawnCell);
                 SmokeCheck(
-                    auraDescription.Contains("Stun", StringComparison.Ordinal) &&
-                    auraDescription.Contains("Summon 1 " + SummonRuleName("monster_04"), StringComparison.Ordinal) &&
-                    !System.Text.RegularExpressions.Regex.IsMatch(UiText(auraDescription), "[A-Za-z]{2,}"),
+                    spawnCellDescription.Contains("Stun", StringComparison.Ordinal) &&
+                    spawnCellDescription.Contains("Summon 1 " + SummonRuleName("monster_04"), StringComparison.Ordinal) &&
+                    !System.Text.RegularExpressions.Regex.IsMatch(UiText(spawnCellDescription), "[A-Za-z]{2,}"),
                     "A non-damage health marker describes and translates its independent summon payload even without ordered effects.");
                 // EnemyPageSize source names plus eight repeated aura sentences make the text long
                 // enough to need more than one page.

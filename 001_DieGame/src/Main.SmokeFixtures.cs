@@ -43,7 +43,7 @@ public partial class Main
             else if (heroHealth is int raised) { hero.MaxHealth = Math.Max(hero.MaxHealth, raised); hero.Health = raised; }
             _heroes.Add(hero);
         }
-        _run = new RunState(762047, _heroes, _catalog, 20, null, RunMode.Practice);
+        _run = new RunState(762047, _heroes, _catalog, RunSetup.NodeCount, null, RunMode.Practice);
         _battle = new CombatEngine(_heroes, enemies.ToArray(), new SeededRandomSource(762047), 2);
         _enemies.Clear();
         _enemies.AddRange(_battle.Enemies);
@@ -168,9 +168,9 @@ public partial class Main
             foreach (var target in battle.GetValidTargetIds(hero.Id))
             {
                 double gain = SmokeForecastScore(battle.PreviewTurnAfterFace(hero.Id, target)) - baseline;
-                if (gain > bestGain) { bestGain = gain; best = (index, (string)null, (string)null, target); }
+                if (gain > bestGain) { bestGain = gain; best = (index, null, null, target); }
                 if (gain > bestAttackGain && hero.Die.CurrentFace.Kind == FaceKind.Attack && battle.Enemies.Any(enemy => enemy.Id == target))
-                { bestAttackGain = gain; bestAttack = (index, (string)null, (string)null, target); }
+                { bestAttackGain = gain; bestAttack = (index, null, null, target); }
             }
         }
         // An attack that only looks worse for a turn (it splits a monster) still wears the
