@@ -212,7 +212,6 @@ public partial class Main
 	// ---- the menu ----
 	private bool MenuCanContinue => _run != null || CheckpointExists();
 
-	/// <summary>The saved adventure the menu card describes.</summary>
 	/// <summary>The saved adventure the menu card describes: the live run, else the checkpoint on disk.</summary>
 	private MenuJourney CurrentMenuJourney => (_run ?? MenuCheckpointRun()) is not { } run ? null
 		: new MenuJourney(run, run.Heroes, _resumeMode == null, _resumeMode is UiMode.Battle || _resumeMode == null && run.CurrentNode != null && !run.IsComplete);

@@ -517,7 +517,9 @@ public partial class CanvasItem : Node
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null)
     {
-        if (texture != null) Drawn.Add(new(null, default, 0, texture, new Rect2(points.Aggregate((a, b) => a.Min(b)), points.Aggregate((a, b) => a.Max(b)) - points.Aggregate((a, b) => a.Min(b)))));
+        if (texture == null) return;
+        var min = points.Aggregate((a, b) => a.Min(b));
+        Drawn.Add(new(null, default, 0, texture, new Rect2(min, points.Aggregate((a, b) => a.Max(b)) - min)));
     }
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) { }
     public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
